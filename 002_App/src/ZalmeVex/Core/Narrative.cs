@@ -1,0 +1,45 @@
+namespace ZalmeVex.Core
+{
+    public enum ApproachKind { Ils, Localizer, Rnav, Visual, Other }
+
+    public enum ChecklistStage { Flow, Offered, Reading, Complete, Skipped, LeftOpen }
+
+    public enum ChecklistType { ReadAndDo, ChallengeResponse }
+
+    /// <summary>
+    /// Unknown is first so it is the default value (0) of an unset field; the categories after it
+    /// run from lowest to highest ceiling and visibility.
+    /// </summary>
+    public enum FlightCategory { Unknown, LIFR, IFR, MVFR, VFR }
+
+    /// <summary>
+    /// Members are ordered as a flight runs. Without a string converter, System.Text.Json writes
+    /// enums as numbers, so reordering changes stored values.
+    /// </summary>
+    public enum FlightPhase { AtGate, TaxiOut, TakeoffRoll, Climb, Cruise, Descent, Approach, Landing, TaxiIn, Parked }
+
+    public enum ItemCheck { Auto, Fo, Ask }
+
+    public enum ItemState { ToCome, Current, Held, Done, Open }
+
+    /// <summary>
+    /// None is 0 and is the default when no action is set.
+    /// </summary>
+    public enum MainAction { None, GoAhead, Confirm, Cleared, BriefTakeoff, BriefApproach, LoadSimBrief, StartApu, Terminating, StartCheck, Standby, Continue, LineUp, NextFlight }
+
+    public enum PauseAtMode { Off, Waypoint, Zulu, Airport }
+
+    public enum RadioVerdict { None, Cleared, Unable, SayAgain }
+
+    public enum SimEdition { Store, Steam, Unknown }
+
+    public enum Speaker { FirstOfficer, Captain, FlightAttendant, MedLink }
+
+    public enum StepMode { Off, Auto, SayIntentions, Cpdlc, Remind }
+
+    public enum StepSource { Fms, Optimum }
+
+    public enum StepStage { Ahead, Requested, Cleared, Refused, Held, GaveUp, Climbing, Level }
+
+    public enum UplinkKind { Climb, Descend, Maintain, Unable, Standby, Deferred, Other }
+}
