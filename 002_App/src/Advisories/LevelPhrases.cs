@@ -188,7 +188,7 @@ public static class LevelPhrases
             return level * 100;
 
         // NaN and infinities give null rather than a value.
-        return double.TryParse(cleaned, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) && double.IsFinite(value)
+        return double.TryParse(cleaned, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) && !double.IsNaN(value) && !double.IsInfinity(value)
             ? value
             : null;
     }

@@ -97,12 +97,12 @@ public sealed class PakArchive {
 		// bytes.
 		if (_data != null) return _data.AsSpan(e.Off, e.Len).ToArray();
 		byte[] buf = new byte[e.Len];
-		using var handle = File.OpenHandle(_path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
+		using var handle = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete) { Position = e.Off };
 		int read = 0;
 		while (read < buf.Length) {
 			// A positioned read may return fewer bytes than asked, so the loop continues from the
 			// new position. A zero return means the file is shorter than the index claims.
-			int n = RandomAccess.Read(handle, buf.AsSpan(read), e.Off + read);
+			int n = handle.Read(buf, read, buf.Length - read);
 			if (n == 0) throw new InvalidDataException(StringTable.aGy());
 			read += n;
 		}

@@ -38,7 +38,7 @@ public static class WaveAudio
             if (blockAlign <= 0) blockAlign = Math.Max(1, channels) * 2;
             // Trailing bytes that do not fill a whole frame are cut off, so callers can step
             // through the data in whole frames.
-            return (format[..16], pcm.Length % blockAlign == 0 ? pcm : pcm[..(pcm.Length - pcm.Length % blockAlign)]);
+            return (format.AsSpan(0, 16).ToArray(), pcm.Length % blockAlign == 0 ? pcm : pcm.AsSpan(0, pcm.Length - pcm.Length % blockAlign).ToArray());
         }
         if (formatTag == 0x11 && channels == 1 && bitsPerSample == 4)
         {

@@ -219,7 +219,7 @@ public static class FeedParser {
 				if (freq is null) continue;
 				// A frequency field may list several values separated by '/'. Each one is trimmed
 				// and checked on its own.
-				foreach (string piece in freq.Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+				foreach (string piece in freq.Split('/').Select(s => s.Trim()).Where(s => s.Length > 0)) {
 					// Duplicates are dropped while keeping first-seen order. Sorting happens
 					// afterwards.
 					if (Regex.IsMatch(piece, StringTable.agE())

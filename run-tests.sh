@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Builds the program and its tests, then runs the tests under Mono (Xvfb when there is no display).
+set -euo pipefail
+cd "$(dirname "$0")"
+if ! command -v mono >/dev/null || ! command -v Xvfb >/dev/null; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb >/dev/null
+fi
+dotnet build tests/App.Tests.csproj -nologo -v q
+if [ -z "${DISPLAY:-}" ]; then
+  Xvfb :99 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
+  trap 'kill $xvfb 2>/dev/null || true' EXIT
+  export DISPLAY=:99
+fi
+runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472)/xunit.console.exe
+mono "$runner" tests/bin/Debug/net48/App.Tests.dll
