@@ -122,9 +122,9 @@ public static class ChecklistText
         bool devoted = phase == FlightPhase.TakeoffRoll || phase == FlightPhase.Landing;
         List<string> phrases = [];
 
-        foreach ((string phrase, Func<ChecklistAction> create) in OtherKeywords)
+        foreach ((string phrase, Func<CrewCommand> create) in OtherKeywords)
         {
-            ChecklistAction action = create();
+            CrewCommand action = create();
             // Flag commands are heard only when unattended outside the devoted phases. Open-box
             // phrases are heard only in attended mode.
             if (action is FlagCommand && (!unattended || devoted))
@@ -195,7 +195,7 @@ public static class ChecklistText
     public static bool IsWithinLimits(int? choice, double? minWord, double? model) =>
         (choice is null or >= 0) && !(minWord < MinRatio) && !(model > MaxSpread);
 
-    public static ChecklistAction? FindItem(string? said)
+    public static CrewCommand? FindItem(string? said)
     {
         if (string.IsNullOrWhiteSpace(said))
             return null;
@@ -208,13 +208,13 @@ public static class ChecklistText
             .Replace(StringTable.LoadString67(), StringTable.LoadString77())
             .Split(' ', StringSplitOptions.RemoveEmptyEntries));
         // The first matching keyword wins, so order in OtherKeywords matters when phrases repeat.
-        foreach ((string phrase, Func<ChecklistAction> action) in OtherKeywords)
+        foreach ((string phrase, Func<CrewCommand> action) in OtherKeywords)
             if (h == phrase.ToLowerInvariant())
                 return action();
 
         foreach (ChecklistDefinition checklist in ChecklistRules.AllChecklistsWithExtras)
             if (GetNameVariants(checklist).Contains(h))
-                return new OpenChecklist(checklist.Id);
+                return new ChecklistCommand(checklist.Id);
 
         string[] tokens = h.Split(' ');
         // The task number must be the keyword followed by exactly four digit words. Any unknown
@@ -232,7 +232,7 @@ public static class ChecklistText
                 digits += digit.ToString(CultureInfo.InvariantCulture);
             }
 
-            return new SetTaskNumber(digits);
+            return new SquawkCommand(digits);
         }
 
         return null;
@@ -251,7 +251,7 @@ public static class ChecklistText
         StringTable.LoadString206(), StringTable.LoadString207()
     ];
 
-    static readonly (string Phrase, Func<ChecklistAction> Create)[] OtherKeywords =
+    static readonly (string Phrase, Func<CrewCommand> Create)[] OtherKeywords =
     [
         (StringTable.GetString3261(), () => new OpenBox(false)),
         (StringTable.LoadString48(), () => new OpenBox(true)),

@@ -151,9 +151,9 @@ namespace Advisories
         /// Enumerates every install that resolves to a real directory.
         /// The file system is injected so the discovery logic is testable.
         /// </summary>
-        public static List<SimInstall> FindInstalls(Func<string, string?> readFile, Func<string, bool> directoryExists)
+        public static List<SimInstallation> FindInstalls(Func<string, string?> readFile, Func<string, bool> directoryExists)
         {
-            var installs = new List<SimInstall>();
+            var installs = new List<SimInstallation>();
 
             foreach (var (edition, userCfgPath, trackingIdPath) in EnumerateInstallCandidates())
             {
@@ -170,7 +170,7 @@ namespace Advisories
                 // marks which one was used: true for reported, false for fallback.
                 if (reported != null && HasRequiredFiles(reported, directoryExists))
                 {
-                    installs.Add(new SimInstall(
+                    installs.Add(new SimInstallation(
                         edition,
                         userCfgPath,
                         reported,
@@ -183,7 +183,7 @@ namespace Advisories
                 // required entries.
                 if (HasRequiredFiles(trackingIdPath, directoryExists))
                 {
-                    installs.Add(new SimInstall(
+                    installs.Add(new SimInstallation(
                         edition,
                         userCfgPath,
                         trackingIdPath,
@@ -205,7 +205,7 @@ namespace Advisories
         ///   <item>Otherwise <c>null</c>. A guessed folder would read or write the wrong place.</item>
         /// </list>
         /// </summary>
-        public static string? ChooseCommunityPath(IReadOnlyList<SimInstall> installs, SimEdition editionPreference, string? pilotChoice, Func<string, bool> directoryExists)
+        public static string? ChooseCommunityPath(IReadOnlyList<SimInstallation> installs, SimEdition editionPreference, string? pilotChoice, Func<string, bool> directoryExists)
         {
             // A pilot's choice that no longer exists is ignored, not returned.
             if (!string.IsNullOrWhiteSpace(pilotChoice) && directoryExists(pilotChoice))
@@ -248,7 +248,7 @@ namespace Advisories
         /// A null result means the caller must not guess.
         /// </para>
         /// </summary>
-        public static SimInstall? ChooseInstall(IReadOnlyList<SimInstall> installs, SimEdition editionPreference, string? communityPath)
+        public static SimInstallation? ChooseInstall(IReadOnlyList<SimInstallation> installs, SimEdition editionPreference, string? communityPath)
         {
             if (!string.IsNullOrWhiteSpace(communityPath))
             {

@@ -54,7 +54,7 @@ namespace Advisories
             Lines.Add(new CalloutMessage(state.TimeUtc, Speaker.FirstOfficer, id, text));
         }
 
-        public static string? BuildCrosswindCallout(WeatherReport? weather, string? loadedOn, double? magVarEast)
+        public static string? BuildCrosswindCallout(WindReport? weather, string? loadedOn, double? magVarEast)
         {
             if (weather == null)
             {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Aircraft.CabinSound;
 using App.Efb;
 using App.Text;
-using c;
+using Messages;
 using ZalmeVex.Core;
 
 namespace Advisories;
@@ -242,7 +242,7 @@ public sealed class StepClimbAdvisor {
 
     public string Facility { get; set; }
 
-    public List<CrewAction> Actions { get; } = new List<CrewAction>();
+    public List<TimedRecord> Actions { get; } = new List<TimedRecord>();
 
     public List<StepEvent> Events { get; } = new List<StepEvent>();
 

@@ -80,7 +80,7 @@ public sealed class CpdlcAction : TimedRecord, IEquatable<CpdlcAction>
     /// <summary>
     /// Field-by-field copy through the private constructor; the payload string is shared.
     /// </summary>
-    public override CpdlcAction Clone() => new(this);
+    public override TimedRecord Clone() => new CpdlcAction(this);
 
     private CpdlcAction(CpdlcAction original) : base(original)
     {

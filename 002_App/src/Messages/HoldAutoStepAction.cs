@@ -66,7 +66,7 @@ public sealed class HoldAutoStepAction : TimedRecord, IEquatable<HoldAutoStepAct
     /// </summary>
     public bool Equals(HoldAutoStepAction? other) => ReferenceEquals(this, other) || (other is not null && base.Equals(other) && EqualityComparer<bool>.Default.Equals(on, other.on));
 
-    public override HoldAutoStepAction Clone() => new(this);
+    public override TimedRecord Clone() => new HoldAutoStepAction(this);
 
     private HoldAutoStepAction(HoldAutoStepAction original) : base(original)
     {

@@ -80,7 +80,7 @@ public sealed class ReadbackAction : TimedRecord, IEquatable<ReadbackAction>
     /// <summary>
     /// The copy constructor copies each field; the words string is shared, not duplicated.
     /// </summary>
-    public override ReadbackAction Clone() => new(this);
+    public override TimedRecord Clone() => new ReadbackAction(this);
 
     private ReadbackAction(ReadbackAction original) : base(original)
     {

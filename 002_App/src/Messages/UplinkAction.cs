@@ -93,7 +93,7 @@ public sealed class UplinkAction : TimedRecord, IEquatable<UplinkAction>
     /// <summary>
     /// Payload and response strings are shared with the copy, not duplicated.
     /// </summary>
-    public override UplinkAction Clone() => new(this);
+    public override TimedRecord Clone() => new UplinkAction(this);
 
     private UplinkAction(UplinkAction original) : base(original)
     {

@@ -55,6 +55,24 @@ public sealed class AircraftState
 
     public IEnumerable<string> GetVariableNames() => values.Keys;
 
+    // The names the crew's files read the same checks under.
+    public bool Has(string key) => HasValidValue(key);
+    public bool atb(string key) => HasValidValue(key);
+    public bool IsBound(string key) => HasValidValue(key);
+    public bool Contains(string key) => HasValidValue(key);
+    public bool HasVar(string key) => HasValidValue(key);
+    public bool HasVariable(string key) => HasValidValue(key);
+    public bool Valid(string key) => HasValidValue(key);
+    public int? ReadSwitch(string key) => GetRoundedValue(key);
+    public int? SwitchPosition(string key) => GetRoundedValue(key);
+    public int? GetSwitch(string key) => GetRoundedValue(key);
+    public int? GetInt(string key) => GetRoundedValue(key);
+    public int? IntOrNull(string key) => GetRoundedValue(key);
+    public int? a(string key) => GetRoundedValue(key);
+    public double Ias => IndicatedAirspeed;
+    public double Epr1 => EnginePressureRatio1;
+    public static TimeSpan Elapsed(TimeSpan recordedStart, TimeSpan wallClockNow) => WrappedTimeDifference(recordedStart, wallClockNow);
+
     public double IndicatedAirspeed => this[StringTable.LoadString0()];
     public double GroundSpeed => this[StringTable.LoadString1()];
     public double RadioAlt => this[StringTable.LoadString2()];

@@ -129,7 +129,7 @@ public static class BriefingText
             : item != "Worst case is engine out."
               && !item.StartsWith("Glideslope is")).ToList();
 
-    public static List<string> TakeoffBriefing(E info, PerformanceSettings speeds, double magVarEast)
+    public static List<string> TakeoffBriefing(Briefing info, PerformanceSettings speeds, double magVarEast)
     {
         var output = new List<string>();
         if (info.TakeoffRunway is { } runway)
@@ -244,7 +244,7 @@ public static class BriefingText
     }
 
     public static List<string> ApproachBriefing(
-        E info,
+        Briefing info,
         PerformanceSettings speeds,
         double magVarEast,
         int? autobrake = null)
@@ -307,7 +307,7 @@ public static class BriefingText
     /// Half the gust spread is added to Vref, clamped to between 0 and 10. For example, wind 15
     /// gusting 25 gives 5, and wind 10 gusting 40 gives 10 rather than 15.
     /// </summary>
-    public static double GustFactor(e? weather) => weather?.WindGust is { } gust && weather.WindSpeed is { } wind
+    public static double GustFactor(WindReport? weather) => weather?.WindGust is { } gust && weather.WindSpeed is { } wind
         ? Math.Min(10, Math.Max(0, (gust - wind) / 2.0))
         : 0;
 
@@ -318,7 +318,7 @@ public static class BriefingText
             ? items[index + 1]
             : null;
 
-    public static List<string> WindComponents(e? weather, string? runway, double? magVar)
+    public static List<string> WindComponents(WindReport? weather, string? runway, double? magVar)
     {
         List<string> output = [];
         // Nothing is returned when the wind is calm or missing, has no direction, or the runway

@@ -149,7 +149,7 @@ public sealed partial class CabinSimulator
 
     public readonly List<string> eventLog = new();
 
-    public readonly List<(BoardingAudio.Channel Channel, int Id)> channelQueue = new();
+    public readonly List<(CrewPaxAudio.Channel Channel, int Id)> channelQueue = new();
 
     public readonly List<string> beltCueLog = new();
 
@@ -224,7 +224,7 @@ public sealed partial class CabinSimulator
         .OrderBy(p => p.Station)
         .ToList();
 
-    public IReadOnlyList<ItemGuidance.AnnouncementClip> Clips { get; set; } = Array.Empty<ItemGuidance.AnnouncementClip>();
+    public IReadOnlyList<ClipInjector.ClipEntry> Clips { get; set; } = Array.Empty<ClipInjector.ClipEntry>();
 
     public Func<AircraftState, TimeSpan> Wall { get; set; } = s => s.TimeUtc;
 
@@ -1405,7 +1405,7 @@ public sealed partial class CabinSimulator
             var clip = PickClip(c => c.Kind == kind);
             if (clip != null)
             {
-                channelQueue.Add((BoardingAudio.Channel.Voice, clip.Id));
+                channelQueue.Add((CrewPaxAudio.Channel.Voice, clip.Id));
                 voiceBusyUntil = wall + TimeSpan.FromSeconds(clip.Seconds + 0.5);
                 nextVoiceAt = voiceBusyUntil + (mode == Mode.Rest
                     ? Seconds(120 * Pace, 300 * Pace)
@@ -1417,14 +1417,14 @@ public sealed partial class CabinSimulator
             var clip = PickClip(c => c.Kind == StringTable.GetString3683());
             if (clip != null)
             {
-                channelQueue.Add((BoardingAudio.Channel.Fx, clip.Id));
+                channelQueue.Add((CrewPaxAudio.Channel.Fx, clip.Id));
                 fxBusyUntil = wall + TimeSpan.FromSeconds(clip.Seconds + 0.5);
                 nextFxAt = fxBusyUntil + Seconds(5, 18);
             }
         }
     }
 
-    private ItemGuidance.AnnouncementClip? PickClip(Func<ItemGuidance.AnnouncementClip, bool> filter)
+    private ClipInjector.ClipEntry? PickClip(Func<ClipInjector.ClipEntry, bool> filter)
     {
         var matches = Clips.Where(filter).ToList();
         var fresh = matches.Where(c => !recentClips.Contains(c.Id)).ToList();
@@ -1545,7 +1545,7 @@ public sealed partial class CabinSimulator
                                  && c.Name.Contains(StringTable.LoadString275() + size + StringTable.LoadString275()));
         if (clip != null)
         {
-            channelQueue.Add((BoardingAudio.Channel.Voice, clip.Id));
+            channelQueue.Add((CrewPaxAudio.Channel.Voice, clip.Id));
             voiceBusyUntil = Wall(state) + TimeSpan.FromSeconds(clip.Seconds + 0.5);
             eventLog.Add(StringTable.LoadString666() + size + StringTable.LoadString667());
         }

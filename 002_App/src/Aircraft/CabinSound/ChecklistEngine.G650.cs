@@ -14,17 +14,17 @@ public sealed partial class ChecklistEngine
     /// Tries the item waiting for an answer first, then a held open item. Returns null when neither
     /// exists.
     /// </summary>
-    public AnswerMatcher.Result? ApplyAnswer(string answer, AircraftState state)
+    public SpeechFilter.Result? ApplyAnswer(string answer, AircraftState state)
     {
         var item = WaitingItem;
         if (item != null && active is { } pending)
         {
-            var result = AnswerMatcher.Match(answer, item, state);
-            if (result == AnswerMatcher.Result.Answer) HoldChecklist();
-            else if (result == AnswerMatcher.Result.NotYet) { pending.AnswerTime = state.TimeUtc; pending.Reading = false; }
+            var result = SpeechFilter.Match(answer, item, state);
+            if (result == SpeechFilter.Result.Answer) HoldChecklist();
+            else if (result == SpeechFilter.Result.NotYet) { pending.AnswerTime = state.TimeUtc; pending.Reading = false; }
             return result;
         }
-        var held = HeldOpenItem; if (held is null) return null; var answered = AnswerMatcher.Match(answer, held, state); if (answered == AnswerMatcher.Result.Answer) HoldChecklist(); return answered;
+        var held = HeldOpenItem; if (held is null) return null; var answered = SpeechFilter.Match(answer, held, state); if (answered == SpeechFilter.Result.Answer) HoldChecklist(); return answered;
     }
 
     public IReadOnlyList<string> GetChallengeWords(AircraftState state)
@@ -32,8 +32,8 @@ public sealed partial class ChecklistEngine
         List<string> result = [];
         if (active is { Stage: ChecklistStage.Reading } walk) foreach (var item in walk.Checklist.Items) result.AddRange(ChecklistText.ExpandResponse(item, state));
         if (heldItem is { } open) result.AddRange(ChecklistText.ExpandResponse(open.Checklist.Items[open.ItemIndex], state));
-        if (WaitingItem is { } item2) result.AddRange(AnswerMatcher.Phrases(item2, state));
-        else if (HeldOpenItem is { } held) result.AddRange(AnswerMatcher.Phrases(held, state));
+        if (WaitingItem is { } item2) result.AddRange(SpeechFilter.CollectWords(item2, state));
+        else if (HeldOpenItem is { } held) result.AddRange(SpeechFilter.CollectWords(held, state));
         // Ordinal de-duplication that keeps first-seen order.
         return result.Distinct(StringComparer.Ordinal).ToList();
     }
@@ -61,14 +61,14 @@ public sealed partial class ChecklistEngine
         var held = HeldOpenItem;
         if (held != null)
         {
-            if (!Matches(held) && AnswerMatcher.Match(answer, held, state) != AnswerMatcher.Result.Answer) return false;
+            if (!Matches(held) && SpeechFilter.Match(answer, held, state) != SpeechFilter.Result.Answer) return false;
             HoldChecklist();
             return true;
         }
         return false;
 
         bool Matches(ChecklistChallenge item) => ChecklistText.ExpandResponse(item, state).Contains(answer)
-            || ChecklistText.HasAcknowledgement(item) && AnswerMatcher.Match(answer, item, state) == AnswerMatcher.Result.Answer;
+            || ChecklistText.HasAcknowledgement(item) && SpeechFilter.Match(answer, item, state) == SpeechFilter.Result.Answer;
     }
 
     /// <summary>

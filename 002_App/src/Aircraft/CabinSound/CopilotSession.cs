@@ -174,9 +174,9 @@ namespace Aircraft.CabinSound
         public bool OnFinal { get; private set; }
         public CallOutMonitor Cruise { get; } = new();
         public LandingBriefing Situation { get; } = new();
-        public AlertSystem Alerts { get; } = new();
+        public CrewNoticeTracker Alerts { get; } = new();
         public List<string> ClearedNotices { get; } = new();
-        public StandbyTracker Standby { get; } = new();
+        public IsiAlignmentTracker Standby { get; } = new();
         public CabinAddonAdvisor CabinAddon { get; } = new();
         public FlightSummary Away { get; } = new();
         /// <summary>

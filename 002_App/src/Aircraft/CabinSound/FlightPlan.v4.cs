@@ -3,7 +3,7 @@ using System.Linq;
 using App.Text;
 
 namespace Aircraft.CabinSound {
-    public static class FlightPlan {
+    public partial class FlightPlan {
         public const double LOW = 10000;
 
         public const double HIGH = 18000;

@@ -117,7 +117,7 @@ namespace Aircraft.CabinSound
             else if (b.ArrPerfQnh is { } arrPerfQnh)
             {
                 // No usable METAR for the destination, but a QNH is known: set it alone.
-                var w = b.DestinationWeather ?? new Wind(null, null, null, null);
+                var w = b.DestinationWeather ?? new WindReport(null, null, null, null);
                 b.DestinationWeather = w with { Qnh = arrPerfQnh };
             }
             return b;

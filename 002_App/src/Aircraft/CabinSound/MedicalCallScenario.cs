@@ -22,7 +22,7 @@ public sealed class MedicalCallScenario
     /// With SeriousEvents on, the Share values add up to 100 (tier 1: 47, tier 2: 44, tier 3: 9),
     /// so each Share reads as a percentage. Without tier 3 they add up to 91.
     /// </summary>
-    public static readonly MedicalCase[] CaseCatalog =
+    public static readonly Scenario[] CaseCatalog =
     {
         new(StringTable.CaseName01(), 1, 14, StringTable.CasePassenger01(), StringTable.LoadString124(), StringTable.LoadString124(), false, false),
         new(StringTable.CaseName02(), 1, 9, StringTable.CasePassenger02(), StringTable.LoadString124(), StringTable.LoadString124(), false, false),
@@ -55,7 +55,7 @@ public sealed class MedicalCallScenario
     public List<CalloutMessage> Lines { get; } = new();
     public List<JournalEntry> Journal { get; } = new();
     public Stage Now { get; private set; }
-    public MedicalCase? Case { get; private set; }
+    public Scenario? Case { get; private set; }
     public Advice? Recommended { get; private set; }
     public int Voice { get; private set; }
     public (string Org, string Ph)? Card { get; private set; }
@@ -165,7 +165,7 @@ public sealed class MedicalCallScenario
         }
     }
     private void Call(AircraftState t) { Say(t, Speaker.FlightAttendant, StringTable.CaseClosedText(), Pick(PhraseBook.CaseClosedLines, Rand(0, 1))); Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CaseClosedEntry(), StringTable.LoadString124())); Card = null; Now = Stage.None; Case = null; _asked = null; _at = null; }
-    public static MedicalCase PickCase(int roll, bool serious = true)
+    public static Scenario PickCase(int roll, bool serious = true)
     {
         var all = serious ? CaseCatalog : CaseCatalog.Where(x => x.Tier < 3).ToArray();
         var total = all.Sum(x => x.Share);
@@ -178,7 +178,7 @@ public sealed class MedicalCallScenario
         // running sum.
         return all[^1];
     }
-    public static Advice RecommendFor(MedicalCase c, int roll)
+    public static Advice RecommendFor(Scenario c, int roll)
     {
         if (c.AlwaysDivert) return Advice.Divert;
         // The roll is 1 to 100. Tier 3 gives 70% divert and 30% meet medics.
@@ -210,13 +210,13 @@ public sealed class MedicalCallScenario
         Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CallStartedEntry(), Case.Name));
         Card = (StringTable.OnCallTitle(), StringTable.ConnectingLine());
     }
-    public static (string Line, int After)[] BuildScript(MedicalCase c, string tail) => new[]
+    public static (string Line, int After)[] BuildScript(Scenario c, string tail) => new[]
     {
         (StringTable.ConnectingLine(), 35), ((StringTable.AircraftPrefix() + (string.IsNullOrWhiteSpace(tail) ? StringTable.UnknownTail() : tail.Trim().ToUpperInvariant()) + StringTable.AircraftSuffix()), 40),
         (StringTable.PassengerPrefix() + c.Passenger, 50), (StringTable.VitalsPrefix() + c.Vitals, 50),
         (StringTable.InstructionPrefix() + char.ToLowerInvariant(c.Instruction[0]) + c.Instruction[1..], 60), (StringTable.StandByLine(), 75),
     };
-    private void Start(AircraftState t, MedicalCase c)
+    private void Start(AircraftState t, Scenario c)
     {
         var staff = _reply ? CallbackScript : BuildScript(c, TailNumber);
         // Several steps can be passed in one tick when ticks are sparse. The step start moves

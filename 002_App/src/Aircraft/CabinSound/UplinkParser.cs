@@ -135,7 +135,7 @@ public sealed class ProcedureState
     /// <summary>
     /// The lists have no setter, so callers share and mutate these same instances.
     /// </summary>
-    public List<global::App.Efb.FlightPhase> Phases { get; } = new();
+    public List<global::App.Efb.PhaseTransition> Phases { get; } = new();
     public List<CalloutMessage> Lines { get; } = new();
     public List<ApproachCallout> ApproachPrompts { get; } = new();
     public List<Reminder> ChecklistEvents { get; } = new();
@@ -144,7 +144,7 @@ public sealed class ProcedureState
     public List<FoFailure> FoFailures { get; } = new();
 
     public List<global::Advisories.StepEvent> StepEvents { get; } = new();
-    public List<global::Advisories.StepAction> StepActions { get; } = new();
+    public List<global::Advisories.TimedRecord> StepActions { get; } = new();
 
     public List<global::App.Efb.LaunchRecord> CabinScenes { get; } = new();
 }

@@ -15,11 +15,11 @@ namespace App.Efb
 
         public bool Enabled { get; set; } = true;
 
-        public List<ScheduledCommand> Commands { get; } = new List<ScheduledCommand>();
+        public List<FoCommand> Commands { get; } = new List<FoCommand>();
 
-        public List<ScheduledCommand> EvaluateSnapshot(AircraftState monitor)
+        public List<FoCommand> EvaluateSnapshot(AircraftState monitor)
         {
-            List<ScheduledCommand> due = new List<ScheduledCommand>();
+            List<FoCommand> due = new List<FoCommand>();
             if (!Enabled || !monitor.Has(StringTable.LoadString2306()))
                 return due;
 
@@ -40,9 +40,9 @@ namespace App.Efb
             return due;
         }
 
-        public List<ScheduledCommand> Finish(TimeSpan time)
+        public List<FoCommand> Finish(TimeSpan time)
         {
-            List<ScheduledCommand> due = new List<ScheduledCommand>();
+            List<FoCommand> due = new List<FoCommand>();
             // A closing command is issued only after at least one announcement has been made.
             if (m_earlierDoorState.HasValue && m_lastAnnouncement.HasValue)
             {
@@ -58,9 +58,9 @@ namespace App.Efb
             return due;
         }
 
-        private ScheduledCommand Enqueue(TimeSpan time, int value, string label)
+        private FoCommand Enqueue(TimeSpan time, int value, string label)
         {
-            ScheduledCommand command = new ScheduledCommand(
+            FoCommand command = new FoCommand(
                 time,
                 StringTable.LoadString2310(),
                 value,

@@ -359,3 +359,11 @@ namespace App.Efb
         }
     }
 }
+
+/// <summary>What FlightApi reads from the SayIntentions flight file.</summary>
+public sealed record SituationContext(string? ApiKey, string? Callsign, string? Runway, string? PlanValidity)
+{
+    public double? TransitionAltitudeFt { get; init; }
+
+    public bool HasKey => !string.IsNullOrEmpty(ApiKey);
+}

@@ -51,7 +51,7 @@ public sealed class FlightPauseMonitor
     /// <summary>A concrete target from a divert, overriding <see cref="FlightPlan.Destination"/>.</summary>
     public (string ident, double lat, double lon)? DivertTo { get; set; }
 
-    public List<MedicalCase> Pauses { get; } = [];
+    public List<ReasonStamp> Pauses { get; } = [];
     public List<CalloutMessage> Lines { get; } = [];
     public List<string> Notices { get; } = [];
     /// <summary>Programmed pause timer has fired.</summary>

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using Aircraft.CabinSound;
 
 namespace App.Efb;
 
@@ -153,7 +154,7 @@ public static class FlightPlanParser
                         Str(Get(f, "via_airway")),
                         Str(Get(f, "is_sid_star_wpt")) == "1" || Num(Get(f, "is_sid_star_wpt")) == 1,
                         Mass(Get(f, "fuel_plan_onboard"), usesKg),
-                        Num(Get(f, "time_leg")),
+                        Num(Get(f, "time_total")),
                         Mass(Get(f, "fuel_min_onboard"), usesKg)));
                 }
             }

@@ -1,4 +1,5 @@
 using static System.Math;
+using Aircraft.CabinSound;
 
 namespace App.Efb;
 

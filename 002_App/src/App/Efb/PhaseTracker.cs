@@ -21,7 +21,7 @@ public sealed class PhaseTracker
     public static readonly TimeSpan RelaunchHoldTime = TimeSpan.FromSeconds(60);
     public static readonly TimeSpan ApproachConfigTime = TimeSpan.FromSeconds(120);
 
-    private readonly List<PhaseChange> changes = new();
+    private readonly List<PhaseTransition> changes = new();
 
     private bool started;
     private bool hasFlown;
@@ -51,7 +51,7 @@ public sealed class PhaseTracker
 
     public FlightPhase Phase { get; private set; }
     public double HighestCruiseAltitude { get; private set; }
-    public List<PhaseChange> Changes => this.changes;
+    public List<PhaseTransition> Changes => this.changes;
 
     public double? PlannedCruiseFt { get; set; }
 
@@ -397,7 +397,7 @@ public sealed class PhaseTracker
         }
 
         Phase = phase;
-        Changes.Add(new PhaseChange(aes.TimeUtc, phase, phase, StringTable.InitialReason()));
+        Changes.Add(new PhaseTransition(aes.TimeUtc, phase, phase, StringTable.InitialReason()));
     }
 
     private TimeSpan? TimeAtOwnAltitude(AircraftState aes)
@@ -543,7 +543,7 @@ public sealed class PhaseTracker
             climbStarted = aes.TimeUtc;
         if (next == FlightPhase.TaxiIn)
             landingEnded = Phase == FlightPhase.Landing ? aes.TimeUtc : null;
-        Changes.Add(new PhaseChange(aes.TimeUtc, Phase, next, reason));
+        Changes.Add(new PhaseTransition(aes.TimeUtc, Phase, next, reason));
         Phase = next;
         // Recomputed on every change so the arming from one cruise never carries into another
         // phase.

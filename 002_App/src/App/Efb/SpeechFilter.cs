@@ -157,4 +157,15 @@ public static class SpeechFilter {
     words.Remove(StringTable.LoadString1930());
     return words.ToList();
   }
+
+  /// <summary>
+  /// Answer when the meaningful words of one of the item's expected responses are all heard, No
+  /// when a blocked word is heard, otherwise NotYet.
+  /// </summary>
+  public static Result Match(string answer, ChecklistChallenge challenge, AircraftState state) {
+    var heard = MeaningfulWords(answer);
+    if (ChecklistText.ExpandResponse(challenge, state).Any(r => MeaningfulWords(r) is { Length: > 0 } want && want.All(heard.Contains)))
+      return Result.Answer;
+    return heard.Any(BlockedWords.Contains) ? Result.No : Result.NotYet;
+  }
 }

@@ -87,6 +87,7 @@ public sealed class CrewNoticeTracker
     public List<string> Notices { get; } = new(); public List<string> Cleared { get; } = new();
     private readonly HashSet<string> _active = new(StringComparer.OrdinalIgnoreCase);
     public string? FlightDestination { get; set; }
+    public void ObserveCas(string message, bool shown) => SetCondition(message, shown);
     public bool EmergencyPowerOnly => _active.Contains("EmergencyPowerOnly");
     private TimeSpan? _slowSince; private bool _slowAnnounced, _emergencyPowerAnnounced;
     private string? _destinationNotice;

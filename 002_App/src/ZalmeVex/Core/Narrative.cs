@@ -2,21 +2,22 @@ namespace ZalmeVex.Core
 {
     public enum ApproachKind { Ils, Localizer, Rnav, Visual, Other }
 
-    public enum ChecklistStage { Flow, Offered, Reading, Complete, Skipped, LeftOpen }
+    public enum ChecklistStage { Flow, Offered, Reading, Complete, Skipped, LeftOpen, Interrupted = LeftOpen }
 
-    public enum ChecklistType { ReadAndDo, ChallengeResponse }
+    public enum ChecklistType { ReadAndDo, ChallengeResponse, FlowThenRead = ChallengeResponse }
 
     /// <summary>
     /// Unknown is first so it is the default value (0) of an unset field; the categories after it
     /// run from lowest to highest ceiling and visibility.
     /// </summary>
-    public enum FlightCategory { Unknown, LIFR, IFR, MVFR, VFR }
+    public enum FlightCategory { Unknown, LIFR, IFR, MVFR, VFR, UNKNOWN = Unknown }
 
     /// <summary>
     /// Members are ordered as a flight runs. Without a string converter, System.Text.Json writes
     /// enums as numbers, so reordering changes stored values.
     /// </summary>
-    public enum FlightPhase { AtGate, TaxiOut, TakeoffRoll, Climb, Cruise, Descent, Approach, Landing, TaxiIn, Parked }
+    public enum FlightPhase { AtGate, TaxiOut, TakeoffRoll, Climb, Cruise, Descent, Approach, Landing, TaxiIn, Parked, Unknown,
+        Preflight = AtGate, Pushback = TaxiOut, Taxi = TaxiOut, Climbing = Climb, Airborne = Climb, Rollout = Landing }
 
     public enum ItemCheck { Auto, Fo, Ask }
 
@@ -25,7 +26,7 @@ namespace ZalmeVex.Core
     /// <summary>
     /// None is 0 and is the default when no action is set.
     /// </summary>
-    public enum MainAction { None, GoAhead, Confirm, Cleared, BriefTakeoff, BriefApproach, LoadSimBrief, StartApu, Terminating, StartCheck, Standby, Continue, LineUp, NextFlight }
+    public enum MainAction { None, GoAhead, Confirm, Cleared, BriefTakeoff, BriefApproach, LoadSimBrief, StartApu, Terminating, StartCheck, Standby, Continue, LineUp, NextFlight, Pushback, Boarding }
 
     public enum PauseAtMode { Off, Waypoint, Zulu, Airport }
 
@@ -33,13 +34,13 @@ namespace ZalmeVex.Core
 
     public enum SimEdition { Store, Steam, Unknown }
 
-    public enum Speaker { FirstOfficer, Captain, FlightAttendant, MedLink }
+    public enum Speaker { FirstOfficer, Captain, FlightAttendant, MedLink, Attendant = FlightAttendant }
 
-    public enum StepMode { Off, Auto, SayIntentions, Cpdlc, Remind }
+    public enum StepMode { Off, Auto, SayIntentions, Cpdlc, Remind, All = Auto }
 
-    public enum StepSource { Fms, Optimum }
+    public enum StepSource { Fms, Optimum, FlightPlan = Fms, Standard = Fms }
 
     public enum StepStage { Ahead, Requested, Cleared, Refused, Held, GaveUp, Climbing, Level }
 
-    public enum UplinkKind { Climb, Descend, Maintain, Unable, Standby, Deferred, Other }
+    public enum UplinkKind { Climb, Descend, Maintain, Unable, Standby, Deferred, Other, Roger }
 }
