@@ -62,7 +62,7 @@ public static class ChecklistText
             if (NormalizeText(response).Contains(StringTable.LoadString1930()))
                 yield return NormalizeText(response).Replace(StringTable.LoadString1930(), StringTable.LoadString1929());
 
-            foreach (string part in response.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (string part in response.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0))
                 if (NormalizeText(part).Length > 0)
                     yield return NormalizeText(part);
         }

@@ -279,4 +279,25 @@ public static class LevelPhrases
 
         return SpellDigitString(value.ToString(StringTable.GetString2752(), CultureInfo.InvariantCulture));
     }
+
+    // The names the crew's files call these under.
+    public static string A(int value) => IntegerToWords(value);
+    public static string A(double altitudeFt) => SpellRounded(altitudeFt);
+    public static string A(string text, bool speakPoint = false) => SpellDigitString(text, speakPoint);
+    public static string B(string runway) => ToOrdinalWords(runway);
+    public static string B(int altitudeFt) => ThousandsToWords(altitudeFt);
+    public static string a(string text) => SpellDigitString(text);
+    public static string a(double altitudeFt) => SpellRounded(altitudeFt);
+    public static string SpokenNumber(int value) => IntegerToWords(value);
+    public static string ToSpoken(int value) => IntegerToWords(value);
+    public static string SpokenRunway(string runway) => ToOrdinalWords(runway);
+    public static string SpokenDigits(string text, bool speakPoint) => SpellDigitString(text, speakPoint);
+    public static string SpokenFlightLevel(string level, bool speakPoint = false) => SpellDigitString(level, speakPoint);
+    public static string SpokenAltitude(double altitudeFt) => SpellRounded(altitudeFt);
+    public static string Speak(double levelFt) => SpellApproximate(levelFt);
+
+    /// <summary>Speaks a pressure given in hectopascals: as inches of mercury with two decimals, or as whole hectopascals.</summary>
+    public static string FormatPressure(double hectopascals, bool inHg) =>
+        inHg ? SpellDecimal(hectopascals / 33.8638866667, false) : SpellDecimal(hectopascals, true);
 }
+

@@ -195,7 +195,7 @@ public static class StatusBuilder
             card = Card(StringTable.agX(), StringTable.aHL(), char.ToUpperInvariant(cu[0]) + cu[1..]);
         else if (s.Steps.Prompt is { } sp)
             card = Card(StringTable.agX(), StringTable.aHl(), sp);
-        else if (a is not null && s.Ground.A(a, t, ctx.TakeoffFlapIndex) is { } g)
+        else if (a is not null && s.Ground.GetFlapCallout(a, t, ctx.TakeoffFlapIndex) is { } g)
             card = Card(StringTable.agX(), StringTable.agV(), g);
         else if (a is not null && s.ApproachHint(a, t) is { } ed)
             card = Card(StringTable.agX(), StringTable.agV(), ed);

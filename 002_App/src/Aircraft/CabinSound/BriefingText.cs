@@ -73,8 +73,8 @@ public static class BriefingText
     /// <summary>All distinct phrase fragments used anywhere in the briefing script.</summary>
     public static IEnumerable<string> Fragments =>
         typeof(BriefingText).GetFields()
-            .Where(field => field.IsLiteral && field.FieldType == typeof(string))
-            .Select(field => (string)field.GetRawConstantValue()!)
+            .Where(f => f.IsLiteral && f.FieldType == typeof(string))
+            .Select(f => (string)f.GetRawConstantValue()!)
             .Concat(ApproachKeywords)
             .Concat(["autobrake 1", "autobrake 2", "autobrake 3", "autobrake disarm"])
             .Concat(WholeNumbers);
@@ -216,7 +216,7 @@ public static class BriefingText
                                                          || token.Equals("RY", StringComparison.OrdinalIgnoreCase));
         // Only tokens before RWY or RY describe the approach type. Anything after the runway
         // designator is ignored.
-        var source = runwayIndex >= 0 ? parts[..runwayIndex] : parts;
+        var source = runwayIndex >= 0 ? parts.Take(runwayIndex).ToArray() : parts;
         var runway = runwayIndex >= 0 && runwayIndex + 1 < parts.Length
             ? parts[runwayIndex + 1]
             : null;
@@ -239,7 +239,7 @@ public static class BriefingText
 
         // Tokens after the type word, such as a suffix letter, are spoken between the type and the
         // runway.
-        var detail = source.Length > 1 ? ExpandWords(string.Join(' ', source[1..])) + " " : string.Empty;
+        var detail = source.Length > 1 ? ExpandWords(string.Join(' ', source.Skip(1))) + " " : string.Empty;
         return kind + " " + detail + runwayText;
     }
 

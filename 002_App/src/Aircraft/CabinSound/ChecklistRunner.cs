@@ -355,7 +355,7 @@ public sealed class ChecklistRunner
                 TimeSpan waiting = AircraftState.Elapsed(active.WaitStartedUtc.Value, sample.TimeUtc);
                 // An expired wait does not drop the step. It falls through and issues the command
                 // anyway; only an unmet wait that has not yet expired holds the flow.
-                bool expired = waiting >= (step.WaitTimeout ?? DefaultWaitTimeout) * rate;
+                bool expired = waiting.Ticks >= (step.WaitTimeout ?? DefaultWaitTimeout).Ticks * rate;
                 if (!step.Wait(sample) && !expired)
                 {
                     return issued;
@@ -389,7 +389,7 @@ public sealed class ChecklistRunner
                 // The readback timeout is scaled by sim rate. At 4× it is 4 s × 4 = 16 s of sample
                 // time. The failure is recorded and the flow moves on in the same frame, with no
                 // pace gap.
-                if (AircraftState.Elapsed(pending, sample.TimeUtc) >= DefaultWaitTimeout * rate)
+                if (AircraftState.Elapsed(pending, sample.TimeUtc).Ticks >= DefaultWaitTimeout.Ticks * rate)
                 {
                     Failures.Add(new FoFailure(sample.TimeUtc, active.FlowId, step.Switch, target,
                         spec.Label + StringTable.LoadString1662()));

@@ -1650,7 +1650,7 @@ namespace Aircraft.CabinSound
                 return false;
             }
 
-            Phase.Restore(state, phase, saved.HasFlown);
+            Phase.OverridePhase(state, phase, saved.HasFlown);
             _phase = phase;
             var outcome = new Dictionary<string, ChecklistStage>();
             // Outcomes with an unparseable stage are dropped, not failed.

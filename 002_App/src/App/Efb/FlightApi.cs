@@ -130,7 +130,7 @@ namespace App.Efb
                 || Has(StringTable.LoadString2280());
             // Levels go into a set, so a level read back twice counts once. A reply with two
             // different levels is never judged Cleared.
-            HashSet<int> levels = Regex.Matches(text, StringTable.LoadString2281())
+            HashSet<int> levels = Regex.Matches(text, StringTable.LoadString2281()).Cast<Match>()
                 .Select(match => int.Parse(match.Groups[1].Value))
                 .ToHashSet();
             if (refused)

@@ -189,7 +189,7 @@ public sealed record TakeoffSetup(
                     // results are rejected.
                     if (element.ValueKind == JsonValueKind.String
                         && double.TryParse(element.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
-                        && double.IsFinite(parsed))
+                        && !double.IsNaN(parsed) && !double.IsInfinity(parsed))
                         return parsed;
                 }
                 return null;
