@@ -98,7 +98,7 @@ public static class StatusBuilder
         var s2 = s.LastState;
         if (s2 is not null && s.CanRequestChecklist(s2)) return (MainAction.StartCheck, StringTable.lh());
         if (t is FlightPhase.Cruise or FlightPhase.Descent or FlightPhase.Approach &&
-            !ctx.Briefed.Contains(StringTable.LoadString199()) && !s.Callouts.GoingAround && ChecklistRules.A(ctx))
+            !ctx.Briefed.Contains(StringTable.LoadString199()) && !s.Callouts.GoingAround && ChecklistRules.IsApproachBriefed(ctx))
             return (MainAction.BriefApproach, StringTable.Mo());
         return (MainAction.None, StringTable.agQ());
     }
@@ -188,7 +188,7 @@ public static class StatusBuilder
         { var m = Card(StringTable.agX(), StringTable.aHH(), StringTable.aHh());
             m[StringTable.agY()] = new[] { new Dictionary<string, object> { [StringTable.xc()] = StringTable.aHI(), [StringTable.agZ()] = StringTable.aHi() } }; card = m; }
         else if (cd.WaitingToRead is { } wr)
-            card = Emphasize(Card(StringTable.agX(), StringTable.aHJ(), string.Concat(StringTable.aHj(), ReadbackFormatter.A(wr) ?? StringTable.aHK(), StringTable.aHk())));
+            card = Emphasize(Card(StringTable.agX(), StringTable.aHJ(), string.Concat(StringTable.aHj(), ReadbackFormatter.LookupCompanionUuid(wr) ?? StringTable.aHK(), StringTable.aHk())));
         else if (s.Approach.Current is { } ac)
             card = Card(StringTable.agX(), StringTable.aHJ(), ac.Text);
         else if (s.Approach.ComingUp is { } cu)
@@ -578,7 +578,7 @@ public static class StatusBuilder
         var li = items.FindIndex(i => i.Item3 == ItemState.Held);
         if (li < 0) li = items.FindIndex(i => i.Item3 == ItemState.Current);
         if (li < 0) li = items.FindLastIndex(i => i.Item3 == ItemState.Done);
-        var guidance = li >= 0 ? ItemGuidanceLookup.A(items[li].Item1) : null;
+        var guidance = li >= 0 ? CalloutLookup.FindCallout(items[li].Item1) : null;
         if (guidance is null) return null;
         return new Dictionary<string, object>
         {

@@ -103,7 +103,7 @@ public sealed partial class ChecklistEngine
     /// </summary>
     public TimeSpan ItemDuration(string challenge, string response)
     {
-        var duration = Fix.SpeechTime(challenge, response) + ItemGap;
+        var duration = ReadbackFormatter.EstimateDelay(challenge, response) + ItemGap;
         return duration > Pace ? duration : Pace;
     }
 

@@ -1233,6 +1233,9 @@ public static partial class ChecklistRules
         return null;
     }
 
+    /// <summary>The approach is set up and can be briefed: ApproachSetupCheck finds nothing missing.</summary>
+    public static bool IsApproachBriefed(FlightProgress progress) => ApproachSetupCheck(progress) == null;
+
     public static string ApproachSetupCheck(FlightProgress progress)
     {
         if (progress.Briefing.Approach == null && !progress.Perf.Vref.HasValue)

@@ -901,7 +901,7 @@ namespace Aircraft.CabinSound
                     if (!accepted)
                     {
                         accepted = Checklists.ApplyAnswer(answer.Words, state)
-                            is ItemResolver.Result.Accepted or ItemResolver.Result.Completed;
+                            is SpeechFilter.Result.Answer;
                     }
 
                     if (accepted
@@ -1826,7 +1826,7 @@ namespace Aircraft.CabinSound
 
             if (topic == StringTable.LoadString1564() || topic == StringTable.LoadString1565())
             {
-                var fms = NavSourceParser.Parse(json);
+                var fms = NavSourceChecker.ParseFlag(json);
                 if (fms.HasValue)
                 {
                     Checklists.Context.NavSourceIsFms = fms.Value;

@@ -1,0 +1,9 @@
+using ZalmeVex.Core;
+
+namespace Advisories;
+
+/// <summary>The name shown for who said a line.</summary>
+public static class SpeakerNames
+{
+    public static string a(Speaker speaker) => speaker.ToString();
+}
