@@ -121,7 +121,11 @@ public sealed class IsiAlignmentTracker
     }
 
     /// <summary>
-    /// Countdown text: whole minutes, then the seconds rounded up.
+    /// Countdown text: the time rounded up to whole seconds, as minutes then seconds.
     /// </summary>
-    public static string FormatCountdown(TimeSpan remaining) => $"{(int)remaining.TotalMinutes}{StringTable.LoadString868()}{((int)Math.Ceiling(remaining.TotalSeconds) % 60).ToString(StringTable.LoadString90())}";
+    public static string FormatCountdown(TimeSpan remaining)
+    {
+        int seconds = (int)Math.Ceiling(remaining.TotalSeconds);
+        return $"{seconds / 60}{StringTable.LoadString868()}{(seconds % 60).ToString(StringTable.LoadString90())}";
+    }
 }

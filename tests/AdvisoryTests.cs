@@ -26,3 +26,14 @@ public class PairingTests
         Assert.False(limiter.IsLimited("tablet", start.AddMinutes(1)));
     }
 }
+
+public class CountdownTests
+{
+    [Fact]
+    public void CountdownCarriesRoundedSecondsIntoMinutes()
+    {
+        string sep = App.Text.StringTable.LoadString868(), format = App.Text.StringTable.LoadString90();
+        Assert.Equal("2" + sep + 0.ToString(format), IsiAlignmentTracker.FormatCountdown(TimeSpan.FromSeconds(119.2)));
+        Assert.Equal("1" + sep + 5.ToString(format), IsiAlignmentTracker.FormatCountdown(TimeSpan.FromSeconds(64.5)));
+    }
+}
