@@ -38,7 +38,7 @@ public sealed class LogWriter : IDisposable
         {
             // The resume check in OpenExisting compares against this exact string, so the two must
             // stay identical.
-            csv.WriteLine("sim/time/total_running_time_sec" + string.Join(",", refs));
+            csv.WriteLine("sim/time/total_running_time_sec," + string.Join(",", refs));
             this.notes.WriteLine("time\tkind\tmessage\tdetail");
         }
         else
@@ -56,7 +56,7 @@ public sealed class LogWriter : IDisposable
         // header.
         var expected = (dataRefs.Distinct().ToArray());
         var header = File.ReadLines(Path.Combine(folder, "data.csv")).FirstOrDefault() ?? "";
-        if (header != "sim/time/total_running_time_sec" + string.Join(",", expected))
+        if (header != "sim/time/total_running_time_sec," + string.Join(",", expected))
             throw new InvalidOperationException("logged variable set differs from the resumed flight log");
         return new LogWriter(folder, expected, true);
     }
