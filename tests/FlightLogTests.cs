@@ -25,3 +25,14 @@ public class FlightLogTests
         Directory.Delete(folder, true);
     }
 }
+
+public class PauseMonitorTests
+{
+    [Fact]
+    public void RoutePointsAreUpperCasedAndListedOnce()
+    {
+        var plan = new FlightPlan { Destination = "lfpg", DestinationLat = 49, DestinationLon = 2.5, Alternate = "LFPO", AlternateLat = 48.7, AlternateLon = 2.4, Origin = "LFPG", OriginLat = 49, OriginLon = 2.5 };
+        Assert.Equal(["LFPG", "LFPO"], FlightPauseMonitor.GetRoutePoints(plan).Select(p => p.ident));
+        Assert.Empty(FlightPauseMonitor.GetRoutePoints(null));
+    }
+}

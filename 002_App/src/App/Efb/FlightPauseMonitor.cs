@@ -162,7 +162,7 @@ public sealed class FlightPauseMonitor
         {
             if (!string.IsNullOrWhiteSpace(ident) &&
                 lat is { } la && lon is { } lo &&
-                !list.Any(t => t.ident == ident))
+                !list.Any(t => t.ident == ident.ToUpperInvariant()))
                 list.Add((ident.ToUpperInvariant(), la, lo));
         }
 
