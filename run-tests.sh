@@ -12,4 +12,4 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
 fi
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472)/xunit.console.exe
-mono "$runner" tests/bin/Debug/net48/App.Tests.dll
+mono "$runner" tests/bin/Debug/net48/App.Tests.dll -noshadow

@@ -1372,6 +1372,12 @@ public sealed partial class CabinSimulator
         return key;
     }
 
+    /// <summary>A seat with an order of ours waiting or a tray served and not yet cleared.</summary>
+    private static bool IsSeatStateActive((TimeSpan DueAt, TimeSpan? ClearAt, bool Ordered, int Food, int Drink) slot) => slot.Ordered || slot.ClearAt.HasValue;
+
+    /// <summary>A seat whose meal has been served.</summary>
+    private static bool IsArrivedSeatState((TimeSpan DueAt, TimeSpan? ClearAt, bool Ordered, int Food, int Drink) slot) => slot.ClearAt.HasValue;
+
     private void UpdateTalk(AircraftState state, Mode mode)
     {
         var wall = Wall(state);

@@ -1600,6 +1600,9 @@ public static partial class ChecklistRules
         return LoadString1093();
     }
 
+    /// <summary>The item waits while the standby instrument is still aligning.</summary>
+    private static bool PreStartItemApplies(AircraftState state, FlightProgress progress) => !progress.StandbyAligning;
+
     private static bool AboveTransitionAltitude(AircraftState state, FlightProgress progress) => !state.OnGround && state.Altitude >= progress.TransitionAltitude;
 
     /// <summary>

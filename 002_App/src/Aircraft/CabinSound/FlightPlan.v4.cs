@@ -126,5 +126,20 @@ namespace Aircraft.CabinSound {
                                       When = k => k.Altitude >= LOW
                                   })
                      .ToArray();
+
+        // The tables under the names the checklists and the first officer's flows use.
+        public static bool NeedsCheck(AircraftState s) => IsHigh(s);
+        public static readonly SwitchStep[] TaxiSteps = Full;
+        public static readonly SwitchStep[] RunwayLightsOnFlow = Armed;
+        public static readonly SwitchStep[] TaxiOutLightsOffFlow = Disarmed;
+        public static readonly SwitchStep[] TaxiInLightsOffFlow = Initial;
+        public static readonly SwitchStep[] ParkedSteps = BaselineOff;
+        public static readonly SwitchStep[] Climb10000Flow = StandbyAboveLow;
+        public static readonly SwitchStep[] Descent10000Flow = LowLevel;
+        public static readonly SwitchStep[] DescentSteps = LowLevel;
+        public static readonly SwitchStep[] ClimbTransitionFlow = Standby;
+        public static readonly SwitchStep[] DescentTransitionFlow = Primary;
+        public static readonly SwitchStep[] GearDownFlow = Primary;
+        public static readonly SwitchStep[] GearUpFlow = Minimal;
     }
 }

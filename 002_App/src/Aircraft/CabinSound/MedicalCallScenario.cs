@@ -123,7 +123,7 @@ public sealed class MedicalCallScenario
                 _called = false; Now = Stage.Unwell; _asked = t.TimeUtc; Recommended = null; _field = _reply = false;
                 // Tier 3 always asks the captain. Tier 2 asks half the time. Tier 1 never asks.
                 _arrest = pending.Tier == 3 || (pending.Tier == 2 && Rand(1, 2) == 1);
-                Say(t, Speaker.FlightAttendant, StringTable.AttendantReportText(), Pick(PhraseBook.AttendantReports, Rand(0, 1)));
+                Say(t, Speaker.FlightAttendant, StringTable.AttendantReportText(), Pick(ScriptLines.FlightAttendantAlert, Rand(0, 1)));
                 Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.PassengerTreatedEntry(), pending.Passenger));
                 Card = (StringTable.CabinCardTitle(), StringTable.TreatedPrefix() + pending.Passenger);
             }
@@ -141,7 +141,7 @@ public sealed class MedicalCallScenario
                 if (_arrest)
                 {
                     Now = Stage.Asked; _asked = t.TimeUtc;
-                    Say(t, Speaker.FlightAttendant, StringTable.AskCaptainText(), Pick(PhraseBook.AskCaptainLines, Rand(0, 1)));
+                    Say(t, Speaker.FlightAttendant, StringTable.AskCaptainText(), Pick(ScriptLines.FlightAttendantRequest, Rand(0, 1)));
                     Card = (StringTable.CabinCardTitle(), StringTable.CrewAskedCard());
                 }
                 else Call(t);
@@ -164,7 +164,7 @@ public sealed class MedicalCallScenario
                 break;
         }
     }
-    private void Call(AircraftState t) { Say(t, Speaker.FlightAttendant, StringTable.CaseClosedText(), Pick(PhraseBook.CaseClosedLines, Rand(0, 1))); Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CaseClosedEntry(), StringTable.LoadString124())); Card = null; Now = Stage.None; Case = null; _asked = null; _at = null; }
+    private void Call(AircraftState t) { Say(t, Speaker.FlightAttendant, StringTable.CaseClosedText(), Pick(ScriptLines.FlightAttendantClosing, Rand(0, 1))); Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CaseClosedEntry(), StringTable.LoadString124())); Card = null; Now = Stage.None; Case = null; _asked = null; _at = null; }
     public static Scenario PickCase(int roll, bool serious = true)
     {
         var all = serious ? CaseCatalog : CaseCatalog.Where(x => x.Tier < 3).ToArray();
@@ -203,10 +203,10 @@ public sealed class MedicalCallScenario
         if (_radio)
         {
             if (SayIntentions) _log.Add(new(t.TimeUtc, StringTable.RadioVariable(), 1, StringTable.RadioTakenNote()));
-            Say(t, Speaker.FirstOfficer, StringTable.CopilotTakesRadioText(), Pick(PhraseBook.CopilotTakesRadioLines, Rand(0, 1)));
+            Say(t, Speaker.FirstOfficer, StringTable.CopilotTakesRadioText(), Pick(ScriptLines.FirstOfficerOpening, Rand(0, 1)));
         }
-        Say(t, Speaker.Captain, StringTable.CaptainCallText(), PhraseBook.CaptainCall(TailNumber));
-        Say(t, Speaker.MedLink, StringTable.MedLinkAnswerText(), PhraseBook.MedLinkAnswer(TailNumber));
+        Say(t, Speaker.Captain, StringTable.CaptainCallText(), ScriptLines.FormatCallSign(TailNumber));
+        Say(t, Speaker.MedLink, StringTable.MedLinkAnswerText(), ScriptLines.FormatReply(TailNumber));
         Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CallStartedEntry(), Case.Name));
         Card = (StringTable.OnCallTitle(), StringTable.ConnectingLine());
     }
@@ -235,7 +235,7 @@ public sealed class MedicalCallScenario
         if (_radio)
         {
             if (SayIntentions) _log.Add(new(t.TimeUtc, StringTable.RadioVariable(), 0, StringTable.RadioReleasedNote()));
-            Say(t, Speaker.FirstOfficer, StringTable.CopilotReturnsRadioText(), Pick(PhraseBook.CopilotReturnsRadioLines, Rand(0, 1)));
+            Say(t, Speaker.FirstOfficer, StringTable.CopilotReturnsRadioText(), Pick(ScriptLines.FirstOfficerClosing, Rand(0, 1)));
         }
         if (later) { Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CallBackPendingEntry(), c.Name)); Card = null; Now = Stage.CallBackDue; _asked = t.TimeUtc; }
         else { Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), AdviceText(Recommended!.Value), c.Name)); Card = (StringTable.RecommendationTitle(), AdviceText(Recommended.Value)); Now = Stage.Advice; _asked = t.TimeUtc; _at = c.Tier == 2 && Recommended == Advice.Continue ? t.TimeUtc + TimeSpan.FromMinutes(Rand(10, 20)) : null; }

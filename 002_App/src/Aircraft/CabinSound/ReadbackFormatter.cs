@@ -542,7 +542,7 @@ public sealed class ReadbackFormatter
                         rowDeadlines[deadlineKey] = deadline = now ==
                             System.TimeSpan.MaxValue
                                 ? System.TimeSpan.Zero
-                                : engine.SaidAt.TryGetValue(deadlineKey,
+                                : engine.SaidAt.TryGetValue($"{view.Id}{StringTable.LoadString868()}{index}",
                                     out var saidAt)
                                     ? saidAt
                                     : now +
