@@ -131,4 +131,28 @@ public class CrewSessionTests
         Assert.Contains(session.Log.Lines, l => l.Id == StringTable.AttendantReportText() && l.Text == ScriptLines.FlightAttendantAlert[0]);
         Assert.Contains(session.Journal, j => j.Detail == session.Medical.Case!.Passenger);
     }
+
+    [Fact]
+    public void StepClimbIsAdvisedAsTheStepPointNears()
+    {
+        var session = new CopilotSession(Perf);
+        AircraftState Cruise(double second) => Sample(second, (StringTable.LoadString5(), 0), (StringTable.LoadString3(), 35000), (StringTable.LoadString4(), 0), (StringTable.LoadString1(), 450));
+        session.Advance(Cruise(0));
+        session.ReceiveFoJson(TimeSpan.FromSeconds(1), StringTable.LoadString1555(), $"{{\"{StringTable.LoadString1574()}\": 10, \"{StringTable.LoadString1575()}\": 37000}}");
+        session.Advance(Cruise(2));
+        Assert.Equal(37000, session.Steps.Level);
+        Assert.Equal(StepStage.Requested, session.Steps.Stage);
+        Assert.Contains(session.Log.Lines, l => l.Id == StringTable.LoadString2855());
+    }
+
+    [Fact]
+    public void CabinCrewAnswersTheChime()
+    {
+        var session = new CopilotSession(Perf);
+        session.Advance(Sample(0, (StringTable.ChimeLvar(), 0)));
+        session.Advance(Sample(1, (StringTable.ChimeLvar(), 1)));
+        session.Advance(Sample(2, (StringTable.ChimeLvar(), 1)));
+        var line = Assert.Single(session.Log.Lines, l => l.Id == StringTable.ChimeCue());
+        Assert.Equal(Speaker.FlightAttendant, line.Speaker);
+    }
 }

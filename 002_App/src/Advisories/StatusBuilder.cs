@@ -588,7 +588,7 @@ public static class StatusBuilder
         };
     }
 
-    public static (string Date, string IcaoTime) FormatClockPair(AircraftState s, bool t, DateTime? u = default)
+    public static (string IcaoTime, string Date) FormatClockPair(AircraftState s, bool t, DateTime? u = default)
     {
         var w = u ?? DateTime.UtcNow;
         // When the real clock is chosen or there is no aircraft state, both values come from host
@@ -1005,7 +1005,7 @@ public static class StatusBuilder
                 new[] { StringTable.GetString3632(), fix.TemperatureText ?? StringTable.agQ() },
             },
             [StringTable.GetString3633()] = u is not [] ? u : StringTable.GetString3634(),
-            [StringTable.GetString3635()] = v is not [] ? v.Split('\n').Select(l => l.Trim()).ToArray() : Array.Empty<string>(),
+            [StringTable.GetString3635()] = v is not (null or []) ? v.Split('\n').Select(l => l.Trim()).ToArray() : Array.Empty<string>(),
             [StringTable.agb()] = atis is { } ta ? new[] { ta.Item1, ta.Item2 } : new[] { StringTable.LoadString124(), StringTable.agQ() },
         };
     }
