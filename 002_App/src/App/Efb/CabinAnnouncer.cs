@@ -26,7 +26,7 @@ namespace App.Efb
             double current = monitor[StringTable.LoadString2306()];
             // The first snapshot seeds the earlier state with the current reading.
             double earlier = m_earlierDoorState ?? current;
-            m_earlierDoorState = earlier;
+            m_earlierDoorState = current;
 
             // An announcement is due while the door value is below 0.5, at most once per 60
             // seconds of aircraft time.

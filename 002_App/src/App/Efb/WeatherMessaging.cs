@@ -181,7 +181,7 @@ public static class StatusFormatter
         if (briefing.IndicatedAirspeedKt is { } i) lines.Add($"{i:F0}{StringTable.LoadString51()}");
         // Wraps into 0–359. For example, 359.6 shows as 000 and −5 shows as 355.
         if (briefing.MagneticHeading is { } h) lines.Add($"{StringTable.HeadingPrefix()}{(System.Math.Round(h) % 360 + 360) % 360:000}");
-        if (briefing.FuelLb is { } f) lines.Add($"{StringTable.FuelPrefix()}{f:N0}kg fuel");
+        if (briefing.FuelLb is { } f) lines.Add($"{StringTable.FuelPrefix()}{f:N0}lb fuel");
         return string.Join(StringTable.LoadString62(), lines);
     }
 
