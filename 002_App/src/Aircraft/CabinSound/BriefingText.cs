@@ -288,7 +288,7 @@ public static class BriefingText
 
         // A text autobrake setting from info wins over the numeric argument. A number outside 0 to
         // 3 gives no autobrake line.
-        var ab = info.Autobrake ?? autobrake switch { 1 => "autobrake 1", 2 => "autobrake 2", 3 => "autobrake 3", 0 => "autobrake disarm", _ => null };
+        var ab = info.Autobrake ?? autobrake switch { 1 => "autobrake 1", 2 => "autobrake 2", 3 => "autobrake 3", 0 => "autobrake off", _ => null };
         if (ab is not null)
             output.Add("Autobrake set to " + ab switch
             {
@@ -395,8 +395,8 @@ public static class BriefingText
         if (thunderstorm) output.Add("thunderstorms in the area");
         if (maxTs > 0) output.Add(maxTs switch { 3 => "heavy rain", 1 => "light rain", _ => "rain" });
         else if (snow) output.Add("snow");
-        if (maxIce > 0) output.Add(maxIce switch { 3 => "heavy snow", 1 => "light snow", _ => "snow" });
-        if (lowVisibility || icing) output.Add("low visibility");
+        if (maxIce > 0) output.Add("drizzle");
+        if (lowVisibility) output.Add("low visibility");
         if (lowCeilings) output.Add("low ceilings");
         // Icing is only announced at or below 10 degrees Celsius and only when some moisture or
         // obscuration was found. A null temperature never triggers it.
