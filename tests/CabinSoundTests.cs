@@ -222,4 +222,24 @@ public class CrewToolTests
         Assert.False(invoker.TryInvoke("r", () => throw new InvalidOperationException("boom")));
         Assert.Equal(2, log.Count);
     }
+
+    [Fact]
+    public void CompletedChecklistDipsItsCardRowsOnceAndTheShownCardIsTracked()
+    {
+        var (id, definition) = ReadbackFormatter.ChecklistDefinitions.First();
+        var engine = new ChecklistEngine(new ChecklistRunner());
+        engine.Outcome[id] = ChecklistStage.Complete;
+        var formatter = new ReadbackFormatter();
+        var commands = formatter.CollectReminders(engine);
+        Assert.Equal(definition.Rows.SelectMany(r => r).Concat(definition.ItemRows).Distinct().Count(), commands.Count);
+        Assert.All(commands, c => Assert.Contains(definition.Uuid, c));
+        formatter.CollectReminders(engine);
+        Assert.Empty(formatter.CollectReminders(engine));
+        Assert.False(formatter.IsCurrentOrUnknown(id));
+        formatter.ApplyStateJson($"{{\"{StringTable.ne()}\": \"{StringTable.Ps()}\", \"{StringTable.pa()}\": \"{definition.Uuid}\"}}");
+        Assert.True(formatter.IsCurrentOrUnknown(id));
+        Assert.Equal(definition.Uuid, new ReadbackFormatter().CopyShownUuidFrom(formatter).ShownUuid);
+        formatter.ApplyStateJson("not json");
+        Assert.True(formatter.IsCurrentOrUnknown("no such checklist"));
+    }
 }

@@ -576,10 +576,10 @@ public sealed class ReadbackFormatter
         {
             finalPartSent = true;
             reminders.Add(StateJson.SerializeQuery());
-            // Ordering parses the text after the last '#' in each key as an int, so every key is
-            // expected to end in '#' and a row number.
+            // Ordering parses the text after the last row separator in each key as an int, so
+            // every key is expected to end in the separator and a row number.
             foreach (var dipped in
-                     dippedRows.OrderBy(s => int.Parse(s[(s.LastIndexOf('#') + 1)..])))
+                     dippedRows.OrderBy(s => int.Parse(s[(s.LastIndexOf(StringTable.pB()) + StringTable.pB().Length)..])))
                 if (dipped.StartsWith(StringTable.pC()))
                     reminders.Add(StateJson.SerializeCommand(StringTable.pb(),
                         dipped, 2));
@@ -603,7 +603,7 @@ public sealed class ReadbackFormatter
         // Must be updated after the edge check above, or the falling edge would never be seen.
         fireTestWasRunning = progress.FireTestRunning;
         // Resends every dipped row in row order. The uuid is recovered by cutting each key at its
-        // last '#'.
+        // last row separator.
         if (resendAt is
             {
             } due &&
@@ -611,9 +611,9 @@ public sealed class ReadbackFormatter
         {
             resendAt = null;
             reminders.Add(StateJson.SerializeQuery());
-            foreach (var dipped in dippedRows.OrderBy(s => int.Parse(s[(s.LastIndexOf('#') + 1)..])))
+            foreach (var dipped in dippedRows.OrderBy(s => int.Parse(s[(s.LastIndexOf(StringTable.pB()) + StringTable.pB().Length)..])))
                 reminders.Add(
-                    StateJson.SerializeCommand(dipped[..dipped.LastIndexOf('#')],
+                    StateJson.SerializeCommand(dipped[..dipped.LastIndexOf(StringTable.pB())],
                         dipped, 2));
         }
 
