@@ -148,3 +148,30 @@ public class GroundCalloutTests
         Assert.Equal(0, Calls(1));
     }
 }
+
+public class FuelWatchTests
+{
+    [Fact]
+    public void FuelIsLoggedAtEachFixPassedAndALowFuelNoticeRaisedOnce()
+    {
+        var plan = new FlightPlan
+        {
+            Fixes =
+            [
+                new PlanFix("AAA", 10, 10, 35000, "", null, false, 9000, null, null),
+                new PlanFix("BBB", 10, 11, 35000, "", null, false, 8000, null, 7800),
+            ],
+        };
+        var session = new CopilotSession(new PerformanceSettings(null, null, null, null, null, null, null));
+        session.Checklists.Context.Plan = plan;
+        void At(double second, double lon, double fuel) => session.Advance(new AircraftState(TimeSpan.FromSeconds(second), new Dictionary<string, double>
+        {
+            [StringTable.LoadString5()] = 0, [StringTable.LoadString3()] = 35000, [Var.Latitude] = 10, [Var.Longitude] = lon, [Var.OverFuelQuantity] = fuel,
+        }));
+        At(0, 10.01, 9100);
+        At(60, 11.0, 7000);
+        Assert.Equal(2, session.Journal.Count(j => j.Kind == Var.OverFuelQuantity));
+        Assert.Single(session.Fuel.Notices);
+    }
+}
+
