@@ -3900,4 +3900,12 @@ public static class StringTable
     public static string TakeoffReminder1() => nameof(TakeoffReminder1);
     public static string TakeoffReminder2() => nameof(TakeoffReminder2);
     public static string TurbulenceBeltsFlow() => nameof(TurbulenceBeltsFlow);
+    public static string LocalOrigin() => nameof(LocalOrigin);
+    public static string LoginFormEnd() => nameof(LoginFormEnd);
+    public static string LoginFormStart() => nameof(LoginFormStart);
+    public static string LoginLockedNote() => nameof(LoginLockedNote);
+    public static string LoginPageHead() => nameof(LoginPageHead);
+    public static string LoginPrompt() => nameof(LoginPrompt);
+    public static string LoginWrongCodeNote() => nameof(LoginWrongCodeNote);
+    public static string LoopbackOrigin() => nameof(LoopbackOrigin);
 }

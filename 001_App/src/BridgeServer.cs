@@ -5,6 +5,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.IO;
 using System.Threading.Channels;
+using Advisories;
 using App.Text;
 
 namespace App;
@@ -29,7 +30,7 @@ public sealed class BridgeServer : IDisposable
     /// </summary>
     public int RemoteClients => _clients.Values.Count(c => c.IsSimulated);
 
-    private readonly HubProtocol.AuthAttemptTracker _hotspot = new();   // failed-token tracker for LAN clients
+    private readonly DeviceAttach.AttemptLimiter _hotspot = new();   // failed-token tracker for LAN clients
     public volatile string? AccessToken;
     public volatile string LandingPage = StringTable.DefaultLandingPage();
     public volatile string VersionInfo = StringTable.GetText33();
@@ -100,7 +101,7 @@ public sealed class BridgeServer : IDisposable
         }
     }
 
-    public static bool CanListenOn(string? origin, int port) => ConfigCodec.IsAllowedOrigin(origin, port);
+    public static bool CanListenOn(string? origin, int port) => DeviceAttach.IsAllowedOrigin(origin, port);
 
     private async Task HandleHttpAsync(HttpListenerContext ctx)
     {
@@ -225,14 +226,14 @@ public sealed class BridgeServer : IDisposable
         }
     }
 
-    // Bind the first free candidate port; null on success or when already on, else the last bind failure.
+    // Bind the first free candidate port; null on success or when already on, else the first bind failure.
     public string? StartLan()
     {
         if (LanOn) return null;
         string? last = null;
         // Ports are tried in order; the first bind failure message is kept and returned if every
         // port fails.
-        foreach (int p in HubProtocol.CandidatePorts(Port))
+        foreach (int p in DeviceAttach.NextSequence(Port))
         {
             var tcp = new TcpListener(TabletBind, p);
             try { tcp.Start(); }
@@ -325,7 +326,7 @@ public sealed class BridgeServer : IDisposable
         }
         finally { hcTimeout.Dispose(); }
 
-        var req = HubProtocol.Parse(Encoding.ASCII.GetString(head.ToArray()));
+        var req = DeviceAttach.ParseRequest(Encoding.ASCII.GetString(head.ToArray()));
         if (req == null || req.Method != StringTable.MethodGet())
         {
             await WriteResponseAsync(400, StringTable.BadRequest(), StringTable.PlainContentType(), Array.Empty<byte>());
@@ -335,7 +336,7 @@ public sealed class BridgeServer : IDisposable
         string? gate = AccessToken;
         // With no AccessToken set, every LAN request is refused before any origin or token check.
         if (gate == null) { await WriteResponseAsync(403, StringTable.Forbidden(), StringTable.PlainContentType(), Array.Empty<byte>()); return; }
-        if (!HubProtocol.IsAllowedOrigin(req.Header(StringTable.OriginHeader()), req.Header(StringTable.HostHeader()) ?? StringTable.GetText33()))
+        if (!DeviceAttach.IsAllowedOrigin(req.GetHeader(StringTable.OriginHeader()), req.GetHeader(StringTable.HostHeader()) ?? StringTable.GetText33()))
         {
             await WriteResponseAsync(403, StringTable.Forbidden(), StringTable.PlainContentType(), Array.Empty<byte>());
             return;
@@ -344,45 +345,45 @@ public sealed class BridgeServer : IDisposable
         var now = DateTime.UtcNow;
         // A valid cookie skips the login branch entirely; the query token is looked at only when
         // the cookie is missing or wrong.
-        if (!HubProtocol.TokenMatches(HubProtocol.CookieToken(req.Header(StringTable.CookieHeader())), gate))
+        if (!DeviceAttach.SecureEquals(gate, DeviceAttach.ExtractCode(req.GetHeader(StringTable.CookieHeader()))))
         {
             req.Query.TryGetValue(StringTable.TokenQueryKey(), out var giveTok);
-            bool locked = _hotspot.IsLockedOut(remote, now);
+            bool locked = _hotspot.IsLimited(remote, now);
             // A correct token answers with a 302 carrying the token in an extra header line, so
             // the next request can pass on the cookie check instead of the query string.
-            if (!locked && giveTok != null && HubProtocol.TokenMatches(giveTok, gate))
+            if (!locked && giveTok != null && DeviceAttach.SecureEquals(gate, giveTok))
             {
                 Log?.Invoke(StringTable.TokenLoginLogPrefix() + remote + StringTable.TokenLoginLogSuffix());
-                await WriteResponseAsync(302, StringTable.Found(), StringTable.PlainContentType(), Array.Empty<byte>(), StringTable.TokenRedirectPrefix() + HubProtocol.EncodeToken(gate) + StringTable.HeaderTail());
+                await WriteResponseAsync(302, StringTable.Found(), StringTable.PlainContentType(), Array.Empty<byte>(), StringTable.TokenRedirectPrefix() + DeviceAttach.WrapCode(gate) + StringTable.HeaderTail());
                 return;
             }
             // Failures are recorded only when a token was actually given and the address is not
             // already locked, so plain page loads without a token never count toward a lockout.
             if (!locked && giveTok != null)
             {
-                _hotspot.RecordFailure(remote, now);
+                _hotspot.RecordAttempt(remote, now);
                 // Re-read right after recording, so the login page can show the lockout on the
                 // very attempt that triggered it.
-                locked = _hotspot.IsLockedOut(remote, now);
+                locked = _hotspot.IsLimited(remote, now);
             }
             string page = req.Path;
             if (page == StringTable.GetText84() || page == StringTable.LoginPath())
-                await WriteResponseAsync(200, StringTable.GetText160(), StringTable.HtmlContentType(), Encoding.UTF8.GetBytes(HubProtocol.LoginPage(giveTok != null, locked)));
+                await WriteResponseAsync(200, StringTable.GetText160(), StringTable.HtmlContentType(), Encoding.UTF8.GetBytes(DeviceAttach.LoginPage(giveTok != null, locked)));
             else
                 await WriteResponseAsync(401, StringTable.Unauthorized(), StringTable.PlainContentType(), Array.Empty<byte>());
             return;
         }
 
         // WebSocket upgrade done by hand (RFC 6455).
-        if (req.Path == StringTable.SocketPath() && req.IsWebSocket && req.Header(StringTable.WebSocketKeyHeader()) is { } key)
+        if (req.Path == StringTable.SocketPath() && req.IsWebSocket && req.GetHeader(StringTable.WebSocketKeyHeader()) is { } key)
         {
             // The accept key is derived from the client's Sec-WebSocket-Key as the handshake
             // requires; the response must be flushed before CreateFromStream takes over the
             // stream.
-            string resp = StringTable.UpgradeResponsePrefix() + HubProtocol.AcceptKey(key) + StringTable.UpgradeResponseSuffix();
+            string resp = StringTable.UpgradeResponsePrefix() + DeviceAttach.HashValue(key) + StringTable.UpgradeResponseSuffix();
             await s.WriteAsync(Encoding.ASCII.GetBytes(resp));
             await s.FlushAsync();
-            var ws = WebSocket.CreateFromStream(s, new WebSocketCreationOptions { IsServer = true, KeepAliveInterval = TimeSpan.FromSeconds(30) });
+            var ws = WebSocketProtocol.CreateFromStream(s, true, null, TimeSpan.FromSeconds(30));
             // LAN sockets always join with the non-hub role and empty device fields, whatever the
             // query string says, and are flagged simulated so DisconnectAll and RemoteClients can
             // find them.
@@ -592,7 +593,8 @@ public sealed class BridgeServer : IDisposable
     {
         try
         {
-            await foreach (var msg in client.Outbox.Reader.ReadAllAsync())
+            while (await client.Outbox.Reader.WaitToReadAsync())
+            while (client.Outbox.Reader.TryRead(out var msg))
             {
                 if (client.Socket.State != WebSocketState.Open) return;
                 // Each send gets 3 seconds; a timeout throws, aborts the socket, and the receive
@@ -615,7 +617,7 @@ public sealed class BridgeServer : IDisposable
             _http.Close();
         }
         catch { }
-        try { _lanListener?.Stop(); } catch { }
+        StopLan();
     }
 
     private sealed class Client

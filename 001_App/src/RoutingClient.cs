@@ -1,6 +1,9 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using Advisories;
+using Aircraft.CabinSound;
+using App.Efb;
 using App.Text;
 
 namespace App;
@@ -83,13 +86,13 @@ public sealed class RoutingClient : IDisposable
             var body = await http.GetStringAsync(StringTable.GetText1364() + string.Join(StringTable.GetText384(), queried));
             // Duplicate codes in the parsed response keep their first entry, so ToDictionary
             // cannot throw on a repeated key.
-            primary = Sim.AtisFormatter.A(body, queried).GroupBy(x => x.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
+            primary = MetarReader.GroupByStation(body, queried).GroupBy(x => x.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
         }
         catch (Exception ex) { log(StringTable.GetText1365() + ex.GetType().Name + StringTable.GetText54()); return new List<(string, string, string)>(); }
         try
         {
             var body = await http.GetStringAsync(StringTable.GetText1366() + string.Join(StringTable.GetText384(), queried));
-            secondary = Sim.AtisFormatter.A(body, queried).GroupBy(x => x.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
+            secondary = MetarReader.GroupByStation(body, queried).GroupBy(x => x.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
         }
         catch (Exception ex) { log(StringTable.GetText1367() + ex.GetType().Name + StringTable.GetText54()); }
         // Results follow the order of the deduplicated input, so a code listed as "kjfk" and
@@ -98,14 +101,14 @@ public sealed class RoutingClient : IDisposable
     }
 
     // Single route fetch; the timing block of the response is saved for the flight-plan view.
-    public async Task<(Sim.FlightPlan?, string)> FetchRoute(string name)
+    public async Task<(FlightPlan?, string)> FetchRoute(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) return (null, StringTable.GetText1356());
         try
         {
-            var response = await http.GetAsync(Sim.y.A(name));
+            var response = await http.GetAsync(FlightPlanParser.BuildSearchUrl(name));
             var body = await response.Content.ReadAsStringAsync();
-            var plan = Sim.y.A(body, out var error);
+            var plan = FlightPlanParser.ParseFlightPlan(body, out var error);
             // The timing block is saved whether or not the plan parses, and a body that is not
             // JSON is ignored here so the parse error below is still reported.
             try
@@ -115,7 +118,7 @@ public sealed class RoutingClient : IDisposable
                     File.WriteAllText(AppHost.Folders.OfpTimes, times.GetRawText());
             }
             catch { }
-            if (plan is null) { log(StringTable.GetText1358() + error); return (null, B.RunwayWeatherLookup.b(error)); }
+            if (plan is null) { log(StringTable.GetText1358() + error); return (null, FeedParser.ClassifyStatus(error)); }
             return (plan, $"{StringTable.GetText1359()}{plan.Origin}{StringTable.GetText1360()}{plan.Destination}{StringTable.GetText49()}{plan.Steps.Count}{StringTable.GetText1361()}");
         }
         catch (Exception ex) { log(StringTable.GetText1358() + ex.GetType().Name); return (null, StringTable.GetText1362()); }
@@ -126,7 +129,7 @@ public sealed class RoutingClient : IDisposable
         try
         {
             var body = await http.GetStringAsync(StringTable.GetText1349() + Uri.EscapeDataString(query.Trim().ToUpperInvariant()));
-            return B.RunwayWeatherLookup.A(body);
+            return FeedParser.ParseCoordinates(body);
         }
         catch (Exception ex) { log($"{StringTable.GetText1350()}{query}{StringTable.GetText1351()}{ex.GetType().Name}{StringTable.GetText54()}"); return null; }
     }
@@ -136,7 +139,7 @@ public sealed class RoutingClient : IDisposable
         try
         {
             var body = await http.GetStringAsync(StringTable.GetText1349() + Uri.EscapeDataString(prefix.Trim().ToUpperInvariant()));
-            return B.RunwayWeatherLookup.B(body);
+            return FeedParser.ParseAirportCodes(body);
         }
         catch { return new List<string>(); }
     }
@@ -150,7 +153,7 @@ public sealed class RoutingClient : IDisposable
             // clearing the previous cache or its timestamp.
             if (indexCache != null && DateTime.UtcNow - indexCachedAt < TimeSpan.FromSeconds(60)) return indexCache;
             var body = await http.GetStringAsync(StringTable.GetText1363());
-            indexCache = B.RunwayWeatherLookup.a(body);
+            indexCache = FeedParser.ParseAtisDirectory(body);
             indexCachedAt = DateTime.UtcNow;
             return indexCache;
         }
@@ -165,7 +168,7 @@ public sealed class RoutingClient : IDisposable
         try
         {
             var body = await http.GetStringAsync(StringTable.GetText1355() + Uri.EscapeDataString(query));
-            return B.RunwayWeatherLookup.A(body, exact);
+            return FeedParser.ParseAtisInfo(body, exact);
         }
         catch { return null; }
     }
@@ -174,7 +177,7 @@ public sealed class RoutingClient : IDisposable
     {
         try
         {
-            var response = await Send(Sim.V.A(origin, waypoints));
+            var response = await Send(FlightApi.BuildListUrl(origin, waypoints));
             return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : null;
         }
         catch { return null; }
@@ -184,19 +187,19 @@ public sealed class RoutingClient : IDisposable
     {
         try
         {
-            var response = await Send(Sim.V.A(origin, destination));
+            var response = await Send(FlightApi.BuildPairUrl(origin, destination));
             // Status 0 in the catch path marks a request that never got a response.
-            if (!response.IsSuccessStatusCode) log(StringTable.GetText1352() + Sim.V.A(StringTable.GetText33(), (int)response.StatusCode, origin));
+            if (!response.IsSuccessStatusCode) log(StringTable.GetText1352() + FlightApi.BuildStatusMessage(StringTable.GetText33(), (int)response.StatusCode, origin));
             return response.IsSuccessStatusCode;
         }
-        catch { log(StringTable.GetText1352() + Sim.V.A(StringTable.GetText33(), 0, origin)); return false; }
+        catch { log(StringTable.GetText1352() + FlightApi.BuildStatusMessage(StringTable.GetText33(), 0, origin)); return false; }
     }
 
-    public async Task<List<Sim.V.A>?> FetchRoutes(string origin, long limit)
+    public async Task<List<FlightApi.PilotMessage>?> FetchRoutes(string origin, long limit)
     {
         try
         {
-            var response = await Send(Sim.V.A(origin, limit));
+            var response = await Send(FlightApi.BuildSinceUrl(origin, limit));
             // The body is read before the status check so the failure log can include the server's
             // message.
             var body = await response.Content.ReadAsStringAsync();
@@ -206,11 +209,11 @@ public sealed class RoutingClient : IDisposable
                 if (DateTime.UtcNow - lastFailureLoggedAt > TimeSpan.FromMinutes(5))
                 {
                     lastFailureLoggedAt = DateTime.UtcNow;
-                    log(StringTable.GetText1352() + Sim.V.A(body, (int)response.StatusCode, origin));
+                    log(StringTable.GetText1352() + FlightApi.BuildStatusMessage(body, (int)response.StatusCode, origin));
                 }
                 return null;
             }
-            return Sim.V.B(body);
+            return FlightApi.ParseMessages(body);
         }
         catch { return null; }
     }

@@ -66,6 +66,20 @@ public static class DeviceAttach
         string.IsNullOrEmpty(origin) ||
         origin.Equals(StringTable.abx() + host, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>The local hub's gate: a client that sends no origin (the simulator-side bridge),
+    /// or a page served by this machine on the hub's own port.</summary>
+    public static bool IsAllowedOrigin(string? origin, int port) =>
+        string.IsNullOrEmpty(origin) ||
+        origin.Equals(StringTable.LocalOrigin() + port, StringComparison.OrdinalIgnoreCase) ||
+        origin.Equals(StringTable.LoopbackOrigin() + port, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The tablet's login page: a form that sends the pairing code as the token query
+    /// value, saying when a code was wrong or the address is locked out for now.</summary>
+    public static string LoginPage(bool codeGiven, bool locked) =>
+        StringTable.LoginPageHead() +
+        (locked ? StringTable.LoginLockedNote() : codeGiven ? StringTable.LoginWrongCodeNote() : StringTable.LoginPrompt()) +
+        StringTable.LoginFormStart() + StringTable.TokenQueryKey() + StringTable.LoginFormEnd();
+
     public static string FormatMessage(string host, IEnumerable<int> ports) =>
         string.Concat(ports.Select(port => StringTable.GetString3792() + port + StringTable.GetString3793())) +
         StringTable.abY() +
