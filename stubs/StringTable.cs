@@ -3908,4 +3908,6 @@ public static class StringTable
     public static string LoginPrompt() => nameof(LoginPrompt);
     public static string LoginWrongCodeNote() => nameof(LoginWrongCodeNote);
     public static string LoopbackOrigin() => nameof(LoopbackOrigin);
+    public static string ClipMissing() => nameof(ClipMissing);
+    public static string WaveFilePattern() => nameof(WaveFilePattern);
 }

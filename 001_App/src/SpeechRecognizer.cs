@@ -7,7 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Text;
-using Recognition;
+using Advisories;
 using Vosk;
 
 namespace App
@@ -381,7 +381,7 @@ namespace App
                 {
                     return;
                 }
-                string grammar = PhraseGrammar.Build(GetPhrases().ToList());
+                string grammar = ChecklistText.SerializeAnswers(GetPhrases().ToList());
                 VoskRecognizer recognizer;
                 try
                 {
@@ -420,7 +420,7 @@ namespace App
                         }
                     }
                     rawResult = recognizer.FinalResult();
-                    text = PhraseGrammar.CleanCommand(rawResult, audioSeconds);
+                    text = ChecklistText.ParseAnswerJson(rawResult, audioSeconds);
                 }
                 finally
                 {
@@ -625,7 +625,7 @@ namespace App
         private void ReleaseModel()
         {
             // Releasing happens at most once, and only for a model that actually loaded.
-            if (ModelReleased || !ModelTask.IsCompletedSuccessfully)
+            if (ModelReleased || ModelTask.Status != TaskStatus.RanToCompletion)
             {
                 return;
             }

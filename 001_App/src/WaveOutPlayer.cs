@@ -1,7 +1,8 @@
 using System.IO;
 using System.Runtime.InteropServices;
+using Advisories;
 using App.Text;
-using static Sim.J;
+using static App.Efb.CrewPaxAudio;
 
 namespace App;
 
@@ -20,7 +21,7 @@ public sealed partial class WaveOutPlayer : IDisposable
 
 	private readonly Dictionary<string, List<string>> soundsByStem = [];
 	private readonly object lockObj = new();
-	private global::B.P? pakLoaded;
+	private PakArchive? pakLoaded;
 	private bool pakChecked;
 
 	public WaveOutPlayer(string dir, Action<string> logger)
@@ -65,7 +66,7 @@ public sealed partial class WaveOutPlayer : IDisposable
 	/// Loaded at most once. pakChecked is set even when the file is missing or fails to load, so a
 	/// failure is logged once and never retried.
 	/// </summary>
-	private global::B.P? Pak
+	private PakArchive? Pak
 	{
 		get
 		{
@@ -80,7 +81,7 @@ public sealed partial class WaveOutPlayer : IDisposable
 				{
 					if (File.Exists(path))
 					{
-						pakLoaded = global::B.P.A(path);
+						pakLoaded = PakArchive.OpenFile(path);
 					}
 				}
 				catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
@@ -282,7 +283,7 @@ public sealed partial class WaveOutPlayer : IDisposable
 			};
 			// -1, returned when no device name is set or none matches, is the waveOut default
 			// mapper.
-			if (waveOutOpen(out nint speaker, owner.FindDeviceIndex(), ref format, nint.Zero, nint.Zero, 0) != 0)
+			if (waveOutOpen(out nint speaker, owner.FindDeviceIndex(), ref format, 0, 0, 0) != 0)
 			{
 				throw new IOException(StringTable.jm());
 			}
@@ -401,7 +402,7 @@ public sealed partial class WaveOutPlayer : IDisposable
 				}
 				for (int i = 0; i < Buffers; i++)
 				{
-					if (busy[i] && pinned[i] != nint.Zero)
+					if (busy[i] && pinned[i] != 0)
 					{
 						try
 						{
@@ -421,11 +422,11 @@ public sealed partial class WaveOutPlayer : IDisposable
 				}
 				for (int i = 0; i < Buffers; i++)
 				{
-					if (pointers[i] != nint.Zero)
+					if (pointers[i] != 0)
 					{
 						Marshal.FreeHGlobal(pointers[i]);
 					}
-					if (pinned[i] != nint.Zero)
+					if (pinned[i] != 0)
 					{
 						Marshal.FreeHGlobal(pinned[i]);
 					}

@@ -1,0 +1,79 @@
+using App;
+using App.Efb;
+using App.Text;
+using Xunit;
+
+/// <summary>The microphone and speaker run on the audio device stand-in, the recognizer on the speech engine stand-in.</summary>
+[Collection("audio device")]
+public class VoiceTests
+{
+    static string SpeechFolders()
+    {
+        string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        AppHost.Folders = new FolderLayout(root);
+        Directory.CreateDirectory(Path.Combine(AppHost.Folders.Speech, StringTable.ModelFolderName(), StringTable.ModelPayload()));
+        File.WriteAllText(Path.Combine(AppHost.Folders.Speech, StringTable.OpenSourceSpeechLibrary()), "");
+        return root;
+    }
+
+    [Fact]
+    public void WithoutTheSpeechFilesThereIsNoRecognizerAndTheReasonIsGiven()
+    {
+        AppHost.Folders = new FolderLayout(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+        Assert.Equal(StringTable.SpeechLibraryMissing(), SpeechRecognizer.CheckAvailability());
+        var problem = Assert.Throws<InvalidOperationException>(() => new SpeechRecognizer("", () => ["gear up"]));
+        Assert.Equal(StringTable.SpeechLibraryMissing(), problem.Message);
+    }
+
+    [Fact]
+    public void PushToTalkListensOnTheMicrophoneAndReportsWhatWasHeard()
+    {
+        string root = SpeechFolders();
+        string input = Path.Combine(root, "mic.raw");
+        File.WriteAllBytes(input, Enumerable.Range(0, 64000).SelectMany(i => BitConverter.GetBytes((short)(i % 2 == 0 ? 8000 : -8000))).ToArray());
+        Environment.SetEnvironmentVariable("WINMM_INPUT", input);
+        Assert.Equal(["Stand-in microphone"], SpeechRecognizer.GetInputDeviceNames());
+        var log = new List<string>();
+        var orders = new List<string?>();
+        int nothing = 0;
+        using (var recognizer = new SpeechRecognizer("stand-in", () => ["gear up", "flaps one"]) { Log = log.Add })
+        {
+            var done = new ManualResetEventSlim();
+            recognizer.AddCompletedHandler(order => { orders.Add(order); done.Set(); });
+            recognizer.AddCompletedHandler(() => { nothing++; done.Set(); });
+            recognizer.SetListening(true);
+            Thread.Sleep(1200);
+            recognizer.SetListening(false);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+        }
+        Environment.SetEnvironmentVariable("WINMM_INPUT", null);
+        // With the stand-in strings the engine's field names are not the ones the grammar reads, so
+        // the order carries the empty transcript's stand-in; with the real strings it is the phrase heard.
+        Assert.Equal(StringTable.LoadString124(), Assert.Single(orders));
+        Assert.Equal(0, nothing);
+        Assert.Contains(log, line => line.StartsWith(StringTable.HeardPrefix()));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void CabinSoundsThatCannotBeReadAreLoggedAndTheLanesStop()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(Path.Combine(dir, "chime" + StringTable.WaveFilePattern()), [1, 2, 3]);
+        var log = new List<string>();
+        var player = new WaveOutPlayer(dir, line => { lock (log) log.Add(line); });
+        player.Play(CrewPaxAudio.Channel.Fx, "missing.wav");
+        player.PlayRandomPreset(CrewPaxAudio.Channel.Cabin, "chime");
+        for (int i = 0; i < 100 && log.Count < 2; i++) Thread.Sleep(20);
+        player.StopAll();
+        player.Dispose();
+        lock (log)
+        {
+            Assert.Contains(StringTable.ClipMissing() + "missing.wav", log);
+            Assert.Contains(log, line => line.StartsWith(StringTable.IH() + "chime" + StringTable.WaveFilePattern() + StringTable.NK()));
+        }
+        Assert.Equal(["Stand-in speakers"], PeerList.B());
+        Directory.Delete(dir, true);
+    }
+}
