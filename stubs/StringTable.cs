@@ -3910,4 +3910,6 @@ public static class StringTable
     public static string LoopbackOrigin() => nameof(LoopbackOrigin);
     public static string ClipMissing() => nameof(ClipMissing);
     public static string WaveFilePattern() => nameof(WaveFilePattern);
+    public static string DownloadStarting() => nameof(DownloadStarting);
+    public static string ManifestAddressRefused() => nameof(ManifestAddressRefused);
 }

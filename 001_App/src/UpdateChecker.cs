@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
+using Advisories;
 using App.Text;
 
 namespace App
@@ -23,7 +24,7 @@ namespace App
 		/// </summary>
 		private const long MaxInstallerBytes = 400L * 1024 * 1024; // 400 MiB
 
-		public static string Shown => TestOf is { Length: > 0 } run ? run + StringTable.JV() : global::B.J.e(StringTable.GetText3());
+		public static string Shown => TestOf is { Length: > 0 } run ? run + StringTable.JV() : UpdateInfo.FormatVersionSuffix(StringTable.GetText3());
 
 		public static bool IsTest => TestOf is { Length: > 0 };
 
@@ -36,7 +37,7 @@ namespace App
 		public static string ResolveSetting(string fromSettings) => string.IsNullOrWhiteSpace(fromSettings) ? StringTable.Jv() : fromSettings;
 
 		// Result of an update check.
-		public sealed record UpdateResult(bool Available, string Message, string? Url, global::B.J? Info = null);
+		public sealed record UpdateResult(bool Available, string Message, string? Url, UpdateInfo? Info = null);
 
 		// Checks the published manifest for a newer build. Returns quietly on any failure.
 		public static async Task<UpdateResult> CheckForUpdateAsync(string url, string? currentVersion = null)
@@ -51,14 +52,14 @@ namespace App
 					Timeout = TimeSpan.FromSeconds(10.0)
 				};
 				httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(StringTable.KL());
-				(global::B.J? item, string? _) = await global::B.K.A(global::B.K.A(global::B.K.A(url, true)), u => httpClient.GetStringAsync(u));
+				(UpdateInfo? item, string? _) = await ReadManifestAsync(url, u => httpClient.GetStringAsync(u));
 				if (item == null)
 				{
 					return new UpdateResult(false, StringTable.Nu(), null);
 				}
-				if (item.B(currentVersion))
+				if (item.MatchesVersion(currentVersion))
 				{
-					return new UpdateResult(true, StringTable.GetText158() + global::B.J.e(item.Version) + StringTable.Nv(), item.Page, item);
+					return new UpdateResult(true, StringTable.GetText158() + UpdateInfo.FormatVersionSuffix(item.Version) + StringTable.Nv(), item.Page, item);
 				}
 				return new UpdateResult(false, StringTable.NV() + Shown + StringTable.GetText54(), null);
 			}
@@ -69,7 +70,7 @@ namespace App
 		}
 
 		// Downloads the installer to a temp file and verifies it. Returns the saved path on success, or an error message and a null path on failure.
-		public static async Task<(string? path, string? error)> InstallUpdateAsync(global::B.J m, string n, Action<long, long?>? progress = null, Action<string>? log = null)
+		public static async Task<(string? path, string? error)> InstallUpdateAsync(UpdateInfo m, string n, Action<long, long?>? progress = null, Action<string>? log = null)
 		{
 			// Manifests that are not marked installable are refused before any directory or
 			// network access.
@@ -108,7 +109,7 @@ namespace App
 				httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(StringTable.KL());
 				using (HttpResponseMessage httpResponseMessage = await FetchAsync(httpClient, m.Installer, log))
 				{
-					httpResponseMessage.EnsureSuccessStatusCode();
+					if (!httpResponseMessage.IsSuccessStatusCode) throw new HttpRequestException(httpResponseMessage.ReasonPhrase) { Data = { [nameof(HttpResponseMessage.StatusCode)] = (int)httpResponseMessage.StatusCode } };
 					// The scheme is read from the final request after any redirects, so a redirect
 					// away from HTTPS is refused before anything is written.
 					if (httpResponseMessage.RequestMessage?.RequestUri?.Scheme != Uri.UriSchemeHttps)
@@ -122,9 +123,9 @@ namespace App
 					{
 						return (null, StringTable.Nz());
 					}
-					await using (FileStream fs = File.Create(partPath))
+					using (FileStream fs = File.Create(partPath))
 					{
-						await using (Stream stream = await httpResponseMessage.Content.ReadAsStreamAsync())
+						using (Stream stream = await httpResponseMessage.Content.ReadAsStreamAsync())
 						{
 							byte[] buffer = new byte[81920];
 							long total = 0L;
@@ -149,7 +150,7 @@ namespace App
 						}
 					}
 				}
-				if (!m.A(partPath))
+				if (!m.MatchesFileSize(partPath))
 				{
 					try
 					{
@@ -160,7 +161,7 @@ namespace App
 					}
 					return (null, StringTable.nA());
 				}
-				if (!m.C(partPath))
+				if (!m.VerifyHash(partPath))
 				{
 					try
 					{
@@ -197,8 +198,8 @@ namespace App
 				HttpRequestException? requestError = ex as HttpRequestException;
 				// The status code is null when the failure was not an HTTP error, and the second
 				// argument tells the message builder which case applies.
-				int? statusCode = (int?)requestError?.StatusCode;
-				return (null, global::B.J.A(statusCode, requestError != null));
+				int? statusCode = requestError?.Data[nameof(HttpResponseMessage.StatusCode)] as int?;
+				return (null, UpdateInfo.FormatCountMessage(statusCode, requestError != null));
 			}
 		}
 
@@ -208,7 +209,7 @@ namespace App
 			{
 				// Shell execute lets the program be a document, link or registered name rather
 				// than only an executable path.
-				Process.Start(new ProcessStartInfo(program, global::B.J.A(url, encode)) { UseShellExecute = true });
+				Process.Start(new ProcessStartInfo(program, UpdateInfo.FormatLocation(url, encode)) { UseShellExecute = true });
 				return true;
 			}
 			catch
