@@ -3912,4 +3912,10 @@ public static class StringTable
     public static string WaveFilePattern() => nameof(WaveFilePattern);
     public static string DownloadStarting() => nameof(DownloadStarting);
     public static string ManifestAddressRefused() => nameof(ManifestAddressRefused);
+    public static string NoCommunityFolder() => nameof(NoCommunityFolder);
+    public static string PackageInstalled() => nameof(PackageInstalled);
+    public static string PackageManifestFile() => nameof(PackageManifestFile);
+    public static string PackageMissing() => nameof(PackageMissing);
+    public static string PackageRemoved() => nameof(PackageRemoved);
+    public static string PackageVersionField() => nameof(PackageVersionField);
 }

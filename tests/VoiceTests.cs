@@ -4,7 +4,7 @@ using App.Text;
 using Xunit;
 
 /// <summary>The microphone and speaker run on the audio device stand-in, the recognizer on the speech engine stand-in.</summary>
-[Collection("audio device")]
+[Collection("program folders")]
 public class VoiceTests
 {
     static string SpeechFolders()

@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text;
+using Advisories;
+using Aircraft.CabinSound;
 using App.Text;
 
 namespace App;
@@ -15,9 +18,9 @@ public static class PilotConfig
 		Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 	}
 
-	public static string? ExeXmlPath => CommunityScanner.b(EfbInstaller.PilotChoice);
+	public static string? ExeXmlPath => InstallLocator.FindUserConfigPath(EfbInstaller.PilotChoice);
 
-	private static string ExePath => Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, StringTable.GetText97());
+	private static string ExePath => Assembly.GetEntryAssembly()?.Location ?? Path.Combine(AppContext.BaseDirectory, StringTable.GetText97());
 
 	/// <summary>Whether Crew is active in the sim right now (cached for 10 seconds).</summary>
 	public static bool Enabled
@@ -38,7 +41,7 @@ public static class PilotConfig
 					string? text = ExeXmlPath;
 					// A missing path, missing file or any read or decode failure all count as not
 					// active.
-					flag = text != null && File.Exists(text) && ConfigCodec.a(DecodeConfigBytes(File.ReadAllBytes(text)).Item1);
+					flag = text != null && File.Exists(text) && RouteStep.has_active_entry(DecodeConfigBytes(File.ReadAllBytes(text)).Item1);
 				}
 				catch (Exception)
 				{
@@ -52,7 +55,7 @@ public static class PilotConfig
 
 	public static (string? Content, Encoding Encoding, bool Bom) DecodeConfigBytes(byte[] bytes)
 	{
-		return ConfigCodec.A(bytes);
+		return RouteStep.decode(bytes);
 	}
 
 	public static string? ApplyPilotPath()
@@ -69,11 +72,11 @@ public static class PilotConfig
 			return null;
 		}
 		Version? version = GetFileVersion(text2);
-		if (version == null || !ConfigCodec.A(version) || IsInsideMarkedFolder(text2))
+		if (version == null || !RouteStep.supported(version) || IsInsideMarkedFolder(text2))
 		{
 			return null;
 		}
-		string? s = ConfigCodec.B(DecodeConfigBytes(File.ReadAllBytes(text)).Item1);
+		string? s = RouteStep.find_entry_path(DecodeConfigBytes(File.ReadAllBytes(text)).Item1);
 		if (s == null)
 		{
 			return null;
@@ -85,7 +88,7 @@ public static class PilotConfig
 		{
 			// Only fully qualified paths are normalised; a path that fails normalisation keeps its
 			// expanded form.
-			if (s2.Length > 0 && Path.IsPathFullyQualified(s2))
+			if (s2.Length > 0 && Path.IsPathRooted(s2))
 			{
 				s2 = Path.GetFullPath(s2);
 			}
@@ -95,8 +98,8 @@ public static class PilotConfig
 		}
 		// The current executable's version is passed to ConfigCodec only when the configured path
 		// exists, otherwise null.
-		bool flag = s2.Length > 0 && Path.IsPathFullyQualified(s2) && File.Exists(s2);
-		if (!ConfigCodec.A(s2, text2, flag, flag ? GetFileVersion(s2) : null, GetFileVersion(text2)))
+		bool flag = s2.Length > 0 && Path.IsPathRooted(s2) && File.Exists(s2);
+		if (!RouteStep.is_foreign(s2, text2, flag, flag ? GetFileVersion(s2) : null, GetFileVersion(text2)))
 		{
 			return null;
 		}
@@ -155,11 +158,11 @@ public static class PilotConfig
 					File.Copy(text, text2);
 				}
 			}
-			string text3 = (enable ? ConfigCodec.A(content, ExePath) : ConfigCodec.b(content));
+			string text3 = (enable ? RouteStep.install_or_update(content, ExePath) : RouteStep.remove_ours(content));
 			string text4 = text + StringTable.GetText108();
 			// Writing to a side file and then moving it over the target means the config is
 			// replaced whole and a failed write leaves the old file intact.
-			File.WriteAllBytes(text4, ConfigCodec.A(text3, encoding, flag));
+			File.WriteAllBytes(text4, RouteStep.encode(text3, encoding, flag));
 			File.Move(text4, text, overwrite: true);
 			EnabledCache = default((DateTime, bool, string?));
 			return enable ? StringTable.GetText110() : StringTable.GetText109();
