@@ -1,6 +1,6 @@
 namespace App;
 
-public static class CommunityCatalog
+public static partial class CommunityCatalog
 {
 	/// <summary>
 	/// Immutable record; all three values are plain strings, with no parsing of SavedAt.

@@ -13,11 +13,13 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Advisories;
+using Aircraft.CabinSound;
+using App.Efb;
 using App.Text;
-using B;
-using c;
+using Commands;
+using Messages;
 using ZalmeVex.Core;
-using Sim;
 
 namespace App;
 
@@ -28,18 +30,18 @@ public sealed partial class CrewController
     private readonly BridgeServer server;
     private readonly RoutingClient client;
     private readonly Action<string> log;                // status lines (desktop log, tablet log)
-    private FlightRecorder? recorder;                 // present while a session is being recorded
+    private LogWriter? recorder;                 // present while a session is being recorded
     private IReadOnlyList<string> recordKeys;
     public IReadOnlyList<string> RecordKeys { get => recordKeys; set => recordKeys = value; }
     public string? SettingsPath { get; set; }    // null: do not save
     public string? RecordingsFolder { get; set; } // where new sessions are recorded, recordings for playback
-    private FlightState state;
-    private SimState simState;
-    private readonly CabinEventScheduler cabinEvents;
+    private CopilotSession state;
+    private SimClock simState;
+    private readonly CabinAnnouncer cabinEvents;
     private readonly RunwayStore runways;
-    private readonly Dictionary<string, List<ProcedureEntry>> procedures;
+    private readonly Dictionary<string, List<ApproachProcedure>> procedures;
     private readonly Dictionary<string, (double, double)> airportData;
-    private readonly TransitionResolver transitions;
+    private readonly AltitudeParser transitions;
     private readonly Stopwatch sessionClock;
     private string? departureHandled, departureIgnored;
     private double? transitionAltitudeOverride, transitionLevelOverride;
@@ -47,10 +49,10 @@ public sealed partial class CrewController
     private string? lastPlanRemark;
     private bool onFinal;
     private readonly Dictionary<string, DateTime> airportRequests;
-    private readonly CrewBoard board;
+    private readonly BriefingState board;
     private readonly ReplyWindow replyWindow;
-    private readonly SayIntentionsFile.FlightFeed flightFeed;
-    private SimBriefPlan? flightFile;
+    private readonly FlightApi.MessageTracker flightFeed;
+    private SituationContext? flightFile;
     private int commandsSent, stepsHandled;
     private int scenesHandled;
     private int auxIndex1;
@@ -65,7 +67,7 @@ public sealed partial class CrewController
     private DateTime nextAuxCheck;
     private bool planChecked;
     private bool simReady;
-    private readonly Dictionary<string, AtisEntry> atisEntries;
+    private readonly Dictionary<string, MetarReport> atisEntries;
     private readonly ConcurrentQueue<string> messages;
     private volatile bool stopped;
     private volatile bool enabled;
@@ -74,7 +76,6 @@ public sealed partial class CrewController
     private (FlightPhase Phase, bool SeatbeltsOn) lastPhaseState;
     public volatile bool ReplyPending;
     private string? lastReply;
-    private readonly WeatherSource weatherSource;
     private int auxCounter;
     private volatile bool cabinCheckBusy;
     private readonly HashSet<string> announced;
@@ -82,7 +83,7 @@ public sealed partial class CrewController
     private readonly ConcurrentQueue<string> pendingCodes;
     private Func<bool>? cabinCheckRunning;
     private bool timeoutPending;
-    private volatile UpdateFeed? pendingUpdate;
+    private volatile UpdateInfo? pendingUpdate;
     private volatile bool installing;
     private Action<string>? updateProblem;
     public volatile string? UpdateProgress;
@@ -94,7 +95,6 @@ public sealed partial class CrewController
     private Action<bool>? voiceCommandsChanged;
     private PeerList? voice;
     private WaveOutPlayer? passengers;
-    private readonly NoticeQueue noticeQueue;
     private Dictionary<int, string> namesById;
     private string? lastWeightLine;
     private readonly Dictionary<string, (long, string)> lastValues;
@@ -132,15 +132,14 @@ public sealed partial class CrewController
     private bool auxFlagA;
     private bool auxFlagB;
     private string? scriptValue;
-    private readonly ScriptRunner scripts;
+    private readonly CruiseCheck scripts;
     private EclTracker ecl;
     private int writesHandled;
     private int auxIndex5;
     private bool auxFlagC;
-    private readonly CabinCueSet cabinCues;
-    private SavePoint? pendingSave;
-    private SavePoint? savePoint;
-    private SavePoint? lastRestored;
+    private FlightBriefing? pendingSave;
+    private FlightBriefing? savePoint;
+    private FlightBriefing? lastRestored;
     private DateTime restoredAt;
     private DateTime savedAt;
     private readonly List<string> pendingLines;
@@ -170,13 +169,13 @@ public sealed partial class CrewController
         StringTable.GetText439(), StringTable.GetText483(), StringTable.GetText498(), StringTable.GetText455()
     };
 
-    private static readonly object checkGroups = PhaseReader.Groups()
+    private static readonly object checkGroups = ChecklistText.BuildSections()
         .Select(group => new Dictionary<string, object>
         {
             [StringTable.GetText1244()] = group.When,
             [StringTable.GetText1245()] = group.Lines.Select(line => new Dictionary<string, object>
             {
-                [StringTable.GetText1247()] = line.Say,
+                [StringTable.GetText1247()] = line.Triggers,
                 [StringTable.GetText1248()] = line.Does
             }).ToList(),
             [StringTable.GetText1246()] = group.Checks
@@ -197,13 +196,13 @@ public sealed partial class CrewController
     /// </summary>
     private void ApplyDestinationLevel()
     {
-        FlightBriefingContext context = state.Checklists.Context;
+        FlightProgress context = state.Checklists.Context;
         string? destination = (context.Briefing.Destination ?? context.Plan?.Destination)?.ToUpperInvariant();
         if (destination == null || stopped)
             return;
         string? atis = board.Atis.TryGetValue(destination, out var atisEntry) ? atisEntry.Item1 : null;
         (double, double)? position = airportData.TryGetValue(destination, out var known) ? known : null;
-        if (transitions.Resolve(destination, atis, position) is not { } level)
+        if (transitions.ResolveAltitude(destination, atis, position) is not { } level)
             return;
         if (level.Item1 != TransitionLevelInUse)
             ApplyTransition(StringTable.GetText220(), level.Item1);
@@ -217,7 +216,7 @@ public sealed partial class CrewController
     /// </summary>
     private void ApplyDepartureAltitude()
     {
-        FlightBriefingContext context = state.Checklists.Context;
+        FlightProgress context = state.Checklists.Context;
         string? origin = (context.Briefing.Departure ?? context.Plan?.Origin)?.ToUpperInvariant();
         if (origin == null || stopped || origin == departureHandled || departureIgnored == origin)
             return;
@@ -225,7 +224,7 @@ public sealed partial class CrewController
         // still accept a departure altitude.
         if ((uint)phase > 3u)
             return;
-        if (!airportData.TryGetValue(origin, out var data) || TransitionResolver.AltitudeFor(data.Item1) is not double altitude)
+        if (!airportData.TryGetValue(origin, out var data) || AltitudeParser.MetersToRoundedFeet(data.Item1) is not double altitude)
             return;
         // Marked handled before applying, so a failing apply is not retried every tick for the
         // same origin.
@@ -298,7 +297,7 @@ public sealed partial class CrewController
 
     private void RequestAirportData()
     {
-        FlightBriefingContext context = state.Checklists.Context;
+        FlightProgress context = state.Checklists.Context;
         string?[] idents =
         {
             context.Plan?.Origin,
@@ -376,10 +375,10 @@ public sealed partial class CrewController
         return !stopped && bridge.SendCommand(code);
     }
 
-    private void ApplyCabinSettings(FlightState? target = null)
+    private void ApplyCabinSettings(CopilotSession? target = null)
     {
         bool cabin = settings.CabinSimulation;
-        Attendant attendant = (target ?? state).Attendant;
+        CabinCallService attendant = (target ?? state).Attendant;
         attendant.Enabled = cabin;
         attendant.Reports = cabin ? settings.AttendantReports : StringTable.GetText233();
         attendant.RunsScenes = cabin && settings.AttendantRunsCabin;
@@ -394,15 +393,15 @@ public sealed partial class CrewController
         cabinEvents.Enabled = silence;
         if (wasSilenced && !silence && target is null)
         {
-            foreach (CabinEvent cabinEvent in cabinEvents.Flush(DateTime.UtcNow.TimeOfDay))
+            foreach (FoCommand cabinEvent in cabinEvents.Finish(DateTime.UtcNow.TimeOfDay))
                 SendAlways(cabinEvent.Code);
         }
     }
 
-    private void ApplyCrewSettings(FlightState? target = null)
+    private void ApplyCrewSettings(CopilotSession? target = null)
     {
-        FlightState applied = target ?? state;
-        applied.FirstOfficer.Configure(new z.FoFlowSet(settings.CopilotFlows, settings.FoExteriorLights, settings.FoWingLights,
+        CopilotSession applied = target ?? state;
+        applied.FirstOfficer.ApplyOptions(new ChecklistRunner.FlowOptions(settings.CopilotFlows, settings.FoExteriorLights, settings.FoWingLights,
             settings.FoTransponder, settings.FoAutobrake, settings.FoSigns, settings.FoAfterLanding));
         applied.Checklists.Context.FoHandlesWingLights = settings.FoWingLights;
         HashSet<string> groupsOff = applied.Callouts.GroupsOff;
@@ -468,8 +467,8 @@ public sealed partial class CrewController
         ReleaseRadios();
         if (state.Steps.HoldingAutoStepClimb && state.Steps.AutoStepWasOn)
             SendAlways(StringTable.GetText241());
-        state.Steps.Reset();
-        foreach (CabinEvent cabinEvent in cabinEvents.Flush(DateTime.UtcNow.TimeOfDay))
+        state.Steps.Reset(sessionTime);
+        foreach (FoCommand cabinEvent in cabinEvents.Finish(DateTime.UtcNow.TimeOfDay))
             SendAlways(cabinEvent.Code);
         if (pendingValues.Count > 0)
         {
@@ -535,11 +534,11 @@ public sealed partial class CrewController
 
     public void HandleUpdateInfo(UpdateChecker.UpdateResult result)
     {
-        UpdateFeed? info = result.Info;
+        UpdateInfo? info = result.Info;
         if (info != null && info.CanInstall)
         {
             pendingUpdate = info;
-            EnqueueMessage(StringTable.GetText245() + UpdateCheck.WaitText(settings.UpdateWhenSimCloses, info.Version));
+            EnqueueMessage(StringTable.GetText245() + UpdatePolicy.FormatSettingLabel(settings.UpdateWhenSimCloses, info.Version));
             return;
         }
         string message = result.Message;
@@ -576,7 +575,7 @@ public sealed partial class CrewController
 
     private void InstallUpdate(bool runAfter = true)
     {
-        UpdateFeed? update = pendingUpdate;
+        UpdateInfo? update = pendingUpdate;
         if (update == null || installing)
             return;
         // A dry run skips the simulator check so the download path can be exercised while the
@@ -584,7 +583,7 @@ public sealed partial class CrewController
         if (!UpdateDryRun && SimRunning())
         {
             UpdateRestartPending = true;
-            string wait = UpdateCheck.WaitText(update.Version);
+            string wait = UpdatePolicy.FormatStatus(update.Version);
             log(StringTable.GetText247() + wait);
             board.Notices.RemoveAll(notice => notice.StartsWith(StringTable.GetText245()));
             ShowNotice(wait, 10);
@@ -594,7 +593,7 @@ public sealed partial class CrewController
         installing = true;
         log(StringTable.GetText248() + update.Version);
         ShowNotice(StringTable.GetText249() + update.Version + StringTable.GetText250(), 30);
-        UpdateProgress = UpdateCheck.ProgressText(update.Version, 0L, null);
+        UpdateProgress = UpdatePolicy.FormatProgress(update.Version, 0L, null);
         Task.Run(async () =>
         {
             // Runs off the main loop; every field touched here is either volatile or only read by
@@ -603,7 +602,7 @@ public sealed partial class CrewController
             var (path, error) = await UpdateChecker.InstallUpdateAsync(update, AppHost.Folders.UpdateFolder,
                 (done, total) =>
                 {
-                    string text = UpdateCheck.ProgressText(update.Version, done, total);
+                    string text = UpdatePolicy.FormatProgress(update.Version, done, total);
                     // Logs only when progress crosses a quarter of the total since the previous 80
                     // KiB chunk; for a 1,000,000-byte file, done 250,000 gives 1 while 169,080
                     // gives 0, so one line is written per quarter.
@@ -636,7 +635,7 @@ public sealed partial class CrewController
                 UpdateRestartPending = true;
                 installing = false;
                 UpdateProgress = null;
-                string wait = UpdateCheck.WaitText(update.Version);
+                string wait = UpdatePolicy.FormatStatus(update.Version);
                 log(StringTable.GetText1423() + wait);
                 EnqueueMessage(wait);
                 UpdateWaiting?.Invoke(wait);
@@ -705,7 +704,7 @@ public sealed partial class CrewController
             {
                 SetEnabled(false);
             }
-            else if (UpdateCheck.IsUpdateCommand(item.Command))
+            else if (UpdatePolicy.IsKnownAnswer(item.Command))
             {
                 HandleAction(item.Command, null, null, null);
             }
@@ -722,8 +721,8 @@ public sealed partial class CrewController
                 string command = item.Command;
                 if (command == StringTable.GetText195())
                 {
-                    MainAction action = PhaseTools.NextAction(state, phase).Item1;
-                    if (MainActionRules.CanRun(action))
+                    MainAction action = StatusBuilder.MainActionFor(state, phase).Item1;
+                    if (MainActionChecks.IsOngoingAction(action))
                         HandleAction(StringTable.GetText263(), null, null, null);
                     else
                         log(StringTable.GetText264() + (action == MainAction.Pushback ? StringTable.GetText267()
@@ -779,7 +778,7 @@ public sealed partial class CrewController
                 {
                     if (aircraft != null)
                     {
-                        Callout? callout = PhaseReader.Parse(item.Text);
+                        CrewCommand? callout = ChecklistText.FindItem(item.Text);
                         if (callout == null)
                         {
                             string? heard = item.Text;
@@ -788,8 +787,8 @@ public sealed partial class CrewController
                             // words.
                             if (!string.IsNullOrEmpty(heard)
                                 && (state.Checklists.AwaitingAnswer.HasValue || state.Checklists.OpenHold != null
-                                    || state.Checklists.Expected(aircraft).Contains(PhaseReader.Normalize(heard))))
-                                callout = new D.SpokenCallout(PhaseReader.Normalize(heard));
+                                    || state.Checklists.GetChallengeWords(aircraft).Contains(ChecklistText.NormalizeText(heard))))
+                                callout = new AnswerCommand(ChecklistText.NormalizeText(heard));
                         }
                         // The reply window decides whether the answer is in time; once it expires
                         // a missing answer is passed to the checklist as null.
@@ -800,13 +799,13 @@ public sealed partial class CrewController
                         {
                             board.Ptt = item.Text;
                             board.PttUntil = DateTime.UtcNow.AddSeconds(3);
-                            state.Answer(callout, aircraft);
+                            state.ExecuteCommand(callout, aircraft);
                         }
                         else if (replyWindow.Expired(DateTime.UtcNow))
                         {
                             board.Ptt = StringTable.GetText286();
                             board.PttUntil = DateTime.UtcNow.AddSeconds(3);
-                            state.Answer(null, aircraft);
+                            state.ExecuteCommand(null, aircraft);
                         }
                     }
                 }
@@ -830,8 +829,8 @@ public sealed partial class CrewController
                 if (!simReady)
                     return StringTable.GetText287();
                 if (bridge is not ReplayBridge)
-                    return PhaseTools.Describe(phase);
-                return bridge.Status + StringTable.GetText18() + PhaseTools.Describe(phase);
+                    return StatusBuilder.PhaseLabel(phase);
+                return bridge.Status + StringTable.GetText18() + StatusBuilder.PhaseLabel(phase);
             }
             string? rejected = server.RejectedOrigin;
             if (rejected == null)
@@ -849,7 +848,7 @@ public sealed partial class CrewController
 
     private void ReleaseRadios()
     {
-        FlightState current = state;
+        CopilotSession current = state;
         if (current != null && current.Medical.HoldsRadios)
         {
             SendAlways(StringTable.GetText295());
@@ -900,7 +899,7 @@ public sealed partial class CrewController
         // Send would drop them.
         try
         {
-            foreach (CabinEvent cabinEvent in cabinEvents.Flush(DateTime.UtcNow.TimeOfDay))
+            foreach (FoCommand cabinEvent in cabinEvents.Finish(DateTime.UtcNow.TimeOfDay))
                 SendAlways(cabinEvent.Code);
             if (state.Steps.HoldingAutoStepClimb && state.Steps.AutoStepWasOn)
                 SendAlways(StringTable.GetText241());
@@ -918,9 +917,9 @@ public sealed partial class CrewController
     /// A recorder that throws once is dropped and disposed, so later ticks stop writing to it and
     /// the user gets one notice.
     /// </summary>
-    private void WithRecorder(Action<FlightRecorder> action)
+    private void WithRecorder(Action<LogWriter> action)
     {
-        FlightRecorder? current = recorder;
+        LogWriter? current = recorder;
         if (current == null)
             return;
         try
@@ -977,8 +976,8 @@ public sealed partial class CrewController
             nextFlightFileRead = DateTime.UtcNow.AddSeconds(10);
             try
             {
-                if (File.Exists(SayIntentionsFile.FlightFile))
-                    flightFile = SayIntentionsFile.Parse(File.ReadAllText(SayIntentionsFile.FlightFile)) ?? flightFile;
+                if (File.Exists(FlightApi.FlightFile))
+                    flightFile = FlightApi.ParseFlightInfo(File.ReadAllText(FlightApi.FlightFile)) ?? flightFile;
             }
             catch (Exception)
             {
@@ -992,12 +991,12 @@ public sealed partial class CrewController
             state.Steps.Callsign = flightFile?.Callsign;
             if (flightFile?.TransitionAltitudeFt is double altitude && !stopped)
             {
-                string kind = SimBriefPlan.TransitionKind(phase);
-                FlightBriefingContext context = state.Checklists.Context;
+                string kind = SituationContext.TransitionKind(phase);
+                FlightProgress context = state.Checklists.Context;
                 // The file's value is ignored for the level once the destination's level is
                 // resolved elsewhere, and is applied only when the value or its kind changed.
                 bool resolved = kind == StringTable.GetText220()
-                    && transitions.IsResolved((context.Briefing.Destination ?? context.Plan?.Destination)?.ToUpperInvariant());
+                    && transitions.MatchesLast((context.Briefing.Destination ?? context.Plan?.Destination)?.ToUpperInvariant());
                 if (!resolved && (altitude != lastFileTransition || kind != lastFileTransitionKind))
                 {
                     lastFileTransition = altitude;
@@ -1029,7 +1028,7 @@ public sealed partial class CrewController
 
     private void StartRecording()
     {
-        recorder?.Close();
+        recorder?.Dispose();
         recorder = null;
         // Replays are never recorded; a recorder left from before is closed first in every case.
         if (!simReady || !settings.RecordFlights || bridge is ReplayBridge)
@@ -1038,7 +1037,7 @@ public sealed partial class CrewController
             StringTable.GetText390() + DateTime.UtcNow.ToString(StringTable.GetText391()) + StringTable.GetText392());
         try
         {
-            recorder = new FlightRecorder(path, RecordKeys);
+            recorder = new LogWriter(path, RecordKeys);
             log(StringTable.GetText393() + path);
         }
         catch (Exception ex)
@@ -1049,7 +1048,7 @@ public sealed partial class CrewController
 
     public void StopRecording()
     {
-        recorder?.Close();
+        recorder?.Dispose();
         recorder = null;
     }
 
@@ -1059,7 +1058,7 @@ public sealed partial class CrewController
         if (DateTime.UtcNow - recordingsListedAt > TimeSpan.FromSeconds(30))
         {
             recordingsListedAt = DateTime.UtcNow;
-            recordingsSummary = RecordingIndex.Summarize(RecordingIndex.List(RecordingsFolder));
+            recordingsSummary = FolderArchive.DescribeFolders(FolderArchive.ListFolders(RecordingsFolder));
         }
         return recordingsSummary;
     }
@@ -1098,16 +1097,16 @@ public sealed partial class CrewController
                         string? ident = Read(StringTable.GetText397())?.Trim().ToUpperInvariant();
                         if (!string.IsNullOrEmpty(ident))
                         {
-                            List<ProcedureEntry>? entries = ProcedureEntry.Parse(message.Item2);
+                            List<ApproachProcedure>? entries = ApproachProcedure.Parse(message.Item2);
                             if (entries != null && entries.Count > 0)
                             {
                                 procedures[ident] = entries;
-                                state.RefreshProcedures();
+                                state.UpdateApproachSelection();
                             }
                         }
                         // The first position received for an airport is kept; later ones are
                         // ignored.
-                        if (TransitionResolver.ParseAirport(message.Item2) is { } airport && !airportData.ContainsKey(airport.Item1))
+                        if (AltitudeParser.ParseNavDataJson(message.Item2) is { } airport && !airportData.ContainsKey(airport.Item1))
                         {
                             airportData[airport.Item1] = (airport.Item2, airport.Item3);
                             log(StringTable.GetText398() + airport.Item1 + StringTable.GetText399()
@@ -1174,7 +1173,7 @@ public sealed partial class CrewController
                         }
                         // The sequence number orders values by arrival across keys.
                         lastValues[key] = (++valueSequence, value);
-                        WithRecorder(r => r.RecordValue(sessionTime, key, value));
+                        WithRecorder(r => r.WriteJsonRecord(sessionTime, key, value));
                         seenKeys?.Add(key);
                         bool pushed = root.TryGetProperty(StringTable.GetText419(), out _);
                         if (key == StringTable.GetText337())
@@ -1182,7 +1181,7 @@ public sealed partial class CrewController
                             if (value != lastPlanRemark)
                             {
                                 lastPlanRemark = value;
-                                var (optimum, maximum) = PhaseTools.ParseAltitudes(value);
+                                var (optimum, maximum) = StatusBuilder.ParseAltitudeLimits(value);
                                 // The altitude change is logged only when optimum or maximum moved
                                 // by 1000 ft or more; the board still takes each parsed value.
                                 if (optimum is double opt && maximum is double max
@@ -1194,7 +1193,7 @@ public sealed partial class CrewController
                                         + max.ToString(StringTable.GetText222()) + StringTable.GetText223());
                                 }
                             }
-                            var (optAlt, maxAlt) = PhaseTools.ParseAltitudes(value);
+                            var (optAlt, maxAlt) = StatusBuilder.ParseAltitudeLimits(value);
                             board.OptAltFt = optAlt ?? board.OptAltFt;
                             board.MaxAltFt = maxAlt ?? board.MaxAltFt;
                         }
@@ -1207,9 +1206,9 @@ public sealed partial class CrewController
                         {
                             // Pushed values of this key take their own path into the state.
                             if (pushed && key == StringTable.GetText297())
-                                state.ApplyPushed(value, sessionTime);
+                                state.PlanToAirport(value, sessionTime);
                             else
-                                state.Apply(sessionTime, key, value);
+                                state.ReceiveFoJson(sessionTime, key, value);
                         }
                     }
                     continue;
@@ -1255,9 +1254,9 @@ public sealed partial class CrewController
     /// Looks at the current save and the three newest files by name, keeps those with the same
     /// title, and returns the newest one saved while airborne, or null.
     /// </summary>
-    private SavePoint? LatestSavePoint(SavePoint? current)
+    private FlightBriefing? LatestSavePoint(FlightBriefing? current)
     {
-        var candidates = new List<SavePoint>();
+        var candidates = new List<FlightBriefing>();
         if (current != null)
             candidates.Add(current);
         if (Directory.Exists(SavePointsFolder))
@@ -1275,7 +1274,7 @@ public sealed partial class CrewController
             {
                 try
                 {
-                    SavePoint? saved = JsonSerializer.Deserialize<SavePoint>(File.ReadAllText(file));
+                    FlightBriefing? saved = JsonSerializer.Deserialize<FlightBriefing>(File.ReadAllText(file));
                     // With no current save any title matches.
                     if (saved != null && string.Equals(saved.Title, current?.Title ?? saved.Title, StringComparison.OrdinalIgnoreCase))
                         candidates.Add(saved);
@@ -1295,7 +1294,7 @@ public sealed partial class CrewController
 
     private void RestoreSavePoint()
     {
-        SavePoint? point = LatestSavePoint(pendingSave);
+        FlightBriefing? point = LatestSavePoint(pendingSave);
         if (point == null)
         {
             log(StringTable.GetText611());
@@ -1309,21 +1308,21 @@ public sealed partial class CrewController
         server.SendToRole(StringTable.GetText229(), JsonSerializer.Serialize(
             new NineFieldRecord<string, double, double, double, double, double, double?, double?, List<IndexedValue<int, double>>>(
                 StringTable.GetText612(), point.Lat, point.Lon,
-                point.AltTrueFt ?? point.IndAltFt.GetValueOrDefault(),
-                point.HdgTrue ?? point.HdgMag.GetValueOrDefault(),
-                point.TasKt ?? point.IasKt.GetValueOrDefault(),
+                point.AltTrueFt ?? point.IndicatedAltitudeFt.GetValueOrDefault(),
+                point.HdgTrue ?? point.MagneticHeading.GetValueOrDefault(),
+                point.TrueAirspeedKt ?? point.IndicatedAirspeedKt.GetValueOrDefault(),
                 point.FuelLeftGal, point.FuelRightGal, payload)));
         lastRestored = point;
         restoredAt = DateTime.UtcNow;
         pendingSave = null;
         board.Notices.RemoveAll(notice => notice.StartsWith(StringTable.GetText597()) || notice.StartsWith(StringTable.GetText596()) || notice.StartsWith(StringTable.GetText595()));
-        board.Notices.Add(StringTable.GetText613() + ReportFormatter.Describe(point) + StringTable.GetText614());
-        log(StringTable.GetText615() + ReportFormatter.Describe(point));
+        board.Notices.Add(StringTable.GetText613() + StatusFormatter.DescribeStatus(point) + StringTable.GetText614());
+        log(StringTable.GetText615() + StatusFormatter.DescribeStatus(point));
     }
 
     private void RunScripts(bool start)
     {
-        foreach (ScriptRunner.ScriptStep step in start ? scripts.Start(scriptValue, DateTime.UtcNow) : scripts.Continue(scriptValue, DateTime.UtcNow))
+        foreach (CruiseCheck.CheckMessage step in start ? scripts.Start(scriptValue, DateTime.UtcNow) : scripts.Advance(scriptValue, DateTime.UtcNow))
         {
             server.SendToRole(StringTable.GetText229(), JsonSerializer.Serialize(
                 new QuadMessage<string, string, string, bool>(StringTable.GetText348(), StringTable.GetText349(), step.Json, step.AsText)));
@@ -1333,7 +1332,7 @@ public sealed partial class CrewController
         {
             string line = scripts.Log[scriptLogRead];
             log(line);
-            WithRecorder(r => r.RecordEntry(sessionTime, StringTable.GetText1250(), StringTable.GetText683(), line));
+            WithRecorder(r => r.WriteTextLine(sessionTime, StringTable.GetText1250(), StringTable.GetText683(), line));
             scriptLogRead++;
         }
         if (!scripts.Running)
@@ -1367,8 +1366,8 @@ public sealed partial class CrewController
     {
         foreach (string notice in board.Notices)
         {
-            if (PhaseTools.IsTimedNotice(notice) && !noticeExpiry.ContainsKey(notice))
-                noticeExpiry[notice] = DateTime.UtcNow + PhaseTools.NoticeLifetime;
+            if (StatusBuilder.IsTimedNotice(notice) && !noticeExpiry.ContainsKey(notice))
+                noticeExpiry[notice] = DateTime.UtcNow + StatusBuilder.NoticeLifetime;
         }
         if (noticeExpiry.Count == 0)
             return;
@@ -1390,7 +1389,7 @@ public sealed partial class CrewController
             string code;
             do
             {
-                code = HubProtocol.NewCode();
+                code = DeviceAttach.GenerateCode();
             }
             while (code == previousCode);
             settings.TabletCode = code;
@@ -1422,13 +1421,13 @@ public sealed partial class CrewController
         tabletStatus = StringTable.GetText626();
         lanStatus = StringTable.GetText33();
         string executable = Environment.ProcessPath ?? StringTable.GetText33();
-        List<int> ports = PortCandidates.For(settings.Port).Append(server.Port).Distinct().ToList();
+        List<int> ports = DeviceAttach.NextSequence(settings.Port).Append(server.Port).Distinct().ToList();
         Task.Run(() =>
         {
             string? error = null;
             try
             {
-                var startInfo = new ProcessStartInfo(StringTable.GetText1299(), StringTable.GetText1300() + HubProtocol.LanArguments(executable, ports))
+                var startInfo = new ProcessStartInfo(StringTable.GetText1299(), StringTable.GetText1300() + DeviceAttach.FormatMessage(executable, ports))
                 {
                     UseShellExecute = true,
                     Verb = StringTable.GetText1301(),
@@ -1539,7 +1538,7 @@ public sealed partial class CrewController
                 log(message);
                 // A plan that does not fit the aircraft is not applied; a notice is shown once
                 // instead.
-                if (plan != null && aircraft != null && !FlightState.Fits(plan, aircraft))
+                if (plan != null && aircraft != null && !CopilotSession.PlanMatchesPosition(plan, aircraft))
                 {
                     if (!board.Notices.Contains(StringTable.GetText1308()))
                         board.Notices.Add(StringTable.GetText1308());
@@ -1590,35 +1589,35 @@ public sealed partial class CrewController
 
     private sealed partial class EntryLogger
     {
-        internal void WriteA(FlightRecorder target)
+        internal void WriteA(LogWriter target)
         {
-            target.Write(entry);
+            target.WriteSample(entry);
         }
 
-        internal void WriteB(FlightRecorder target)
+        internal void WriteB(LogWriter target)
         {
-            target.Write(entry);
+            target.WriteSample(entry);
         }
 
-        internal void WriteC(FlightRecorder target)
+        internal void WriteC(LogWriter target)
         {
-            target.Write(entry);
+            target.WriteSample(entry);
         }
 
-        internal void WriteD(FlightRecorder target)
+        internal void WriteD(LogWriter target)
         {
-            target.Write(entry);
+            target.WriteSample(entry);
         }
     }
 
     private sealed partial class PauseLogger
     {
-        public PauseList Schedule = null!;
+        public FlightPauseMonitor Schedule = null!;
         public CrewController Owner = null!;
 
-        internal void Write(FlightRecorder target)
+        internal void Write(LogWriter target)
         {
-            target.RecordEntry(snapshot.TimeUtc, StringTable.GetText1250(), StringTable.GetText1251(), Schedule.Pauses[Owner.pauseIndex].Why);
+            target.WriteTextLine(snapshot.TimeUtc, StringTable.GetText1250(), StringTable.GetText1251(), Schedule.Pauses[Owner.pauseIndex].Why);
         }
     }
 
@@ -1638,7 +1637,7 @@ public sealed partial class CrewController
 
         internal void SendFirstOfficerCommands()
         {
-            List<CabinEvent> foCommands = Owner.state.FirstOfficer.Commands;
+            List<FoCommand> foCommands = Owner.state.FirstOfficer.Commands;
             // commandsSent is a cursor into a growing list, so each command is sent once even when
             // sending fails.
             while (Owner.commandsSent < foCommands.Count)
@@ -1650,7 +1649,7 @@ public sealed partial class CrewController
                 else
                 {
                     string text = foCommands[Owner.commandsSent].Text;
-                    Owner.WithRecorder(r => r.RecordEntry(snapshot.TimeUtc, StringTable.GetText1287(), StringTable.GetText1288(), text));
+                    Owner.WithRecorder(r => r.WriteTextLine(snapshot.TimeUtc, StringTable.GetText1287(), StringTable.GetText1288(), text));
                 }
                 Owner.commandsSent++;
             }
@@ -1658,7 +1657,7 @@ public sealed partial class CrewController
 
         internal void PlayCabinSounds()
         {
-            foreach (CabinEvent cabinEvent in Owner.cabinEvents.Due(snapshot))
+            foreach (FoCommand cabinEvent in Owner.cabinEvents.EvaluateSnapshot(snapshot))
                 Owner.Send(cabinEvent.Code);
             string? sound = Owner.paxAmbience.Next(snapshot, Owner.PaxSounds, Owner.state.CabinAddon.Running, Owner.sessionClock.Elapsed);
             if (sound != null)
@@ -1672,7 +1671,7 @@ public sealed partial class CrewController
             foreach (string line in Owner.cabinOutput.Lines)
                 Owner.log(line);
             foreach (string announcement in Owner.cabinOutput.Announcements)
-                Owner.state.Attendant.Say(snapshot, announcement);
+                Owner.state.Attendant.AddLineForCue(snapshot, announcement);
         }
 
         internal void LogWeights()
@@ -1696,7 +1695,7 @@ public sealed partial class CrewController
             if (Owner.checklistResumePending && Owner.Voice is { Idle: true })
             {
                 Owner.checklistResumePending = false;
-                Owner.state.Checklists.Resume(snapshot.TimeUtc);
+                Owner.state.Checklists.ExpireHoldWindow(snapshot.TimeUtc);
             }
         }
 
@@ -1753,43 +1752,43 @@ public sealed partial class CrewController
         {
             // stepsHandled advances for every step, including ones skipped because the flight is
             // stopped.
-            for (List<ProcedureStep> steps = Owner.state.Steps.Actions; Owner.stepsHandled < steps.Count; Owner.stepsHandled++)
+            for (List<TimedRecord> steps = Owner.state.Steps.Actions; Owner.stepsHandled < steps.Count; Owner.stepsHandled++)
             {
                 switch (steps[Owner.stepsHandled])
                 {
-                    case AltitudeCallStep altitudeCall:
+                    case StepClimbAction altitudeCall:
                         Owner.Send(altitudeCall.LevelFt + StringTable.GetText1273());
-                        Owner.state.Callouts.SetLevel(altitudeCall.LevelFt, snapshot.TimeUtc);
+                        Owner.state.Callouts.MarkAircraftSetAltitude(altitudeCall.LevelFt, snapshot.TimeUtc);
                         Owner.log(StringTable.GetText1274() + altitudeCall.LevelFt);
                         break;
-                    case HoldStep:
+                    case StepCompleteAction:
                         Owner.Send(StringTable.GetText1275());
                         Owner.log(StringTable.GetText1276());
                         break;
-                    case ToggleStep toggle:
+                    case HoldAutoStepAction toggle:
                         Owner.Send((toggle.On ? 1 : 0) + StringTable.GetText1277());
                         Owner.log(StringTable.GetText1278() + (toggle.On ? StringTable.GetText425() : StringTable.GetText1279()));
                         break;
-                    case SayStep say:
+                    case ReadbackAction say:
                         string? apiKey = Owner.flightFile?.ApiKey;
                         if (apiKey == null || Owner.stopped)
                             break;
                         Owner.client.CheckReachable(apiKey, say.Words);
                         Owner.log(StringTable.GetText1280() + say.Words + StringTable.GetText75());
                         break;
-                    case TextStep text:
+                    case CpdlcAction text:
                         if (Owner.stopped)
                             break;
                         Owner.server.SendToRole(StringTable.GetText229(), JsonSerializer.Serialize(
                             new TripleMessage<string, string, string>(StringTable.GetText348(), StringTable.GetText1281(), text.Payload)));
                         Owner.log(StringTable.GetText1282() + (text.LevelFt / 100).ToString(StringTable.GetText1283()));
                         break;
-                    case RequestStep request:
+                    case UplinkAction request:
                         if (Owner.stopped)
                             break;
                         Owner.server.SendToRole(StringTable.GetText229(), JsonSerializer.Serialize(
                             new TripleMessage<string, string, string>(StringTable.GetText348(), StringTable.GetText1284(), request.Payload)));
-                        Owner.log(StringTable.GetText1285() + request.Response + StringTable.GetText1286() + request.Mrn);
+                        Owner.log(StringTable.GetText1285() + request.Response + StringTable.GetText1286() + request.Sequence);
                         break;
                 }
             }
@@ -1799,7 +1798,7 @@ public sealed partial class CrewController
     private sealed partial class FlightFetchState
     {
         public CrewController Owner = null!;
-        public List<SayIntentionsFile.Message> Messages = null!;
+        public List<FlightApi.PilotMessage> Messages = null!;
     }
 
     private sealed class WeatherRefresher
@@ -1812,8 +1811,8 @@ public sealed partial class CrewController
         public bool UseAtis;
         public List<(string Role, string? Station)> Roles = null!;
         public FlightPlan? Plan;
-        public FlightState State = null!;
-        public FlightBriefingContext Context = null!;
+        public CopilotSession State = null!;
+        public FlightProgress Context = null!;
 
         internal string Override(string role, string fallback)
         {
@@ -1840,11 +1839,11 @@ public sealed partial class CrewController
                             : StringTable.GetText33();
                     }
                     (string, string)? atis = null;
-                    if (atisIndex != null && RunwayWeatherLookup.FromIndex(atisIndex, station, role != StringTable.GetText385()) is { } indexed)
+                    if (atisIndex != null && FeedParser.LookupAtis(atisIndex, station, role != StringTable.GetText385()) is { } indexed)
                     {
                         atis = (indexed.Item1, indexed.Item2 != null ? StringTable.GetText1426() + indexed.Item2 : StringTable.GetText1425());
                     }
-                    else if (routeText != null && RunwayWeatherLookup.FromText(routeText, station) is { } fromText)
+                    else if (routeText != null && FeedParser.FindAtisText(routeText, station) is { } fromText)
                     {
                         atis = (fromText, StringTable.GetText500());
                     }
@@ -1885,12 +1884,12 @@ public sealed partial class CrewController
                         else
                             owner.board.Atis.Remove(result.Station);
                         if (result.Role == StringTable.GetText385())
-                            Context.DepartureAtisQnh = AtisFormatter.ReadQnh(result.Atis?.Item1);
+                            Context.DepartureAtisQnh = MetarReader.ParseAltimeter(result.Atis?.Item1!);
                         if (result.Role == StringTable.GetText386())
-                            Context.DestinationAtisQnh = AtisFormatter.ReadQnh(result.Atis?.Item1);
+                            Context.DestinationAtisQnh = MetarReader.ParseAltimeter(result.Atis?.Item1!);
                         if (!string.IsNullOrEmpty(result.Metar))
                         {
-                            AtisEntry metar = AtisFormatter.ParseMetar(result.Metar);
+                            MetarReport metar = MetarReader.ParseReport(result.Metar);
                             if (result.Role == StringTable.GetText385())
                                 Context.DepartureMetar = metar;
                             if (result.Role == StringTable.GetText386())
@@ -1968,7 +1967,7 @@ public sealed partial class CrewController
 
         internal string Describe(TimeSpan remaining)
         {
-            return PhaseTools.Countdown(remaining, prompt);
+            return StatusBuilder.Countdown(remaining, prompt);
         }
     }
 
@@ -2007,7 +2006,7 @@ public sealed partial class CrewController
     private sealed class AltitudeLookup
     {
         public string Ident = null!;
-        public FlightState State = null!;
+        public CopilotSession State = null!;
         public TimedRequest Request = null!;
 
         internal async Task RunAsync()

@@ -69,6 +69,15 @@ public static class StatusBuilder
         return PhaseLabel(t);
     }
 
+    /// <summary>How long a notice that expires on its own stays up.</summary>
+    public static readonly TimeSpan NoticeLifetime = TimeSpan.FromSeconds(20);
+
+    /// <summary>The transient notices, the ones a stop or a new flight clears, expire on their own.</summary>
+    public static bool IsTimedNotice(string notice) => notice.StartsWith(StringTable.GetText785());
+
+    /// <summary>A prompt with the time left, as the alignment countdown shows it.</summary>
+    public static string Countdown(TimeSpan remaining, string prompt) => prompt + IsiAlignmentTracker.FormatCountdown(remaining);
+
     public static (MainAction Action, string Detail) MainActionFor(CopilotSession s, FlightPhase t)
     {
         var cd = s.Checklists;

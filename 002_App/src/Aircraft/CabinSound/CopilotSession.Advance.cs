@@ -120,6 +120,14 @@ namespace Aircraft.CabinSound
             progress.Perf = perf;
         }
 
+        /// <summary>A new flight plan in the context: the pause and divert watch follows it and the briefing is built from it.</summary>
+        public void ApplyPlan()
+        {
+            Pauses.Plan = Checklists.Context.Plan;
+            PlanDropped = false;
+            Checklists.Context.BuildBriefing();
+        }
+
         /// <summary>Minimums set by hand; no FMS or simulator value overwrites them until cleared.</summary>
         public void SetMinimums(double? feet)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using App.Text;
 using ZalmeVex.Core;
 
 namespace Aircraft.CabinSound;
@@ -55,7 +56,22 @@ public sealed class Briefing
 }
 
 /// <summary>An approach of the destination's navdata: its name, type code and missed-approach altitude.</summary>
-public sealed record ApproachProcedure(string Name, int Type, double? MissedApproachFt);
+public sealed record ApproachProcedure(string Name, int Type, double? MissedApproachFt)
+{
+    /// <summary>The approaches of the hub's airport message; null when it lists none.</summary>
+    public static List<ApproachProcedure>? Parse(string json)
+    {
+        using var document = System.Text.Json.JsonDocument.Parse(json);
+        if (!document.RootElement.TryGetProperty(StringTable.ApproachesField(), out var list) || list.ValueKind != System.Text.Json.JsonValueKind.Array)
+            return null;
+        return list.EnumerateArray()
+            .Where(item => item.TryGetProperty(StringTable.ApproachNameField(), out var name) && name.ValueKind == System.Text.Json.JsonValueKind.String)
+            .Select(item => new ApproachProcedure(item.GetProperty(StringTable.ApproachNameField()).GetString()!,
+                item.TryGetProperty(StringTable.ApproachTypeField(), out var type) && type.TryGetInt32(out int kind) ? kind : 0,
+                item.TryGetProperty(StringTable.MissedAltitudeField(), out var missed) && missed.TryGetDouble(out double feet) ? feet : null))
+            .ToList();
+    }
+}
 
 /// <summary>Whether the other cabin add-on runs beside the crew's own cabin.</summary>
 public sealed class CabinAddonAdvisor

@@ -365,5 +365,9 @@ public sealed record SituationContext(string? ApiKey, string? Callsign, string? 
 {
     public double? TransitionAltitudeFt { get; init; }
 
+    /// <summary>Which transition a value applies to: the altitude until the climb is over, the level after.</summary>
+    public static string TransitionKind(FlightPhase phase) =>
+        phase is FlightPhase.AtGate or FlightPhase.TaxiOut or FlightPhase.TakeoffRoll or FlightPhase.Climb ? StringTable.GetText224() : StringTable.GetText220();
+
     public bool HasKey => !string.IsNullOrEmpty(ApiKey);
 }

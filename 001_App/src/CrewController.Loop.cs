@@ -1,0 +1,430 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Text.Json;
+using Advisories;
+using Aircraft.CabinSound;
+using App.Efb;
+using App.Text;
+using ZalmeVex.Core;
+
+namespace App;
+
+/// <summary>The crew controller's start, its main-loop step, the page actions and settings, and the status it publishes.</summary>
+public sealed partial class CrewController
+{
+    private AircraftState? aircraft;
+    private readonly PaxAmbience paxAmbience = new();
+    private readonly CrewPaxAudio paxAudio = new();
+    private readonly CabinSimulator cabinOutput = new();
+    private readonly CabinAddonWatch cabinAddonWatch = new();
+    private readonly Stopwatch replayClock = new();
+    private DateTime lastTick = DateTime.UtcNow;
+    private DateTime lastPublished;
+    private int linesShown;
+
+    public CrewController(Settings settings, IBridge bridge, BridgeServer server, RoutingClient client, Action<string> log)
+    {
+        this.settings = settings;
+        this.bridge = bridge;
+        this.server = server;
+        this.client = client;
+        this.log = log;
+        recordKeys = [];
+        cabinEvents = new CabinAnnouncer();
+        runways = new RunwayStore();
+        procedures = new(StringComparer.OrdinalIgnoreCase);
+        airportData = new(StringComparer.OrdinalIgnoreCase);
+        transitions = new AltitudeParser();
+        sessionClock = Stopwatch.StartNew();
+        airportRequests = new(StringComparer.OrdinalIgnoreCase);
+        board = new BriefingState { Version = UpdateChecker.Shown };
+        replyWindow = new ReplyWindow();
+        flightFeed = new FlightApi.MessageTracker();
+        atisEntries = new();
+        messages = new();
+        voiceOrders = ChecklistText.Phrases.Concat(ChecklistText.SortedPhraseList()).Distinct().ToList();
+        announced = new();
+        pendingCodes = new();
+        commands = new();
+        namesById = new();
+        lastValues = new();
+        mainThreadActions = new();
+        reportedErrors = new();
+        deviceList = new();
+        inputDevices = new();
+        scripts = new CruiseCheck();
+        ecl = new EclTracker();
+        pendingLines = new();
+        pendingValues = new();
+        noticeExpiry = new();
+        seenKeys = new();
+        enabled = settings.Enabled;
+        stopped = !enabled;
+        board.Disabled = board.Stopped = !enabled;
+        (state, simState) = CreateState();
+    }
+
+    /// <summary>
+    /// A fresh crew for a new flight, with the settings applied. The cursors into the crew's growing
+    /// lists start again, so the new lists' first items are not skipped.
+    /// </summary>
+    private (CopilotSession, SimClock) CreateState()
+    {
+        var created = new CopilotSession(new PerformanceSettings(null, null, null, null, null, null, null), TransitionAltitudeInUse)
+        {
+            AirportApproaches = procedures,
+            RunwayFinal = snapshot => runways.FindFinal(snapshot) != null,
+        };
+        created.Callouts.TransitionLevel = created.Checklists.Context.TransitionLevel = TransitionLevelInUse;
+        created.Steps.Mode = settings.StepMode;
+        ApplyCabinSettings(created);
+        ApplyCrewSettings(created);
+        commandsSent = stepsHandled = scenesHandled = writesHandled = 0;
+        pauseIndex = linesShown = 0;
+        return (created, new SimClock());
+    }
+
+    /// <summary>One step of the main loop: the queued work, the hub's messages, then the crew on this sample.</summary>
+    private void Tick()
+    {
+        while (mainThreadActions.TryDequeue(out Action? action))
+            action();
+        ProcessCommands();
+        ProcessInbox();
+        while (messages.TryDequeue(out string? message))
+            ShowNotice(message, 10);
+        (bridge as SimulatorBridge)?.FlushQueue();
+        if (bridge is ReplayBridge replay)
+        {
+            replayClock.Start();
+            foreach (AircraftState sample in replay.Due(replayClock.Elapsed))
+                foreach (string key in sample.GetVariableNames())
+                    lastValues[key] = (++valueSequence, sample[key].ToString(CultureInfo.InvariantCulture));
+        }
+        DateTime now = DateTime.UtcNow;
+        TimeSpan frame = now - lastTick;
+        lastTick = now;
+        aircraft = Snapshot(frame);
+        if (aircraft is { } ready && !simReady)
+        {
+            simReady = true;
+            log(StringTable.SimReady());
+            StartRecording();
+        }
+        if (aircraft is { } snapshot && !stopped)
+        {
+            sessionTime = snapshot.TimeUtc;
+            state.Advance(snapshot);
+            phase = state.Phase.Phase;
+            WithRecorder(new EntryLogger { entry = snapshot }.WriteA);
+            cabinOutput.Update(snapshot, phase, FlightPauseMonitor.GetSimTimeOfDay(snapshot).TotalHours);
+            foreach (CrewPaxAudio.ClipRequest request in paxAudio.BuildClipRequests(snapshot, PaxSounds))
+                Passengers?.PlayRandomPreset(request.Channel, request.ClipId.ToString(CultureInfo.InvariantCulture));
+            Passengers?.SetGains(CrewPaxAudio.BuildChannelLevels(snapshot, PaxSounds, settings.PassengerVolume, stopped));
+            var worker = new TickWorker { Owner = this, snapshot = snapshot };
+            worker.SendFirstOfficerCommands();
+            worker.PlayCabinSounds();
+            worker.RunCabinOutput();
+            cabinOutput.Commands.Clear();
+            cabinOutput.Lines.Clear();
+            cabinOutput.Announcements.Clear();
+            worker.LogWeights();
+            worker.ResumeChecklists();
+            worker.WatchCabinAddon();
+            worker.UpdateAirports();
+            worker.RunAttendant();
+            worker.RunSteps();
+            for (; pauseIndex < state.Pauses.Pauses.Count; pauseIndex++)
+                WithRecorder(new PauseLogger { Schedule = state.Pauses, Owner = this, snapshot = snapshot }.Write);
+            for (; linesShown < state.Log.Lines.Count; linesShown++)
+                if (!state.Log.Lines[linesShown].Silent)
+                    board.Spoken.Add(state.Log.Lines[linesShown]);
+            if (scripts.Running)
+                RunScripts(false);
+            ReadFlightFile();
+            RequestWeather(false);
+        }
+        ExpireNotices();
+        PublishStatus(false);
+    }
+
+    /// <summary>The aircraft as the values the hub last pushed describe it, at the simulator's time; null before any value came.</summary>
+    private AircraftState? Snapshot(TimeSpan frame)
+    {
+        var values = new Dictionary<string, double>();
+        foreach (var (key, (_, text)) in lastValues)
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                values[key] = value;
+        if (values.Count == 0)
+            return null;
+        double Read(string key) => values.TryGetValue(key, out double value) ? value : double.NaN;
+        TimeSpan time = simState.Advance(double.NaN, Read(StringTable.LoadString589()), Read(StringTable.LoadString12()), frame);
+        return new AircraftState(time, values);
+    }
+
+    /// <summary>The page actions and the update commands, each to the method that does the work.</summary>
+    private void HandleAction(string? action, string? a2, string? a3, JsonElement? args)
+    {
+        if (action == StringTable.GetText263())
+            RunMainAction();
+        else if (action == StringTable.aeY())
+            InstallUpdate(true);
+        else if (action == StringTable.aey())
+            InstallUpdate(false);
+        else if (action == StringTable.ActionSetting() && a2 != null && args is { } value)
+            ApplySetting(a2, value);
+        else if (action == StringTable.ActionLoadPlan())
+            FetchSimBrief();
+        else if (action == StringTable.ActionRestoreFlight())
+            RestoreSavePoint();
+        else if (action == StringTable.ActionForgetFlight())
+            DeleteSnapshot();
+        else if (action == StringTable.ActionCruiseCheck() && !scripts.Running)
+            RunScripts(true);
+        else if (action == StringTable.ActionSeek() && args is { ValueKind: JsonValueKind.Number } seconds)
+            Seek(TimeSpan.FromSeconds(seconds.GetDouble()));
+        else if (action == StringTable.ActionTabletCode())
+            StartTablet(true);
+        else if (action == StringTable.ActionLanAccess())
+            OpenLanAccess();
+        else if (action == StringTable.ActionMicrophones())
+            Task.Run(LoadInputDevices);
+        else if (action == StringTable.ActionDivert() && a2 != null && aircraft != null)
+            _ = Task.Run(new AltitudeLookup { Ident = a2.Trim().ToUpperInvariant(), State = state, Request = new TimedRequest { Lookup = new TimedLookup { Owner = this } } }.RunAsync);
+        else if (action == StringTable.ActionBinding() && a2 != null && CaptureBinding is { } capture && capturingBinding == null)
+        {
+            capturingBinding = a2;
+            _ = Task.Run(new TimedRequest { Capture = capture, Lookup = new TimedLookup { Owner = this, Action = a2, prompt = a3 ?? a2 } }.RunAsync);
+        }
+        else if (action == StringTable.ActionCommunity() && a2 != null && !communityBusy)
+        {
+            communityBusy = true;
+            communityTask = Task.Run(new AtisFetcher { Owner = this, request = a2 }.RunAsync);
+        }
+        else
+            log(StringTable.ActionUnknown() + action);
+        PublishStatus(true);
+    }
+
+    /// <summary>The action the dashboard's main button offers now.</summary>
+    private void RunMainAction()
+    {
+        if (aircraft is not { } snapshot)
+            return;
+        switch (StatusBuilder.MainActionFor(state, phase).Action)
+        {
+            case MainAction.Confirm:
+                state.Checklists.RequestConfirm();
+                state.Checklists.HoldChecklist();
+                break;
+            case MainAction.StartApu:
+                state.HandleApuStart(snapshot);
+                break;
+            case MainAction.Cleared:
+                state.Steps.ClearCurrentLevel(snapshot);
+                break;
+            case MainAction.Terminating:
+                state.StartTerminating(snapshot);
+                break;
+            case MainAction.NextFlight:
+                state.RequestNextFlight();
+                break;
+            case MainAction.LineUp:
+                state.FirstOfficer.TurnOnRunwayLights(snapshot);
+                break;
+            case MainAction.Standby:
+                state.Checklists.BeginReadAloud(snapshot);
+                break;
+            case MainAction.Continue:
+                state.Checklists.EndReadAloud(snapshot);
+                break;
+            case MainAction.BriefTakeoff:
+                state.Checklists.Brief(StringTable.LoadString81(), snapshot);
+                break;
+            case MainAction.BriefApproach:
+                state.Checklists.Brief(StringTable.LoadString199(), snapshot);
+                break;
+            case MainAction.LoadSimBrief:
+                FetchSimBrief();
+                break;
+            case MainAction.StartCheck:
+                state.LogUnplannedChecklist(snapshot);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Sets one setting from the panel's JSON, saves the settings and hands the change on to the
+    /// crew. The transition keys the crew sets itself are overrides for this flight only. A value
+    /// the setting cannot take is refused.
+    /// </summary>
+    private void ApplySetting(string key, JsonElement value)
+    {
+        try
+        {
+            if (key == StringTable.GetText224() || key == StringTable.GetText220())
+            {
+                double feet = value.GetDouble();
+                bool altitude = key == StringTable.GetText224();
+                if (applyingInternally)
+                {
+                    if (altitude)
+                        transitionAltitudeOverride = feet;
+                    else
+                        transitionLevelOverride = feet;
+                }
+                else if (altitude)
+                    settings.TransitionAltitude = feet;
+                else
+                    settings.TransitionLevel = feet;
+                if (altitude)
+                    state.FirstOfficer.TransitionAltitude = state.Callouts.TransitionAltitude = state.Checklists.Context.TransitionAltitude = TransitionAltitudeInUse;
+                else
+                    state.Callouts.TransitionLevel = state.Checklists.Context.TransitionLevel = TransitionLevelInUse;
+            }
+            else
+            {
+                PropertyInfo property = typeof(Settings).GetProperty(key) is { CanWrite: true } found ? found : throw new ArgumentException(key);
+                property.SetValue(settings, JsonSerializer.Deserialize(value.GetRawText(), property.PropertyType));
+                ApplyCabinSettings();
+                ApplyCrewSettings();
+                ApplyVoiceSettings();
+                state.Steps.Mode = settings.StepMode;
+                if (key == nameof(Settings.TabletAccess))
+                {
+                    if (settings.TabletAccess)
+                        StartTablet(false);
+                    else
+                        StopTablet();
+                }
+            }
+            if (!applyingInternally)
+                SaveSettings();
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or JsonException or FormatException or NotSupportedException)
+        {
+            log(SettingRejected + StringTable.GetText18() + key);
+            ShowNotice(SettingRejected, 10);
+        }
+    }
+
+    /// <summary>The dashboard to the pages: at once when forced, else at most once a second. New pages get it as their landing page.</summary>
+    private void PublishStatus(bool force)
+    {
+        if (!force && DateTime.UtcNow - lastPublished < TimeSpan.FromSeconds(1))
+            return;
+        lastPublished = DateTime.UtcNow;
+        string json = JsonSerializer.Serialize(StatusBuilder.BuildDashboardState(state, aircraft!, phase, board));
+        if (server != null)
+        {
+            server.LandingPage = json;
+            server.SendToRole(StringTable.GetText275(), json);
+        }
+        StateChanged?.Invoke();
+    }
+
+    /// <summary>Fetches the weather of the flight's airports, one fetch at a time: when forced, when marked stale, or when the last fetch is old.</summary>
+    private void RequestWeather(bool force)
+    {
+        if (weatherTask is { IsCompleted: false } || !force && !weatherDirty && DateTime.UtcNow < nextWeatherFetch)
+            return;
+        FlightProgress context = state.Checklists.Context;
+        FlightPlan? plan = context.Plan;
+        List<(string Role, string? Station)> roles =
+        [
+            (StringTable.GetText385(), context.Briefing.Departure ?? plan?.Origin),
+            (StringTable.GetText386(), context.Briefing.Destination ?? plan?.Destination),
+            (StringTable.AlternateRole(), plan?.Alternate),
+        ];
+        if (roles.All(role => role.Station == null))
+            return;
+        weatherDirty = false;
+        nextWeatherFetch = DateTime.UtcNow.AddMinutes(10);
+        string? destination = roles[1].Station;
+        var refresher = new WeatherRefresher
+        {
+            Owner = this,
+            Stations = roles.Where(role => role.Station != null).Select(role => role.Station!).Distinct().ToList(),
+            WantRunways = destination != null && destination != runwaysAirport,
+            RunwayAirport = destination,
+            RouteId = flightFile?.ApiKey,
+            UseAtis = true,
+            Roles = roles,
+            Plan = plan,
+            State = state,
+            Context = context,
+        };
+        weatherTask = Task.Run(refresher.RunAsync);
+    }
+
+    private sealed partial class TickWorker
+    {
+        public AircraftState snapshot = null!;
+    }
+
+    private sealed partial class PauseLogger
+    {
+        public AircraftState snapshot = null!;
+    }
+
+    private sealed partial class EntryLogger
+    {
+        public AircraftState entry = null!;
+    }
+
+    private sealed partial class AtisFetcher
+    {
+        public string request = null!;
+    }
+
+    private sealed partial class TimedLookup
+    {
+        public string prompt = null!;
+    }
+
+    private sealed partial class FlightFetchState
+    {
+        /// <summary>The radio service's new messages for this flight reach the crew as clearances; the first batch only marks what was there already.</summary>
+        internal void Apply()
+        {
+            if (!Owner.flightFeed.Primed)
+            {
+                Owner.flightFeed.MarkSeen(Messages);
+                return;
+            }
+            foreach (string said in Owner.flightFeed.CollectNewMessages(Messages, Owner.sessionClock.Elapsed.TotalSeconds))
+                Owner.state.SayClearance(said, Owner.sessionTime);
+        }
+    }
+
+    private sealed partial class SpanHolder
+    {
+        internal void Apply() => (Owner.bridge as ReplayBridge)?.Seek(Time, Owner.replayClock.Elapsed);
+    }
+
+    private sealed partial class AltitudeResult
+    {
+        /// <summary>The airport looked up becomes the divert airport, with its position when one was found.</summary>
+        internal void Apply()
+        {
+            CrewController owner = Lookup.Request.Lookup.Owner;
+            Lookup.State.StartDivert(Lookup.Ident, Result?.Item1, Result?.Item2, owner.sessionTime);
+            owner.PublishStatus(true);
+        }
+    }
+
+    /// <summary>The passengers' ambience: nothing is known of what it sent, so it sends nothing.</summary>
+    private sealed class PaxAmbience
+    {
+        internal string? Next(AircraftState snapshot, string sounds, bool addonRunning, TimeSpan elapsed) => null;
+    }
+
+    /// <summary>The watch on the other cabin add-on: nothing is known of what it reported, so it reports nothing.</summary>
+    private sealed class CabinAddonWatch
+    {
+        internal IEnumerable<string> Check(AircraftState snapshot, bool running) => [];
+    }
+}
