@@ -3951,4 +3951,8 @@ public static class StringTable
     public static string RunwaysField() => nameof(RunwaysField);
     public static string SimReady() => nameof(SimReady);
     public static string TailField() => nameof(TailField);
+    public static string PanelBullet() => nameof(PanelBullet);
+    public static string PanelInstall() => nameof(PanelInstall);
+    public static string PanelStatusTab() => nameof(PanelStatusTab);
+    public static string PanelUpdate() => nameof(PanelUpdate);
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
+using Advisories;
+using App.Efb;
 using App.Text;
-using Sim;
 
 namespace App;
 
@@ -311,7 +312,7 @@ public sealed partial class TrayAppContext : ApplicationContext
             // only when an update exists and its URL passes IsTrustedUrl.
             var result = await UpdateChecker.CheckForUpdateAsync(updateFeedUrl, null);
             // Once a page is known, later clicks open it directly instead of checking again.
-            updatePageUrl = result.Available && CommunityCatalog.UpdateFeed.IsTrustedUrl(result.Url) ? result.Url : null;
+            updatePageUrl = result.Available && UpdateInfo.IsHttpUrl(result.Url!) ? result.Url : null;
             if (updatePageUrl != null)
             {
                 updateItem.Text = StringTable.GetText1435();
@@ -382,8 +383,8 @@ public sealed partial class TrayAppContext : ApplicationContext
         }
         lastInstallCheck = DateTime.UtcNow;
         string? version = EfbInstaller.InstalledVersion;
-        SimulationStatus.Step step = SimulationStatus.Evaluate(version, StringTable.GetText3(), simRunning, false);
-        if (step == SimulationStatus.Step.Install)
+        Efb.UpdateChecker.Step step = Efb.UpdateChecker.DecideUpdateStep(version, StringTable.GetText3(), simRunning, false);
+        if (step == Efb.UpdateChecker.Step.UpdateNow)
         {
             try
             {
@@ -395,10 +396,10 @@ public sealed partial class TrayAppContext : ApplicationContext
                 ShowBalloon(StringTable.GetText942() + ex.Message + StringTable.GetText943());
             }
         }
-        else if (step == SimulationStatus.Step.Notify && !simNoticeShown)
+        else if (step == Efb.UpdateChecker.Step.TellAndWait && !simNoticeShown)
         {
             simNoticeShown = true;
-            Notify?.Invoke(SimulationStatus.Notice(CommunityCatalog.UpdateFeed.FormatVersion(version), UpdateChecker.Shown));
+            Notify?.Invoke(Efb.UpdateChecker.FormatMessage(UpdateInfo.FormatVersionSuffix(version ?? StringTable.GetText33()), UpdateChecker.Shown));
         }
     }
 
@@ -426,7 +427,7 @@ public sealed partial class TrayAppContext : ApplicationContext
         catch
         {
         }
-        if (StartupGate.ShouldAsk(settings.AskedStartWithSim, configured, launchedBySim))
+        if (StartupMessages.AreAllFalse(settings.AskedStartWithSim, configured, launchedBySim))
         {
             panel.EnsureRestored();
             panel.FocusWindow();
@@ -707,8 +708,7 @@ public sealed partial class TrayAppContext : ApplicationContext
         using var dialog = new FolderBrowserDialog
         {
             Description = StringTable.GetText971(),
-            UseDescriptionForTitle = true,
-            InitialDirectory = EfbInstaller.Community ?? StringTable.GetText33()
+            SelectedPath = EfbInstaller.Community ?? StringTable.GetText33()
         };
         IWin32Window? owner = GetOwner();
         if ((owner != null ? dialog.ShowDialog(owner) : dialog.ShowDialog()) != DialogResult.OK)
@@ -718,7 +718,7 @@ public sealed partial class TrayAppContext : ApplicationContext
         string chosen = dialog.SelectedPath;
         // Choosing the folder that contains the package folders is accepted and turned into its
         // child folder by appending the expected name.
-        if (CommunityCatalog.CommunityScanner.IsPackagesRoot(chosen, Directory.Exists))
+        if (InstallLocator.HasRequiredFiles(chosen, Directory.Exists))
         {
             chosen = Path.Combine(chosen, StringTable.GetText972());
         }
@@ -728,7 +728,7 @@ public sealed partial class TrayAppContext : ApplicationContext
         string? parent = Path.GetDirectoryName(trimmed);
         bool looksRight = Path.GetFileName(trimmed).Equals(StringTable.GetText972(), StringComparison.OrdinalIgnoreCase)
             && parent != null
-            && CommunityCatalog.CommunityScanner.IsPackagesRoot(parent, Directory.Exists);
+            && InstallLocator.HasRequiredFiles(parent, Directory.Exists);
         if (!looksRight && MessageBox.Show(GetOwner(), chosen + Environment.NewLine + Environment.NewLine + StringTable.GetText973(), StringTable.GetText6(), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
         {
             return;
@@ -822,9 +822,9 @@ public sealed partial class TrayAppContext : ApplicationContext
             }
             return;
         }
-        CommunityCatalog.UpdateCheck.Step step = updatePromptDone
-            ? CommunityCatalog.UpdateCheck.Step.None
-            : CommunityCatalog.UpdateCheck.Decide(UpdatePolicy?.Invoke(), UpdateVersion?.Invoke(), UpdateAskedFor?.Invoke() ?? false);
+        Advisories.UpdatePolicy.Step step = updatePromptDone
+            ? Advisories.UpdatePolicy.Step.Quit
+            : Advisories.UpdatePolicy.ChooseStep(UpdatePolicy?.Invoke(), UpdateVersion?.Invoke(), UpdateAskedFor?.Invoke() ?? false);
         // Set before any prompt. If the user answers no or an update starts, later ticks do not
         // ask again.
         updatePromptDone = true;
@@ -834,17 +834,17 @@ public sealed partial class TrayAppContext : ApplicationContext
         {
             return;
         }
-        string? version = step != CommunityCatalog.UpdateCheck.Step.None ? UpdateVersion?.Invoke() : null;
+        string? version = step != Advisories.UpdatePolicy.Step.Quit ? UpdateVersion?.Invoke() : null;
         if (version == null)
         {
             Quit();
             return;
         }
-        if (step == CommunityCatalog.UpdateCheck.Step.Ask)
+        if (step == Advisories.UpdatePolicy.Step.Ask)
         {
             dialogOpen = true;
             panel.FocusWindow();
-            DialogResult answer = MessageBox.Show(panel, CommunityCatalog.UpdateCheck.PromptText(version), StringTable.GetText6(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            DialogResult answer = MessageBox.Show(panel, Advisories.UpdatePolicy.FormatStatusHint(version), StringTable.GetText6(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             dialogOpen = false;
             if (answer != DialogResult.Yes)
             {
@@ -855,7 +855,7 @@ public sealed partial class TrayAppContext : ApplicationContext
         // UpdateOnClose is expected to report back through PendingStatus. The branch above then
         // shows that status and quits.
         updateStarted = true;
-        panel.ShowUpdating(CommunityCatalog.UpdateCheck.UpdatingText(version));
+        panel.ShowUpdating(Advisories.UpdatePolicy.FormatStatusDetail(version));
         UpdateOnClose?.Invoke();
     }
 
@@ -865,7 +865,7 @@ public sealed partial class TrayAppContext : ApplicationContext
         {
             try
             {
-                IReadOnlyList<CommunityCatalog.UpdateFeed.Section> sections = CommunityCatalog.UpdateFeed.ParseSections(File.ReadAllText(target));
+                IReadOnlyList<UpdateInfo.ChangelogEntry> sections = UpdateInfo.ParseChangelog(File.ReadAllText(target));
                 if (sections.Count > 0)
                 {
                     ShowUpdateNotes(sections);
@@ -879,7 +879,7 @@ public sealed partial class TrayAppContext : ApplicationContext
         OpenShell(target);
     }
 
-    private void ShowUpdateNotes(IReadOnlyList<CommunityCatalog.UpdateFeed.Section> sections)
+    private void ShowUpdateNotes(IReadOnlyList<UpdateInfo.ChangelogEntry> sections)
     {
         if (notesWindow != null && !notesWindow.IsDisposed)
         {
@@ -904,7 +904,7 @@ public sealed partial class TrayAppContext : ApplicationContext
         window.Activate();
     }
 
-    public void ShowUpdateDetails(CommunityCatalog.UpdateFeed.Section section)
+    public void ShowUpdateDetails(UpdateInfo.ChangelogEntry section)
     {
         if (detailsWindow != null && !detailsWindow.IsDisposed)
         {
