@@ -3955,4 +3955,7 @@ public static class StringTable
     public static string PanelInstall() => nameof(PanelInstall);
     public static string PanelStatusTab() => nameof(PanelStatusTab);
     public static string PanelUpdate() => nameof(PanelUpdate);
+    public static string HubUnavailable() => nameof(HubUnavailable);
+    public static string StartLogLine() => nameof(StartLogLine);
+    public static string StopLogLine() => nameof(StopLogLine);
 }

@@ -1,25 +1,26 @@
 using System.Text.Json;
 using App.Text;
+using Advisories;
+using App.Efb;
 using ZalmeVex.Core;
-using Sim;
 
 namespace App;
 
-internal static class Bootstrapper
+internal static partial class Bootstrapper
 {
-	private static List<ModEntry> LoadModEntries(SourceEntry source)
+	private static List<PlanItem> LoadModEntries(FolderLayout source)
 	{
-		List<ModEntry> list = ModListReader.Read(File.ReadAllText(Path.Combine(source.Data, StringTable.GetText92())));
+		List<PlanItem> list = SimDataParser.ParsePlanItems(File.ReadAllText(Path.Combine(source.Data, StringTable.GetText92())));
 		if (UpdateChecker.IsTest)
 		{
 			// Seeded from the file's keys so generated test entries never duplicate a listed mod
 			// or each other; a label that is already present is skipped.
-			HashSet<string> existing = list.Select((ModEntry c) => c.Key).ToHashSet();
+			HashSet<string> existing = list.Select((PlanItem c) => c.Key).ToHashSet();
 			foreach (string item in ProbeRunner.GenerateLabels())
 			{
 				if (existing.Add(StringTable.GetText93() + item))
 				{
-					list.Add(new ModEntry(StringTable.GetText93() + item, StringTable.GetText93() + item, StringTable.GetText94()));
+					list.Add(new PlanItem(StringTable.GetText93() + item, StringTable.GetText93() + item, StringTable.GetText94()));
 				}
 			}
 		}
@@ -83,10 +84,10 @@ internal static class Bootstrapper
 	{
 		internal static string BuildCommunityList()
 		{
-			return string.Join(StringTable.GetText1030(), CommunityScanner.A(ReadFileOrNull, Directory.Exists).Select(FormatCommunity));
+			return string.Join(StringTable.GetText1030(), InstallLocator.FindInstalls(ReadFileOrNull, Directory.Exists).Select(FormatCommunity));
 		}
 
-		internal static string FormatCommunity(CommunityListing listing)
+		internal static string FormatCommunity(SimInstallation listing)
 		{
 			return $"{listing.Edition}{StringTable.GetText413()}{listing.Community}";
 		}
@@ -113,10 +114,10 @@ internal static class Bootstrapper
 
 		internal static IReadOnlyList<string> GetPhaseOptions()
 		{
-			return PhaseReader.A(FlightPhase.Unknown, true, null);
+			return ChecklistText.BuildChecklist(FlightPhase.Unknown, true, null);
 		}
 
-		internal static string GetKey(ModEntry entry)
+		internal static string GetKey(PlanItem entry)
 		{
 			return entry.Key;
 		}
@@ -403,12 +404,12 @@ internal static class Bootstrapper
 			{
 				return null;
 			}
-			return CommunityScanner.a(text);
+			return InstallLocator.ParseConfigValue(text);
 		}
 
 		internal string DescribeDirectory()
 		{
-			return $"{DirectoryPath}{StringTable.GetText1044()}{CommunityScanner.A(DirectoryPath, Directory.Exists)}";
+			return $"{DirectoryPath}{StringTable.GetText1044()}{InstallLocator.HasRequiredFiles(DirectoryPath, Directory.Exists)}";
 		}
 	}
 

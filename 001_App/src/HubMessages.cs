@@ -11,3 +11,5 @@ public sealed record TripleMessage<TType, TKind, TPayload>(TType type, TKind kin
 public sealed record NineFieldRecord<TType, TLat, TLon, TAlt, THeading, TSpeed, TFuelLeft, TFuelRight, TPayload>(
     TType type, TLat lat, TLon lon, TAlt alt, THeading heading, TSpeed speed, TFuelLeft fuelLeft, TFuelRight fuelRight, TPayload payload);
 public sealed record IndexedValue<TIndex, TValue>(TIndex Index, TValue Value);
+public sealed record StatusPayload<TApp, TVersion, TPort, TEnabled, TStopped, TSimulator, TTabletPort, TStatus>(
+    TApp app, TVersion version, TPort port, TEnabled enabled, TStopped stopped, TSimulator simulator, TTabletPort tabletPort, TStatus status);
