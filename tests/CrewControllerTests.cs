@@ -56,6 +56,18 @@ public class CrewControllerTests
     }
 
     [Fact]
+    public void VoiceSettingsReachTheCrewVoices()
+    {
+        var settings = new Settings { CrewVolume = 40, AttendantVolume = 70, HeadsetEffect = false, CaptainVoice = "deep" };
+        var crew = new CrewController(settings, new RecordingBridge(), null!, new RoutingClient(_ => { }), _ => { }) { Voice = new PeerList() };
+        crew.ApplyVoiceSettings();
+        Assert.Equal(40, crew.Voice.Volume);
+        Assert.Equal(70, crew.Voice.AttendantVolume);
+        Assert.False(crew.Voice.Headset);
+        Assert.Equal("deep", crew.Voice.Voices[ZalmeVex.Core.Speaker.Captain]);
+    }
+
+    [Fact]
     public void AnInstallableUpdateWaitsAndOthersAreOnlyReported()
     {
         var (crew, _, _) = Make();
