@@ -21,6 +21,7 @@ public sealed partial class CrewController
     private readonly CabinSimulator cabinOutput = new();
     private readonly CabinAddonWatch cabinAddonWatch = new();
     private readonly Stopwatch replayClock = new();
+    private ReadbackFormatter readback = new();
     private DateTime lastTick = DateTime.UtcNow;
     private DateTime lastPublished;
     private int linesShown;
@@ -82,6 +83,7 @@ public sealed partial class CrewController
         created.Steps.Mode = settings.StepMode;
         ApplyCabinSettings(created);
         ApplyCrewSettings(created);
+        readback = new ReadbackFormatter().CopyShownUuidFrom(readback);
         commandsSent = stepsHandled = scenesHandled = writesHandled = 0;
         pauseIndex = linesShown = 0;
         return (created, new SimClock());
@@ -139,6 +141,13 @@ public sealed partial class CrewController
             worker.RunSteps();
             for (; pauseIndex < state.Pauses.Pauses.Count; pauseIndex++)
                 WithRecorder(new PauseLogger { Schedule = state.Pauses, Owner = this, snapshot = snapshot }.Write);
+            // The aircraft's checklist card follows the crew: its state message tells which card is
+            // shown, and the rows of what was read are ticked off on it.
+            if (lastValues.TryGetValue(StringTable.GetText349(), out var card))
+                readback.ApplyStateJson(card.Item2);
+            if (settings.OpenChecklists)
+                foreach (string json in readback.CollectReminders(state.Checklists, sessionTime))
+                    server.SendToRole(StringTable.GetText229(), JsonSerializer.Serialize(new QuadMessage<string, string, string, bool>(StringTable.GetText348(), StringTable.GetText349(), json, false)));
             for (; linesShown < state.Log.Lines.Count; linesShown++)
                 if (!state.Log.Lines[linesShown].Silent)
                     board.Spoken.Add(state.Log.Lines[linesShown]);

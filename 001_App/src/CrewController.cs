@@ -1033,10 +1033,10 @@ public sealed partial class CrewController
         // Replays are never recorded; a recorder left from before is closed first in every case.
         if (!simReady || !settings.RecordFlights || bridge is ReplayBridge)
             return;
-        string path = Path.Combine(RecordingsFolder,
-            StringTable.GetText390() + DateTime.UtcNow.ToString(StringTable.GetText391()) + StringTable.GetText392());
         try
         {
+            string path = Path.Combine(RecordingsFolder,
+                StringTable.GetText390() + DateTime.UtcNow.ToString(StringTable.GetText391()) + StringTable.GetText392());
             recorder = new LogWriter(path, RecordKeys);
             log(StringTable.GetText393() + path);
         }
