@@ -76,4 +76,34 @@ public class VoiceTests
         Assert.Equal(["Stand-in speakers"], PeerList.B());
         Directory.Delete(dir, true);
     }
+
+    [Fact]
+    public void VoiceControlStartsTheRecognizerOnlyWhenTheSpeechFilesAreThere()
+    {
+        Settings settings = new() { VoiceCommands = true, Enabled = true };
+        var log = new List<string>();
+        CrewController Crew() => new(settings, new SilentBridge(), null!, new RoutingClient(_ => { }), log.Add);
+        AppHost.Folders = new FolderLayout(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+        var without = Crew();
+        using (new VoiceController(settings, without, log.Add))
+            Assert.False(without.ReplyPending);
+        Assert.Contains(StringTable.Ii() + StringTable.SpeechLibraryMissing(), log);
+        string root = SpeechFolders();
+        var with = Crew();
+        using (new VoiceController(settings, with, log.Add))
+        {
+            Assert.True(with.ReplyPending);
+            Assert.NotNull(with.CaptureBinding);
+        }
+        Assert.Contains(StringTable.Ij(), log);
+        Directory.Delete(root, true);
+    }
+
+    sealed class SilentBridge : IBridge
+    {
+        public bool SendCommand(string code) => true;
+        public bool Connected => false;
+        public string Status => "";
+    }
 }
+
