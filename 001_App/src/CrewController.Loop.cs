@@ -46,7 +46,7 @@ public sealed partial class CrewController
         flightFeed = new FlightApi.MessageTracker();
         atisEntries = new();
         messages = new();
-        voiceOrders = ChecklistText.Phrases.Concat(ChecklistText.SortedPhraseList()).Distinct().ToList();
+        voiceOrders = ChecklistText.BuildChecklist(FlightPhase.Unknown, true, ChecklistText.SortedPhraseList());
         announced = new();
         pendingCodes = new();
         commands = new();
