@@ -33,11 +33,12 @@ public static class EfbInstaller
 		{
 			try
 			{
-				if (Target is not { } target || !File.Exists(Path.Combine(target, StringTable.PackageManifestFile())))
+				string? path = Target is { } target ? Path.Combine(target, StringTable.PackageManifestFile()) : null;
+				if (path == null || !File.Exists(path))
 				{
 					return null;
 				}
-				using JsonDocument manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(target, StringTable.PackageManifestFile())));
+				using JsonDocument manifest = JsonDocument.Parse(File.ReadAllText(path));
 				return manifest.RootElement.TryGetProperty(StringTable.PackageVersionField(), out JsonElement version) ? version.GetString() : null;
 			}
 			catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException)
