@@ -3937,7 +3937,7 @@ public static class StringTable
     public static string ApproachesField() => nameof(ApproachesField);
     public static string BridgeConnected() => nameof(BridgeConnected);
     public static string BridgeWaiting() => nameof(BridgeWaiting);
-    public static string CommunityCheckUnavailable() => nameof(CommunityCheckUnavailable);
+    public static string CommunityCheckUrl() => nameof(CommunityCheckUrl);
     public static string MissedAltitudeField() => nameof(MissedAltitudeField);
     public static string ReplayStatus() => nameof(ReplayStatus);
     public static string RunwayHeadingField() => nameof(RunwayHeadingField);

@@ -1,9 +1,11 @@
 // Stand-in for the Vosk offline speech engine: the package is not served here. It has only the
 // members SpeechRecognizer calls. It loads from the model folder SpeechRecognizer checks, takes the
-// grammar (a JSON list of phrases) and the audio, and answers in the engine's JSON shape. It does no
-// speech recognition: audio louder than near-silence is taken to be the grammar's first phrase.
+// grammar (a JSON list of phrases) and the audio, and answers in the engine's JSON shape, its field
+// names taken from the string-table members the program reads them by. It does no speech
+// recognition: audio louder than near-silence is taken to be the grammar's first phrase.
 using System.IO;
 using System.Text.Json;
+using App.Text;
 
 namespace Vosk;
 
@@ -53,10 +55,13 @@ public sealed class VoskRecognizer : IDisposable
         string text = samples > 0 && energy / samples > 500 ? phrases.FirstOrDefault(p => p != "[unk]") ?? "" : "";
         double seconds = samples / sampleRate;
         var list = text.Split([' '], StringSplitOptions.RemoveEmptyEntries)
-            .Select(word => new { conf = 1.0, end = seconds, start = 0.0, word }).ToArray();
+            .Select(word => new Dictionary<string, object> { [StringTable.GetString3260()] = 1.0, ["end"] = seconds, ["start"] = 0.0, ["word"] = word }).ToArray();
         samples = 0;
         energy = 0;
-        return words ? JsonSerializer.Serialize(new { result = list, text }) : JsonSerializer.Serialize(new { text });
+        // The transcript stands under both names the program reads it by.
+        var result = new Dictionary<string, object> { [StringTable.LoadString2449()] = text, [StringTable.HeardJsonField()] = text };
+        if (words) result[StringTable.GetString3259()] = list;
+        return JsonSerializer.Serialize(result);
     }
 
     public void Dispose() { }

@@ -47,9 +47,8 @@ public class VoiceTests
             Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
         }
         Environment.SetEnvironmentVariable("WINMM_INPUT", null);
-        // With the stand-in strings the engine's field names are not the ones the grammar reads, so
-        // the order carries the empty transcript's stand-in; with the real strings it is the phrase heard.
-        Assert.Equal(StringTable.LoadString124(), Assert.Single(orders));
+        // The stand-in engine takes loud audio for the grammar's first phrase.
+        Assert.Equal("gear up", Assert.Single(orders));
         Assert.Equal(0, nothing);
         Assert.Contains(log, line => line.StartsWith(StringTable.HeardPrefix()));
         Directory.Delete(root, true);

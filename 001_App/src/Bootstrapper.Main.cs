@@ -22,6 +22,7 @@ internal static partial class Bootstrapper
         Application.EnableVisualStyles();
         LoadSettings();
         service.Config = File.Exists(AppHost.Folders.Settings) ? Settings.Load(AppHost.Folders.Settings) : new Settings();
+        service.Config.FillMissingVoices();
         service.WriteLog(StringTable.StartLogLine() + UpdateChecker.Shown);
         service.Peers = new PeerList();
         service.Cancellation = new CancellationTokenSource();
@@ -80,7 +81,13 @@ internal static partial class Bootstrapper
             tray.StopAll = service.ResumeSim;
             tray.StartAgain = service.PauseSim;
             service.Sim.StateChanged = tray.RequestRefresh;
+            tray.Notify = service.EnqueueMessage;
             voice = new VoiceController(service.Config, service.Sim, service.WriteLog);
+        }
+        else
+        {
+            // Without the crew the choice is only kept, for the next start.
+            service.Bindings.SetEnabled = enabled => { service.Config.Enabled = enabled; service.Config.Save(AppHost.Folders.Settings); };
         }
         Application.Run(service.Bindings);
         voice?.Dispose();

@@ -6,9 +6,10 @@ namespace App
 {
 	public static partial class UpdateChecker
 	{
-		/// <summary>The version manifest at <paramref name="url"/>, read with <paramref name="get"/>; null with the reason when the address is not a web address or the manifest cannot be read.</summary>
+		/// <summary>The version manifest at <paramref name="url"/> (the default feed when it is blank), read with <paramref name="get"/>; null with the reason when the address is not a web address or the manifest cannot be read.</summary>
 		internal static async Task<(UpdateInfo? Info, string? Problem)> ReadManifestAsync(string url, Func<string, Task<string>> get)
 		{
+			url = ResolveSetting(url);
 			if (!UpdateInfo.IsHttpUrl(url))
 			{
 				return (null, StringTable.ManifestAddressRefused());

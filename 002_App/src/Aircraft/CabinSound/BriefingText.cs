@@ -76,7 +76,7 @@ public static class BriefingText
             .Where(f => f.IsLiteral && f.FieldType == typeof(string))
             .Select(f => (string)f.GetRawConstantValue()!)
             .Concat(ApproachKeywords)
-            .Concat(["autobrake 1", "autobrake 2", "autobrake 3", "autobrake disarm"])
+            .Concat(["autobrake 1", "autobrake 2", "autobrake 3", "autobrake off"])
             .Concat(WholeNumbers);
 
     public static readonly string[] ApproachKeywords =
