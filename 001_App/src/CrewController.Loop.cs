@@ -66,6 +66,8 @@ public sealed partial class CrewController
         stopped = !enabled;
         board.Disabled = board.Stopped = !enabled;
         (state, simState) = CreateState();
+        if (settings.TabletAccess)
+            mainThreadActions.Enqueue(RefreshTablet);
     }
 
     /// <summary>
@@ -96,6 +98,7 @@ public sealed partial class CrewController
             action();
         ProcessCommands();
         ProcessInbox();
+        server.MaintainClients();
         while (messages.TryDequeue(out string? message))
             ShowNotice(message, 10);
         (bridge as SimulatorBridge)?.FlushQueue();
@@ -110,12 +113,9 @@ public sealed partial class CrewController
         TimeSpan frame = now - lastTick;
         lastTick = now;
         aircraft = Snapshot(frame);
-        if (aircraft is { } ready && !simReady)
-        {
-            simReady = true;
-            log(StringTable.SimReady());
-            StartRecording();
-        }
+        // An older bridge sends no reply: its first values make the sim ready.
+        if (aircraft != null)
+            MarkSimReady();
         if (aircraft is { } snapshot && !stopped)
         {
             sessionTime = snapshot.TimeUtc;
@@ -158,6 +158,16 @@ public sealed partial class CrewController
         }
         ExpireNotices();
         PublishStatus(false);
+    }
+
+    /// <summary>The simulator is ready: said once, and the recording starts.</summary>
+    private void MarkSimReady()
+    {
+        if (simReady)
+            return;
+        simReady = true;
+        log(StringTable.SimReady());
+        StartRecording();
     }
 
     /// <summary>The aircraft as the values the hub last pushed describe it, at the simulator's time; null before any value came.</summary>
@@ -326,6 +336,10 @@ public sealed partial class CrewController
         if (!force && DateTime.UtcNow - lastPublished < TimeSpan.FromSeconds(1))
             return;
         lastPublished = DateTime.UtcNow;
+        // The pages see each setting under the name they change it by.
+        foreach (PropertyInfo property in typeof(Settings).GetProperties())
+            if (property.CanWrite)
+                board.Settings[property.Name] = property.GetValue(settings);
         string json = JsonSerializer.Serialize(StatusBuilder.BuildDashboardState(state, aircraft!, phase, board));
         if (server != null)
         {
@@ -360,7 +374,7 @@ public sealed partial class CrewController
             WantRunways = destination != null && destination != runwaysAirport,
             RunwayAirport = destination,
             RouteId = flightFile?.ApiKey,
-            UseAtis = true,
+            UseAtis = settings.VatsimAtis,
             Roles = roles,
             Plan = plan,
             State = state,

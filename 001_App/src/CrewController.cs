@@ -386,6 +386,13 @@ public sealed partial class CrewController
         attendant.RandomSeatCalls = false;
         attendant.Events = cabin ? settings.CabinEvents : StringTable.GetText46();
         attendant.SeriousEvents = settings.SeriousCabinEvents;
+        (target ?? state).Medical.Events = attendant.Events;
+        (target ?? state).Medical.SeriousEvents = settings.SeriousCabinEvents;
+        // The cabin's own options follow the settings one to one; cabin life covers the lavatory
+        // visits and the passengers' talk, and any stock choice but the default is unlimited.
+        cabinOutput.Settings = new CabinSimulator.CabinOptions(cabin, settings.CabinMeals, settings.CabinLife, settings.CabinStock != StringTable.GetText291(),
+            settings.CabinOrdersEach, settings.CabinFirstOrder, settings.CabinLively, settings.CabinBoardingSounds, settings.CabinLife, settings.CabinShades,
+            settings.CabinNoises, settings.CabinBeltAnnouncements, settings.CabinLandingReaction, settings.CabinLamps, settings.CabinTables);
         bool silence = cabin && settings.SilenceSayIntentionsCabin;
         // cabinEvents.Enabled holds events back while silenced; turning silence off releases the
         // held ones, but only for the live state, not a target being built.
@@ -420,6 +427,23 @@ public sealed partial class CrewController
             groupsOff.Add(StringTable.GetText239());
         applied.Checklists.Context.TakeoffBriefingLength = settings.BriefingTakeoff;
         applied.Checklists.Context.ApproachBriefingLength = settings.BriefingApproach;
+        applied.Steps.Source = settings.StepSourceMode;
+        applied.Steps.NoClimbWithinTodNm = settings.NoClimbWithinTodNm;
+        applied.FoStartsEngines = settings.FoStartsEngines;
+        applied.FoRetractsFlaps = settings.FoRetractsFlaps;
+        // The setting tells of the first leg; after it the crew knows the day has begun.
+        if (applied.Legs == 0)
+            applied.Checklists.Context.FirstFlightOfDay = settings.FirstFlightOfDay;
+        applied.Checklists.Context.FoHandlesApu = settings.FoHandlesApu;
+        applied.Checklists.Context.CruiseCheck = settings.CruiseCheck;
+        applied.Checklists.Speed = applied.FirstOfficer.Speed = settings.ChecklistSpeed;
+        applied.Checklists.Tutorial = settings.TutorialMode;
+        applied.Checklists.PilotAnswers = settings.AnswerChecklists;
+        applied.Checklists.AnswerAllChecklists = settings.AnswerAllChecklists;
+        applied.Checklists.BriefCopilotYourself = settings.BriefCopilotYourself;
+        board.CrewNames = settings.CrewNames;
+        // The clock shown is the simulator's by default, else the real one.
+        board.RealClock = settings.Clock != StringTable.GetText229();
     }
 
     private string PaxSounds
@@ -1090,6 +1114,8 @@ public sealed partial class CrewController
                     if (Read(StringTable.GetText395()) == StringTable.GetText396())
                     {
                         (bridge as SimulatorBridge)?.HandleReply(message.Item2);
+                        // The bridge's reply tells that the simulator has an aircraft to read.
+                        MarkSimReady();
                         continue;
                     }
                     if (Read(StringTable.GetText395()) == StringTable.GetText230())
@@ -1642,7 +1668,11 @@ public sealed partial class CrewController
             // sending fails.
             while (Owner.commandsSent < foCommands.Count)
             {
-                if (!Owner.Send(foCommands[Owner.commandsSent].Code))
+                // An item the aircraft's checklist already shows done is left alone.
+                if (!Owner.EclAllows(foCommands[Owner.commandsSent].Switch))
+                {
+                }
+                else if (!Owner.Send(foCommands[Owner.commandsSent].Code))
                 {
                     Owner.log(StringTable.GetText1252() + foCommands[Owner.commandsSent].Text);
                 }

@@ -1,0 +1,115 @@
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text.Json;
+using App;
+using App.Text;
+using Xunit;
+
+/// <summary>
+/// The crew controller's loop with a hub made test-side. The hub's constructor makes its fields,
+/// then throws when it adds the stand-in address prefix, so it is run on an uninitialized object and
+/// the throw is caught: nothing listens, and the test puts the bridge's and the pages' messages in its
+/// inbox. Each step of the loop is one simulator second (its last-step time is moved back a second),
+/// and publishes the dashboard (its once-a-second limit is lifted). The dashboard shows the real
+/// clock: the simulator clock's time format is a hidden string, which a time span cannot take.
+/// </summary>
+sealed class CrewLoop
+{
+    public readonly BridgeServer Hub = (BridgeServer)FormatterServices.GetUninitializedObject(typeof(BridgeServer));
+    public readonly CrewController Crew;
+    public readonly List<string> Log = new();
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+    public CrewLoop(Settings? settings = null, Func<BridgeServer, IBridge>? bridge = null)
+    {
+        try { typeof(BridgeServer).GetConstructors()[0].Invoke(Hub, [Folder, 0]); } catch (TargetInvocationException) { }
+        Directory.CreateDirectory(Folder);
+        settings ??= new Settings();
+        settings.Clock = "real";
+        Crew = new CrewController(settings, bridge?.Invoke(Hub) ?? new SimulatorBridge(Hub), Hub, new RoutingClient(_ => { }), line => { lock (Log) Log.Add(line); })
+        {
+            SettingsPath = Path.Combine(Folder, "settings.json"),
+            RecordingsFolder = Path.Combine(Folder, "recordings"),
+        };
+    }
+
+    public void Step(int seconds = 1)
+    {
+        for (int i = 0; i < seconds; i++)
+        {
+            typeof(CrewController).GetField("lastTick", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Crew, DateTime.UtcNow.AddSeconds(-1));
+            typeof(CrewController).GetField("lastPublished", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Crew, DateTime.MinValue);
+            typeof(CrewController).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Crew, null);
+        }
+    }
+
+    public void FromBridge(string json) => Hub.Inbox.Enqueue((StringTable.GetText229(), json));
+
+    /// <summary>The bridge's reply, which tells that the simulator is ready.</summary>
+    public void Reply() => FromBridge($"{{\"{StringTable.GetText395()}\": \"{StringTable.GetText396()}\"}}");
+
+    public void Values(params (string Key, double Value)[] values)
+    {
+        foreach (var (key, value) in values)
+            FromBridge($"{{\"{StringTable.GetText416()}\": \"{key}\", \"{StringTable.GetText417()}\": {value}}}");
+    }
+
+    /// <summary>A page's action, as the pages send it.</summary>
+    public void Action(string action, string? a2 = null, object? args = null) =>
+        Hub.Inbox.Enqueue((StringTable.GetText275(), JsonSerializer.Serialize(new Dictionary<string, object?>
+        {
+            [StringTable.GetText426()] = action, [StringTable.GetText427()] = a2, [StringTable.GetText429()] = args,
+        })));
+
+    public void Setting(string name, object value) => Action(StringTable.ActionSetting(), name, value);
+
+    /// <summary>A parked aircraft at the gate, battery on, engines off.</summary>
+    public static readonly (string, double)[] AtGate =
+    [
+        (StringTable.LoadString5(), 1), (StringTable.LoadString17(), 1), (StringTable.LoadString1463(), 2), (StringTable.LoadString3(), 100),
+        (StringTable.LoadString0(), 0), (StringTable.LoadString1(), 0), (StringTable.LoadString18(), 0), (StringTable.LoadString19(), 0),
+        (StringTable.LoadString20(), 0), (StringTable.LoadString30(), 0),
+    ];
+}
+
+public class CrewLoopTests
+{
+    [Fact]
+    public void ANamedBridgesReplyMakesTheCrewReadyAndItsValuesAreRead()
+    {
+        var loop = new CrewLoop();
+        loop.Crew.RecordKeys = [StringTable.LoadString3()];
+        loop.Values(CrewLoop.AtGate);
+        loop.Step(2);
+        Assert.DoesNotContain(StringTable.SimReady(), loop.Log);
+        loop.Reply();
+        loop.Values((StringTable.LoadString3(), 1234));
+        loop.Step(2);
+        Assert.Single(loop.Log, StringTable.SimReady());
+        string recording = Assert.Single(Directory.GetDirectories(loop.Crew.RecordingsFolder!));
+        Assert.Contains(",1234", File.ReadAllText(Path.Combine(recording, "data.csv")));
+    }
+
+    [Fact]
+    public void SettingsFromThePagesReachTheCrewAndAreShownBack()
+    {
+        bool Awaits(bool answer)
+        {
+            var loop = new CrewLoop();
+            loop.Setting(nameof(Settings.AnswerChecklists), answer);
+            loop.Setting(nameof(Settings.AnswerAllChecklists), true);
+            loop.Reply();
+            loop.Values(CrewLoop.AtGate);
+            bool awaiting = false;
+            for (int second = 0; second < 120 && !awaiting; second++)
+            {
+                loop.Step();
+                awaiting = loop.Hub.LandingPage.Contains(StringTable.aHC());
+            }
+            Assert.Contains($"\"{nameof(Settings.AnswerChecklists)}\":{(answer ? "true" : "false")}", loop.Hub.LandingPage);
+            return awaiting;
+        }
+        Assert.True(Awaits(true));
+        Assert.False(Awaits(false));
+    }
+}
