@@ -1,8 +1,10 @@
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text.Json;
+using Aircraft.CabinSound;
 using App;
 using App.Text;
+using ZalmeVex.Core;
 using Xunit;
 
 /// <summary>
@@ -41,6 +43,16 @@ sealed class CrewLoop
             typeof(CrewController).GetField("lastPublished", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Crew, DateTime.MinValue);
             typeof(CrewController).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Crew, null);
         }
+    }
+
+    /// <summary>The crew's session, read to see what it did.</summary>
+    public CopilotSession State => (CopilotSession)typeof(CrewController).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Crew)!;
+
+    /// <summary>A spoken order as voice control hands it on: push-to-talk down, then the phrase heard.</summary>
+    public void Say(string phrase)
+    {
+        Crew.EnqueueCommand(StringTable.GetText260(), StringTable.IL());
+        Crew.EnqueueCommand(StringTable.GetText262(), phrase);
     }
 
     public void FromBridge(string json) => Hub.Inbox.Enqueue((StringTable.GetText229(), json));
@@ -111,5 +123,37 @@ public class CrewLoopTests
         }
         Assert.True(Awaits(true));
         Assert.False(Awaits(false));
+    }
+
+    [Fact]
+    public void SpokenOrdersOfEachKindAreCarriedOut()
+    {
+        var loop = new CrewLoop();
+        loop.Reply();
+        loop.Values(CrewLoop.AtGate);
+        loop.Step();
+        string id = loop.State.Checklists.View!.Id;
+        Assert.Equal(ChecklistStage.Offered, loop.State.Checklists.View.Stage);
+        // Confirmed at once, before the first officer would take it as confirmed.
+        loop.Say(StringTable.GetString3272());
+        loop.Step();
+        Assert.Equal(ChecklistStage.Reading, loop.State.Checklists.View!.Stage);
+        loop.Say(StringTable.LoadString1931());
+        loop.Step();
+        Assert.True(loop.State.Checklists.OnStandby);
+        loop.Say(StringTable.GetString3276());
+        loop.Step();
+        Assert.False(loop.State.Checklists.OnStandby);
+        loop.Say(StringTable.LoadString48());
+        loop.Step();
+        Assert.Contains(loop.State.Log.Lines, line => line.Id == StringTable.LoadString1490() && line.Text == StringTable.LoadString1491());
+        for (int second = 0; second < 120 && !loop.State.Checklists.Outcome.ContainsKey(id); second++)
+            loop.Step();
+        Assert.Equal(ChecklistStage.Complete, loop.State.Checklists.Outcome[id]);
+        // Gear orders are listened for only once the seat belt signs are on.
+        Assert.DoesNotContain(StringTable.LoadString48().ToLowerInvariant(), loop.Crew.VoiceOrders);
+        loop.Values((StringTable.JN(), 1));
+        loop.Step();
+        Assert.Contains(StringTable.LoadString48().ToLowerInvariant(), loop.Crew.VoiceOrders);
     }
 }

@@ -121,6 +121,13 @@ public sealed partial class CrewController
             sessionTime = snapshot.TimeUtc;
             state.Advance(snapshot);
             phase = state.Phase.Phase;
+            // The orders heard follow the phase and the mode: attended while the seat belt signs are on.
+            var phaseState = (phase, snapshot.a(StringTable.JN()) is int belts && belts != 0);
+            if (phaseState != lastPhaseState)
+            {
+                lastPhaseState = phaseState;
+                voiceOrders = ChecklistText.BuildChecklist(phase, !phaseState.Item2, ChecklistText.SortedPhraseList());
+            }
             WithRecorder(new EntryLogger { entry = snapshot }.WriteA);
             cabinOutput.Update(snapshot, phase, FlightPauseMonitor.GetSimTimeOfDay(snapshot).TotalHours);
             foreach (CrewPaxAudio.ClipRequest request in paxAudio.BuildClipRequests(snapshot, PaxSounds))

@@ -117,7 +117,7 @@ public static class ChecklistText
     public static List<string> BuildChecklist(
         FlightPhase phase, bool unattended, IReadOnlyList<string>? answers = null)
     {
-        // During the takeoff roll and landing, no flag commands and no checklist names are
+        // During the takeoff roll and landing, no APU start orders and no checklist names are
         // offered. Only the fixed keywords, digits and answers remain.
         bool devoted = phase == FlightPhase.TakeoffRoll || phase == FlightPhase.Landing;
         List<string> phrases = [];
@@ -125,11 +125,11 @@ public static class ChecklistText
         foreach ((string phrase, Func<CrewCommand> create) in OtherKeywords)
         {
             CrewCommand action = create();
-            // Flag commands are heard only when unattended outside the devoted phases. Open-box
-            // phrases are heard only in attended mode.
-            if (action is FlagCommand && (!unattended || devoted))
+            // APU start orders are heard only when unattended outside the devoted phases. Gear
+            // orders are heard only in attended mode.
+            if (action is ApuStartCommand && (!unattended || devoted))
                 continue;
-            if (action is OpenBox && unattended)
+            if (action is GearCommand && unattended)
                 continue;
             phrases.Add(phrase.ToLowerInvariant());
         }
@@ -253,30 +253,30 @@ public static class ChecklistText
 
     static readonly (string Phrase, Func<CrewCommand> Create)[] OtherKeywords =
     [
-        (StringTable.GetString3261(), () => new OpenBox(false)),
-        (StringTable.LoadString48(), () => new OpenBox(true)),
-        (StringTable.GetString3262(), () => new LevelCommand(0, StringTable.LoadString757())),
-        (StringTable.GetString3263(), () => new LevelCommand(0, StringTable.LoadString816())),
-        (StringTable.LoadString792(), () => new LevelCommand(1, StringTable.LoadString801())),
-        (StringTable.GetString3264(), () => new LevelCommand(1, StringTable.LoadString756())),
-        (StringTable.LoadString793(), () => new LevelCommand(2, StringTable.LoadString2139())),
-        (StringTable.LoadString794(), () => new LevelCommand(3, StringTable.LoadString2140())),
-        (StringTable.LoadString795(), () => new LevelCommand(4, StringTable.LoadString2141())),
+        (StringTable.GetString3261(), () => new GearCommand(false)),
+        (StringTable.LoadString48(), () => new GearCommand(true)),
+        (StringTable.GetString3262(), () => new SayCommand(StringTable.LoadString757())),
+        (StringTable.GetString3263(), () => new SayCommand(StringTable.LoadString816())),
+        (StringTable.LoadString792(), () => new SayCommand(StringTable.LoadString801())),
+        (StringTable.GetString3264(), () => new SayCommand(StringTable.LoadString756())),
+        (StringTable.LoadString793(), () => new SayCommand(StringTable.LoadString2139())),
+        (StringTable.LoadString794(), () => new SayCommand(StringTable.LoadString2140())),
+        (StringTable.LoadString795(), () => new SayCommand(StringTable.LoadString2141())),
         (StringTable.GetString3265(), () => new SwitchCommand(true)),
         (StringTable.GetString3266(), () => new SwitchCommand(false)),
         (StringTable.GetString3267(), () => new SwitchCommand(true)),
         (StringTable.GetString3268(), () => new SwitchCommand(false)),
-        (StringTable.GetString3269(), () => new FlagCommand()),
-        (StringTable.GetString3270(), () => new FlagCommand()),
-        (StringTable.GetString3271(), () => new FlagCommand()),
-        (StringTable.GetString3272(), () => new OtherFlagCommand()),
-        (StringTable.LoadString1932(), () => new StepCommand()),
-        (StringTable.GetString3273(), () => new StepCommand()),
-        (StringTable.GetString3274(), () => new StepCommand()),
-        (StringTable.GetString3275(), () => new OtherStepCommand()),
-        (StringTable.LoadString869(), () => new RepeatStepCommand()),
-        (StringTable.LoadString1931(), () => new RepeatStepCommand()),
-        (StringTable.GetString3276(), () => new FinalStepCommand())
+        (StringTable.GetString3269(), () => new ApuStartCommand()),
+        (StringTable.GetString3270(), () => new ApuStartCommand()),
+        (StringTable.GetString3271(), () => new ApuStartCommand()),
+        (StringTable.GetString3272(), () => new ConfirmCommand()),
+        (StringTable.LoadString1932(), () => new HoldCommand()),
+        (StringTable.GetString3273(), () => new HoldCommand()),
+        (StringTable.GetString3274(), () => new HoldCommand()),
+        (StringTable.GetString3275(), () => new SkipCommand()),
+        (StringTable.LoadString869(), () => new ReadAloudCommand()),
+        (StringTable.LoadString1931(), () => new ReadAloudCommand()),
+        (StringTable.GetString3276(), () => new ReadAloudDoneCommand())
     ];
 
     internal static string[] CopyStrings(string[] ids) =>

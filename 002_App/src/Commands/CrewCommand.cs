@@ -26,19 +26,3 @@ public sealed record SkipCommand : CrewCommand;
 public sealed record ReadAloudCommand : CrewCommand;
 
 public sealed record ReadAloudDoneCommand : CrewCommand;
-
-public sealed record OpenBox(bool Open) : CrewCommand;
-
-public sealed record LevelCommand(int Level, string Label) : CrewCommand;
-
-public sealed record FlagCommand : CrewCommand;
-
-public sealed record OtherFlagCommand : CrewCommand;
-
-public sealed record StepCommand : CrewCommand;
-
-public sealed record OtherStepCommand : CrewCommand;
-
-public sealed record RepeatStepCommand : CrewCommand;
-
-public sealed record FinalStepCommand : CrewCommand;
