@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using System.Text.Json;
 using Aircraft.CabinSound;
 using App;
+using App.Efb;
 using App.Text;
 using ZalmeVex.Core;
 using Xunit;
@@ -155,5 +156,26 @@ public class CrewLoopTests
         loop.Values((StringTable.JN(), 1));
         loop.Step();
         Assert.Contains(StringTable.LoadString48().ToLowerInvariant(), loop.Crew.VoiceOrders);
+    }
+
+    [Fact]
+    public void TheCabinAddOnWatchLogsAChangeAndTheCrewsFuelNoticeReachesTheDashboard()
+    {
+        var loop = new CrewLoop();
+        loop.Reply();
+        loop.Values((StringTable.LoadString5(), 0), (StringTable.LoadString3(), 35000), (Var.Latitude, 10), (Var.Longitude, 10.01), (Var.OverFuelQuantity, 9100),
+            (StringTable.LoadString247(), 1));
+        loop.Step();
+        // The plan would come from the flight planner; here it is handed to the crew directly.
+        loop.State.Checklists.Context.Plan = new FlightPlan
+        {
+            Fixes = [new PlanFix("AAA", 10, 10, 35000, "", null, false, 9000, null, null), new PlanFix("BBB", 10, 11, 35000, "", null, false, 8000, null, 7800)],
+        };
+        loop.State.CabinAddon.Running = true;
+        loop.Step();
+        loop.Values((Var.Longitude, 11.0), (Var.OverFuelQuantity, 7000), (StringTable.LoadString247(), 3));
+        loop.Step();
+        Assert.Contains(loop.Log, line => line.StartsWith(StringTable.LoadString334()));
+        Assert.Contains("below minimum required at BBB", loop.Hub.LandingPage);
     }
 }

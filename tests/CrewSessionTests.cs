@@ -155,4 +155,21 @@ public class CrewSessionTests
         var line = Assert.Single(session.Log.Lines, l => l.Id == StringTable.ChimeCue());
         Assert.Equal(Speaker.FlightAttendant, line.Speaker);
     }
+
+    [Fact]
+    public void LinesAddedBetweenSamplesArePassedOnAndMinimumsAreCalledFromTheBriefing()
+    {
+        var session = new CopilotSession(Perf);
+        session.SetMinimums(1200);
+        AircraftState Descending(double second, double altitude) =>
+            Sample(second, (StringTable.LoadString5(), 0), (StringTable.LoadString3(), altitude), (StringTable.LoadString4(), -800), (StringTable.LoadString45(), 5));
+        session.Advance(Descending(0, 2000));
+        session.Phase.OverridePhase(Descending(0, 2000), FlightPhase.Approach);
+        // The cabin crew's line is added between two samples, as the crew loop adds it.
+        session.Attendant.AddLineForCue(Descending(1, 1600), StringTable.LoadString671());
+        session.Advance(Descending(1, 1600));
+        session.Advance(Descending(2, 1250));
+        Assert.Contains(session.Log.Lines, l => l.Id == StringTable.LoadString671());
+        Assert.Contains(session.Log.Lines, l => l.Id == StringTable.LoadString717());
+    }
 }

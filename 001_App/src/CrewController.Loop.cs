@@ -19,7 +19,9 @@ public sealed partial class CrewController
     private readonly PaxAmbience paxAmbience = new();
     private readonly CrewPaxAudio paxAudio = new();
     private readonly CabinSimulator cabinOutput = new();
-    private readonly CabinAddonWatch cabinAddonWatch = new();
+    private readonly DialogueBuilder cabinAddonWatch = new();
+    private int simCodesSent, compressionSent, alertsClearedSeen;
+    private readonly Dictionary<List<string>, List<string>> noticesSeen = new();
     private readonly Stopwatch replayClock = new();
     private ReadbackFormatter readback = new();
     private DateTime lastTick = DateTime.UtcNow;
@@ -80,6 +82,7 @@ public sealed partial class CrewController
         {
             AirportApproaches = procedures,
             RunwayFinal = snapshot => runways.FindFinal(snapshot) != null,
+            RunwayLinedUp = snapshot => runways.FindLinedUp(snapshot)?.Designation,
         };
         created.Callouts.TransitionLevel = created.Checklists.Context.TransitionLevel = TransitionLevelInUse;
         created.Steps.Mode = settings.StepMode;
@@ -87,7 +90,8 @@ public sealed partial class CrewController
         ApplyCrewSettings(created);
         readback = new ReadbackFormatter().CopyShownUuidFrom(readback);
         commandsSent = stepsHandled = scenesHandled = writesHandled = 0;
-        pauseIndex = linesShown = 0;
+        pauseIndex = linesShown = simCodesSent = compressionSent = alertsClearedSeen = 0;
+        noticesSeen.Clear();
         return (created, new SimClock());
     }
 
@@ -121,6 +125,9 @@ public sealed partial class CrewController
             sessionTime = snapshot.TimeUtc;
             state.Advance(snapshot);
             phase = state.Phase.Phase;
+            ShowCrewNotices(state.Fuel.Notices, state.Pauses.Notices, state.Alerts.Notices);
+            for (; alertsClearedSeen < state.Alerts.Cleared.Count; alertsClearedSeen++)
+                board.Notices.RemoveAll(new PrefixMatcher { Prefix = state.Alerts.Cleared[alertsClearedSeen] }.Matches);
             // The orders heard follow the phase and the mode: attended while the seat belt signs are on.
             var phaseState = (phase, snapshot.a(StringTable.JN()) is int belts && belts != 0);
             if (phaseState != lastPhaseState)
@@ -140,6 +147,8 @@ public sealed partial class CrewController
             cabinOutput.Commands.Clear();
             cabinOutput.Lines.Clear();
             cabinOutput.Announcements.Clear();
+            cabinOutput.cueLog.Clear();
+            cabinOutput.channelQueue.Clear();
             worker.LogWeights();
             worker.ResumeChecklists();
             worker.WatchCabinAddon();
@@ -165,6 +174,18 @@ public sealed partial class CrewController
         }
         ExpireNotices();
         PublishStatus(false);
+    }
+
+    /// <summary>The crew's own notices new since the last sample go to the dashboard.</summary>
+    private void ShowCrewNotices(params List<string>[] lists)
+    {
+        foreach (List<string> list in lists)
+        {
+            List<string> seen = noticesSeen.TryGetValue(list, out List<string>? before) ? before : [];
+            foreach (string notice in list.Except(seen).ToList())
+                ShowNotice(notice, 10);
+            noticesSeen[list] = [.. list];
+        }
     }
 
     /// <summary>The simulator is ready: said once, and the recording starts.</summary>
@@ -450,11 +471,5 @@ public sealed partial class CrewController
     private sealed class PaxAmbience
     {
         internal string? Next(AircraftState snapshot, string sounds, bool addonRunning, TimeSpan elapsed) => null;
-    }
-
-    /// <summary>The watch on the other cabin add-on: nothing is known of what it reported, so it reports nothing.</summary>
-    private sealed class CabinAddonWatch
-    {
-        internal IEnumerable<string> Check(AircraftState snapshot, bool running) => [];
     }
 }

@@ -429,6 +429,7 @@ public sealed partial class CrewController
         applied.Checklists.Context.ApproachBriefingLength = settings.BriefingApproach;
         applied.Steps.Source = settings.StepSourceMode;
         applied.Steps.NoClimbWithinTodNm = settings.NoClimbWithinTodNm;
+        applied.Compression.Enabled = settings.CompressionDrops;
         applied.FoStartsEngines = settings.FoStartsEngines;
         applied.FoRetractsFlaps = settings.FoRetractsFlaps;
         // The setting tells of the first leg; after it the crew knows the day has begun.
@@ -1663,6 +1664,11 @@ public sealed partial class CrewController
 
         internal void SendFirstOfficerCommands()
         {
+            // The crew's own simulator codes (squawk, sim rate) are sent the same way, each once.
+            for (List<string> codes = Owner.state.SimCodes; Owner.simCodesSent < codes.Count; Owner.simCodesSent++)
+                Owner.Send(codes[Owner.simCodesSent]);
+            for (List<string> codes = Owner.state.Compression.Codes; Owner.compressionSent < codes.Count; Owner.compressionSent++)
+                Owner.Send(codes[Owner.compressionSent]);
             List<FoCommand> foCommands = Owner.state.FirstOfficer.Commands;
             // commandsSent is a cursor into a growing list, so each command is sent once even when
             // sending fails.
@@ -1702,6 +1708,12 @@ public sealed partial class CrewController
                 Owner.log(line);
             foreach (string announcement in Owner.cabinOutput.Announcements)
                 Owner.state.Attendant.AddLineForCue(snapshot, announcement);
+            // The cabin's sound cues and its passengers' clips play on the passengers' lanes, as
+            // their clip requests do.
+            foreach (string cue in Owner.cabinOutput.cueLog)
+                Owner.Passengers?.PlayRandomPreset(CrewPaxAudio.Channel.Cabin, cue);
+            foreach (var (channel, id) in Owner.cabinOutput.channelQueue)
+                Owner.Passengers?.PlayRandomPreset(channel, id.ToString(CultureInfo.InvariantCulture));
         }
 
         internal void LogWeights()
@@ -1731,7 +1743,7 @@ public sealed partial class CrewController
 
         internal void WatchCabinAddon()
         {
-            foreach (string line in Owner.cabinAddonWatch.Check(snapshot, Owner.state.CabinAddon.Running))
+            foreach (string line in Owner.cabinAddonWatch.BuildLines(snapshot, Owner.state.CabinAddon.Running))
                 Owner.log(line);
         }
 

@@ -40,6 +40,27 @@ public sealed class RunwayStore
         return best;
     }
 
+    /// <summary>
+    /// The runway the aircraft stands on heading along it: ahead of its threshold within its length,
+    /// within half its width of the centre line, and turned at most FinalAngleDegrees off its
+    /// direction. Null without a position or heading.
+    /// </summary>
+    public Runway? FindLinedUp(AircraftState snapshot)
+    {
+        string lat = StringTable.LoadString1522(), lon = StringTable.LoadString1523(), heading = StringTable.LoadString1549();
+        if (!snapshot.Has(lat) || !snapshot.Has(lon) || !snapshot.Has(heading))
+            return null;
+        foreach (Runway runway in byAirport.Values.SelectMany(list => list))
+        {
+            double metres = NavMath.DistanceNm(runway.Lat, runway.Lon, snapshot[lat], snapshot[lon]) * 1852;
+            double off = Off(Bearing(runway.Lat, runway.Lon, snapshot[lat], snapshot[lon]), runway.DirectionTrue) * Math.PI / 180;
+            if (off <= Math.PI / 2 && metres * Math.Cos(off) <= runway.LengthM && metres * Math.Sin(off) <= runway.WidthM / 2
+                && Off(snapshot[heading], runway.DirectionTrue) <= FinalAngleDegrees)
+                return runway;
+        }
+        return null;
+    }
+
     /// <summary>An airport's runways from the hub's airport message; null when it names no airport or no runway.</summary>
     public static (string, List<Runway>)? Parse(string json)
     {

@@ -9,6 +9,6 @@ public sealed partial class CabinSimulator
     /// <summary>Lines for the log.</summary>
     public List<string> Lines => eventLog;
 
-    /// <summary>Cues the cabin crew announce.</summary>
-    public List<string> Announcements => cueLog;
+    /// <summary>Cues the cabin crew announce: the seat belt announcements.</summary>
+    public List<string> Announcements => beltCueLog;
 }

@@ -474,7 +474,7 @@ public sealed class ChecklistRunner
         {
             Transition(10000d, StringTable.LoadString1770(), FlightPlan.Climb10000Flow,
                 StringTable.LoadString1771(), FlightPlan.Descent10000Flow);
-            Transition(18000d, StringTable.LoadString1772(), FlightPlan.ClimbTransitionFlow,
+            Transition(TransitionAltitude, StringTable.LoadString1772(), FlightPlan.ClimbTransitionFlow,
                 StringTable.LoadString1773(), FlightPlan.DescentTransitionFlow);
             if (sample.Altitude >= 10000d && phase is FlightPhase.Climb or FlightPhase.Cruise)
             {

@@ -24,6 +24,22 @@ namespace Aircraft.CabinSound
             var previous = _phase;
             var phase = _phase = Phase.UpdatePhase(state);
             OnFinal = RunwayFinal?.Invoke(state) ?? false;
+            // What the callouts and the approach prompts take from the briefing and the approach.
+            Callouts.Minimums = progress.Briefing.Minimums;
+            Callouts.RunwayFinal = OnFinal;
+            Callouts.NonPrecision = progress.ApproachHasGlideslope == false;
+            Callouts.GustAdditive = BriefingText.GustFactor(progress.Briefing.DestinationWeather);
+            if (_last == null)
+            {
+                Callouts.StartedInTheAir = !state.OnGround;
+            }
+            Approach.IsIls = progress.ApproachIsIls;
+            Approach.HasGlideslope = progress.ApproachHasGlideslope;
+            // The flight controls are watched while the engine start checklist is up, until each
+            // was moved; its item waits for what is left.
+            Ground.WatchingControls = Checklists.View?.Id == ChecklistRules.EngineStartChecklist.Id && !Ground.ControlsChecked;
+            progress.FlightControlsToDo = Ground.WatchingControls ? string.Join(StringTable.LoadString49(), Ground.ControlsToDo) : null;
+            Attendant.CabinAddonRunning = CabinAddon.Running;
             Standby.Observe(state);
             progress.StandbyAligning = Standby.GetRemainingTime(state) != null;
 
@@ -61,16 +77,24 @@ namespace Aircraft.CabinSound
             Log.Lines.AddRange(Alerts.Evaluate(state, phase, progress.Plan?.Destination, null));
             Copy(Fuel.Journal, () => Fuel.Update(state, progress.Plan), Journal);
             Copy(Medical.Journal, () => Copy(Medical.Lines, () => Medical.UpdateForPhase(state, phase), Log.Lines), Journal);
+            Compression.Update(state, StepClimbMonitor.ResolveReason(state, phase == FlightPhase.Climb,
+                phase is FlightPhase.Descent or FlightPhase.Approach, previous == FlightPhase.Climb && phase == FlightPhase.Cruise));
             _last = state;
         }
 
-        /// <summary>Runs one step and copies what it added to its list on to another.</summary>
-        private static void Copy<T>(List<T> from, Action step, List<T> to)
+        /// <summary>
+        /// Runs one step and copies on to another list what its list gained since the last copy,
+        /// so what was added between two samples is passed on too.
+        /// </summary>
+        private void Copy<T>(List<T> from, Action step, List<T> to)
         {
-            int seen = from.Count;
             step();
+            _copied.TryGetValue(from, out int seen);
             to.AddRange(from.Skip(seen));
+            _copied[from] = from.Count;
         }
+
+        private readonly Dictionary<object, int> _copied = new();
 
         /// <summary>
         /// Take-off (LoadString1530) or arrival performance data from the flight bag. The

@@ -213,7 +213,7 @@ namespace Aircraft.CabinSound
         public bool PauseOnClimbAbort { get; set; }
         public ReplayGate Radio { get; } = new();
         public FlightPauseMonitor Pauses { get; } = new();
-        public CompressionTracker Compression { get; } = new();
+        public StepClimbMonitor Compression { get; } = new();
         public AircraftState? LastState => _last;
         public bool TaxiBackAvailable { get; private set; }
         public bool ImmediateReturnAvailable { get; private set; }

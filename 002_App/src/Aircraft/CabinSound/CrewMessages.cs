@@ -78,8 +78,3 @@ public sealed class CabinAddonAdvisor
 {
     public bool Running { get; set; }
 }
-
-/// <summary>Held by CopilotSession; nothing reads it yet.</summary>
-public sealed class CompressionTracker
-{
-}
