@@ -3958,4 +3958,15 @@ public static class StringTable
     public static string HubUnavailable() => nameof(HubUnavailable);
     public static string StartLogLine() => nameof(StartLogLine);
     public static string StopLogLine() => nameof(StopLogLine);
+    public static string ZuluPausePrefix() => nameof(ZuluPausePrefix);
+    public static string WaypointPausePrefix() => nameof(WaypointPausePrefix);
+    public static string MinimumFuelKey() => nameof(MinimumFuelKey);
+    public static string MinimumFuelPrefix() => nameof(MinimumFuelPrefix);
+    public static string DivertUnknownLine() => nameof(DivertUnknownLine);
+    public static string DivertUnknownNotice() => nameof(DivertUnknownNotice);
+    public static string OffTrackLine() => nameof(OffTrackLine);
+    public static string DivertLine() => nameof(DivertLine);
+    public static string DivertNotice() => nameof(DivertNotice);
+    public static string HoldLine() => nameof(HoldLine);
+    public static string HoldNotice() => nameof(HoldNotice);
 }

@@ -42,7 +42,9 @@ sealed class CrewLoop
         {
             typeof(CrewController).GetField("lastTick", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Crew, DateTime.UtcNow.AddSeconds(-1));
             typeof(CrewController).GetField("lastPublished", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Crew, DateTime.MinValue);
-            typeof(CrewController).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Crew, null);
+            // A step that throws is logged and the next one goes on, as the program's loop does.
+            try { typeof(CrewController).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Crew, null); }
+            catch (TargetInvocationException e) { lock (Log) Log.Add(e.InnerException!.Message); }
         }
     }
 
@@ -177,5 +179,58 @@ public class CrewLoopTests
         loop.Step();
         Assert.Contains(loop.Log, line => line.StartsWith(StringTable.LoadString334()));
         Assert.Contains("below minimum required at BBB", loop.Hub.LandingPage);
+    }
+}
+
+/// <summary>The programmed pause, armed from the settings as the crew applies them, on a made flight through the crew loop.</summary>
+public class CrewPauseTests
+{
+    static CrewLoop Cruising(string mode, string value, int nm = 100)
+    {
+        var loop = new CrewLoop(new Settings { PauseAt = mode, PauseAtValue = value, PauseAtNm = nm });
+        loop.Reply();
+        loop.Values((StringTable.LoadString5(), 0), (StringTable.LoadString3(), 35000), (StringTable.LoadString4(), 0), (StringTable.LoadString0(), 250),
+            (StringTable.LoadString1(), 450), (Var.Latitude, 10), (Var.Longitude, 10));
+        loop.Step();
+        // The plan would come from the flight planner; here it is handed to the crew as the program hands it on.
+        loop.State.Checklists.Context.Plan = new FlightPlan { Destination = "DEST", DestinationLat = 10, DestinationLon = 12 };
+        loop.State.ApplyPlan();
+        return loop;
+    }
+
+    [Fact]
+    public void AFlightCrossingTheDistanceFromTheAirportIsPausedOnce()
+    {
+        var loop = Cruising("Airport", "dest", 60);
+        foreach (double lon in new[] { 10.9, 11.0, 11.1, 11.2 })
+        {
+            loop.Values((Var.Longitude, lon));
+            loop.Step();
+        }
+        var pause = Assert.Single(loop.State.Pauses.Pauses);
+        Assert.StartsWith(StringTable.DistancePausePrefix(), pause.Why);
+        Assert.Contains(StringTable.PausedPrefix(), loop.Hub.LandingPage);
+    }
+
+    [Fact]
+    public void TheZuluTimeSetPausesWhenTheSimulatorClockPassesIt()
+    {
+        var loop = Cruising("Zulu", "1200z");
+        foreach (double seconds in new[] { 43190, 43195, 43201, 43210 })
+        {
+            loop.Values((StringTable.SimTimeKey(), seconds));
+            loop.Step();
+        }
+        Assert.StartsWith(StringTable.ZuluPausePrefix(), Assert.Single(loop.State.Pauses.Pauses).Why);
+    }
+
+    [Fact]
+    public void AWaypointNotInThePlanIsToldOnceAndNothingPauses()
+    {
+        var loop = Cruising("Waypoint", "nope");
+        loop.Step(3);
+        Assert.Single(loop.State.Pauses.Notices, notice => notice.StartsWith(StringTable.WaypointNotFoundPrefix()));
+        Assert.Contains(StringTable.WaypointNotFoundPrefix() + "NOPE", loop.Hub.LandingPage);
+        Assert.Empty(loop.State.Pauses.Pauses);
     }
 }

@@ -22,6 +22,7 @@ public sealed partial class CrewController
     private readonly DialogueBuilder cabinAddonWatch = new();
     private int simCodesSent, compressionSent, alertsClearedSeen;
     private readonly Dictionary<List<string>, List<string>> noticesSeen = new();
+    private (PauseAtMode, string, int) armedPause;
     private readonly Stopwatch replayClock = new();
     private ReadbackFormatter readback = new();
     private DateTime lastTick = DateTime.UtcNow;

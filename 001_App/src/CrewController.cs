@@ -430,6 +430,14 @@ public sealed partial class CrewController
         applied.Steps.Source = settings.StepSourceMode;
         applied.Steps.NoClimbWithinTodNm = settings.NoClimbWithinTodNm;
         applied.Compression.Enabled = settings.CompressionDrops;
+        // A new crew is armed with the pause settings; the live one again when they change.
+        var pause = (settings.PauseAtMode, settings.PauseAtValue, settings.PauseAtNm);
+        if (target != null || pause != armedPause)
+            applied.Pauses.ArmPause(pause.PauseAtMode, pause.PauseAtValue, pause.PauseAtNm);
+        armedPause = pause;
+        applied.Pauses.MinimumFuelLb = settings.MinimumFuelLb;
+        applied.Pauses.OffTrackChecks = settings.OffTrackChecks;
+        applied.PauseOnClimbAbort = settings.PauseOnClimbAbort;
         applied.FoStartsEngines = settings.FoStartsEngines;
         applied.FoRetractsFlaps = settings.FoRetractsFlaps;
         // The setting tells of the first leg; after it the crew knows the day has begun.

@@ -69,12 +69,22 @@ namespace Aircraft.CabinSound
             Steps.Update(state, phase);
             Log.Lines.AddRange(Steps.Lines.Skip(_stepLinesSeen));
             _stepLinesSeen = Steps.Lines.Count;
+            // An aborted step climb pauses the flight when the pilot asked for it.
+            foreach (var reason in Steps.Aborts.Skip(_abortsSeen).ToList())
+            {
+                if (PauseOnClimbAbort)
+                {
+                    Pauses.PostNotice(state, reason);
+                }
+            }
+            _abortsSeen = Steps.Aborts.Count;
             Copy(Situation.Lines, () => Situation.CheckBriefing(state, phase, progress, LinedUpOn, LinedUpNotPlanned, Log.Lines), Log.Lines);
             if (Wobble.Evaluate(state))
             {
                 Pauses.PostNotice(state, Wobble.Why);
             }
             Log.Lines.AddRange(Alerts.Evaluate(state, phase, progress.Plan?.Destination, null));
+            Copy(Pauses.Lines, () => Pauses.Update(state, phase), Log.Lines);
             Copy(Fuel.Journal, () => Fuel.Update(state, progress.Plan), Journal);
             Copy(Medical.Journal, () => Copy(Medical.Lines, () => Medical.UpdateForPhase(state, phase), Log.Lines), Journal);
             Compression.Update(state, StepClimbMonitor.ResolveReason(state, phase == FlightPhase.Climb,
@@ -95,6 +105,7 @@ namespace Aircraft.CabinSound
         }
 
         private readonly Dictionary<object, int> _copied = new();
+        private int _abortsSeen;
 
         /// <summary>
         /// Take-off (LoadString1530) or arrival performance data from the flight bag. The

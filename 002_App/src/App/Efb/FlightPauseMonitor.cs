@@ -105,6 +105,86 @@ public sealed class FlightPauseMonitor
         lastAirportDistanceNm = distanceNm;
     }
 
+    /// <summary>
+    /// One sample: the phase the pause rules read is kept; the armed pause is checked in its mode
+    /// (a distance from an airport, a Zulu time, a waypoint passed); and while airborne the fuel,
+    /// the track, the way to the destination and the arrival time are watched, each notice given
+    /// once until it is re-armed.
+    /// </summary>
+    public void Update(AircraftState state, FlightPhase phase)
+    {
+        this.phase = phase;
+        // The Zulu time fires when it falls between the last sample's time of day and this one's.
+        TimeSpan timeOfDay = GetSimTimeOfDay(state);
+        if (PauseAt == PauseAtMode.Zulu && ParseZuluTime(PauseAtValue) is TimeSpan zulu)
+        {
+            if (zuluArmedAt is TimeSpan from && IsWithinZuluWindow(from, timeOfDay, zulu))
+                FirePause(state, StringTable.ZuluPausePrefix() + PauseAtValue.ToUpperInvariant());
+            zuluArmedAt = timeOfDay;
+        }
+        else
+            zuluArmedAt = null;
+        if (PauseAt == PauseAtMode.Airport)
+            CheckAirportDistance(state);
+        double lat = state[StringTable.LatitudeKey()], lon = state[StringTable.LongitudeKey()];
+        if (PauseAt == PauseAtMode.Waypoint)
+        {
+            PlanFix? fix = Plan?.Fixes.FirstOrDefault(f => string.Equals(f.Ident, PauseAtValue, StringComparison.OrdinalIgnoreCase) && !double.IsNaN(f.Lat));
+            if (fix == null && lastMissingWaypoint != PauseAtValue)
+            {
+                lastMissingWaypoint = PauseAtValue;
+                Notices.Add(StringTable.WaypointNotFoundPrefix() + PauseAtValue.ToUpperInvariant() + StringTable.WaypointNotFoundSuffix());
+            }
+            // The waypoint is passed once the distance grows again after closing within the
+            // off-track margin.
+            double? distanceNm = fix == null ? null : NavMath.DistanceNm(lat, lon, fix.Lat, fix.Lon);
+            if (waypointDistanceNm is double before && distanceNm > before && before <= OffTrackMarginNm && !state.OnGround)
+                FirePause(state, StringTable.WaypointPausePrefix() + fix!.Ident);
+            waypointDistanceNm = distanceNm;
+        }
+        if (state.OnGround || !(state.GroundSpeed > MinimumGroundSpeedKts) || !(state.IndicatedAirspeed > MinimalAirspeed))
+            return;
+        if (state.Has(StringTable.FuelQuantityKey()) && state[StringTable.FuelQuantityKey()] < MinimumFuelLb && voiceFired.Add(StringTable.MinimumFuelKey()))
+            PostNotice(state, StringTable.MinimumFuelPrefix() + state[StringTable.FuelQuantityKey()].ToString(StringTable.LoadString50()));
+        if (DivertUnknown && !divertNoticeSent)
+        {
+            divertNoticeSent = true;
+            GetTicket(state, StringTable.DivertUnknownLine(), StringTable.DivertUnknownNotice(), StringTable.LoadString124());
+        }
+        // Off the planned route by more than the margin, told once until the divert state is cleared.
+        if (OffTrackChecks && DivertTo == null && Plan is { } route && NavMath.CrossTrackDistanceNm(lat, lon, route.Fixes) is var offNm
+            && offNm < double.MaxValue && offNm > OffTrackMarginNm && !offTrackArmed)
+        {
+            offTrackArmed = true;
+            GetTicket(state, StringTable.OffTrackLine(), OffTrackLabel + offNm.ToString(StringTable.LoadString50()), route.Destination ?? StringTable.NoDestination());
+        }
+        var (destLat, destLon, dest) = EffectiveDestination();
+        if (double.IsNaN(destLat))
+            return;
+        double toGoNm = NavMath.DistanceNm(lat, lon, destLat, destLon);
+        // Flying away from the destination by more than the tolerance since the nearest point.
+        lastDivertNm = double.IsNaN(lastDivertNm) ? toGoNm : Math.Min(lastDivertNm, toGoNm);
+        if (toGoNm > lastDivertNm + DivertToleranceNm && !divertNoticeSent && phase is FlightPhase.Cruise or FlightPhase.Descent)
+        {
+            divertNoticeSent = true;
+            GetTicket(state, StringTable.DivertLine(), StringTable.DivertNotice() + dest, toGoNm.ToString(StringTable.LoadString50()));
+        }
+        // Within the approach window the arrival time is estimated; when it slips by the hold window
+        // from the first estimate the crew tells of a hold, once.
+        if (toGoNm > ApproachWindowNm)
+        {
+            etaBaseline = etaEstimate = null;
+            return;
+        }
+        etaEstimate = state.TimeUtc.TotalMinutes + toGoNm / state.GroundSpeed * 60;
+        etaBaseline ??= etaEstimate;
+        if (etaEstimate - etaBaseline > HoldWindowMin && !holdNoticeSent)
+        {
+            holdNoticeSent = true;
+            GetTicket(state, StringTable.HoldLine(), StringTable.HoldNotice() + dest, ((int)(etaEstimate - etaBaseline)).ToString(StringTable.LoadString90()));
+        }
+    }
+
     public void ResetState()
     {
         etaEstimate = null;
