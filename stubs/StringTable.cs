@@ -3969,4 +3969,12 @@ public static class StringTable
     public static string DivertNotice() => nameof(DivertNotice);
     public static string HoldLine() => nameof(HoldLine);
     public static string HoldNotice() => nameof(HoldNotice);
+    public static string ActionSetPhase() => nameof(ActionSetPhase);
+    public static string ActionRestoreSkipped() => nameof(ActionRestoreSkipped);
+    public static string SavePointFailed() => nameof(SavePointFailed);
+    public static string OutputDevicesField() => nameof(OutputDevicesField);
+    public static string InputDevicesField() => nameof(InputDevicesField);
+    public static string VoiceHelpField() => nameof(VoiceHelpField);
+    public static string RecordingsField() => nameof(RecordingsField);
+    public static string ReplayArgument() => nameof(ReplayArgument);
 }

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text.Json;
 using Aircraft.CabinSound;
+using Commands;
 using App;
 using App.Efb;
 using App.Text;
@@ -232,5 +233,67 @@ public class CrewPauseTests
         Assert.Single(loop.State.Pauses.Notices, notice => notice.StartsWith(StringTable.WaypointNotFoundPrefix()));
         Assert.Contains(StringTable.WaypointNotFoundPrefix() + "NOPE", loop.Hub.LandingPage);
         Assert.Empty(loop.State.Pauses.Pauses);
+    }
+}
+
+/// <summary>The crew loop's own pieces: codes to the simulator, save points, and a recorded flight played back.</summary>
+public class CrewLoopPartsTests
+{
+    sealed class RecordingBridge : IBridge
+    {
+        public readonly List<string> Sent = new();
+        public bool SendCommand(string code) { Sent.Add(code); return true; }
+        public bool Connected => true;
+        public string Status => "recording";
+    }
+
+    [Fact]
+    public void ASquawkOrderSendsItsCodeToTheSimulator()
+    {
+        var bridge = new RecordingBridge();
+        var loop = new CrewLoop(bridge: _ => bridge);
+        loop.Reply();
+        loop.Values(CrewLoop.AtGate);
+        loop.Step();
+        // With the stand-in strings the spoken digits do not match the grammar (the names are not
+        // lower case), so the order is handed to the crew as the recognizer would make it.
+        loop.State.ExecuteCommand(new SquawkCommand("1200"), loop.State.LastState!);
+        loop.Step();
+        Assert.Contains("4608" + StringTable.LoadString1502(), bridge.Sent);
+    }
+
+    [Fact]
+    public void ASavePointIsWrittenInFlightAndRestoredIntoTheCrew()
+    {
+        var loop = new CrewLoop(new Settings { SavePoints = true, SavePointMinutes = 10 });
+        loop.Reply();
+        loop.Values((StringTable.LoadString5(), 0), (StringTable.LoadString3(), 35000), (StringTable.LoadString1522(), 10), (StringTable.LoadString1523(), 10));
+        loop.Step(2);
+        string saved = Assert.Single(Directory.GetFiles(Path.Combine(loop.Folder, StringTable.GetText582())));
+        Assert.Contains("35000", File.ReadAllText(saved));
+        loop.Action(StringTable.ActionRestoreFlight());
+        loop.Step();
+        Assert.Contains(loop.State.Journal, entry => entry.Text == StringTable.LoadString1552());
+    }
+
+    [Fact]
+    public void ARecordedFlightIsPlayedBackThroughTheCrew()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        using (var log = new LogWriter(folder, [StringTable.LoadString3(), StringTable.LoadString5()]))
+            for (int second = 0; second < 3; second++)
+                log.WriteSample(new AircraftState(TimeSpan.FromSeconds(100 + second), new Dictionary<string, double> { [StringTable.LoadString3()] = 5000 + second, [StringTable.LoadString5()] = 0 }));
+        // The writer names its file in plain text, the reader by a hidden string (see CrewToolsTests).
+        File.Copy(Path.Combine(folder, "data.csv"), Path.Combine(folder, StringTable.LoadString242()));
+        // The bridge the start makes when it is given a recording folder.
+        var loop = new CrewLoop(bridge: _ => new ReplayBridge(folder));
+        loop.Step();
+        Assert.Equal(5000, loop.State.LastState![StringTable.LoadString3()]);
+        loop.Action(StringTable.ActionSeek(), null, 2);
+        loop.Step(2);
+        Assert.StartsWith(StringTable.ReplayStatus(), loop.Crew.Status);
+        Assert.Equal(5002, loop.State.LastState![StringTable.LoadString3()]);
+        // A played-back flight is not recorded again.
+        Assert.False(Directory.Exists(loop.Crew.RecordingsFolder));
     }
 }

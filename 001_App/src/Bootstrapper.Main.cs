@@ -41,7 +41,10 @@ internal static partial class Bootstrapper
         }
         if (service.Hub != null)
         {
-            service.Sim = new CrewController(service.Config, new SimulatorBridge(service.Hub), service.Hub, new RoutingClient(service.WriteLog), service.WriteLog)
+            // Started with a recording folder, the crew plays that recorded flight instead of the simulator.
+            int replay = Array.IndexOf(args, StringTable.ReplayArgument()) + 1;
+            IBridge bridge = replay > 0 && replay < args.Length ? new ReplayBridge(args[replay]) : new SimulatorBridge(service.Hub);
+            service.Sim = new CrewController(service.Config, bridge, service.Hub, new RoutingClient(service.WriteLog), service.WriteLog)
             {
                 SettingsPath = AppHost.Folders.Settings,
                 RecordingsFolder = AppHost.Folders.Recordings,

@@ -23,6 +23,7 @@ public sealed partial class CrewController
     private int simCodesSent, compressionSent, alertsClearedSeen;
     private readonly Dictionary<List<string>, List<string>> noticesSeen = new();
     private (PauseAtMode, string, int) armedPause;
+    private MessageBuffer spokenLines = null!;
     private readonly Stopwatch replayClock = new();
     private ReadbackFormatter readback = new();
     private DateTime lastTick = DateTime.UtcNow;
@@ -90,6 +91,7 @@ public sealed partial class CrewController
         ApplyCabinSettings(created);
         ApplyCrewSettings(created);
         readback = new ReadbackFormatter().CopyShownUuidFrom(readback);
+        spokenLines = new MessageBuffer(created.Radio);
         commandsSent = stepsHandled = scenesHandled = writesHandled = 0;
         pauseIndex = linesShown = simCodesSent = compressionSent = alertsClearedSeen = 0;
         noticesSeen.Clear();
@@ -165,9 +167,19 @@ public sealed partial class CrewController
             if (settings.OpenChecklists)
                 foreach (string json in readback.CollectReminders(state.Checklists, sessionTime))
                     server.SendToRole(StringTable.GetText229(), JsonSerializer.Serialize(new QuadMessage<string, string, string, bool>(StringTable.GetText348(), StringTable.GetText349(), json, false)));
+            // The crew's lines wait while the radio is busy or the pilot speaks.
             for (; linesShown < state.Log.Lines.Count; linesShown++)
                 if (!state.Log.Lines[linesShown].Silent)
-                    board.Spoken.Add(state.Log.Lines[linesShown]);
+                    spokenLines.AddMessages([state.Log.Lines[linesShown]]);
+            board.Spoken.AddRange(spokenLines.Drain(snapshot));
+            SaveFlightPoint(snapshot);
+            // The pilot asked for a new flight: what was kept of this one is cleared and a fresh crew starts.
+            if (state.WantsNewFlight)
+            {
+                ResetFlightData(true);
+                ResetTransitions();
+                (state, simState) = CreateState();
+            }
             if (scripts.Running)
                 RunScripts(false);
             ReadFlightFile();
@@ -175,6 +187,29 @@ public sealed partial class CrewController
         }
         ExpireNotices();
         PublishStatus(false);
+    }
+
+    /// <summary>
+    /// While save points are on, the crew's state is saved every SavePointMinutes among the save
+    /// points RestoreSavePoint looks through, named by the time after their file pattern.
+    /// </summary>
+    private void SaveFlightPoint(AircraftState snapshot)
+    {
+        if (!settings.SavePoints || DateTime.UtcNow - savedAt < TimeSpan.FromMinutes(settings.SavePointMinutes))
+            return;
+        savedAt = DateTime.UtcNow;
+        FlightPlan? plan = state.Checklists.Context.Plan;
+        savePoint = state.CaptureFlightSnapshot(snapshot, string.Concat(plan?.Origin, plan?.Destination), savedAt);
+        try
+        {
+            Directory.CreateDirectory(SavePointsFolder);
+            string name = StringTable.GetText592().Replace("*", savedAt.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture));
+            File.WriteAllText(Path.Combine(SavePointsFolder, name), JsonSerializer.Serialize(savePoint));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            log(StringTable.SavePointFailed() + ex.Message);
+        }
     }
 
     /// <summary>The crew's own notices new since the last sample go to the dashboard.</summary>
@@ -247,6 +282,24 @@ public sealed partial class CrewController
             capturingBinding = a2;
             _ = Task.Run(new TimedRequest { Capture = capture, Lookup = new TimedLookup { Owner = this, Action = a2, prompt = a3 ?? a2 } }.RunAsync);
         }
+        else if (action == StringTable.aHd() && aircraft != null)
+        {
+            // The medical card: the call when it is asked for, else the advice is put away.
+            if (a2 == StringTable.aHF())
+                state.Medical.ClearExpiredAdvice();
+            else
+                state.Medical.StartCall(aircraft);
+        }
+        else if (action == StringTable.aHP())
+            state.SetApuForTakeoff(a2 == StringTable.aHA());
+        else if (action == StringTable.Jq())
+            state.SetPushbackWanted(a2 == StringTable.aHA());
+        else if (action == StringTable.aIN() && aircraft != null)
+            state.TryRequestEngineStart(aircraft);
+        else if (action == StringTable.ActionSetPhase() && aircraft != null && Enum.TryParse(a2, out FlightPhase chosen))
+            state.UpdatePhaseChecklists(aircraft, chosen);
+        else if (action == StringTable.ActionRestoreSkipped() && aircraft != null)
+            state.ClearPauseNotices(aircraft);
         else if (action == StringTable.ActionCommunity() && a2 != null && !communityBusy)
         {
             communityBusy = true;
@@ -369,7 +422,13 @@ public sealed partial class CrewController
         foreach (PropertyInfo property in typeof(Settings).GetProperties())
             if (property.CanWrite)
                 board.Settings[property.Name] = property.GetValue(settings);
-        string json = JsonSerializer.Serialize(StatusBuilder.BuildDashboardState(state, aircraft!, phase, board));
+        Dictionary<string, object> status = StatusBuilder.BuildDashboardState(state, aircraft!, phase, board);
+        // Beside the dashboard the pages get the sound devices, the spoken-order help and the recordings.
+        status[StringTable.OutputDevicesField()] = deviceList;
+        status[StringTable.InputDevicesField()] = inputDevices;
+        status[StringTable.VoiceHelpField()] = checkGroups;
+        status[StringTable.RecordingsField()] = RecordingsSummary()!;
+        string json = JsonSerializer.Serialize(status);
         if (server != null)
         {
             server.LandingPage = json;

@@ -828,6 +828,8 @@ public sealed partial class CrewController
                         bool accepted = replyWindow.TryAccept(callout != null, DateTime.UtcNow, true);
                         log(StringTable.GetText283() + (item.Text ?? StringTable.GetText284())
                             + (callout != null && !accepted ? StringTable.GetText285() : StringTable.GetText33()));
+                        if (item.Text != null)
+                            state.Radio.Record(item.Text, sessionTime);
                         if (accepted)
                         {
                             board.Ptt = item.Text;
@@ -1347,6 +1349,9 @@ public sealed partial class CrewController
                 point.HdgTrue ?? point.MagneticHeading.GetValueOrDefault(),
                 point.TrueAirspeedKt ?? point.IndicatedAirspeedKt.GetValueOrDefault(),
                 point.FuelLeftGal, point.FuelRightGal, payload)));
+        // The crew picks up where the save point left it.
+        if (aircraft != null)
+            state.RestoreState(point, aircraft);
         lastRestored = point;
         restoredAt = DateTime.UtcNow;
         pendingSave = null;
@@ -1619,7 +1624,8 @@ public sealed partial class CrewController
     private void LoadInputDevices()
     {
         List<string> devices = SpeechRecognizer.GetInputDeviceNames();
-        mainThreadActions.Enqueue(() => inputDevices = devices);
+        List<string> outputs = PeerList.B();
+        mainThreadActions.Enqueue(() => (inputDevices, deviceList) = (devices, outputs));
     }
 
     private sealed partial class EntryLogger
