@@ -95,4 +95,19 @@ public class CommunityTests : IDisposable
         Assert.Contains("C:\\other.exe", File.ReadAllText(exeXml));
         Assert.Equal(original, Encoding.UTF8.GetString(File.ReadAllBytes(exeXml + StringTable.GetText107()).Skip(3).ToArray()));
     }
+
+    [Fact]
+    public void TheOtherCabinAddOnIsSwitchedOffOnceAskedAndNotAskedAgain()
+    {
+        string addon = Path.Combine(community, "x-" + Aircraft.CabinSound.ConflictResolver.ConflictingModShort + "-cabin");
+        Directory.CreateDirectory(addon);
+        var settings = new Settings();
+        int asked = 0;
+        Assert.Equal(Aircraft.CabinSound.ConflictResolver.SwitchOffResult, EfbInstaller.ResolveCabinAddon(settings, false, (_, _) => ++asked > 0));
+        Assert.False(Directory.Exists(addon));
+        Assert.True(Directory.Exists(Path.Combine(Path.GetDirectoryName(community)!, StringTable.OffFolder(), Path.GetFileName(addon))));
+        Assert.Equal(Aircraft.CabinSound.ConflictResolver.OwnCabinKey, settings.CabinRunBy);
+        Assert.Null(EfbInstaller.ResolveCabinAddon(settings, false, (_, _) => ++asked > 0));
+        Assert.Equal(1, asked);
+    }
 }

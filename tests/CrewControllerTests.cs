@@ -6,6 +6,7 @@ using App.Text;
 using Xunit;
 
 /// <summary>The crew controller without its hub, which the stand-in strings cannot make; commands go to a recording bridge.</summary>
+[Collection("program folders")]
 public class CrewControllerTests
 {
     sealed class RecordingBridge : IBridge

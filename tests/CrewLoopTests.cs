@@ -88,6 +88,7 @@ sealed class CrewLoop
     ];
 }
 
+[Collection("program folders")]
 public class CrewLoopTests
 {
     [Fact]
@@ -184,6 +185,7 @@ public class CrewLoopTests
 }
 
 /// <summary>The programmed pause, armed from the settings as the crew applies them, on a made flight through the crew loop.</summary>
+[Collection("program folders")]
 public class CrewPauseTests
 {
     static CrewLoop Cruising(string mode, string value, int nm = 100)
@@ -237,6 +239,7 @@ public class CrewPauseTests
 }
 
 /// <summary>The crew loop's own pieces: codes to the simulator, save points, and a recorded flight played back.</summary>
+[Collection("program folders")]
 public class CrewLoopPartsTests
 {
     sealed class RecordingBridge : IBridge

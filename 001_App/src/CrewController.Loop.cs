@@ -88,6 +88,8 @@ public sealed partial class CrewController
         };
         created.Callouts.TransitionLevel = created.Checklists.Context.TransitionLevel = TransitionLevelInUse;
         created.Steps.Mode = settings.StepMode;
+        // The other cabin add-on runs the cabin while it stands in the Community folder.
+        created.CabinAddon.Running = EfbInstaller.CabinAddon != null;
         ApplyCabinSettings(created);
         ApplyCrewSettings(created);
         readback = new ReadbackFormatter().CopyShownUuidFrom(readback);

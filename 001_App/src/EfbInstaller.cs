@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using Advisories;
+using Aircraft.CabinSound;
 using App.Text;
 
 namespace App;
@@ -49,6 +50,54 @@ public static class EfbInstaller
 	}
 
 	public static void RefreshCommunity() => CommunityLocator.Invalidate();
+
+	/// <summary>The other cabin add-on's folder in the Community folder: named with its short word and not with this program's cabin key; null when there is none.</summary>
+	public static string? CabinAddon => Community is { } community && Directory.Exists(community)
+		? Directory.GetDirectories(community).FirstOrDefault(folder =>
+			Path.GetFileName(folder).IndexOf(ConflictResolver.ConflictingModShort, StringComparison.OrdinalIgnoreCase) >= 0
+			&& Path.GetFileName(folder).IndexOf(ConflictResolver.OwnCabinKey, StringComparison.OrdinalIgnoreCase) < 0)
+		: null;
+
+	/// <summary>
+	/// Settles the other cabin add-on against the program's own cabin, as the settings and the pilot
+	/// decide: asks once (<paramref name="switchOff"/> gets the title and the question), keeps the
+	/// answer in the settings, parks the add-on's folder beside the Community folder, or takes this
+	/// program's old link out of its sound file. <paramref name="seen"/> once it was settled this run.
+	/// Returns the result to tell, or null when nothing was done.
+	/// </summary>
+	public static string? ResolveCabinAddon(Settings settings, bool seen, Func<string, string, bool> switchOff)
+	{
+		string? addon = CabinAddon;
+		bool asked = settings.CabinRunBy == ConflictResolver.OwnCabinKey || settings.CabinRunBy == ConflictResolver.ConflictingModShort;
+		switch (ConflictResolver.DecideStep(settings.CabinAddonLink, addon != null, asked, settings.CabinRunByFor == ConflictResolver.AnyKey,
+			ConflictResolver.ConflictingModShort, settings.CabinRunByFor!, seen))
+		{
+			case ConflictResolver.Step.Unlink:
+				string sound = Path.Combine(addon!, CabinSoundPatcher.SoundFilePath);
+				if (!File.Exists(sound) || !ClipInjector.HasBlock(File.ReadAllText(sound)))
+				{
+					return null;
+				}
+				File.WriteAllText(sound, ClipInjector.RemoveBlock(File.ReadAllText(sound)));
+				return ConflictResolver.UnlinkedResult;
+			case ConflictResolver.Step.Ask:
+				bool off = switchOff(ConflictResolver.ConflictTitle, ConflictResolver.ConflictBody);
+				settings.CabinRunBy = off ? ConflictResolver.OwnCabinKey : ConflictResolver.ConflictingModShort;
+				settings.CabinRunByFor = Path.GetFileName(addon);
+				if (!off)
+				{
+					return ConflictResolver.KeepResult;
+				}
+				goto case ConflictResolver.Step.Park;
+			case ConflictResolver.Step.Park:
+				string parked = ConflictResolver.FindFreeFolder(Community!, Path.GetFileName(addon), Directory.Exists);
+				Directory.CreateDirectory(Path.GetDirectoryName(parked)!);
+				Directory.Move(addon!, parked);
+				return ConflictResolver.SwitchOffResult;
+			default:
+				return null;
+		}
+	}
 
 	/// <summary>Puts the shipped package in the Community folder, replacing an installed one.</summary>
 	public static string Reinstall()

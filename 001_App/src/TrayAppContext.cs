@@ -89,6 +89,7 @@ public sealed partial class TrayAppContext : ApplicationContext
     private Action<string>? notify;
     private Action<string>? log;
     private bool simNoticeShown;
+    private bool cabinAddonSeen;
     /// <summary>
     /// Once an automatic reinstall throws, automatic installs stop for the rest of the session.
     /// This avoids a balloon every ten seconds.
@@ -382,6 +383,24 @@ public sealed partial class TrayAppContext : ApplicationContext
             return;
         }
         lastInstallCheck = DateTime.UtcNow;
+        // The other cabin add-on is settled once a run, while the simulator is closed.
+        if (!simRunning)
+        {
+            try
+            {
+                if (EfbInstaller.ResolveCabinAddon(settings, cabinAddonSeen, (title, question) =>
+                    MessageBox.Show(GetOwner(), question, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) is { } settled)
+                {
+                    settings.Save(settingsPath);
+                    ShowBalloon(settled);
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                ShowBalloon(ex.Message);
+            }
+            cabinAddonSeen = true;
+        }
         string? version = EfbInstaller.InstalledVersion;
         Efb.UpdateChecker.Step step = Efb.UpdateChecker.DecideUpdateStep(version, StringTable.GetText3(), simRunning, false);
         if (step == Efb.UpdateChecker.Step.UpdateNow)
