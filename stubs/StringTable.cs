@@ -3977,4 +3977,5 @@ public static class StringTable
     public static string VoiceHelpField() => nameof(VoiceHelpField);
     public static string RecordingsField() => nameof(RecordingsField);
     public static string ReplayArgument() => nameof(ReplayArgument);
+    public static string PauseSimCommand() => nameof(PauseSimCommand);
 }

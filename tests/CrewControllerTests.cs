@@ -9,14 +9,6 @@ using Xunit;
 [Collection("program folders")]
 public class CrewControllerTests
 {
-    sealed class RecordingBridge : IBridge
-    {
-        public readonly List<string> Sent = new();
-        public bool SendCommand(string code) { Sent.Add(code); return true; }
-        public bool Connected => true;
-        public string Status => "recording";
-    }
-
     static (CrewController, RecordingBridge, string) Make()
     {
         string settingsPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "settings.json");

@@ -88,6 +88,15 @@ sealed class CrewLoop
     ];
 }
 
+/// <summary>A simulator connection that keeps the codes the crew sends.</summary>
+sealed class RecordingBridge : IBridge
+{
+    public readonly List<string> Sent = new();
+    public bool SendCommand(string code) { Sent.Add(code); return true; }
+    public bool Connected => true;
+    public string Status => "recording";
+}
+
 [Collection("program folders")]
 public class CrewLoopTests
 {
@@ -188,9 +197,11 @@ public class CrewLoopTests
 [Collection("program folders")]
 public class CrewPauseTests
 {
-    static CrewLoop Cruising(string mode, string value, int nm = 100)
+    readonly RecordingBridge bridge = new();
+
+    CrewLoop Cruising(string mode, string value, int nm = 100)
     {
-        var loop = new CrewLoop(new Settings { PauseAt = mode, PauseAtValue = value, PauseAtNm = nm });
+        var loop = new CrewLoop(new Settings { PauseAt = mode, PauseAtValue = value, PauseAtNm = nm }, _ => bridge);
         loop.Reply();
         loop.Values((StringTable.LoadString5(), 0), (StringTable.LoadString3(), 35000), (StringTable.LoadString4(), 0), (StringTable.LoadString0(), 250),
             (StringTable.LoadString1(), 450), (Var.Latitude, 10), (Var.Longitude, 10));
@@ -212,6 +223,7 @@ public class CrewPauseTests
         }
         var pause = Assert.Single(loop.State.Pauses.Pauses);
         Assert.StartsWith(StringTable.DistancePausePrefix(), pause.Why);
+        Assert.Single(bridge.Sent, StringTable.PauseSimCommand());
         Assert.Contains(StringTable.PausedPrefix(), loop.Hub.LandingPage);
     }
 
@@ -242,14 +254,6 @@ public class CrewPauseTests
 [Collection("program folders")]
 public class CrewLoopPartsTests
 {
-    sealed class RecordingBridge : IBridge
-    {
-        public readonly List<string> Sent = new();
-        public bool SendCommand(string code) { Sent.Add(code); return true; }
-        public bool Connected => true;
-        public string Status => "recording";
-    }
-
     [Fact]
     public void ASquawkOrderSendsItsCodeToTheSimulator()
     {

@@ -160,8 +160,12 @@ public sealed partial class CrewController
             worker.UpdateAirports();
             worker.RunAttendant();
             worker.RunSteps();
+            // Each new pause is written to the recording and pauses the simulator.
             for (; pauseIndex < state.Pauses.Pauses.Count; pauseIndex++)
+            {
                 WithRecorder(new PauseLogger { Schedule = state.Pauses, Owner = this, snapshot = snapshot }.Write);
+                Send(StringTable.PauseSimCommand());
+            }
             // The aircraft's checklist card follows the crew: its state message tells which card is
             // shown, and the rows of what was read are ticked off on it.
             if (lastValues.TryGetValue(StringTable.GetText349(), out var card))
