@@ -24,6 +24,7 @@ public sealed partial class CrewController
     private readonly Dictionary<List<string>, List<string>> noticesSeen = new();
     private (PauseAtMode, string, int) armedPause;
     private MessageBuffer spokenLines = null!;
+    private static readonly PropertyInfo[] settingProperties = typeof(Settings).GetProperties().Where(property => property.CanWrite).ToArray();
     private readonly Stopwatch replayClock = new();
     private ReadbackFormatter readback = new();
     private DateTime lastTick = DateTime.UtcNow;
@@ -425,9 +426,8 @@ public sealed partial class CrewController
             return;
         lastPublished = DateTime.UtcNow;
         // The pages see each setting under the name they change it by.
-        foreach (PropertyInfo property in typeof(Settings).GetProperties())
-            if (property.CanWrite)
-                board.Settings[property.Name] = property.GetValue(settings);
+        foreach (PropertyInfo property in settingProperties)
+            board.Settings[property.Name] = property.GetValue(settings);
         Dictionary<string, object> status = StatusBuilder.BuildDashboardState(state, aircraft!, phase, board);
         // Beside the dashboard the pages get the sound devices, the spoken-order help and the recordings.
         status[StringTable.OutputDevicesField()] = deviceList;

@@ -1691,8 +1691,10 @@ public sealed partial class CrewController
                 // An item the aircraft's checklist already shows done is left alone.
                 if (!Owner.EclAllows(foCommands[Owner.commandsSent].Switch))
                 {
+                    Owner.commandsSent++;
+                    continue;
                 }
-                else if (!Owner.Send(foCommands[Owner.commandsSent].Code))
+                if (!Owner.Send(foCommands[Owner.commandsSent].Code))
                 {
                     Owner.log(StringTable.GetText1252() + foCommands[Owner.commandsSent].Text);
                 }

@@ -70,14 +70,13 @@ namespace Aircraft.CabinSound
             Log.Lines.AddRange(Steps.Lines.Skip(_stepLinesSeen));
             _stepLinesSeen = Steps.Lines.Count;
             // An aborted step climb pauses the flight when the pilot asked for it.
-            foreach (var reason in Steps.Aborts.Skip(_abortsSeen).ToList())
+            for (; _abortsSeen < Steps.Aborts.Count; _abortsSeen++)
             {
                 if (PauseOnClimbAbort)
                 {
-                    Pauses.PostNotice(state, reason);
+                    Pauses.PostNotice(state, Steps.Aborts[_abortsSeen]);
                 }
             }
-            _abortsSeen = Steps.Aborts.Count;
             Copy(Situation.Lines, () => Situation.CheckBriefing(state, phase, progress, LinedUpOn, LinedUpNotPlanned, Log.Lines), Log.Lines);
             if (Wobble.Evaluate(state))
             {
