@@ -3938,6 +3938,10 @@ public static class StringTable
     public static string BridgeConnected() => nameof(BridgeConnected);
     public static string BridgeWaiting() => nameof(BridgeWaiting);
     public static string CommunityCheckUrl() => nameof(CommunityCheckUrl);
+    public static string CommunityCheckLine() => nameof(CommunityCheckLine);
+    public static string CommunityCodeField() => nameof(CommunityCodeField);
+    public static string CommunitySavedAtField() => nameof(CommunitySavedAtField);
+    public static string CommunityMessageField() => nameof(CommunityMessageField);
     public static string MissedAltitudeField() => nameof(MissedAltitudeField);
     public static string ReplayStatus() => nameof(ReplayStatus);
     public static string RunwayHeadingField() => nameof(RunwayHeadingField);

@@ -99,12 +99,19 @@ public class CommunityTests : IDisposable
     [Fact]
     public void TheOtherCabinAddOnIsSwitchedOffOnceAskedAndNotAskedAgain()
     {
+        // A scenery folder whose name holds the add-on's word is not the add-on: that holds its sound file.
+        string scenery = Path.Combine(community, "airport-" + Aircraft.CabinSound.ConflictResolver.ConflictingModShort + "ville");
+        Directory.CreateDirectory(scenery);
         string addon = Path.Combine(community, "x-" + Aircraft.CabinSound.ConflictResolver.ConflictingModShort + "-cabin");
-        Directory.CreateDirectory(addon);
+        string sound = Path.Combine(addon, Aircraft.CabinSound.CabinSoundPatcher.SoundFilePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(sound)!);
+        File.WriteAllText(sound, "<SoundInfo/>");
+        Assert.Equal(addon, EfbInstaller.CabinAddon);
         var settings = new Settings();
         int asked = 0;
         Assert.Equal(Aircraft.CabinSound.ConflictResolver.SwitchOffResult, EfbInstaller.ResolveCabinAddon(settings, false, (_, _) => ++asked > 0));
         Assert.False(Directory.Exists(addon));
+        Assert.True(Directory.Exists(scenery));
         Assert.True(Directory.Exists(Path.Combine(Path.GetDirectoryName(community)!, StringTable.OffFolder(), Path.GetFileName(addon))));
         Assert.Equal(Aircraft.CabinSound.ConflictResolver.OwnCabinKey, settings.CabinRunBy);
         Assert.Null(EfbInstaller.ResolveCabinAddon(settings, false, (_, _) => ++asked > 0));

@@ -164,9 +164,11 @@ public class CrewLoopTests
         for (int second = 0; second < 120 && !loop.State.Checklists.Outcome.ContainsKey(id); second++)
             loop.Step();
         Assert.Equal(ChecklistStage.Complete, loop.State.Checklists.Outcome[id]);
-        // Gear orders are listened for only once the seat belt signs are on.
-        Assert.DoesNotContain(StringTable.LoadString48().ToLowerInvariant(), loop.Crew.VoiceOrders);
+        // Gear orders are listened for only once the seat belt signs are on (the switch at 0).
         loop.Values((StringTable.JN(), 1));
+        loop.Step();
+        Assert.DoesNotContain(StringTable.LoadString48().ToLowerInvariant(), loop.Crew.VoiceOrders);
+        loop.Values((StringTable.JN(), 0));
         loop.Step();
         Assert.Contains(StringTable.LoadString48().ToLowerInvariant(), loop.Crew.VoiceOrders);
     }

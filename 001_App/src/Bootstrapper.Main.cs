@@ -84,7 +84,7 @@ internal static partial class Bootstrapper
             tray.StopAll = service.ResumeSim;
             tray.StartAgain = service.PauseSim;
             service.Sim.StateChanged = tray.RequestRefresh;
-            tray.Notify = service.EnqueueMessage;
+            tray.Notify = service.Sim.EnqueueMessage;
             voice = new VoiceController(service.Config, service.Sim, service.WriteLog);
         }
         else

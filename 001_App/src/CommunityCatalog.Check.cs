@@ -10,12 +10,13 @@ public static partial class CommunityCatalog
 
     /// <summary>
     /// The community service's check of a code: the service answers with the code's status as JSON,
-    /// read into the record's three fields.
+    /// whose three fields make the record.
     /// </summary>
     public static async Task<CommunityStatus> CheckAsync(string code, Action<string> log)
     {
-        log(StringTable.CommunityCheckUrl() + code);
-        string body = await http.GetStringAsync(StringTable.CommunityCheckUrl() + Uri.EscapeDataString(code));
-        return JsonSerializer.Deserialize<CommunityStatus>(body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+        log(StringTable.CommunityCheckLine() + code);
+        using JsonDocument answer = JsonDocument.Parse(await http.GetStringAsync(StringTable.CommunityCheckUrl() + Uri.EscapeDataString(code)));
+        string Field(string name) => answer.RootElement.TryGetProperty(name, out JsonElement value) ? value.ToString() : StringTable.GetText33();
+        return new CommunityStatus(Field(StringTable.CommunityCodeField()), Field(StringTable.CommunitySavedAtField()), Field(StringTable.CommunityMessageField()));
     }
 }

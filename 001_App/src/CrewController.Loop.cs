@@ -20,7 +20,7 @@ public sealed partial class CrewController
     private readonly CrewPaxAudio paxAudio = new();
     private readonly CabinSimulator cabinOutput = new();
     private readonly DialogueBuilder cabinAddonWatch = new();
-    private int simCodesSent, compressionSent, alertsClearedSeen;
+    private int simCodesSent, compressionSent, compressionLogged, alertsClearedSeen;
     private readonly Dictionary<List<string>, List<string>> noticesSeen = new();
     private (PauseAtMode, string, int) armedPause;
     private MessageBuffer spokenLines = null!;
@@ -96,7 +96,7 @@ public sealed partial class CrewController
         readback = new ReadbackFormatter().CopyShownUuidFrom(readback);
         spokenLines = new MessageBuffer(created.Radio);
         commandsSent = stepsHandled = scenesHandled = writesHandled = 0;
-        pauseIndex = linesShown = simCodesSent = compressionSent = alertsClearedSeen = 0;
+        pauseIndex = linesShown = simCodesSent = compressionSent = compressionLogged = alertsClearedSeen = 0;
         noticesSeen.Clear();
         return (created, new SimClock());
     }
@@ -110,7 +110,7 @@ public sealed partial class CrewController
         ProcessInbox();
         server.MaintainClients();
         while (messages.TryDequeue(out string? message))
-            ShowNotice(message, 10);
+            ShowNotice(message, StatusBuilder.NoticeLifetime.TotalSeconds);
         (bridge as SimulatorBridge)?.FlushQueue();
         if (bridge is ReplayBridge replay)
         {
@@ -134,8 +134,8 @@ public sealed partial class CrewController
             ShowCrewNotices(state.Fuel.Notices, state.Pauses.Notices, state.Alerts.Notices);
             for (; alertsClearedSeen < state.Alerts.Cleared.Count; alertsClearedSeen++)
                 board.Notices.RemoveAll(new PrefixMatcher { Prefix = state.Alerts.Cleared[alertsClearedSeen] }.Matches);
-            // The orders heard follow the phase and the mode: attended while the seat belt signs are on.
-            var phaseState = (phase, snapshot.a(StringTable.JN()) is int belts && belts != 0);
+            // The orders heard follow the phase and the mode: attended while the seat belt signs are on (the switch at 0, as the turbulence signs set it).
+            var phaseState = (phase, snapshot.a(StringTable.JN()) == 0);
             if (phaseState != lastPhaseState)
             {
                 lastPhaseState = phaseState;
@@ -202,7 +202,8 @@ public sealed partial class CrewController
     /// </summary>
     private void SaveFlightPoint(AircraftState snapshot)
     {
-        if (!settings.SavePoints || DateTime.UtcNow - savedAt < TimeSpan.FromMinutes(settings.SavePointMinutes))
+        // Replays are never saved, as they are never recorded.
+        if (!settings.SavePoints || bridge is ReplayBridge || DateTime.UtcNow - savedAt < TimeSpan.FromMinutes(settings.SavePointMinutes))
             return;
         savedAt = DateTime.UtcNow;
         FlightPlan? plan = state.Checklists.Context.Plan;
@@ -210,7 +211,7 @@ public sealed partial class CrewController
         try
         {
             Directory.CreateDirectory(SavePointsFolder);
-            string name = StringTable.GetText592().Replace("*", savedAt.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture));
+            string name = StringTable.GetText592().Replace("*", savedAt.ToString(StringTable.GetText391()));
             File.WriteAllText(Path.Combine(SavePointsFolder, name), JsonSerializer.Serialize(savePoint));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -226,7 +227,7 @@ public sealed partial class CrewController
         {
             List<string> seen = noticesSeen.TryGetValue(list, out List<string>? before) ? before : [];
             foreach (string notice in list.Except(seen).ToList())
-                ShowNotice(notice, 10);
+                ShowNotice(notice, StatusBuilder.NoticeLifetime.TotalSeconds);
             noticesSeen[list] = [.. list];
         }
     }

@@ -137,7 +137,6 @@ public sealed partial class CrewController
     private int writesHandled;
     private int auxIndex5;
     private bool auxFlagC;
-    private FlightBriefing? pendingSave;
     private FlightBriefing? savePoint;
     private FlightBriefing? lastRestored;
     private DateTime restoredAt;
@@ -386,7 +385,9 @@ public sealed partial class CrewController
         attendant.RandomSeatCalls = false;
         attendant.Events = cabin ? settings.CabinEvents : StringTable.GetText46();
         attendant.SeriousEvents = settings.SeriousCabinEvents;
-        (target ?? state).Medical.Events = attendant.Events;
+        // The cabin's two event levels are the medical case's two, in order.
+        (target ?? state).Medical.Events = attendant.Events == StringTable.EventsOccasional() ? StringTable.EventsOn()
+            : attendant.Events == StringTable.EventsFrequent() ? StringTable.EventsHigh() : attendant.Events;
         (target ?? state).Medical.SeriousEvents = settings.SeriousCabinEvents;
         // The cabin's own options follow the settings one to one; cabin life covers the lavatory
         // visits and the passengers' talk, and any stock choice but the default is unlimited.
@@ -1331,7 +1332,7 @@ public sealed partial class CrewController
 
     private void RestoreSavePoint()
     {
-        FlightBriefing? point = LatestSavePoint(pendingSave);
+        FlightBriefing? point = LatestSavePoint(savePoint);
         if (point == null)
         {
             log(StringTable.GetText611());
@@ -1354,7 +1355,6 @@ public sealed partial class CrewController
             state.RestoreState(point, aircraft);
         lastRestored = point;
         restoredAt = DateTime.UtcNow;
-        pendingSave = null;
         board.Notices.RemoveAll(notice => notice.StartsWith(StringTable.GetText597()) || notice.StartsWith(StringTable.GetText596()) || notice.StartsWith(StringTable.GetText595()));
         board.Notices.Add(StringTable.GetText613() + StatusFormatter.DescribeStatus(point) + StringTable.GetText614());
         log(StringTable.GetText615() + StatusFormatter.DescribeStatus(point));
@@ -1683,6 +1683,8 @@ public sealed partial class CrewController
                 Owner.Send(codes[Owner.simCodesSent]);
             for (List<string> codes = Owner.state.Compression.Codes; Owner.compressionSent < codes.Count; Owner.compressionSent++)
                 Owner.Send(codes[Owner.compressionSent]);
+            for (List<string> lines = Owner.state.Compression.Log; Owner.compressionLogged < lines.Count; Owner.compressionLogged++)
+                Owner.log(lines[Owner.compressionLogged]);
             List<FoCommand> foCommands = Owner.state.FirstOfficer.Commands;
             // commandsSent is a cursor into a growing list, so each command is sent once even when
             // sending fails.

@@ -51,11 +51,12 @@ public static class EfbInstaller
 
 	public static void RefreshCommunity() => CommunityLocator.Invalidate();
 
-	/// <summary>The other cabin add-on's folder in the Community folder: named with its short word and not with this program's cabin key; null when there is none.</summary>
+	/// <summary>The other cabin add-on's folder in the Community folder: named with its short word and not with this program's cabin key, and holding its sound file; null when there is none.</summary>
 	public static string? CabinAddon => Community is { } community && Directory.Exists(community)
 		? Directory.GetDirectories(community).FirstOrDefault(folder =>
 			Path.GetFileName(folder).IndexOf(ConflictResolver.ConflictingModShort, StringComparison.OrdinalIgnoreCase) >= 0
-			&& Path.GetFileName(folder).IndexOf(ConflictResolver.OwnCabinKey, StringComparison.OrdinalIgnoreCase) < 0)
+			&& Path.GetFileName(folder).IndexOf(ConflictResolver.OwnCabinKey, StringComparison.OrdinalIgnoreCase) < 0
+			&& File.Exists(Path.Combine(folder, CabinSoundPatcher.SoundFilePath)))
 		: null;
 
 	/// <summary>

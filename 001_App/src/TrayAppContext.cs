@@ -386,9 +386,12 @@ public sealed partial class TrayAppContext : ApplicationContext
         // The other cabin add-on is settled once a run, while the simulator is closed.
         if (!simRunning)
         {
+            // Set before asking, so a refresh under the open question does not ask again.
+            bool seen = cabinAddonSeen;
+            cabinAddonSeen = true;
             try
             {
-                if (EfbInstaller.ResolveCabinAddon(settings, cabinAddonSeen, (title, question) =>
+                if (EfbInstaller.ResolveCabinAddon(settings, seen, (title, question) =>
                     MessageBox.Show(GetOwner(), question, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) is { } settled)
                 {
                     settings.Save(settingsPath);
@@ -399,7 +402,6 @@ public sealed partial class TrayAppContext : ApplicationContext
             {
                 ShowBalloon(ex.Message);
             }
-            cabinAddonSeen = true;
         }
         string? version = EfbInstaller.InstalledVersion;
         Efb.UpdateChecker.Step step = Efb.UpdateChecker.DecideUpdateStep(version, StringTable.GetText3(), simRunning, false);

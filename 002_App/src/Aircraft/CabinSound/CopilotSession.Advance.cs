@@ -48,7 +48,7 @@ namespace Aircraft.CabinSound
             CheckApuTakeoffData(state);
             MonitorEngineStart(state);
 
-            Log.Lines.AddRange(Checklists.Update(state, phase));
+            Copy(Checklists.Lines, () => Checklists.Update(state, phase), Log.Lines);
             var callouts = Callouts.EvaluateCallouts(state, phase);
             Log.Lines.AddRange(callouts);
             UpdateFlapRetraction(state, callouts);
@@ -86,8 +86,9 @@ namespace Aircraft.CabinSound
             Copy(Pauses.Lines, () => Pauses.Update(state, phase), Log.Lines);
             Copy(Fuel.Journal, () => Fuel.Update(state, progress.Plan), Journal);
             Copy(Medical.Journal, () => Copy(Medical.Lines, () => Medical.UpdateForPhase(state, phase), Log.Lines), Journal);
+            // No level-off reason: the sim rate is given back when the climb reason clears.
             Compression.Update(state, StepClimbMonitor.ResolveReason(state, phase == FlightPhase.Climb,
-                phase is FlightPhase.Descent or FlightPhase.Approach, previous == FlightPhase.Climb && phase == FlightPhase.Cruise));
+                phase is FlightPhase.Descent or FlightPhase.Approach, false));
             _last = state;
         }
 
