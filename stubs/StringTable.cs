@@ -3924,7 +3924,6 @@ public static class StringTable
     public static string ActionDivert() => nameof(ActionDivert);
     public static string ActionForgetFlight() => nameof(ActionForgetFlight);
     public static string ActionLanAccess() => nameof(ActionLanAccess);
-    public static string ActionLoadPlan() => nameof(ActionLoadPlan);
     public static string ActionMicrophones() => nameof(ActionMicrophones);
     public static string ActionRestoreFlight() => nameof(ActionRestoreFlight);
     public static string ActionSeek() => nameof(ActionSeek);

@@ -286,6 +286,35 @@ public class CrewLoopPartsTests
     }
 
     [Fact]
+    public void TheDashboardsRestockAndResumeButtonsReachTheCrew()
+    {
+        var bridge = new RecordingBridge();
+        var loop = new CrewLoop(new Settings { CabinStock = StringTable.GetText291() }, _ => bridge);
+        loop.Reply();
+        loop.Values(CrewLoop.AtGate);
+        // With a plan (handed to the crew directly) the plan card gives way to the restock card,
+        // offered once every galley slot is used up; its button restocks.
+        loop.State.Checklists.Context.Plan = new FlightPlan();
+        foreach (bool food in new[] { true, false })
+            for (int item = 1; item <= 12; item++)
+                loop.Values((Aircraft.CabinSound.CabinSimulator.ComposeSlotKey(food, item), 2));
+        loop.Step();
+        Assert.Contains($"\"{StringTable.aHi()}\"", loop.Hub.LandingPage);
+        loop.Action(StringTable.aHi());
+        loop.Step();
+        Assert.Contains(bridge.Sent, code => code.Contains(Aircraft.CabinSound.CabinSimulator.ComposeSlotKey(true, 12)));
+        Assert.Contains(StringTable.LoadString668(), loop.Log);
+        // The stopped notice's button resumes the crew.
+        loop.Crew.EnqueueCommand(StringTable.GetText251(), null!);
+        loop.Step();
+        Assert.True(loop.Crew.Stopped);
+        Assert.Contains($"\"{StringTable.ahb()}\"", loop.Hub.LandingPage);
+        loop.Action(StringTable.ahb());
+        loop.Step();
+        Assert.False(loop.Crew.Stopped);
+    }
+
+    [Fact]
     public void ARecordedFlightIsPlayedBackThroughTheCrew()
     {
         string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

@@ -161,6 +161,9 @@ public sealed partial class CrewController
             worker.UpdateAirports();
             worker.RunAttendant();
             worker.RunSteps();
+            // The dashboard's plan and restock cards: no plan yet at the gate, the galley half empty.
+            board.OfferSimBrief = phase == FlightPhase.AtGate && state.Checklists.Context.Plan == null;
+            board.OfferRestock = cabinOutput.NeedsRestock(snapshot);
             // Each new pause is written to the recording and pauses the simulator.
             for (; pauseIndex < state.Pauses.Pauses.Count; pauseIndex++)
             {
@@ -267,7 +270,7 @@ public sealed partial class CrewController
             InstallUpdate(false);
         else if (action == StringTable.ActionSetting() && a2 != null && args is { } value)
             ApplySetting(a2, value);
-        else if (action == StringTable.ActionLoadPlan())
+        else if (action == StringTable.aHg())
             FetchSimBrief();
         else if (action == StringTable.ActionRestoreFlight())
             RestoreSavePoint();
@@ -304,6 +307,32 @@ public sealed partial class CrewController
             state.SetPushbackWanted(a2 == StringTable.aHA());
         else if (action == StringTable.aIN() && aircraft != null)
             state.TryRequestEngineStart(aircraft);
+        else if (action == StringTable.aHi() && aircraft != null)
+            cabinOutput.RestockAll(aircraft);
+        else if (action == StringTable.aHO())
+        {
+            // The first-flight question: the pilot's answer, known from then on.
+            state.Checklists.Context.FirstFlightOfDay = a2 == StringTable.aHA();
+            state.Checklists.Context.FirstFlightKnown = true;
+        }
+        else if (action == StringTable.mE() && aircraft != null)
+            state.ReturnToTaxiOut(aircraft);
+        else if (action == StringTable.aHy())
+            state.MarkFlightClosed();
+        else if (action == StringTable.ahA())
+            SetEnabled(true);
+        else if (action == StringTable.ahb())
+            ResumeFlight();
+        else if (action == StringTable.Mz() && aircraft != null)
+            state.StartTerminating(aircraft);
+        else if (action == StringTable.IM() && aircraft != null)
+            state.EndTurnaround(aircraft);
+        else if (action == StringTable.aIK() && aircraft != null)
+            state.HandleApuStart(aircraft);
+        else if (action == StringTable.aIO() && aircraft != null)
+            state.BeginEngineStartWatch(aircraft);
+        else if (action == StringTable.aIj())
+            state.Checklists.RequestReadNow();
         else if (action == StringTable.ActionSetPhase() && aircraft != null && Enum.TryParse(a2, out FlightPhase chosen))
             state.UpdatePhaseChecklists(aircraft, chosen);
         else if (action == StringTable.ActionRestoreSkipped() && aircraft != null)
