@@ -3979,6 +3979,9 @@ public static class StringTable
     public static string InputDevicesField() => nameof(InputDevicesField);
     public static string VoiceHelpField() => nameof(VoiceHelpField);
     public static string RecordingsField() => nameof(RecordingsField);
+    public static string TabletStatusField() => nameof(TabletStatusField);
+    public static string LanStatusField() => nameof(LanStatusField);
+    public static string TabletAddressesField() => nameof(TabletAddressesField);
     public static string ReplayArgument() => nameof(ReplayArgument);
     public static string PauseSimCommand() => nameof(PauseSimCommand);
 }

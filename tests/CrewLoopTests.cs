@@ -272,17 +272,54 @@ public class CrewLoopPartsTests
     }
 
     [Fact]
-    public void ASavePointIsWrittenInFlightAndRestoredIntoTheCrew()
+    public void AFlightSavedBeforeARestartIsOfferedAndRestoredAndAnotherPlansIsRefused()
     {
-        var loop = new CrewLoop(new Settings { SavePoints = true, SavePointMinutes = 10 });
-        loop.Reply();
-        loop.Values((StringTable.LoadString5(), 0), (StringTable.LoadString3(), 35000), (StringTable.LoadString1522(), 10), (StringTable.LoadString1523(), 10));
-        loop.Step(2);
-        string saved = Assert.Single(Directory.GetFiles(Path.Combine(loop.Folder, StringTable.GetText582())));
-        Assert.Contains("35000", File.ReadAllText(saved));
-        loop.Action(StringTable.ActionRestoreFlight());
-        loop.Step();
-        Assert.Contains(loop.State.Journal, entry => entry.Text == StringTable.LoadString1552());
+        (string, double)[] cruising = [(StringTable.LoadString5(), 0), (StringTable.LoadString3(), 35000), (StringTable.LoadString1522(), 10), (StringTable.LoadString1523(), 10)];
+        CrewLoop Flying(string origin, int saveMinutes, string? snapshot = null)
+        {
+            var loop = new CrewLoop(new Settings { SavePoints = true, SavePointMinutes = saveMinutes });
+            if (snapshot != null)
+                File.Copy(snapshot, Path.Combine(loop.Folder, StringTable.GetText583()));
+            loop.Reply();
+            loop.Values(cruising);
+            // The plan would come from the flight planner; here it is handed to the crew directly.
+            loop.State.Checklists.Context.Plan = new FlightPlan { Origin = origin, Destination = "BBB" };
+            loop.Step();
+            return loop;
+        }
+        var before = Flying("AAA", 0);
+        string saved = Path.Combine(before.Folder, StringTable.GetText583());
+        Assert.Contains("35000", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(before.Folder, StringTable.GetText582())))));
+        // Restarted with another plan, the saved flight is refused with its reason.
+        Assert.Contains(StringTable.GetText597() + StringTable.LoadString2313(), Flying("CCC", 10, saved).Hub.LandingPage);
+        // With this plan, at the saved point, it is offered, and restored once the simulator has settled.
+        var after = Flying("AAA", 10, saved);
+        Assert.Contains(StringTable.GetText595(), after.Hub.LandingPage);
+        after.Action(StringTable.ActionRestoreFlight());
+        // (The first step throws, at the weather's time format with the stand-in strings.)
+        after.Step(2);
+        Assert.DoesNotContain(StringTable.GetText595(), after.Hub.LandingPage);
+        Assert.DoesNotContain(after.State.Journal, entry => entry.Text == StringTable.LoadString1552());
+        after.Values(("BRAKE PARKING INDICATOR", 2));
+        after.Step(6);
+        Assert.Contains(after.State.Journal, entry => entry.Text == StringTable.LoadString1552());
+    }
+
+    [Fact]
+    public void AShortRecordingIsDeletedWhenItEndsAndALongOneIsKept()
+    {
+        string Recorded(int seconds)
+        {
+            var loop = new CrewLoop();
+            loop.Reply();
+            loop.Values(CrewLoop.AtGate);
+            loop.Step(seconds);
+            string folder = Assert.Single(Directory.GetDirectories(loop.Crew.RecordingsFolder!));
+            loop.Crew.SetEnabled(false);
+            return folder;
+        }
+        Assert.False(Directory.Exists(Recorded(5)));
+        Assert.True(Directory.Exists(Recorded(LogWriter.ShortRunRowLimit + 1)));
     }
 
     [Fact]

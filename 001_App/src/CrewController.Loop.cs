@@ -132,6 +132,13 @@ public sealed partial class CrewController
             state.Advance(snapshot);
             phase = state.Phase.Phase;
             ShowCrewNotices(state.Fuel.Notices, state.Pauses.Notices, state.Alerts.Notices);
+            if (!resumeOffered && state.Checklists.Context.Plan is { } plan)
+                OfferSavePoint(snapshot, plan);
+            if (lastRestored != null && settler.Update(snapshot))
+            {
+                state.RestoreState(lastRestored, snapshot);
+                lastRestored = null;
+            }
             for (; alertsClearedSeen < state.Alerts.Cleared.Count; alertsClearedSeen++)
                 board.Notices.RemoveAll(new PrefixMatcher { Prefix = state.Alerts.Cleared[alertsClearedSeen] }.Matches);
             // The orders heard follow the phase and the mode: attended while the seat belt signs are on (the switch at 0, as the turbulence signs set it).
@@ -215,7 +222,12 @@ public sealed partial class CrewController
         {
             Directory.CreateDirectory(SavePointsFolder);
             string name = StringTable.GetText592().Replace("*", savedAt.ToString(StringTable.GetText391()));
-            File.WriteAllText(Path.Combine(SavePointsFolder, name), JsonSerializer.Serialize(savePoint));
+            string json = JsonSerializer.Serialize(savePoint);
+            File.WriteAllText(Path.Combine(SavePointsFolder, name), json);
+            // The flight's snapshot, offered after a restart until forgotten; the one from before is
+            // kept until it was offered.
+            if (resumeOffered && SnapshotPath is { } snapshotPath)
+                File.WriteAllText(snapshotPath, json);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -275,7 +287,10 @@ public sealed partial class CrewController
         else if (action == StringTable.ActionRestoreFlight())
             RestoreSavePoint();
         else if (action == StringTable.ActionForgetFlight())
+        {
             DeleteSnapshot();
+            board.Notices.RemoveAll(IsSaveOffer);
+        }
         else if (action == StringTable.ActionCruiseCheck() && !scripts.Running)
             RunScripts(true);
         else if (action == StringTable.ActionSeek() && args is { ValueKind: JsonValueKind.Number } seconds)
@@ -464,6 +479,9 @@ public sealed partial class CrewController
         status[StringTable.InputDevicesField()] = inputDevices;
         status[StringTable.VoiceHelpField()] = checkGroups;
         status[StringTable.RecordingsField()] = RecordingsSummary()!;
+        status[StringTable.TabletStatusField()] = tabletStatus!;
+        status[StringTable.LanStatusField()] = lanStatus!;
+        status[StringTable.TabletAddressesField()] = tabletAddresses;
         string json = JsonSerializer.Serialize(status);
         if (server != null)
         {

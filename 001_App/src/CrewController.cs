@@ -140,7 +140,11 @@ public sealed partial class CrewController
     private FlightBriefing? savePoint;
     private FlightBriefing? lastRestored;
     private DateTime restoredAt;
-    private DateTime savedAt;
+    // The first save comes SavePointMinutes after the start, so until then the flight saved before stays the one to restore.
+    private DateTime savedAt = DateTime.UtcNow;
+    // The simulator settling at a restored point, and whether the saved flight was offered this run.
+    private readonly StateSettler settler = new();
+    private bool resumeOffered;
     private readonly List<string> pendingLines;
     private bool auxFlagD;
     private DateTime? auxStamp;
@@ -156,6 +160,7 @@ public sealed partial class CrewController
     private readonly Dictionary<string, DateTime> noticeExpiry;
     private string? tabletStatus;
     private string? lanStatus;
+    private List<string> tabletAddresses = [];
     private volatile bool communityBusy;
     private DateTime auxTimeD;
     private double lastOptAlt;
@@ -1064,7 +1069,7 @@ public sealed partial class CrewController
 
     private void StartRecording()
     {
-        recorder?.Dispose();
+        recorder?.DeleteIfShort();
         recorder = null;
         // Replays are never recorded; a recorder left from before is closed first in every case.
         if (!simReady || !settings.RecordFlights || bridge is ReplayBridge)
@@ -1084,7 +1089,7 @@ public sealed partial class CrewController
 
     public void StopRecording()
     {
-        recorder?.Dispose();
+        recorder?.DeleteIfShort();
         recorder = null;
     }
 
@@ -1325,6 +1330,32 @@ public sealed partial class CrewController
         return candidates.Where(point => !point.OnGround).OrderByDescending(point => point.SavedUtc).FirstOrDefault();
     }
 
+    private static bool IsSaveOffer(string notice) => notice.StartsWith(StringTable.GetText597()) || notice.StartsWith(StringTable.GetText596()) || notice.StartsWith(StringTable.GetText595());
+
+    /// <summary>
+    /// Once the simulator is ready with a plan, the flight saved before this start is offered: taken
+    /// up here (vouched) or elsewhere, or the reason it cannot be resumed.
+    /// </summary>
+    private void OfferSavePoint(AircraftState snapshot, FlightPlan plan)
+    {
+        resumeOffered = true;
+        FlightBriefing? saved;
+        try
+        {
+            saved = SnapshotPath is { } path && File.Exists(path) ? JsonSerializer.Deserialize<FlightBriefing>(File.ReadAllText(path)) : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            saved = null;
+        }
+        if (saved == null)
+            return;
+        var (resume, vouched, reason) = saved.Validate(snapshot, string.Concat(plan.Origin, plan.Destination), DateTime.UtcNow);
+        if (resume)
+            savePoint = saved;
+        board.Notices.Add(resume ? (vouched ? StringTable.GetText595() : StringTable.GetText596()) + StatusFormatter.DescribeStatus(saved) : StringTable.GetText597() + reason);
+    }
+
     public void Seek(TimeSpan time)
     {
         mainThreadActions.Enqueue(new SpanHolder { Owner = this, Time = time }.Apply);
@@ -1350,12 +1381,11 @@ public sealed partial class CrewController
                 point.HdgTrue ?? point.MagneticHeading.GetValueOrDefault(),
                 point.TrueAirspeedKt ?? point.IndicatedAirspeedKt.GetValueOrDefault(),
                 point.FuelLeftGal, point.FuelRightGal, payload)));
-        // The crew picks up where the save point left it.
-        if (aircraft != null)
-            state.RestoreState(point, aircraft);
+        // The crew picks up where the save point left it once the simulator has settled there.
+        settler.Reset();
         lastRestored = point;
         restoredAt = DateTime.UtcNow;
-        board.Notices.RemoveAll(notice => notice.StartsWith(StringTable.GetText597()) || notice.StartsWith(StringTable.GetText596()) || notice.StartsWith(StringTable.GetText595()));
+        board.Notices.RemoveAll(IsSaveOffer);
         board.Notices.Add(StringTable.GetText613() + StatusFormatter.DescribeStatus(point) + StringTable.GetText614());
         log(StringTable.GetText615() + StatusFormatter.DescribeStatus(point));
     }
@@ -1441,8 +1471,9 @@ public sealed partial class CrewController
         tabletStatus = address == null ? StringTable.GetText425() : StringTable.GetText622() + address;
         if (tabletStatus != previous)
         {
+            tabletAddresses = address == null ? LocalAddresses() : [];
             log(address == null
-                ? StringTable.GetText624() + string.Join(StringTable.GetText49(), LocalAddresses()) + StringTable.GetText54()
+                ? StringTable.GetText624() + string.Join(StringTable.GetText49(), tabletAddresses) + StringTable.GetText54()
                 : StringTable.GetText623() + address + StringTable.GetText54());
         }
     }
