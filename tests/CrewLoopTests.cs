@@ -306,6 +306,49 @@ public class CrewLoopPartsTests
     }
 
     [Fact]
+    public void AClimbIsTracedOnTheFlightScreenAndARestoredSavePointKeepsItsTraceAndRecording()
+    {
+        // Climbing at 16 times the sim rate, each step is 16 sim seconds: the trace takes a point a
+        // minute. The position is given under the dashboard's names and under the save point's.
+        var plan = new FlightPlan { Origin = "AAA", Destination = "BBB", Fixes =
+            [new PlanFix("AAA", 10, 9.5, 0, "", null, false, null, 0, null), new PlanFix("BBB", 10, 11, 35000, "", null, false, null, 3600, null)] };
+        CrewLoop Flying(int saveMinutes)
+        {
+            var loop = new CrewLoop(new Settings { SavePoints = true, SavePointMinutes = saveMinutes });
+            loop.Reply();
+            loop.Values((StringTable.LoadString5(), 0), (StringTable.LoadString3(), 8000), (StringTable.oH(), 10), (StringTable.oh(), 10),
+                (StringTable.LoadString1522(), 10), (StringTable.LoadString1523(), 10), (StringTable.LoadString12(), 16));
+            loop.State.Checklists.Context.Plan = plan;
+            return loop;
+        }
+        JsonElement Page(CrewLoop loop, string field) => JsonDocument.Parse(loop.Hub.LandingPage).RootElement.GetProperty(field);
+        var before = Flying(0);
+        before.Step(LogWriter.ShortRunRowLimit + 2);
+        JsonElement trace = Page(before, StringTable.ahg());
+        Assert.Equal(31, trace.GetArrayLength());
+        Assert.Equal(31, Page(before, StringTable.ahV()).GetProperty(StringTable.aIu()).GetArrayLength());
+        Assert.Equal(2, Page(before, StringTable.ahu()).GetArrayLength());
+        string data = Path.Combine(Assert.Single(Directory.GetDirectories(before.Crew.RecordingsFolder!)), "data.csv");
+        int rows = File.ReadAllLines(data).Length;
+        // The first run ends, its recording long enough to be kept. Restarted, the saved flight is
+        // restored once the simulator has settled there.
+        before.Crew.StopRecording();
+        var after = Flying(10);
+        File.Copy(Path.Combine(before.Folder, StringTable.GetText583()), Path.Combine(after.Folder, StringTable.GetText583()));
+        after.Step();
+        after.Action(StringTable.ActionRestoreFlight());
+        // (The first step throws, at the weather's time format with the stand-in strings.)
+        after.Step(2);
+        after.Values(("BRAKE PARKING INDICATOR", 2));
+        after.Step(6);
+        Assert.Contains(after.State.Journal, entry => entry.Text == StringTable.LoadString1552());
+        Assert.Equal(trace.ToString(), Page(after, StringTable.ahg()).ToString());
+        // The same recording went on: the resumed log counts as long and is kept.
+        after.Crew.StopRecording();
+        Assert.True(File.ReadAllLines(data).Length > rows);
+    }
+
+    [Fact]
     public void AShortRecordingIsDeletedWhenItEndsAndALongOneIsKept()
     {
         string Recorded(int seconds)

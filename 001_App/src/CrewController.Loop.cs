@@ -137,6 +137,7 @@ public sealed partial class CrewController
             if (lastRestored != null && settler.Update(snapshot))
             {
                 state.RestoreState(lastRestored, snapshot);
+                ResumeTrace(lastRestored);
                 lastRestored = null;
             }
             for (; alertsClearedSeen < state.Alerts.Cleared.Count; alertsClearedSeen++)
@@ -149,6 +150,7 @@ public sealed partial class CrewController
                 voiceOrders = ChecklistText.BuildChecklist(phase, !phaseState.Item2, ChecklistText.SortedPhraseList());
             }
             WithRecorder(new EntryLogger { entry = snapshot }.WriteA);
+            TraceFlight(snapshot);
             cabinOutput.Update(snapshot, phase, FlightPauseMonitor.GetSimTimeOfDay(snapshot).TotalHours);
             foreach (CrewPaxAudio.ClipRequest request in paxAudio.BuildClipRequests(snapshot, PaxSounds))
                 Passengers?.PlayRandomPreset(request.Channel, request.ClipId.ToString(CultureInfo.InvariantCulture));
@@ -218,6 +220,9 @@ public sealed partial class CrewController
         savedAt = DateTime.UtcNow;
         FlightPlan? plan = state.Checklists.Context.Plan;
         savePoint = state.CaptureFlightSnapshot(snapshot, string.Concat(plan?.Origin, plan?.Destination), savedAt);
+        savePoint.Profile = FlightBriefing.ToSeries(board.Profile);
+        savePoint.AirborneS = board.Airborne?.TotalSeconds;
+        savePoint.Recording = recorder?.Folder;
         try
         {
             Directory.CreateDirectory(SavePointsFolder);
@@ -232,6 +237,50 @@ public sealed partial class CrewController
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             log(StringTable.SavePointFailed() + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// The Flight screen's trace: the first airborne sample's time, then while airborne a point each
+    /// minute of sim time (altitude and the distance along the plan's route), the last day of them kept.
+    /// </summary>
+    private void TraceFlight(AircraftState snapshot)
+    {
+        if (snapshot.OnGround)
+            return;
+        board.Airborne ??= snapshot.TimeUtc;
+        // A sample without an altitude gives no point: the dashboard cannot send a NaN.
+        if (double.IsNaN(snapshot.Altitude) || board.Profile.Count > 0 && snapshot.TimeUtc - board.Profile[^1].Item1 < TimeSpan.FromMinutes(1))
+            return;
+        FlightPlan? plan = state.Checklists.Context.Plan ?? board.Plan;
+        double along = plan != null && snapshot.atb(StringTable.oH()) && snapshot.atb(StringTable.oh())
+            && NavMath.GetLegProgress(snapshot[StringTable.oH()], snapshot[StringTable.oh()], plan.RouteFixes) is { } progress ? progress.along : double.NaN;
+        board.Profile.Add((snapshot.TimeUtc, snapshot.Altitude, along));
+        if (board.Profile.Count > FlightBriefing.MinutesPerDay)
+            board.Profile.RemoveAt(0);
+    }
+
+    /// <summary>
+    /// A restored save point brings back its trace. Its recording, when it is another run's, still
+    /// there and logging the same variables, is continued; otherwise this run's recording goes on.
+    /// </summary>
+    private void ResumeTrace(FlightBriefing point)
+    {
+        board.Profile.Clear();
+        board.Profile.AddRange(FlightBriefing.FromSeries(point.Profile));
+        board.Airborne = point.AirborneS is double seconds ? TimeSpan.FromSeconds(seconds) : null;
+        if (recorder == null || point.Recording is not { } folder || folder == recorder.Folder || !Directory.Exists(folder))
+            return;
+        try
+        {
+            LogWriter resumed = LogWriter.OpenExisting(folder, RecordKeys);
+            recorder.DeleteIfShort();
+            recorder = resumed;
+            log(StringTable.GetText393() + folder);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException)
+        {
+            log(ex.Message);
         }
     }
 
