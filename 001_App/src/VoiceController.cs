@@ -14,6 +14,7 @@ public sealed class VoiceController : IDisposable
 	private readonly CrewController crew;
 	private readonly Action<string> log;
 	private readonly SynchronizationContext ui;
+	private readonly object gate = new object();
 	private readonly HotkeyMonitor hotkeys;
 	private SpeechRecognizer? recognizer;
 
@@ -22,9 +23,9 @@ public sealed class VoiceController : IDisposable
 		this.settings = settings;
 		crew = model;
 		this.log = log;
-		// With no current context, for example when built off the UI thread, a WinForms context is
-		// created so posted work still runs on a message loop.
-		ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
+		// With no current context, for example when built off the UI thread, the default context is
+		// used so posted work still runs, on the thread pool, serialized by the gate.
+		ui = SynchronizationContext.Current ?? new SynchronizationContext();
 
 		// Bindings are read through a delegate so later settings changes apply without rebuilding
 		// the monitor.
@@ -32,7 +33,7 @@ public sealed class VoiceController : IDisposable
 		crew.CaptureBinding = WaitForBinding;
 		crew.VoiceCommandsChanged = OnVoiceCommandsChanged;
 
-		ConfigureRecognizer(this.settings.VoiceCommands && this.settings.Enabled);
+		lock (gate) ConfigureRecognizer(this.settings.VoiceCommands && this.settings.Enabled);
 	}
 
 	/// <summary>(Re)creates the microphone engine — or tears it down when the toggle is off.</summary>
@@ -131,9 +132,9 @@ public sealed class VoiceController : IDisposable
 
 	private void OnListeningChanged(bool listening)
 	{
-		// Hotkey callbacks are posted to the UI context so the recognizer field is only read and
-		// replaced there, alongside ConfigureRecognizer.
-		ui.Post(_ => ApplyListening(listening), null);
+		// Hotkey callbacks are posted to the UI context and run under the gate so the recognizer
+		// field is only read and replaced there, alongside ConfigureRecognizer.
+		ui.Post(_ => { lock (gate) ApplyListening(listening); }, null);
 	}
 
 	private Task<string?> WaitForBinding(TimeSpan waitFor) => hotkeys.WaitForChangeAsync(waitFor);
@@ -141,7 +142,7 @@ public sealed class VoiceController : IDisposable
 	private void OnVoiceCommandsChanged(bool enabled)
 	{
 		// Posted for the same reason, so rebuilding the recognizer cannot race ApplyListening.
-		ui.Post(_ => ConfigureRecognizer(enabled), null);
+		ui.Post(_ => { lock (gate) ConfigureRecognizer(enabled); }, null);
 	}
 
 	/// <summary>Order phrases the recognizer listens for.</summary>
