@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text.Json;
+using Advisories;
 using Aircraft.CabinSound;
 using Commands;
 using App;
@@ -164,13 +165,17 @@ public class CrewLoopTests
         for (int second = 0; second < 120 && !loop.State.Checklists.Outcome.ContainsKey(id); second++)
             loop.Step();
         Assert.Equal(ChecklistStage.Complete, loop.State.Checklists.Outcome[id]);
-        // Gear orders are listened for only once the seat belt signs are on (the switch at 0).
+        // Gear orders are listened for only once the seat belt signs are on (the switch at 0), the
+        // advisory checklists only while they are off.
+        string climb = ChecklistText.GetNameVariants(ChecklistRules.ClimbChecklist).First();
         loop.Values((StringTable.JN(), 1));
         loop.Step();
         Assert.DoesNotContain(StringTable.LoadString48().ToLowerInvariant(), loop.Crew.VoiceOrders);
+        Assert.Contains(climb, loop.Crew.VoiceOrders);
         loop.Values((StringTable.JN(), 0));
         loop.Step();
         Assert.Contains(StringTable.LoadString48().ToLowerInvariant(), loop.Crew.VoiceOrders);
+        Assert.DoesNotContain(climb, loop.Crew.VoiceOrders);
     }
 
     [Fact]

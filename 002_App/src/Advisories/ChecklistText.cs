@@ -135,9 +135,9 @@ public static class ChecklistText
         }
 
         // Advisory checklists are offered only in unattended mode, and the others only in attended
-        // mode. The != pairs each checklist with exactly one mode.
+        // mode. The == pairs each checklist with exactly one mode.
         foreach (ChecklistDefinition checklist in ChecklistRules.AllChecklistsWithExtras)
-            if (!devoted && IsAdvisory(checklist.Id) != unattended)
+            if (!devoted && IsAdvisory(checklist.Id) == unattended)
                 phrases.AddRange(GetNameVariants(checklist));
 
         phrases.Add(StringTable.GetString3258());
