@@ -188,9 +188,15 @@ public static class WaveAudio
     {
         if (samples.Length == 0 || channels <= 0) return samples;
         var input = samples.Select(static r => r / 32768.0).ToArray();
-        var filtered = channels == 1
-            ? ApplyFilters(input, BiquadFilter.CreateLowPass(sampleRate, 2400, 0.707), BiquadFilter.CreateLowPass(sampleRate, 3200, 0.707))
-            : ApplyFilters(input, BiquadFilter.CreateLowPass(sampleRate, 850, 0.707), BiquadFilter.CreateLowPass(sampleRate, 1300, 0.707), BiquadFilter.CreateHighPass(sampleRate, 145, 0.707));
+        var filtered = new double[input.Length];
+        for (int ch = 0; ch < channels; ch++)
+        {
+            var channelInput = input.Where((_, i) => i % channels == ch).ToArray();
+            var channelFiltered = channels == 1
+                ? ApplyFilters(channelInput, BiquadFilter.CreateLowPass(sampleRate, 2400, 0.707), BiquadFilter.CreateLowPass(sampleRate, 3200, 0.707))
+                : ApplyFilters(channelInput, BiquadFilter.CreateLowPass(sampleRate, 850, 0.707), BiquadFilter.CreateLowPass(sampleRate, 1300, 0.707), BiquadFilter.CreateHighPass(sampleRate, 145, 0.707));
+            for (int i = 0; i < channelFiltered.Length; i++) filtered[i * channels + ch] = channelFiltered[i];
+        }
         // Dividing the input RMS by the filtered RMS keeps loudness steady after filtering, and
         // the channel-dependent factor then sets the output level. RootMeanSquare adds 1e-12, so
         // silence does not divide by zero.
