@@ -80,7 +80,7 @@ public static class UplinkParser
                 continue;                                                         // our own transmission
             // Entries with no source-kind property, or a non-string one, are kept. Only a
             // differing string value drops them.
-            if (el.TryGetProperty(StringTable.SourceKindKey(), out var fk) && fk.GetString() is { } fks && fks != StringTable.ReceivedKind())
+            if (el.TryGetProperty(StringTable.SourceKindKey(), out var fk) && fk.ValueKind == JsonValueKind.String && fk.GetString() is { } fks && fks != StringTable.ReceivedKind())
                 continue;
 
             var raw = el.TryGetProperty(StringTable.TextKey(), out var x) ? x.GetString() ?? StringTable.LoadString124() : StringTable.LoadString124();
