@@ -280,13 +280,14 @@ public class CrewLoopPartsTests
     public void AFlightSavedBeforeARestartIsOfferedAndRestoredAndAnotherPlansIsRefused()
     {
         (string, double)[] cruising = [(StringTable.LoadString5(), 0), (StringTable.LoadString3(), 35000), (StringTable.LoadString1522(), 10), (StringTable.LoadString1523(), 10)];
-        CrewLoop Flying(string origin, int saveMinutes, string? snapshot = null)
+        CrewLoop Flying(string origin, int saveMinutes, string? snapshot = null, double lon = 10)
         {
             var loop = new CrewLoop(new Settings { SavePoints = true, SavePointMinutes = saveMinutes });
             if (snapshot != null)
                 File.Copy(snapshot, Path.Combine(loop.Folder, StringTable.GetText583()));
             loop.Reply();
             loop.Values(cruising);
+            loop.Values((StringTable.LoadString1523(), lon));
             // The plan would come from the flight planner; here it is handed to the crew directly.
             loop.State.Checklists.Context.Plan = new FlightPlan { Origin = origin, Destination = "BBB" };
             loop.Step();
@@ -297,6 +298,8 @@ public class CrewLoopPartsTests
         Assert.Contains("35000", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(before.Folder, StringTable.GetText582())))));
         // Restarted with another plan, the saved flight is refused with its reason.
         Assert.Contains(StringTable.GetText597() + StringTable.LoadString2313(), Flying("CCC", 10, saved).Hub.LandingPage);
+        // Far from the saved point, the airborne flight is offered to be taken up there.
+        Assert.Contains(StringTable.GetText596(), Flying("AAA", 10, saved, lon: 12).Hub.LandingPage);
         // With this plan, at the saved point, it is offered, and restored once the simulator has settled.
         var after = Flying("AAA", 10, saved);
         Assert.Contains(StringTable.GetText595(), after.Hub.LandingPage);

@@ -105,8 +105,8 @@ namespace App.Efb
                 return (false, false, StringTable.LoadString2314() + Math.Abs(age.TotalHours).ToString(StringTable.LoadString2315()) + StringTable.LoadString2316());
             // An airborne resume is vouched for only when the live aircraft is also airborne and
             // within 10 nm of the saved position.
-            return (state.Has(StringTable.LoadString1522()) && state.Has(StringTable.LoadString1523()) &&
-                    NavMath.DistanceNm(Lat, Lon, state[StringTable.LoadString1522()], state[StringTable.LoadString1523()]) <= 10 && !state.OnGround, true, null);
+            return (true, state.Has(StringTable.LoadString1522()) && state.Has(StringTable.LoadString1523()) &&
+                    NavMath.DistanceNm(Lat, Lon, state[StringTable.LoadString1522()], state[StringTable.LoadString1523()]) <= 10 && !state.OnGround, null);
         }
 
         /// <summary>The specific reason a save cannot be offered, or null if it is usable.</summary>
