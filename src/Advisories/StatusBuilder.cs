@@ -104,8 +104,8 @@ public static class StatusBuilder
             !ctx.Briefed.Contains(StringTable.LoadString81()) && ctx.Perf.V1 is not null)
             return (MainAction.BriefTakeoff, StringTable.lM());
         if (ctx.Plan is null && t == FlightPhase.AtGate) return (MainAction.LoadSimBrief, StringTable.agp());
-        var s2 = s.LastState;
-        if (s2 is not null && s.CanRequestChecklist(s2)) return (MainAction.StartCheck, StringTable.lh());
+        var last = s.LastState;
+        if (last is not null && s.CanRequestChecklist(last)) return (MainAction.StartCheck, StringTable.lh());
         if (t is FlightPhase.Cruise or FlightPhase.Descent or FlightPhase.Approach &&
             !ctx.Briefed.Contains(StringTable.LoadString199()) && !s.Callouts.GoingAround && ChecklistRules.IsApproachBriefed(ctx))
             return (MainAction.BriefApproach, StringTable.Mo());

@@ -241,8 +241,8 @@ public sealed record UpdateInfo(
             if (trimmed.StartsWith(StringTable.aek()))
             {
                 FlushEntry(result, ref current, sections, ref sub, ref items);
-                string text = trimmed.Substring(3).Trim();
-                current = text.Length > 0 ? text : null;
+                string heading = trimmed.Substring(3).Trim();
+                current = heading.Length > 0 ? heading : null;
             }
             else if (current != null && trimmed.Length != 0)
             {
@@ -255,8 +255,8 @@ public sealed record UpdateInfo(
                 }
                 else if (trimmed.StartsWith(StringTable.ael()) || trimmed.StartsWith(StringTable.aeM()))
                 {
-                    string text2 = CleanMarkdown(trimmed.Substring(2));
-                    if (text2.Length != 0)
+                    string bullet = CleanMarkdown(trimmed.Substring(2));
+                    if (bullet.Length != 0)
                     {
                         if (items == null)
                         {
@@ -266,15 +266,15 @@ public sealed record UpdateInfo(
                             sections.Add((sub, items));
                         }
 
-                        items.Add(text2);
+                        items.Add(bullet);
                     }
                 }
                 else if (items != null && items.Count > 0)
                 {
-                    string text3 = CleanMarkdown(trimmed);
-                    if (text3.Length > 0)
+                    string continuation = CleanMarkdown(trimmed);
+                    if (continuation.Length > 0)
                     {
-                        items[^1] = items[^1] + StringTable.LoadString77() + text3;
+                        items[^1] = items[^1] + StringTable.LoadString77() + continuation;
                     }
                 }
             }
@@ -314,26 +314,26 @@ public sealed record UpdateInfo(
     /// </summary>
     public static string FormatVersionSuffix(string version)
     {
-        string[] text = version.Split('.');
-        if (text.Length != 4 || !int.TryParse(text[3], out int n) || n < 1 || n > 26)
+        string[] parts = version.Split('.');
+        if (parts.Length != 4 || !int.TryParse(parts[3], out int n) || n < 1 || n > 26)
         {
             return version;
         }
 
-        string text2;
+        string prefix;
         // The third part is kept unless the first part differs from the table value and the third
         // part equals it. In that case only the first two parts are used.
-        if (text[0] == StringTable.LoadString50() || text[2] != StringTable.LoadString50())
+        if (parts[0] == StringTable.LoadString50() || parts[2] != StringTable.LoadString50())
         {
-            text2 = $"{text[0]}{StringTable.LoadString67()}{text[1]}{StringTable.LoadString67()}{text[2]}";
+            prefix = $"{parts[0]}{StringTable.LoadString67()}{parts[1]}{StringTable.LoadString67()}{parts[2]}";
         }
         else
         {
-            text2 = text[0] + StringTable.LoadString67() + text[1];
+            prefix = parts[0] + StringTable.LoadString67() + parts[1];
         }
 
         // 97 is 'a', so revision 3 gives 97 + 3 - 1 = 99, which is 'c'.
-        return $"{text2}{(char)(97 + n - 1)}";
+        return $"{prefix}{(char)(97 + n - 1)}";
     }
 
     /// <summary>

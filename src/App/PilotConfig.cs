@@ -35,20 +35,20 @@ public static class PilotConfig
 				{
 					return EnabledCache.Enabled;
 				}
-				bool flag;
+				bool enabled;
 				try
 				{
-					string? text = ExeXmlPath;
+					string? path = ExeXmlPath;
 					// A missing path, missing file or any read or decode failure all count as not
 					// active.
-					flag = text != null && File.Exists(text) && RouteStep.has_active_entry(DecodeConfigBytes(File.ReadAllBytes(text)).Item1);
+					enabled = path != null && File.Exists(path) && RouteStep.has_active_entry(DecodeConfigBytes(File.ReadAllBytes(path)).Item1);
 				}
 				catch (Exception)
 				{
-					flag = false;
+					enabled = false;
 				}
-				EnabledCache = (DateTime.UtcNow, flag, null);
-				return flag;
+				EnabledCache = (DateTime.UtcNow, enabled, null);
+				return enabled;
 			}
 		}
 	}
@@ -60,51 +60,51 @@ public static class PilotConfig
 
 	public static string? ApplyPilotPath()
 	{
-		string? text = ExeXmlPath;
-		if (text == null || !File.Exists(text))
+		string? configPath = ExeXmlPath;
+		if (configPath == null || !File.Exists(configPath))
 		{
 			return null;
 		}
-		string text2 = ExePath;
+		string exePath = ExePath;
 		// In test mode the external path is never rewritten.
 		if (UpdateChecker.IsTest)
 		{
 			return null;
 		}
-		Version? version = GetFileVersion(text2);
-		if (version == null || !RouteStep.supported(version) || IsInsideMarkedFolder(text2))
+		Version? version = GetFileVersion(exePath);
+		if (version == null || !RouteStep.supported(version) || IsInsideMarkedFolder(exePath))
 		{
 			return null;
 		}
-		string? s = RouteStep.find_entry_path(DecodeConfigBytes(File.ReadAllBytes(text)).Item1);
-		if (s == null)
+		string? entry = RouteStep.find_entry_path(DecodeConfigBytes(File.ReadAllBytes(configPath)).Item1);
+		if (entry == null)
 		{
 			return null;
 		}
 		// Surrounding whitespace and quotes are removed and environment variables expanded before
 		// the path is checked.
-		string s2 = Environment.ExpandEnvironmentVariables(s.Trim().Trim('"'));
+		string entryPath = Environment.ExpandEnvironmentVariables(entry.Trim().Trim('"'));
 		try
 		{
 			// Only fully qualified paths are normalised; a path that fails normalisation keeps its
 			// expanded form.
-			if (s2.Length > 0 && Path.IsPathRooted(s2))
+			if (entryPath.Length > 0 && Path.IsPathRooted(entryPath))
 			{
-				s2 = Path.GetFullPath(s2);
+				entryPath = Path.GetFullPath(entryPath);
 			}
 		}
 		catch (Exception)
 		{
 		}
-		// The current executable's version is passed to ConfigCodec only when the configured path
-		// exists, otherwise null.
-		bool flag = s2.Length > 0 && Path.IsPathRooted(s2) && File.Exists(s2);
-		if (!RouteStep.is_foreign(s2, text2, flag, flag ? GetFileVersion(s2) : null, GetFileVersion(text2)))
+		// The configured executable's version is passed to RouteStep.is_foreign only when the
+		// configured path exists, otherwise null.
+		bool entryExists = entryPath.Length > 0 && Path.IsPathRooted(entryPath) && File.Exists(entryPath);
+		if (!RouteStep.is_foreign(entryPath, exePath, entryExists, entryExists ? GetFileVersion(entryPath) : null, GetFileVersion(exePath)))
 		{
 			return null;
 		}
 		WriteConfig(enable: true);
-		return $"{StringTable.GetText98()}{(s2.Length == 0 ? StringTable.GetText99() : s2)}{StringTable.GetText100()}{(s2.Length == 0 ? StringTable.GetText103() : flag ? StringTable.GetText102() : StringTable.GetText101())}{StringTable.GetText104()}{text2}";
+		return $"{StringTable.GetText98()}{(entryPath.Length == 0 ? StringTable.GetText99() : entryPath)}{StringTable.GetText100()}{(entryPath.Length == 0 ? StringTable.GetText103() : entryExists ? StringTable.GetText102() : StringTable.GetText101())}{StringTable.GetText104()}{exePath}";
 	}
 
 	private static bool IsInsideMarkedFolder(string path)
@@ -134,8 +134,8 @@ public static class PilotConfig
 	{
 		lock (SyncRoot)
 		{
-			string? text = ExeXmlPath;
-			if (text == null)
+			string? path = ExeXmlPath;
+			if (path == null)
 			{
 				return StringTable.GetText106();
 			}
@@ -143,27 +143,24 @@ public static class PilotConfig
 			// Defaults to UTF-8 without a BOM when no file exists yet; an existing file keeps its
 			// own encoding and BOM setting.
 			Encoding encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
-			bool flag = false;
-			if (File.Exists(text))
+			bool bom = false;
+			if (File.Exists(path))
 			{
-				var (content2, encoding2, flag2) = DecodeConfigBytes(File.ReadAllBytes(text));
-				content = content2;
-				encoding = encoding2;
-				flag = flag2;
-				string text2 = text + StringTable.GetText107();
+				(content, encoding, bom) = DecodeConfigBytes(File.ReadAllBytes(path));
+				string backupPath = path + StringTable.GetText107();
 				// The backup is written only once, so it keeps the first version seen and later
 				// writes never replace it.
-				if (!File.Exists(text2))
+				if (!File.Exists(backupPath))
 				{
-					File.Copy(text, text2);
+					File.Copy(path, backupPath);
 				}
 			}
-			string text3 = (enable ? RouteStep.install_or_update(content, ExePath) : RouteStep.remove_ours(content));
-			string text4 = text + StringTable.GetText108();
+			string updated = (enable ? RouteStep.install_or_update(content, ExePath) : RouteStep.remove_ours(content));
+			string sidePath = path + StringTable.GetText108();
 			// Writing to a side file and then moving it over the target means the config is
 			// replaced whole and a failed write leaves the old file intact.
-			File.WriteAllBytes(text4, RouteStep.encode(text3, encoding, flag));
-			File.Move(text4, text, overwrite: true);
+			File.WriteAllBytes(sidePath, RouteStep.encode(updated, encoding, bom));
+			File.Move(sidePath, path, overwrite: true);
 			EnabledCache = default((DateTime, bool, string?));
 			return enable ? StringTable.GetText110() : StringTable.GetText109();
 		}

@@ -32,7 +32,7 @@ public sealed partial class ChecklistEngine
         List<string> result = [];
         if (active is { Stage: ChecklistStage.Reading } walk) foreach (var item in walk.Checklist.Items) result.AddRange(ChecklistText.ExpandResponse(item, state));
         if (heldItem is { } open) result.AddRange(ChecklistText.ExpandResponse(open.Checklist.Items[open.ItemIndex], state));
-        if (WaitingItem is { } item2) result.AddRange(SpeechFilter.CollectWords(item2, state));
+        if (WaitingItem is { } waiting) result.AddRange(SpeechFilter.CollectWords(waiting, state));
         else if (HeldOpenItem is { } held) result.AddRange(SpeechFilter.CollectWords(held, state));
         // Ordinal de-duplication that keeps first-seen order.
         return result.Distinct(StringComparer.Ordinal).ToList();
