@@ -345,7 +345,7 @@ public sealed class FlightPauseMonitor
         RecordPause(state, message);
     }
 
-    public bool IsAirborneBelowCeiling(AircraftState state)
+    public bool IsAirborneAboveCeiling(AircraftState state)
     {
         bool airborne = !state.OnGround && phase is FlightPhase.Climb or FlightPhase.Cruise or FlightPhase.Descent;
         // Any RadioAlt that is not strictly between 0 and the ceiling passes, including 0, NaN and
@@ -357,7 +357,7 @@ public sealed class FlightPauseMonitor
     {
         // Outside the allowed phases the pause is only noticed and never logged, yet FirePause has
         // already disarmed the trigger.
-        if (!IsAirborneBelowCeiling(state)) { Notices.Add(message + StringTable.NotPausedSuffix()); return; }
+        if (!IsAirborneAboveCeiling(state)) { Notices.Add(message + StringTable.NotPausedSuffix()); return; }
         Pauses.Add(new(state.TimeUtc, message));
         Notices.Add(StringTable.PausedPrefix() + message + StringTable.LoadString67());
     }
