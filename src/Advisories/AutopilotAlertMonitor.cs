@@ -39,8 +39,8 @@ public sealed class AutopilotAlertMonitor
         bool active = !state.OnGround
             && state[StringTable.LoadString12()] > 1.01
             && state.Autopilot
-            && state.atb(StringTable.hw())
-            && state.atb(StringTable.RX())
+            && state.HasValidValue(StringTable.hw())
+            && state.HasValidValue(StringTable.RX())
             && !(state.RadioAlt < 1000d);
         // Outside the monitored state both trackers are cleared, so trends never span a gap in
         // monitoring.

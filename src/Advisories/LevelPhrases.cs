@@ -281,13 +281,6 @@ public static class LevelPhrases
     }
 
     // The names the crew's files call these under.
-    public static string A(int value) => IntegerToWords(value);
-    public static string A(double altitudeFt) => SpellRounded(altitudeFt);
-    public static string A(string text, bool speakPoint = false) => SpellDigitString(text, speakPoint);
-    public static string B(string runway) => ToOrdinalWords(runway);
-    public static string B(int altitudeFt) => ThousandsToWords(altitudeFt);
-    public static string a(string text) => SpellDigitString(text);
-    public static string a(double altitudeFt) => SpellRounded(altitudeFt);
     public static string SpokenNumber(int value) => IntegerToWords(value);
     public static string ToSpoken(int value) => IntegerToWords(value);
     public static string SpokenRunway(string runway) => ToOrdinalWords(runway);

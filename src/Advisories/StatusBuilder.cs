@@ -261,14 +261,14 @@ public static class StatusBuilder
             // approach it always shows.
             if (showSetup)
                 showSetup = t is FlightPhase.Descent or FlightPhase.Approach ||
-                            (t == FlightPhase.Cruise && a.atb(StringTable.LoadString28()) && a.TodDistanceNm > 0 && a.TodDistanceNm <= 150);
+                            (t == FlightPhase.Cruise && a.HasValidValue(StringTable.LoadString28()) && a.TodDistanceNm > 0 && a.TodDistanceNm <= 150);
             // A warning that starts with the aFo text appears only when this is not the first
             // flight of the day.
             if (showSetup)
                 card = Card(StringTable.agX(), StringTable.agV(), lc);
             else if (a is not null && EngineStartWarning(a, t) is { } g2 &&
                      (!g2.StartsWith(StringTable.aFo()) || !ctx.FirstFlightOfDay))
-                card = Card(StringTable.agX(), StringTable.aHJ(), g2.StartsWith(StringTable.aFo()) && a.atb(StringTable.Ix()) && !ctx.FireTestDone ? StringTable.aHS() : g2);
+                card = Card(StringTable.agX(), StringTable.aHJ(), g2.StartsWith(StringTable.aFo()) && a.HasValidValue(StringTable.Ix()) && !ctx.FireTestDone ? StringTable.aHS() : g2);
         }
 
         var command = a is null ? StringTable.agQ() : MainActionFor(s, t).Item2;
@@ -512,7 +512,7 @@ public static class StatusBuilder
     /// </summary>
     public static bool NeedsFirstFlightCheck(CopilotSession s, AircraftState t, FlightPhase u) =>
         !s.Checklists.Context.FirstFlightKnown && u == FlightPhase.AtGate && t.EnginesStopped &&
-        t.a(StringTable.Od()) == 2;
+        t.GetRoundedValue(StringTable.Od()) == 2;
 
     public static List<(string, string, string)> BuildCrewPrompts(CopilotSession s, AircraftState t, FlightPhase u)
     {
@@ -529,9 +529,9 @@ public static class StatusBuilder
         // This uses the same mode value 2 as NeedsFirstFlightCheck, and excludes the first-flight
         // check and the first flight of the day.
         var apuPending = s.Checklists.View is null && (u is FlightPhase.AtGate or FlightPhase.Parked) && t.EnginesStopped &&
-                         t.a(StringTable.Od()) == 2 && apuNotReady && !NeedsFirstFlightCheck(s, t, u) &&
+                         t.GetRoundedValue(StringTable.Od()) == 2 && apuNotReady && !NeedsFirstFlightCheck(s, t, u) &&
                          !s.Checklists.Context.FirstFlightOfDay;
-        var fireTest = apuPending && t.atb(StringTable.Ix()) && !s.Checklists.Context.FireTestDone;
+        var fireTest = apuPending && t.HasValidValue(StringTable.Ix()) && !s.Checklists.Context.FireTestDone;
         // When the fire-test condition holds, its prompt replaces the APU prompt in the first
         // officer's pair.
         if (s.FirstOfficer.Enabled && (heldForApu || apuPending))
@@ -544,7 +544,7 @@ public static class StatusBuilder
         if (s.ShouldFoStartEngines(t, u))
             return new List<(string, string, string)> { (StringTable.aIm(), StringTable.aIN(), null) };
         // A missing mode value adds no prompt.
-        if (u is FlightPhase.AtGate or FlightPhase.Parked && t.EnginesStopped && t.a(StringTable.Od()) is { } mode && mode != 2)
+        if (u is FlightPhase.AtGate or FlightPhase.Parked && t.EnginesStopped && t.GetRoundedValue(StringTable.Od()) is { } mode && mode != 2)
             return new List<(string, string, string)> { (StringTable.aIn(), StringTable.aIO(), null) };
         return null;
     }
@@ -555,11 +555,11 @@ public static class StatusBuilder
         if (t is not (FlightPhase.AtGate or FlightPhase.Parked) || !s.EnginesStopped) return null;
         // A mode value other than 2 warns before the spool check; a missing value skips this
         // warning.
-        if (s.a(StringTable.Od()) is { } mode && mode != 2) return StringTable.aIo();
+        if (s.GetRoundedValue(StringTable.Od()) is { } mode && mode != 2) return StringTable.aIo();
         // A reading of 95 or more, or a started flag of 1, suppresses the ka warning.
         var spooled = s[StringTable.Iw()] >= 95d;
-        var started = s.a(StringTable.jw()) == 1;
-        if (s.atb(StringTable.Iw()) && !spooled && !started) return StringTable.ka();
+        var started = s.GetRoundedValue(StringTable.jw()) == 1;
+        if (s.HasValidValue(StringTable.Iw()) && !spooled && !started) return StringTable.ka();
         return null;
     }
 
@@ -606,7 +606,7 @@ public static class StatusBuilder
             return (w.ToString(StringTable.aIR(), CultureInfo.InvariantCulture), w.ToString(StringTable.aIr(), CultureInfo.InvariantCulture));
         var game = FlightPauseMonitor.GetSimTimeOfDay(s).ToString(StringTable.TP(), CultureInfo.InvariantCulture);
         // The sim date is used only when all three fields exist and fall in range.
-        if (s.atb(StringTable.zH()) && s.atb(StringTable.zG()) && s.atb(StringTable.zF()) &&
+        if (s.HasValidValue(StringTable.zH()) && s.HasValidValue(StringTable.zG()) && s.HasValidValue(StringTable.zF()) &&
             s[StringTable.zH()] >= 1900d && s[StringTable.zG()] is >= 1d and <= 12d && s[StringTable.zF()] is >= 1d and <= 31d)
         {
             // A date that passes the range checks can still be invalid, such as 31 April. The
@@ -719,7 +719,7 @@ public static class StatusBuilder
 
     public static TimeSpan ClockDriftFor(AircraftState s)
     {
-        if (s is null || !s.atb(StringTable.fi())) return TimeSpan.Zero;
+        if (s is null || !s.HasValidValue(StringTable.fi())) return TimeSpan.Zero;
         // Adding a full day before the second modulo keeps the offset within 0..86399 s even when
         // sim time is behind UTC. For example, sim 01:00 against UTC 23:00 gives -79200 s, then
         // 7200 s, which is a two-hour drift.
@@ -763,7 +763,7 @@ public static class StatusBuilder
     }
 
     public static double VerticalSpeedFpm(AircraftState s) =>
-        s is null || !s.atb(StringTable.LoadString4()) ? 0 : Math.Round(s.VerticalSpeed);
+        s is null || !s.HasValidValue(StringTable.LoadString4()) ? 0 : Math.Round(s.VerticalSpeed);
 
     public static Dictionary<string, object> BuildProfileChart(AircraftState s, FlightPlan t, BriefingState w, bool u = true)
     {
@@ -809,7 +809,7 @@ public static class StatusBuilder
 
         object init = null;
         var yd = double.NaN;
-        if (s is not null && s.atb(StringTable.oH()) && s.atb(StringTable.oh()) &&
+        if (s is not null && s.HasValidValue(StringTable.oH()) && s.HasValidValue(StringTable.oh()) &&
             NavMath.GetLegProgress(s[StringTable.oH()], s[StringTable.oh()], t.RouteFixes) is { } yn)
         {
             yd = yn.Item1;
@@ -819,7 +819,7 @@ public static class StatusBuilder
         // The top-of-descent marker is the live distance to TOD added to the along-route position
         // when both are known, and otherwise the plan position of the aIT fix. It is dropped when
         // NaN or when it lies past the route end.
-        var todX = s is not null && s.atb(StringTable.LoadString28()) && s.TodDistanceNm > 0 && !double.IsNaN(yd)
+        var todX = s is not null && s.HasValidValue(StringTable.LoadString28()) && s.TodDistanceNm > 0 && !double.IsNaN(yd)
             ? yd + s.TodDistanceNm : pks;
         return new Dictionary<string, object>
         {
@@ -838,7 +838,7 @@ public static class StatusBuilder
 
     private static Dictionary<string, object> BuildRouteProgress(AircraftState s, FlightPlan t, bool u = true)
     {
-        var todX = s is not null && s.atb(StringTable.LoadString28()) && s.TodDistanceNm > 0 ? s.TodDistanceNm : double.NaN;
+        var todX = s is not null && s.HasValidValue(StringTable.LoadString28()) && s.TodDistanceNm > 0 ? s.TodDistanceNm : double.NaN;
         var pk = false;
         var legs = new List<object[]>();
         var pkFrac = 0d;
@@ -847,7 +847,7 @@ public static class StatusBuilder
         string tripClock = StringTable.agQ(), oiTrip = StringTable.agQ(), etaEnd = StringTable.agQ();
         // Progress figures need a plan, a position, no diversion, and a positive total from
         // GetLegProgress. Otherwise the placeholders set above stay.
-        if (u && t is not null && s is not null && s.atb(StringTable.oH()) && s.atb(StringTable.oh()) &&
+        if (u && t is not null && s is not null && s.HasValidValue(StringTable.oH()) && s.HasValidValue(StringTable.oh()) &&
             NavMath.GetLegProgress(s[StringTable.oH()], s[StringTable.oh()], t.RouteFixes) is { } n && n.Item2 > 0)
         {
             // Item1 is used as distance flown and Item2 as total distance. The remainder is

@@ -52,7 +52,7 @@ public static class StatusReport
             _ when name == StringTable.jT() =>
                 StringTable.aCK() +
                 Spaced(entry.Value) +
-                (state is { } v && v.atb(StringTable.Iw()) ?
+                (state is { } v && v.HasValidValue(StringTable.Iw()) ?
                     (v[StringTable.Iw()] > 50d ? StringTable.aCL() : StringTable.aCk()) :
                 StringTable.LoadString124()) +
                 StringTable.LoadString67(),
@@ -105,7 +105,7 @@ public static class StatusReport
     static string DescribeState(AircraftState s)
     {
         // Without both readings no description is given, rather than guessing.
-        if (s.a(StringTable.JV()) is not { } first || s.a(StringTable.Jv()) is not { } second)
+        if (s.GetRoundedValue(StringTable.JV()) is not { } first || s.GetRoundedValue(StringTable.Jv()) is not { } second)
         {
             return null;
         }
@@ -113,10 +113,10 @@ public static class StatusReport
         bool either = first == 2 || second == 2;
         // The third reading takes priority; then a value of 2 in either first reading; then a zero
         // in either of two further readings.
-        return s.a(StringTable.JW()) == 2 ?
+        return s.GetRoundedValue(StringTable.JW()) == 2 ?
             (either ? StringTable.aCV() : StringTable.aCu()) :
         either ? StringTable.aCv() :
-        s.a(StringTable.jJ()) == 0 || s.a(StringTable.jj()) == 0 ? StringTable.aCW() :
+        s.GetRoundedValue(StringTable.jJ()) == 0 || s.GetRoundedValue(StringTable.jj()) == 0 ? StringTable.aCW() :
         StringTable.aCw();
     }
 

@@ -143,7 +143,7 @@ public sealed partial class CrewController
             for (; alertsClearedSeen < state.Alerts.Cleared.Count; alertsClearedSeen++)
                 board.Notices.RemoveAll(new PrefixMatcher { Prefix = state.Alerts.Cleared[alertsClearedSeen] }.Matches);
             // The orders heard follow the phase and the mode: attended while the seat belt signs are on (the switch at 0, as the turbulence signs set it).
-            var phaseState = (phase, snapshot.a(StringTable.JN()) == 0);
+            var phaseState = (phase, snapshot.GetRoundedValue(StringTable.JN()) == 0);
             if (phaseState != lastPhaseState)
             {
                 lastPhaseState = phaseState;
@@ -253,7 +253,7 @@ public sealed partial class CrewController
         if (double.IsNaN(snapshot.Altitude) || board.Profile.Count > 0 && snapshot.TimeUtc - board.Profile[^1].Item1 < TimeSpan.FromMinutes(1))
             return;
         FlightPlan? plan = state.Checklists.Context.Plan ?? board.Plan;
-        double along = plan != null && snapshot.atb(StringTable.oH()) && snapshot.atb(StringTable.oh())
+        double along = plan != null && snapshot.HasValidValue(StringTable.oH()) && snapshot.HasValidValue(StringTable.oh())
             && NavMath.GetLegProgress(snapshot[StringTable.oH()], snapshot[StringTable.oh()], plan.RouteFixes) is { } progress ? progress.along : double.NaN;
         board.Profile.Add((snapshot.TimeUtc, snapshot.Altitude, along));
         if (board.Profile.Count > FlightBriefing.MinutesPerDay)

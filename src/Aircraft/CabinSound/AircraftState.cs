@@ -57,7 +57,6 @@ public sealed class AircraftState
 
     // The names the crew's files read the same checks under.
     public bool Has(string key) => HasValidValue(key);
-    public bool atb(string key) => HasValidValue(key);
     public bool IsBound(string key) => HasValidValue(key);
     public bool Contains(string key) => HasValidValue(key);
     public bool HasVar(string key) => HasValidValue(key);
@@ -68,7 +67,6 @@ public sealed class AircraftState
     public int? GetSwitch(string key) => GetRoundedValue(key);
     public int? GetInt(string key) => GetRoundedValue(key);
     public int? IntOrNull(string key) => GetRoundedValue(key);
-    public int? a(string key) => GetRoundedValue(key);
     public double Ias => IndicatedAirspeed;
     public double Epr1 => EnginePressureRatio1;
     public static TimeSpan Elapsed(TimeSpan recordedStart, TimeSpan wallClockNow) => WrappedTimeDifference(recordedStart, wallClockNow);

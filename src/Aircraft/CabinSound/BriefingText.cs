@@ -88,12 +88,12 @@ public static class BriefingText
     /// <summary>Whole numbers used in briefings (100–199, then 21–60 without round tens).</summary>
     public static IEnumerable<string> WholeNumbers =>
         Enumerable.Range(100, 100).Select(SpokenNumber)
-            .Concat(Enumerable.Range(21, 40).Where(n => n % 10 != 0).Select(LevelPhrases.A));
+            .Concat(Enumerable.Range(21, 40).Where(n => n % 10 != 0).Select(LevelPhrases.IntegerToWords));
 
     /// <summary>
     /// Only valid for 100 to 199: SmallNumberWords holds ten entries, so a remainder of 1 to 9
-    /// indexes it directly and anything from 110 up goes through LevelPhrases.A. For example, 104
-    /// reads "one hundred and " plus SmallNumberWords[4].
+    /// indexes it directly and anything from 110 up goes through LevelPhrases.IntegerToWords. For
+    /// example, 104 reads "one hundred and " plus SmallNumberWords[4].
     /// </summary>
     public static string SpokenNumber(int n)
     {
@@ -101,7 +101,7 @@ public static class BriefingText
         return remainder == 0
             ? "one hundred"
             : remainder >= 10
-                ? "one hundred " + LevelPhrases.A(remainder)
+                ? "one hundred " + LevelPhrases.IntegerToWords(remainder)
                 : "one hundred and " + SmallNumberWords[remainder];
     }
 
@@ -133,7 +133,7 @@ public static class BriefingText
     {
         var output = new List<string>();
         if (info.TakeoffRunway is { } runway)
-            output.Add("This will be a normal take-off from runway " + LevelPhrases.B(runway) + (info.TakeoffFlaps is { } flaps ? $", flaps {LevelPhrases.A(flaps)}." : "."));
+            output.Add("This will be a normal take-off from runway " + LevelPhrases.ToOrdinalWords(runway) + (info.TakeoffFlaps is { } flaps ? $", flaps {LevelPhrases.SpellDigitString(flaps)}." : "."));
 
         var speedBits = new List<string>();
         if (speeds.V1 is { } v1) speedBits.Add(LabelledSpeed("V one", v1));
@@ -150,7 +150,7 @@ public static class BriefingText
         output.Add("I'll call reject, max brakes.");
         output.Add("After V one, we'll continue the take-off, get the aircraft airborne and stable if possible, then work the issue. After performing the necessary actions, we'll either continue to destination or come back for landing, whichever is in our best interest.");
         if (info.InitialAltitude is { } alt)
-            output.Add("Initial altitude " + LevelPhrases.A(alt) + ".");
+            output.Add("Initial altitude " + LevelPhrases.SpellRounded(alt) + ".");
 
         // Departure wind uses info.MagVarEast, not the magVarEast parameter.
         if (JoinPhrases(
@@ -192,7 +192,7 @@ public static class BriefingText
                 // A trailing RWY or RY with no runway after it is dropped. Otherwise the next
                 // token is consumed as the runway.
                 if (index + 1 < parts.Length)
-                    bits.Add("runway " + LevelPhrases.B(parts[++index]));
+                    bits.Add("runway " + LevelPhrases.ToOrdinalWords(parts[++index]));
                 continue;
             }
 
@@ -202,7 +202,7 @@ public static class BriefingText
             if (phrase is not null)
                 bits.Add(phrase);
             else
-                bits.Add(LevelPhrases.a(token));
+                bits.Add(LevelPhrases.SpellDigitString(token));
         }
 
         return string.Join(' ', bits);
@@ -221,11 +221,11 @@ public static class BriefingText
             ? parts[runwayIndex + 1]
             : null;
         // When no runway is named, the last approach keyword is used in its place.
-        var runwayText = runway is null ? ApproachKeywords[^1] : " runway " + LevelPhrases.B(runway);
+        var runwayText = runway is null ? ApproachKeywords[^1] : " runway " + LevelPhrases.ToOrdinalWords(runway);
         // If the text starts with the runway designator, only a generic approach sentence is
         // produced.
         if (source.Length == 0)
-            return runway is null ? "Approach" : "Approach to runway " + LevelPhrases.B(runway);
+            return runway is null ? "Approach" : "Approach to runway " + LevelPhrases.ToOrdinalWords(runway);
 
         var kind = source[0].ToUpperInvariant() switch
         {
@@ -259,7 +259,7 @@ public static class BriefingText
             output.Add($"Glideslope is {SpokenValue(angle, 1)} degrees.");
         if (info.Minimums is { } minimums)
             output.Add((approachKind == ApproachKind.Ils ? "Minimums, decision altitude" : "Minimums, minimum descent altitude") + " "
-                       + LevelPhrases.a(minimums) + ".");
+                       + LevelPhrases.SpellRounded(minimums) + ".");
         // The cold correction needs published minimums and an outside air temperature at or below
         // 0 degrees Celsius.
         if (info.Minimums is { } && info.DestinationOatC is { } oat && oat <= 0)
@@ -275,7 +275,7 @@ public static class BriefingText
         // Visual approaches get no missed approach line.
         if (approachKind != ApproachKind.Visual)
             output.Add(info.MissedApproachAltitude is { } missed
-                ? "Missed approach as published, climbing to " + LevelPhrases.A(missed) + "."
+                ? "Missed approach as published, climbing to " + LevelPhrases.SpellRounded(missed) + "."
                 : "Missed approach as published.");
 
         if (JoinPhrases(
@@ -340,9 +340,9 @@ public static class BriefingText
         // Crosswinds under 10 knots are left out of the briefing, while any tailwind of 1 knot or
         // more after rounding is spoken.
         if (crossRounded >= 10)
-            output.Add($"crosswind {LevelPhrases.A(crossRounded)} {(cross > 0 ? "knots from the right" : "knots from the left")}");
+            output.Add($"crosswind {LevelPhrases.IntegerToWords(crossRounded)} {(cross > 0 ? "knots from the right" : "knots from the left")}");
         if (tailRounded >= 1)
-            output.Add($"tailwind {LevelPhrases.A(tailRounded)} knots");
+            output.Add($"tailwind {LevelPhrases.IntegerToWords(tailRounded)} knots");
         return output;
     }
 
@@ -410,17 +410,17 @@ public static class BriefingText
 
     /// <summary>
     /// Values are rounded half up before speaking. Only 100 to 199 use SpokenNumber, and everything
-    /// else goes to LevelPhrases.A.
+    /// else goes to LevelPhrases.IntegerToWords.
     /// </summary>
     public static string SpokenAltitude(double n) =>
-        Math.Floor(n + 0.5) switch { var i when i >= 100 && i <= 199 => SpokenNumber((int)i), var i => LevelPhrases.A((int)i) };
+        Math.Floor(n + 0.5) switch { var i when i >= 100 && i <= 199 => SpokenNumber((int)i), var i => LevelPhrases.IntegerToWords((int)i) };
 
     public static string SpokenValue(double n, int decimals)
     {
         // The invariant culture guarantees '.' as the separator so the split always yields two
         // parts when decimals is above zero. For example, 1.254 with 2 decimals becomes "1.25".
         var parts = n.ToString("F" + decimals, CultureInfo.InvariantCulture).Split('.');
-        return $"{LevelPhrases.A(int.Parse(parts[0], CultureInfo.InvariantCulture))} point {LevelPhrases.A(parts[1], false)}";
+        return $"{LevelPhrases.IntegerToWords(int.Parse(parts[0], CultureInfo.InvariantCulture))} point {LevelPhrases.SpellDigitString(parts[1], false)}";
     }
 
     private static string Capitalize(string text) =>

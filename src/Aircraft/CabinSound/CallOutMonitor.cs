@@ -88,11 +88,11 @@ public sealed class CallOutMonitor
 
         TrackLevelHold(state, phase);
 
-        if (state.atb(StringTable.Pl()))
+        if (state.HasValidValue(StringTable.Pl()))
         {
             // Expected load factor is 1/cos of the angle in degrees, e.g. 30 gives about 1.155; at
             // 60 or more either way it falls back to 1.0.
-            var expected = state.atb(StringTable.hw()) && Math.Abs(state[StringTable.hw()]) < 60
+            var expected = state.HasValidValue(StringTable.hw()) && Math.Abs(state[StringTable.hw()]) < 60
                 ? 1 / Math.Cos(state[StringTable.hw()] * Math.PI / 180)
                 : 1.0;
             // A sample is rough when it differs from the expectation by 0.15 or more, e.g. 1.15
@@ -110,7 +110,7 @@ public sealed class CallOutMonitor
                 if (!TurbulenceSigns && state.Altitude > 10000 &&
                     phase is FlightPhase.Climb or FlightPhase.Descent &&
                     roughSince is { } since && state.TimeUtc - since > SustainedRoughTime &&
-                    state.a(StringTable.JN()) != 0)
+                    state.GetRoundedValue(StringTable.JN()) != 0)
                 {
                     TurbulenceSigns = true;
                     BeltsWanted = 0;
@@ -140,7 +140,7 @@ public sealed class CallOutMonitor
         }
 
         if (!todAnnounced && phase == FlightPhase.Cruise &&
-            state.atb(StringTable.LoadString28()) &&
+            state.HasValidValue(StringTable.LoadString28()) &&
             state.TodDistanceNm > 0 && state.GroundSpeed > 50)
         {
             // Minutes to top of descent, e.g. 100 nm at 450 kt gives about 13.3, which falls
@@ -161,7 +161,7 @@ public sealed class CallOutMonitor
         {
             AddLine(state, StringTable.PN(),
                 StringTable.Pn() +
-                LevelPhrases.B((int)(Math.Round(targetAltitude / 100) * 100)));
+                LevelPhrases.ThousandsToWords((int)(Math.Round(targetAltitude / 100) * 100)));
         }
     }
 
