@@ -72,7 +72,7 @@ public class VoiceTests
             Assert.Contains(StringTable.ClipMissing() + "missing.wav", log);
             Assert.Contains(log, line => line.StartsWith(StringTable.IH() + "chime" + StringTable.WaveFilePattern() + StringTable.NK()));
         }
-        Assert.Equal(["Stand-in speakers"], PeerList.B());
+        Assert.Equal(["Stand-in speakers"], PeerList.OutputDevices());
         Directory.Delete(dir, true);
     }
 

@@ -5,5 +5,5 @@ namespace Advisories;
 /// <summary>The name shown for who said a line.</summary>
 public static class SpeakerNames
 {
-    public static string a(Speaker speaker) => speaker.ToString();
+    public static string Name(Speaker speaker) => speaker.ToString();
 }

@@ -647,7 +647,7 @@ public static class StatusBuilder
             var at = r.Item1.TimeUtc + t;
             // Seconds are appended to the wrapped hour and minute.
             return new object[] { FormatTimeOfDay(at) + StringTable.IS() + at.Seconds.ToString(StringTable.LoadString90()),
-                SpeakerNames.a(r.Item1.Speaker), r.Item2, r.Item3 };
+                SpeakerNames.Name(r.Item1.Speaker), r.Item2, r.Item3 };
         }).ToList();
     }
 
@@ -1044,7 +1044,7 @@ public static class StatusBuilder
             raw.Add((j.TimeUtc, j.Kind, j.Text, j.Detail));
         // At most 60 speech lines are taken, excluding silent ones and those with the iv prefix.
         foreach (var p in s.Log.Lines.Where(l => !l.Silent && !l.Id.StartsWith(StringTable.iv(), StringComparison.Ordinal)).TakeLast(60))
-            raw.Add((p.TimeUtc, StringTable.GetString3637(), SpeakerNames.a(p.Speaker) + StringTable.LoadString98() + p.Text, StringTable.LoadString124()));
+            raw.Add((p.TimeUtc, StringTable.GetString3637(), SpeakerNames.Name(p.Speaker) + StringTable.LoadString98() + p.Text, StringTable.LoadString124()));
         // Rows come newest first, 80 at most across all sources. The stable sort keeps insertion
         // order for equal times.
         return raw.OrderByDescending(x => x.Item1).Take(80).ToList();

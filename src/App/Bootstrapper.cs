@@ -251,7 +251,7 @@ internal static partial class Bootstrapper
 		{
 			// With no peers the fixed text wins over the callout wording; otherwise the count is
 			// prefixed to one of two suffixes chosen by the voice setting.
-			int count = Peers.A().Count;
+			int count = Peers.VoicePacks().Count;
 			if (count == 0)
 			{
 				return StringTable.GetText1038();

@@ -1655,7 +1655,7 @@ public sealed partial class CrewController
     private void LoadInputDevices()
     {
         List<string> devices = SpeechRecognizer.GetInputDeviceNames();
-        List<string> outputs = PeerList.B();
+        List<string> outputs = PeerList.OutputDevices();
         mainThreadActions.Enqueue(() => (inputDevices, deviceList) = (devices, outputs));
     }
 

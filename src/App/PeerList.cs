@@ -27,7 +27,7 @@ public sealed class PeerList : IDisposable
 	}
 
 	/// <summary>The installed voice packs: the entries of the program's and the user's voice folders.</summary>
-	public List<string> A() =>
+	public List<string> VoicePacks() =>
 		new[] { AppHost.Folders.Voices, AppHost.Folders.UserVoices }
 			.Where(Directory.Exists)
 			.SelectMany(Directory.EnumerateFileSystemEntries)
@@ -36,7 +36,7 @@ public sealed class PeerList : IDisposable
 			.ToList();
 
 	/// <summary>The names of the sound output devices; a name's index is its waveOut device id.</summary>
-	public static List<string> B()
+	public static List<string> OutputDevices()
 	{
 		List<string> names = [];
 		try

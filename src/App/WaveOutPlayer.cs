@@ -134,7 +134,7 @@ public sealed partial class WaveOutPlayer : IDisposable
 	// Resolves the user's chosen device to a waveOut index at play time. A device matches by
 	// its exact name, or when the chosen name starts with it; no match means the default mapper.
 	private int FindDeviceIndex() =>
-		string.IsNullOrEmpty(Device) ? -1 : PeerList.B().FindIndex(MatchesDevice);
+		string.IsNullOrEmpty(Device) ? -1 : PeerList.OutputDevices().FindIndex(MatchesDevice);
 
 	/// <summary>
 	/// The prefix rule lets a stored name carrying extra trailing text still match a device whose

@@ -24,7 +24,7 @@ public static class UplinkParser
         return (m.Groups[1].Value.Length > 0 ? m.Groups[1].Value : null, m.Groups[2].Value.Trim());
     }
 
-    private static readonly Regex buj = new(StringTable.AltitudePattern(), RegexOptions.IgnoreCase);
+    private static readonly Regex altitudeRegex = new(StringTable.AltitudePattern(), RegexOptions.IgnoreCase);
 
     /// <summary>Classify a clearance body and pick out its altitude, if any.</summary>
     public static (UplinkKind Kind, int? Altitude) ParseUplinkKind(string text)
@@ -33,7 +33,7 @@ public static class UplinkParser
         // below sees the same form.
         var t = Regex.Replace(text.ToUpperInvariant(), StringTable.NormalizePattern(), StringTable.LoadString77()).Trim();
         int? alt = null;
-        var am = buj.Match(t);
+        var am = altitudeRegex.Match(t);
         // Group 1 counts hundreds of feet and group 2 counts feet. For example, a group 1 value of
         // "350" gives 35000, while a group 2 value of "5000" stays 5000.
         if (am.Success)

@@ -12,18 +12,18 @@ public sealed class ChannelTracker {
     /// Each index holds its upper-cased name and a value; a value of -1 means the update carried no
     /// readable integer value.
     /// </summary>
-    private readonly Dictionary<int, (string name, int cd)> abi = [];
+    private readonly Dictionary<int, (string name, int value)> channels = [];
 
     /// <summary>
     /// The channel at index 0, if it has a name and a value of zero or more.
     /// </summary>
-    public (string name, int cd)? Active
+    public (string name, int value)? Active
     {
         get
         {
             // A stored entry with a negative value or an empty name counts as no active channel,
             // so callers never see a half-filled channel.
-            if (!abi.TryGetValue(0, out var entry) || entry.cd < 0 || entry.name.Length <= 0) {
+            if (!channels.TryGetValue(0, out var entry) || entry.value < 0 || entry.name.Length <= 0) {
                 return null;
             }
             return entry;
@@ -67,7 +67,7 @@ public sealed class ChannelTracker {
 
             // Each update replaces the whole entry at that index, so a later update without a name
             // overwrites an earlier named one.
-            abi[index] = (name.ToUpperInvariant(), value);
+            channels[index] = (name.ToUpperInvariant(), value);
         }
         catch (JsonException) { } // malformed
     }
@@ -86,8 +86,8 @@ public sealed class ChannelTracker {
             }
             // An unknown source index is ignored; the source entry stays in place, so after this
             // both indexes hold the same channel.
-            if (abi.TryGetValue(from, out var entry)) {
-                abi[to] = entry;
+            if (channels.TryGetValue(from, out var entry)) {
+                channels[to] = entry;
             }
         }
         catch (JsonException) { } // malformed
