@@ -30,7 +30,7 @@ public static class StatusBuilder
 
     public const string SavedFlightPrefix = "Saved flight:";
 
-    public static string PhaseLabel(FlightPhase s) => s switch
+    public static string PhaseLabel(FlightPhase phase) => phase switch
     {
         FlightPhase.AtGate => StringTable.agi(),
         FlightPhase.TaxiOut => StringTable.agJ(),
@@ -44,29 +44,29 @@ public static class StatusBuilder
         _ => StringTable.agl()
     };
 
-    public static FlightPhase[] PhasesForState(CopilotSession s, AircraftState a)
+    public static FlightPhase[] PhasesForState(CopilotSession session, AircraftState state)
     {
         // A null state falls through to the ground rules. Before the first flight, outside the
         // arrival phases, only departure phases are offered. After that, arrival phases come
         // first, followed by departure phases for the next leg.
-        if (a is { OnGround: false })
+        if (state is { OnGround: false })
             return [FlightPhase.Climb, FlightPhase.Cruise, FlightPhase.Descent, FlightPhase.Approach];
-        if (!s.Phase.HasFlown &&
-            s.Phase.Phase is not (FlightPhase.Landing or FlightPhase.TaxiIn or FlightPhase.Parked))
+        if (!session.Phase.HasFlown &&
+            session.Phase.Phase is not (FlightPhase.Landing or FlightPhase.TaxiIn or FlightPhase.Parked))
             return [FlightPhase.AtGate, FlightPhase.TaxiOut, FlightPhase.TakeoffRoll];
         return [FlightPhase.TaxiIn, FlightPhase.Parked, FlightPhase.AtGate, FlightPhase.TaxiOut, FlightPhase.TakeoffRoll];
     }
 
-    public static string PhaseHint(CopilotSession s, AircraftState a, FlightPhase t)
+    public static string PhaseHint(CopilotSession session, AircraftState state, FlightPhase phase)
     {
         // The checks run in order, and the first match replaces the plain phase label.
-        if (t == FlightPhase.Approach && s.OnFinal) return StringTable.agM();
-        if (t == FlightPhase.TaxiOut && s.LinedUpOn is not null) return StringTable.agm();
-        if (t == FlightPhase.TaxiOut && s.Backtracking) return StringTable.agN();
+        if (phase == FlightPhase.Approach && session.OnFinal) return StringTable.agM();
+        if (phase == FlightPhase.TaxiOut && session.LinedUpOn is not null) return StringTable.agm();
+        if (phase == FlightPhase.TaxiOut && session.Backtracking) return StringTable.agN();
         // A null AtRunway delegate counts as not at the runway.
-        if ((t == FlightPhase.Landing || t == FlightPhase.TaxiIn) && a is { OnGround: true } &&
-            (a.OnRunway || (s.FirstOfficer.AtRunway?.Invoke(a) ?? false))) return StringTable.agn();
-        return PhaseLabel(t);
+        if ((phase == FlightPhase.Landing || phase == FlightPhase.TaxiIn) && state is { OnGround: true } &&
+            (state.OnRunway || (session.FirstOfficer.AtRunway?.Invoke(state) ?? false))) return StringTable.agn();
+        return PhaseLabel(phase);
     }
 
     /// <summary>How long a notice that expires on its own stays up.</summary>
@@ -78,36 +78,36 @@ public static class StatusBuilder
     /// <summary>A prompt with the time left, as the alignment countdown shows it.</summary>
     public static string Countdown(TimeSpan remaining, string prompt) => prompt + IsiAlignmentTracker.FormatCountdown(remaining);
 
-    public static (MainAction Action, string Detail) MainActionFor(CopilotSession s, FlightPhase t)
+    public static (MainAction Action, string Detail) MainActionFor(CopilotSession session, FlightPhase phase)
     {
-        var cd = s.Checklists;
+        var cd = session.Checklists;
         var v = cd.View;
         // The order of these checks is their priority; the first match decides.
         if (v?.Stage == ChecklistStage.Offered)
             return (MainAction.Confirm, cd.AutoConfirm is null ? v.Name : StringTable.agO() + v.Name);
         var held = cd.HoldText;
         // With the first officer disabled, this hold falls through to the generic confirm below.
-        if (held is not null && held.EndsWith(StringTable.ka()) && s.FirstOfficer.Enabled)
+        if (held is not null && held.EndsWith(StringTable.ka()) && session.FirstOfficer.Enabled)
             return (MainAction.StartApu, StringTable.ago());
         if (cd.HoldText is not null || cd.OpenHold is not null || cd.AwaitingAnswer is not null)
             return (MainAction.Confirm, StringTable.aFf());
         if (cd.WaitingText is not null) return (MainAction.Confirm, StringTable.aFi());
         if (cd.OnStandby) return (MainAction.Continue, StringTable.aFi());
-        if (s.ApuOfferOpen) return (MainAction.StartApu, StringTable.ago());
-        if (s.Steps.ReminderOpen) return (MainAction.Cleared, StringTable.abt());
-        if (s.TerminatingAvailable) return (MainAction.Terminating, StringTable.mA());
-        if (s.NextFlightAvailable) return (MainAction.NextFlight, StringTable.nM());
-        if (s.IsFirstOfficerTaxiCallDue(t)) return (MainAction.LineUp, StringTable.agP());
+        if (session.ApuOfferOpen) return (MainAction.StartApu, StringTable.ago());
+        if (session.Steps.ReminderOpen) return (MainAction.Cleared, StringTable.abt());
+        if (session.TerminatingAvailable) return (MainAction.Terminating, StringTable.mA());
+        if (session.NextFlightAvailable) return (MainAction.NextFlight, StringTable.nM());
+        if (session.IsFirstOfficerTaxiCallDue(phase)) return (MainAction.LineUp, StringTable.agP());
         if (cd.View?.Stage == ChecklistStage.Reading) return (MainAction.Standby, StringTable.aFh());
         var ctx = cd.Context;
-        if (t is FlightPhase.AtGate or FlightPhase.TaxiOut &&
+        if (phase is FlightPhase.AtGate or FlightPhase.TaxiOut &&
             !ctx.Briefed.Contains(StringTable.LoadString81()) && ctx.Perf.V1 is not null)
             return (MainAction.BriefTakeoff, StringTable.lM());
-        if (ctx.Plan is null && t == FlightPhase.AtGate) return (MainAction.LoadSimBrief, StringTable.agp());
-        var last = s.LastState;
-        if (last is not null && s.CanRequestChecklist(last)) return (MainAction.StartCheck, StringTable.lh());
-        if (t is FlightPhase.Cruise or FlightPhase.Descent or FlightPhase.Approach &&
-            !ctx.Briefed.Contains(StringTable.LoadString199()) && !s.Callouts.GoingAround && ChecklistRules.IsApproachBriefed(ctx))
+        if (ctx.Plan is null && phase == FlightPhase.AtGate) return (MainAction.LoadSimBrief, StringTable.agp());
+        var last = session.LastState;
+        if (last is not null && session.CanRequestChecklist(last)) return (MainAction.StartCheck, StringTable.lh());
+        if (phase is FlightPhase.Cruise or FlightPhase.Descent or FlightPhase.Approach &&
+            !ctx.Briefed.Contains(StringTable.LoadString199()) && !session.Callouts.GoingAround && ChecklistRules.IsApproachBriefed(ctx))
             return (MainAction.BriefApproach, StringTable.Mo());
         return (MainAction.None, StringTable.agQ());
     }
@@ -116,35 +116,35 @@ public static class StatusBuilder
     /// These ten prefixes are the ones BuildAnnouncementRow styles, so the two lists must stay in
     /// step.
     /// </summary>
-    public static bool IsPlainMessage(string s) => !s.StartsWith(StringTable.tB()) && !s.StartsWith(StringTable.ta()) &&
-                                                  !s.StartsWith(StringTable.agq()) && !s.StartsWith(StringTable.oF()) &&
-                                                  !s.StartsWith(StringTable.oW()) && !s.StartsWith(StringTable.agR()) &&
-                                                  !s.StartsWith(StringTable.agr()) && !s.StartsWith(StringTable.agS()) &&
-                                                  !s.StartsWith(StringTable.ags()) && !s.StartsWith(StringTable.jc());
+    public static bool IsPlainMessage(string message) => !message.StartsWith(StringTable.tB()) && !message.StartsWith(StringTable.ta()) &&
+                                                  !message.StartsWith(StringTable.agq()) && !message.StartsWith(StringTable.oF()) &&
+                                                  !message.StartsWith(StringTable.oW()) && !message.StartsWith(StringTable.agR()) &&
+                                                  !message.StartsWith(StringTable.agr()) && !message.StartsWith(StringTable.agS()) &&
+                                                  !message.StartsWith(StringTable.ags()) && !message.StartsWith(StringTable.jc());
 
     /// <summary>
     /// A count of 1 has its own form, 0 and negatives share another, and larger counts embed the
     /// number.
     /// </summary>
-    public static string FormatCountLabel(string s, int t) => StringTable.agT() + s + (t switch { 1 => StringTable.agU(), <= 1 => StringTable.LoadString67(), _ => $"{StringTable.LoadString62()}{t}{StringTable.agt()}" });
+    public static string FormatCountLabel(string label, int count) => StringTable.agT() + label + (count switch { 1 => StringTable.agU(), <= 1 => StringTable.LoadString67(), _ => $"{StringTable.LoadString62()}{count}{StringTable.agt()}" });
 
     /// <summary>
     /// This builds one full dashboard snapshot. Card, notices and checklist follow fixed priority
     /// orders; clock values are shifted by the sim clock drift.
     /// </summary>
-    public static Dictionary<string, object> BuildDashboardState(CopilotSession s, AircraftState a, FlightPhase t, BriefingState u)
+    public static Dictionary<string, object> BuildDashboardState(CopilotSession session, AircraftState state, FlightPhase phase, BriefingState board)
     {
-        var cd = s.Checklists;
+        var cd = session.Checklists;
         var ctx = cd.Context;
-        var pn = ctx.Plan ?? u.Plan;
+        var pn = ctx.Plan ?? board.Plan;
         // Without aircraft state, the host UTC time of day stands in for sim time.
-        var n = a?.TimeUtc ?? DateTime.UtcNow.TimeOfDay;
-        var off = ClockDriftFor(a);
-        var rw = s.Callouts.Perf;
-        var desk = u.LiveSpeaking ?? -1;
+        var n = state?.TimeUtc ?? DateTime.UtcNow.TimeOfDay;
+        var off = ClockDriftFor(state);
+        var rw = session.Callouts.Perf;
+        var desk = board.LiveSpeaking ?? -1;
         // A live speaker wins. Otherwise the last spoken line stays current for 3 s of sim time.
         // Captain maps to 0, first officer to 1, anyone else to 2, and -1 means nobody.
-        if (u.LiveSpeaking is null && u.Spoken.LastOrDefault() is { } sm && n - sm.TimeUtc < TimeSpan.FromSeconds(3))
+        if (board.LiveSpeaking is null && board.Spoken.LastOrDefault() is { } sm && n - sm.TimeUtc < TimeSpan.FromSeconds(3))
             desk = sm.Speaker switch { Speaker.FirstOfficer => 1, Speaker.Captain => 0, _ => 2 };
 
         object card = null;
@@ -171,47 +171,47 @@ public static class StatusBuilder
                 wt.StartsWith(StringTable.aHb()) ? wt[StringTable.aHb().Length..] : wt);
         else if (cd.AwaitingAnswer is { } qa)
             card = Emphasize(Card(StringTable.agX(), StringTable.aHC(),
-                cd.VerifyWaitingItem(a) is { } spoken ? qa.Item1 + StringTable.LoadString98() + spoken : qa.Item1 + StringTable.LoadString98() + qa.Item2));
+                cd.VerifyWaitingItem(state) is { } spoken ? qa.Item1 + StringTable.LoadString98() + spoken : qa.Item1 + StringTable.LoadString98() + qa.Item2));
         else if (cd.OpenHold is { } oh)
             card = Card(StringTable.agu(), StringTable.aHc(), oh);
-        else if (s.Medical.Card is { } mc)
+        else if (session.Medical.Card is { } mc)
         {
             // The card kind follows the medical stage: the three named stages use the agu kind and
             // the rest use agX.
-            var m = Card(s.Medical.Now is MedicalCallScenario.Stage.Asked or MedicalCallScenario.Stage.CallBackDue or MedicalCallScenario.Stage.Advice
+            var m = Card(session.Medical.Now is MedicalCallScenario.Stage.Asked or MedicalCallScenario.Stage.CallBackDue or MedicalCallScenario.Stage.Advice
                 ? StringTable.agu() : StringTable.agX(), mc.Item1, mc.Item2);
-            if (s.Medical.Now is MedicalCallScenario.Stage.Asked or MedicalCallScenario.Stage.CallBackDue)
+            if (session.Medical.Now is MedicalCallScenario.Stage.Asked or MedicalCallScenario.Stage.CallBackDue)
             {
                 m[StringTable.agY()] = new[] { new Dictionary<string, object> { [StringTable.xc()] = StringTable.aHD(), [StringTable.agZ()] = StringTable.aHd(), [StringTable.agz()] = StringTable.aHE() } };
                 // Emphasize changes m in place, so its return value need not be kept.
                 Emphasize(m);
             }
-            if (s.Medical.Now == MedicalCallScenario.Stage.Advice)
+            if (session.Medical.Now == MedicalCallScenario.Stage.Advice)
                 m[StringTable.agY()] = new[] { new Dictionary<string, object> { [StringTable.xc()] = StringTable.aHe(), [StringTable.agZ()] = StringTable.aHd(), [StringTable.agz()] = StringTable.aHF() } };
             card = m;
         }
-        else if (u.OfferSimBrief && a is not null)
+        else if (board.OfferSimBrief && state is not null)
         { var m = Card(StringTable.agX(), StringTable.LoadString243(), StringTable.aHf());
             m[StringTable.agY()] = new[] { new Dictionary<string, object> { [StringTable.xc()] = StringTable.aHG(), [StringTable.agZ()] = StringTable.aHg() } }; card = m; }
-        else if (u.OfferRestock && a is not null)
+        else if (board.OfferRestock && state is not null)
         { var m = Card(StringTable.agX(), StringTable.aHH(), StringTable.aHh());
             m[StringTable.agY()] = new[] { new Dictionary<string, object> { [StringTable.xc()] = StringTable.aHI(), [StringTable.agZ()] = StringTable.aHi() } }; card = m; }
         else if (cd.WaitingToRead is { } wr)
             card = Emphasize(Card(StringTable.agX(), StringTable.aHJ(), string.Concat(StringTable.aHj(), ReadbackFormatter.LookupCompanionUuid(wr) ?? StringTable.aHK(), StringTable.aHk())));
-        else if (s.Approach.Current is { } ac)
+        else if (session.Approach.Current is { } ac)
             card = Card(StringTable.agX(), StringTable.aHJ(), ac.Text);
-        else if (s.Approach.ComingUp is { } cu)
+        else if (session.Approach.ComingUp is { } cu)
             card = Card(StringTable.agX(), StringTable.aHL(), char.ToUpperInvariant(cu[0]) + cu[1..]);
-        else if (s.Steps.Prompt is { } sp)
+        else if (session.Steps.Prompt is { } sp)
             card = Card(StringTable.agX(), StringTable.aHl(), sp);
-        else if (a is not null && s.Ground.GetFlapCallout(a, t, ctx.TakeoffFlapIndex) is { } g)
+        else if (state is not null && session.Ground.GetFlapCallout(state, phase, ctx.TakeoffFlapIndex) is { } g)
             card = Card(StringTable.agX(), StringTable.agV(), g);
-        else if (a is not null && s.ApproachHint(a, t) is { } ed)
+        else if (state is not null && session.ApproachHint(state, phase) is { } ed)
             card = Card(StringTable.agX(), StringTable.agV(), ed);
         else if (cd.BlockedText is { } blk)
-            card = Emphasize(Card(StringTable.agu(), StringTable.aHM(), a is not null && ChecklistRules.ActiveLightsList(a) is { Count: > 0 } blockers
+            card = Emphasize(Card(StringTable.agu(), StringTable.aHM(), state is not null && ChecklistRules.ActiveLightsList(state) is { Count: > 0 } blockers
                 ? StringTable.aHm() + ChecklistRules.JoinWithAnd(blockers) + StringTable.aHN() : blk));
-        else if (a is not null && NeedsFirstFlightCheck(s, a, t))
+        else if (state is not null && NeedsFirstFlightCheck(session, state, phase))
         {
             var m = Card(StringTable.agX(), StringTable.aHJ(), StringTable.aHn());
             m[StringTable.agY()] = new[]
@@ -221,7 +221,7 @@ public static class StatusBuilder
             };
             card = m;
         }
-        else if (a is not null && s.ShouldFoStartApu(a, t))
+        else if (state is not null && session.ShouldFoStartApu(state, phase))
         {
             var m = Card(StringTable.agX(), StringTable.aHJ(), StringTable.aHo());
             m[StringTable.agY()] = new[]
@@ -231,21 +231,21 @@ public static class StatusBuilder
             };
             card = m;
         }
-        else if (a is not null && t == FlightPhase.AtGate && a.BothEnginesRunning &&
+        else if (state is not null && phase == FlightPhase.AtGate && state.BothEnginesRunning &&
                  cd.View is null && ctx.Completed.ContainsKey(StringTable.Iv()) && !ctx.Completed.ContainsKey(StringTable.ke()))
             card = Card(StringTable.agX(), StringTable.aHJ(), StringTable.aHp());
-        else if (a is not null && t == FlightPhase.Parked && !a.EnginesStopped && cd.View is null &&
+        else if (state is not null && phase == FlightPhase.Parked && !state.EnginesStopped && cd.View is null &&
                  !ctx.Completed.ContainsKey(StringTable.IV()))
             card = Card(StringTable.agX(), StringTable.aHJ(), StringTable.aHQ());
-        else if (a is not null && s.ShouldFoStartEnginesNow(a, t))
+        else if (state is not null && session.ShouldFoStartEnginesNow(state, phase))
         {
             var m = Card(StringTable.agX(), StringTable.aFh(), StringTable.aHq());
-            card = a.EnginesStopped && !s.EngineStartRequested ? Emphasize(m) : m;
+            card = state.EnginesStopped && !session.EngineStartRequested ? Emphasize(m) : m;
         }
-        else if (a is not null && t == FlightPhase.AtGate && a.EnginesStopped && EngineStartWarning(a, t) is null &&
-                 ctx.Perf.V1 is null && PayloadChecks.Validate(a, ctx.Plan, ctx.AddonPassengers) is { } bf)
+        else if (state is not null && phase == FlightPhase.AtGate && state.EnginesStopped && EngineStartWarning(state, phase) is null &&
+                 ctx.Perf.V1 is null && PayloadChecks.Validate(state, ctx.Plan, ctx.AddonPassengers) is { } bf)
             card = Emphasize(Card(StringTable.agX(), StringTable.agV(), bf));
-        else if (cd.View is { } vw && vw.Id == StringTable.IV() && vw.Stage == ChecklistStage.Offered && t == FlightPhase.TaxiIn)
+        else if (cd.View is { } vw && vw.Id == StringTable.IV() && vw.Stage == ChecklistStage.Offered && phase == FlightPhase.TaxiIn)
             card = Card(StringTable.agX(), StringTable.aHJ(), StringTable.aHR());
         else if (cd.View is { Stage: ChecklistStage.Offered } tc)
             card = Card(StringTable.agX(), StringTable.aHJ(), cd.AutoConfirm is null
@@ -255,55 +255,55 @@ public static class StatusBuilder
         {
             string lc = null;
             // lc is assigned only when the earlier conditions pass, because && short-circuits.
-            var showSetup = a is not null && !ctx.Briefed.Contains(StringTable.LoadString199()) && !s.Callouts.GoingAround &&
+            var showSetup = state is not null && !ctx.Briefed.Contains(StringTable.LoadString199()) && !session.Callouts.GoingAround &&
                             (lc = ChecklistRules.ApproachSetupCheck(ctx)) is not null;
             // In cruise, the setup card shows only within 150 nm of top of descent. In descent and
             // approach it always shows.
             if (showSetup)
-                showSetup = t is FlightPhase.Descent or FlightPhase.Approach ||
-                            (t == FlightPhase.Cruise && a.HasValidValue(StringTable.LoadString28()) && a.TodDistanceNm > 0 && a.TodDistanceNm <= 150);
+                showSetup = phase is FlightPhase.Descent or FlightPhase.Approach ||
+                            (phase == FlightPhase.Cruise && state.HasValidValue(StringTable.LoadString28()) && state.TodDistanceNm > 0 && state.TodDistanceNm <= 150);
             // A warning that starts with the aFo text appears only when this is not the first
             // flight of the day.
             if (showSetup)
                 card = Card(StringTable.agX(), StringTable.agV(), lc);
-            else if (a is not null && EngineStartWarning(a, t) is { } g2 &&
+            else if (state is not null && EngineStartWarning(state, phase) is { } g2 &&
                      (!g2.StartsWith(StringTable.aFo()) || !ctx.FirstFlightOfDay))
-                card = Card(StringTable.agX(), StringTable.aHJ(), g2.StartsWith(StringTable.aFo()) && a.HasValidValue(StringTable.Ix()) && !ctx.FireTestDone ? StringTable.aHS() : g2);
+                card = Card(StringTable.agX(), StringTable.aHJ(), g2.StartsWith(StringTable.aFo()) && state.HasValidValue(StringTable.Ix()) && !ctx.FireTestDone ? StringTable.aHS() : g2);
         }
 
-        var command = a is null ? StringTable.agQ() : MainActionFor(s, t).Item2;
+        var command = state is null ? StringTable.agQ() : MainActionFor(session, phase).Item2;
         // The Insert(0) calls below stack up. The final order is sim link, then disabled or
         // stopped, then standby aligning, then announcements, then takeoff mismatches and taxi
         // back.
-        var notices = u.Notices.Select(BuildAnnouncementRow).ToList();
-        if (a is not null && ctx.StandbyAligning)
+        var notices = board.Notices.Select(BuildAnnouncementRow).ToList();
+        if (state is not null && ctx.StandbyAligning)
             notices.Insert(0, new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHT(), [StringTable.aHt()] = StringTable.aHU(), [StringTable.xc()] = StringTable.aHu(), [StringTable.aHV()] = true });
-        if (a is { OnGround: true, BothEnginesRunning: true } && t is FlightPhase.AtGate or FlightPhase.TaxiOut or FlightPhase.TakeoffRoll &&
-            ctx.TakeoffDataArmed && StatusReport.FormatEntries(ctx.TakeoffMismatches, a) is { } td)
+        if (state is { OnGround: true, BothEnginesRunning: true } && phase is FlightPhase.AtGate or FlightPhase.TaxiOut or FlightPhase.TakeoffRoll &&
+            ctx.TakeoffDataArmed && StatusReport.FormatEntries(ctx.TakeoffMismatches, state) is { } td)
             notices.Add(new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHT(), [StringTable.aHt()] = StringTable.aHU(), [StringTable.xc()] = td });
-        if (s.TaxiBackAvailable)
+        if (session.TaxiBackAvailable)
             notices.Add(new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHv(), [StringTable.aHt()] = StringTable.aHW(), [StringTable.xc()] = StringTable.aHw(),
                 [StringTable.aHX()] = StringTable.oi(), [StringTable.agZ()] = StringTable.mE(), [StringTable.aHx()] = StringTable.aHa(), [StringTable.aHY()] = StringTable.aHy() });
-        if (u.Disabled) notices.Insert(0, new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHT(), [StringTable.aHt()] = StringTable.aHU(), [StringTable.xc()] = StringTable.aHZ(), [StringTable.aHX()] = StringTable.aHz(), [StringTable.agZ()] = StringTable.ahA() });
-        else if (u.Stopped) notices.Insert(0, new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHT(), [StringTable.aHt()] = StringTable.aHU(), [StringTable.xc()] = StringTable.aha(), [StringTable.aHX()] = StringTable.ahB(), [StringTable.agZ()] = StringTable.ahb() });
-        if (u.SimLink is { } sl) notices.Insert(0, new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHv(), [StringTable.aHt()] = StringTable.aHW(), [StringTable.xc()] = sl, [StringTable.aHX()] = null });
+        if (board.Disabled) notices.Insert(0, new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHT(), [StringTable.aHt()] = StringTable.aHU(), [StringTable.xc()] = StringTable.aHZ(), [StringTable.aHX()] = StringTable.aHz(), [StringTable.agZ()] = StringTable.ahA() });
+        else if (board.Stopped) notices.Insert(0, new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHT(), [StringTable.aHt()] = StringTable.aHU(), [StringTable.xc()] = StringTable.aha(), [StringTable.aHX()] = StringTable.ahB(), [StringTable.agZ()] = StringTable.ahb() });
+        if (board.SimLink is { } sl) notices.Insert(0, new Dictionary<string, object> { [StringTable.aHs()] = StringTable.aHv(), [StringTable.aHt()] = StringTable.aHW(), [StringTable.xc()] = sl, [StringTable.aHX()] = null });
 
         var dashboard = new Dictionary<string, object>
         {
-            [StringTable.ahC()] = PhaseHint(s, a, t),
+            [StringTable.ahC()] = PhaseHint(session, state, phase),
             [StringTable.ahc()] = desk,
             [StringTable.ahD()] = card,
-            [StringTable.ahd()] = BuildAtisSummary(s),
+            [StringTable.ahd()] = BuildAtisSummary(session),
             [StringTable.ahE()] = new Dictionary<string, object>
             {
                 [StringTable.xc()] = command,
-                [StringTable.ahe()] = command != StringTable.agQ() && MainActionFor(s, t).Item1 != MainAction.Standby,
-                [StringTable.agY()] = a is not null
-                    ? BuildCrewPrompts(s, a, t)?.Select(p => new Dictionary<string, object> { [StringTable.xc()] = p.Item1, [StringTable.agZ()] = p.Item2, [StringTable.agz()] = p.Item3 }).ToList()
+                [StringTable.ahe()] = command != StringTable.agQ() && MainActionFor(session, phase).Item1 != MainAction.Standby,
+                [StringTable.agY()] = state is not null
+                    ? BuildCrewPrompts(session, state, phase)?.Select(p => new Dictionary<string, object> { [StringTable.xc()] = p.Item1, [StringTable.agZ()] = p.Item2, [StringTable.agz()] = p.Item3 }).ToList()
                     : null,
             },
             [StringTable.ahF()] = notices,
-            [StringTable.aFz()] = s.SkipIsTheChecklist ? StringTable.ahf() : StringTable.aFg()
+            [StringTable.aFz()] = session.SkipIsTheChecklist ? StringTable.ahf() : StringTable.aFg()
         };
         // Every alias key points to the same dashboard instance, so it is written out once per key
         // and a change through one key shows through all.
@@ -328,7 +328,7 @@ public static class StatusBuilder
                 [StringTable.ahi()] = DescribeItem(owed),
                 [StringTable.Yb()] = active.Items.Select((c, k) => new object[] { c.Challenge, c.Response,
                     pending.Any(o => o.ChecklistId == active.Id && o.Index == k) ? StringTable.GetString3854() : StringTable.GetString3855() }).ToList(),
-                [StringTable.ahJ()] = BuildChecklistCard(active, a, ctx, k => !pending.Any(o => o.ChecklistId == active.Id && o.Index == k))
+                [StringTable.ahJ()] = BuildChecklistCard(active, state, ctx, k => !pending.Any(o => o.ChecklistId == active.Id && o.Index == k))
             };
         else if (view is null && pending.Count > 0)
             checklist = new Dictionary<string, object>
@@ -359,7 +359,7 @@ public static class StatusBuilder
                         _ => StringTable.GetString3854()
                     } }).ToList(),
                 [StringTable.ahJ()] = ChecklistRules.AllChecklistsWithExtras.FirstOrDefault(c => c.Id == view.Id) is { } def
-                    ? BuildChecklistCard(def, a, ctx, k => k < view.Items.Count && (k == view.Speaking || view.Items[k].Item3 is ItemState.Held or ItemState.Done))
+                    ? BuildChecklistCard(def, state, ctx, k => k < view.Items.Count && (k == view.Speaking || view.Items[k].Item3 is ItemState.Held or ItemState.Done))
                     : null
             };
         else
@@ -374,132 +374,132 @@ public static class StatusBuilder
         var vapp = rw.Vref + 5;
         var data = new Dictionary<string, object>();
         data[StringTable.ahK()] = true;
-        data[StringTable.aau()] = FormatClockPair(a, u.RealClock).Item1;
+        data[StringTable.aau()] = FormatClockPair(state, board.RealClock).Item1;
         data[StringTable.ahk()] = ctx.Briefing.Minimums is { } minimums ? (object)(int)minimums : StringTable.LoadString124();
         data[StringTable.ahL()] = ctx.Plan is not null ? null : new Dictionary<string, object> {
-            [StringTable.ahl()] = s.ManualCruiseFt, [StringTable.aGg()] = s.PlannedCruiseNow };
+            [StringTable.ahl()] = session.ManualCruiseFt, [StringTable.aGg()] = session.PlannedCruiseNow };
         data[StringTable.ahM()] = ctx.Briefing.MissedApproachAltitude is { } missed ? (object)(int)missed : StringTable.LoadString124();
-        data[StringTable.ahm()] = s.ImmediateReturnAvailable;
-        data[StringTable.ahN()] = FormatClockPair(a, u.RealClock).Item2;
-        data[StringTable.aeF()] = u.Version;
+        data[StringTable.ahm()] = session.ImmediateReturnAvailable;
+        data[StringTable.ahN()] = FormatClockPair(state, board.RealClock).Item2;
+        data[StringTable.aeF()] = board.Version;
         data[StringTable.TT()] = new Dictionary<string, object>
         {
             [StringTable.nE()] = ctx.Briefing.Departure ?? pn?.Origin ?? StringTable.agQ(),
-            [StringTable.QR()] = s.DivertingTo ?? ctx.Briefing.Destination ?? pn?.Destination ?? StringTable.agQ(),
-            [StringTable.aCx()] = s.DivertingTo is not null,
+            [StringTable.QR()] = session.DivertingTo ?? ctx.Briefing.Destination ?? pn?.Destination ?? StringTable.agQ(),
+            [StringTable.aCx()] = session.DivertingTo is not null,
         };
-        data[StringTable.ahn()] = s.Attendant.SecureFor ?? StringTable.LoadString124();
-        data[StringTable.ahO()] = s.Attendant.SecureFor is null ? s.Attendant.NotReadyFor ?? StringTable.LoadString124() : StringTable.LoadString124();
-        data[StringTable.aho()] = s.Attendant.SecureFor is null && s.Attendant.LateForLanding;
-        data[StringTable.ahP()] = s.Away.On;
-        data[StringTable.ahp()] = s.Away.Summary;
+        data[StringTable.ahn()] = session.Attendant.SecureFor ?? StringTable.LoadString124();
+        data[StringTable.ahO()] = session.Attendant.SecureFor is null ? session.Attendant.NotReadyFor ?? StringTable.LoadString124() : StringTable.LoadString124();
+        data[StringTable.aho()] = session.Attendant.SecureFor is null && session.Attendant.LateForLanding;
+        data[StringTable.ahP()] = session.Away.On;
+        data[StringTable.ahp()] = session.Away.Summary;
         data[StringTable.EK()] = new object[] { new Dictionary<string, object> { [StringTable.ahQ()] = StringTable.gb(), [StringTable.ahI()] = CrewName(0, StringTable.gb()), [StringTable.ahq()] = 4 },
             new Dictionary<string, object> { [StringTable.ahQ()] = StringTable.gc(), [StringTable.ahI()] = CrewName(1, StringTable.gc()), [StringTable.ahq()] = 3 },
             new Dictionary<string, object> { [StringTable.ahQ()] = StringTable.gC(), [StringTable.ahI()] = CrewName(2, StringTable.gC()), [StringTable.ahq()] = StringTable.ahR() } };
-        data[StringTable.LoadString70()] = s.Steps.Stage == StepStage.Climbing;
+        data[StringTable.LoadString70()] = session.Steps.Stage == StepStage.Climbing;
         data[StringTable.Gj()] = aliases;
         data[StringTable.ahr()] = new Dictionary<string, object> { [StringTable.gL()] = RoundedSpeed(rw.V1), [StringTable.ahS()] = RoundedSpeed(rw.Vr),
             [StringTable.gl()] = RoundedSpeed(rw.V2), [StringTable.ahs()] = RoundedSpeed(rw.Vfto), [StringTable.tJ()] = RoundedSpeed(rw.Vref), [StringTable.ahT()] = RoundedSpeed(vapp), [StringTable.aht()] = StringTable.Lf() };
-        data[StringTable.ahU()] = BuildRouteProgress(a, pn, s.DivertingTo is null);
-        data[StringTable.ahg()] = u.Profile.Select(p => new object[] { FormatElapsed(p.Item1 + off), Math.Round(p.Item2) }).ToList();
-        data[StringTable.ahu()] = FixRows(pn, u.Airborne + off);
-        data[StringTable.ahV()] = BuildProfileChart(a, pn, u, s.DivertingTo is null);
+        data[StringTable.ahU()] = BuildRouteProgress(state, pn, session.DivertingTo is null);
+        data[StringTable.ahg()] = board.Profile.Select(p => new object[] { FormatElapsed(p.Item1 + off), Math.Round(p.Item2) }).ToList();
+        data[StringTable.ahu()] = FixRows(pn, board.Airborne + off);
+        data[StringTable.ahV()] = BuildProfileChart(state, pn, board, session.DivertingTo is null);
         data[StringTable.ahv()] = ctx.Briefed.Contains(StringTable.LoadString199());
         data[StringTable.ahW()] = FormatElapsed(n + off);
-        data[StringTable.ahw()] = VerticalSpeedFpm(a);
+        data[StringTable.ahw()] = VerticalSpeedFpm(state);
         // The TOD time shows only above 50 kt ground speed. For example, 120 nm at 480 kt puts it
         // 15 min after the drift-corrected clock.
-        data[StringTable.ahX()] = a is not null && a.TodDistanceNm > 0 && a.GroundSpeed > 50
-            ? FormatElapsed(n + off + TimeSpan.FromHours(a.TodDistanceNm / a.GroundSpeed)) : null;
+        data[StringTable.ahX()] = state is not null && state.TodDistanceNm > 0 && state.GroundSpeed > 50
+            ? FormatElapsed(n + off + TimeSpan.FromHours(state.TodDistanceNm / state.GroundSpeed)) : null;
         data[StringTable.ahx()] = BuildPlanSummary(pn);
         data[StringTable.ahY()] = cd.OpenItems.Where(i => !i.Done).Select(i => new Dictionary<string, object>
         { [StringTable.xc()] = i.Text, [StringTable.GetString3855()] = i.Done }).ToList();
-        data[StringTable.ahy()] = BuildSpeechLog(u.Spoken, off);
+        data[StringTable.ahy()] = BuildSpeechLog(board.Spoken, off);
         data[StringTable.op()] = ctx.Briefing.Approach ?? (pn?.DestinationRunway is { } hdg ? string.Concat(StringTable.LoadString136(), hdg, StringTable.ahz()) : StringTable.ahZ());
-        data[StringTable.vC()] = u.Runways;
+        data[StringTable.vC()] = board.Runways;
         data[StringTable.aIA()] = ctx.Briefing.RunwayOverride ?? StringTable.LoadString124();
         data[StringTable.aHK()] = checklist;
-        data[StringTable.aIa()] = BuildStepStatus(s, pn, a);
+        data[StringTable.aIa()] = BuildStepStatus(session, pn, state);
         // Rows other than aIB come first and carry their override flag. The aIB rows follow, never
         // flagged. One more aIB row holding OtherIcao is always appended.
-        data[StringTable.xq()] = u.Weather.Where(x => x.Item1 != StringTable.aIB()).Select(x => WeatherRow(x, u.WeatherOverrides.ContainsKey(x.Item1)))
-            .Concat(u.Weather.Where(x => x.Item1 == StringTable.aIB()).Select(x => WeatherRow(x, false)))
-            .Append(new Dictionary<string, object> { [StringTable.vb()] = StringTable.aIB(), [StringTable.ahQ()] = StringTable.LoadString124(), [StringTable.aIb()] = StringTable.LoadString124(), [StringTable.aIC()] = true, [StringTable.aIc()] = u.OtherIcao ?? StringTable.LoadString124() }).ToList();
-        data[StringTable.aID()] = PhasesForState(s, a).Select(p => new object[] { p.ToString(), PhaseLabel(p) }).ToList();
+        data[StringTable.xq()] = board.Weather.Where(x => x.Item1 != StringTable.aIB()).Select(x => WeatherRow(x, board.WeatherOverrides.ContainsKey(x.Item1)))
+            .Concat(board.Weather.Where(x => x.Item1 == StringTable.aIB()).Select(x => WeatherRow(x, false)))
+            .Append(new Dictionary<string, object> { [StringTable.vb()] = StringTable.aIB(), [StringTable.ahQ()] = StringTable.LoadString124(), [StringTable.aIb()] = StringTable.LoadString124(), [StringTable.aIC()] = true, [StringTable.aIc()] = board.OtherIcao ?? StringTable.LoadString124() }).ToList();
+        data[StringTable.aID()] = PhasesForState(session, state).Select(p => new object[] { p.ToString(), PhaseLabel(p) }).ToList();
         data[StringTable.XT()] = pn?.Alternate ?? StringTable.LoadString124();
-        data[StringTable.aId()] = u.WeatherStatus;
-        data[StringTable.aIE()] = t is FlightPhase.AtGate or FlightPhase.TaxiOut or FlightPhase.TakeoffRoll;
-        data[StringTable.ahH()] = BuildEventRows(s, off);
-        data[StringTable.ahh()] = u.Settings;
-        data[StringTable.aIe()] = u.Stopped;
-        data[StringTable.aIF()] = u.Disabled;
+        data[StringTable.aId()] = board.WeatherStatus;
+        data[StringTable.aIE()] = phase is FlightPhase.AtGate or FlightPhase.TaxiOut or FlightPhase.TakeoffRoll;
+        data[StringTable.ahH()] = BuildEventRows(session, off);
+        data[StringTable.ahh()] = board.Settings;
+        data[StringTable.aIe()] = board.Stopped;
+        data[StringTable.aIF()] = board.Disabled;
         // The PTT text expires by host clock, not sim time.
-        data[StringTable.aIf()] = u.Ptt is not null && DateTime.UtcNow < u.PttUntil ? u.Ptt : null;
+        data[StringTable.aIf()] = board.Ptt is not null && DateTime.UtcNow < board.PttUntil ? board.Ptt : null;
         return data;
 
         // A short or blank name list falls back seat by seat.
         string CrewName(int index, string fallback) =>
-            u.CrewNames.Length <= index || string.IsNullOrWhiteSpace(u.CrewNames[index]) ? fallback : u.CrewNames[index];
+            board.CrewNames.Length <= index || string.IsNullOrWhiteSpace(board.CrewNames[index]) ? fallback : board.CrewNames[index];
 
         Dictionary<string, object> WeatherRow((string, string, string, string) x, bool overridden)
         {
-            (string, string)? atis = u.Atis.TryGetValue(x.Item2, out var found) ? found : null;
+            (string, string)? atis = board.Atis.TryGetValue(x.Item2, out var found) ? found : null;
             return BuildWeather(x.Item1, x.Item2, x.Item3, x.Item4, atis, overridden);
         }
     }
 
-    private static object BuildAnnouncementRow(string s) => new Dictionary<string, object>
+    private static object BuildAnnouncementRow(string notice) => new Dictionary<string, object>
     {
         [StringTable.aHs()] = StringTable.aHT(),
         [StringTable.aHt()] = StringTable.aHU(),
-        [StringTable.xc()] = s,
-        [StringTable.aHX()] = s.StartsWith(StringTable.agR()) || s.StartsWith(StringTable.agS()) ? StringTable.GetString3839()
-            : s.StartsWith(StringTable.agr()) ? StringTable.GetString3841()
-            : s.StartsWith(StringTable.tB()) ? StringTable.GetString3840()
-            : s.StartsWith(StringTable.ta()) ? StringTable.GetString3839()
-            : s.StartsWith(StringTable.agq()) ? StringTable.GetString3838()
-            : s.StartsWith(StringTable.oF()) ? StringTable.GetString3837()
-            : s.StartsWith(StringTable.oW()) ? StringTable.aHe() : StringTable.aHe(),
-        [StringTable.agZ()] = s.StartsWith(StringTable.agR()) || s.StartsWith(StringTable.agS()) ? StringTable.GetString3848()
-            : s.StartsWith(StringTable.agr()) ? StringTable.GetString3847()
-            : s.StartsWith(StringTable.tB()) ? StringTable.GetString3846()
-            : s.StartsWith(StringTable.ta()) ? StringTable.GetString3845()
-            : s.StartsWith(StringTable.agq()) ? StringTable.aeY()
-            : s.StartsWith(StringTable.oF()) ? StringTable.GetString3844()
-            : s.StartsWith(StringTable.ags()) || s.StartsWith(StringTable.jc()) ? StringTable.GetString3843() : StringTable.GetString3842(),
-        [StringTable.aHx()] = s.StartsWith(StringTable.agR()) ? StringTable.GetString3841()
-            : s.StartsWith(StringTable.agr()) || s.StartsWith(StringTable.agS()) || s.StartsWith(StringTable.oW()) ? StringTable.GetString3850()
-            : s.StartsWith(StringTable.agq()) ? StringTable.GetString3849() : null,
-        [StringTable.aHY()] = s.StartsWith(StringTable.agR()) ? StringTable.GetString3847()
-            : s.StartsWith(StringTable.agr()) || s.StartsWith(StringTable.agS()) || s.StartsWith(StringTable.oW()) ? StringTable.GetString3851()
-            : s.StartsWith(StringTable.agq()) ? StringTable.GetString3842() : null,
-        [StringTable.GetString3852()] = s.StartsWith(StringTable.agR()) ? StringTable.GetString3850() : null,
-        [StringTable.GetString3853()] = s.StartsWith(StringTable.agR()) ? StringTable.GetString3851() : null,
+        [StringTable.xc()] = notice,
+        [StringTable.aHX()] = notice.StartsWith(StringTable.agR()) || notice.StartsWith(StringTable.agS()) ? StringTable.GetString3839()
+            : notice.StartsWith(StringTable.agr()) ? StringTable.GetString3841()
+            : notice.StartsWith(StringTable.tB()) ? StringTable.GetString3840()
+            : notice.StartsWith(StringTable.ta()) ? StringTable.GetString3839()
+            : notice.StartsWith(StringTable.agq()) ? StringTable.GetString3838()
+            : notice.StartsWith(StringTable.oF()) ? StringTable.GetString3837()
+            : notice.StartsWith(StringTable.oW()) ? StringTable.aHe() : StringTable.aHe(),
+        [StringTable.agZ()] = notice.StartsWith(StringTable.agR()) || notice.StartsWith(StringTable.agS()) ? StringTable.GetString3848()
+            : notice.StartsWith(StringTable.agr()) ? StringTable.GetString3847()
+            : notice.StartsWith(StringTable.tB()) ? StringTable.GetString3846()
+            : notice.StartsWith(StringTable.ta()) ? StringTable.GetString3845()
+            : notice.StartsWith(StringTable.agq()) ? StringTable.aeY()
+            : notice.StartsWith(StringTable.oF()) ? StringTable.GetString3844()
+            : notice.StartsWith(StringTable.ags()) || notice.StartsWith(StringTable.jc()) ? StringTable.GetString3843() : StringTable.GetString3842(),
+        [StringTable.aHx()] = notice.StartsWith(StringTable.agR()) ? StringTable.GetString3841()
+            : notice.StartsWith(StringTable.agr()) || notice.StartsWith(StringTable.agS()) || notice.StartsWith(StringTable.oW()) ? StringTable.GetString3850()
+            : notice.StartsWith(StringTable.agq()) ? StringTable.GetString3849() : null,
+        [StringTable.aHY()] = notice.StartsWith(StringTable.agR()) ? StringTable.GetString3847()
+            : notice.StartsWith(StringTable.agr()) || notice.StartsWith(StringTable.agS()) || notice.StartsWith(StringTable.oW()) ? StringTable.GetString3851()
+            : notice.StartsWith(StringTable.agq()) ? StringTable.GetString3842() : null,
+        [StringTable.GetString3852()] = notice.StartsWith(StringTable.agR()) ? StringTable.GetString3850() : null,
+        [StringTable.GetString3853()] = notice.StartsWith(StringTable.agR()) ? StringTable.GetString3851() : null,
     };
 
-    public static string DescribeItem(ChecklistItem s)
+    public static string DescribeItem(ChecklistItem item)
     {
-        if (s.Text.StartsWith(StringTable.lj())) return s.ChecklistId == StringTable.LoadString375() ? StringTable.aIH() : StringTable.aIg();
-        return s.Text.StartsWith(StringTable.MI()) ? StringTable.aIg() : StringTable.aIG() + s.Text.Split(StringTable.LoadString98(), 2)[0];
+        if (item.Text.StartsWith(StringTable.lj())) return item.ChecklistId == StringTable.LoadString375() ? StringTable.aIH() : StringTable.aIg();
+        return item.Text.StartsWith(StringTable.MI()) ? StringTable.aIg() : StringTable.aIG() + item.Text.Split(StringTable.LoadString98(), 2)[0];
     }
 
     /// <summary>
-    /// u tells whether the item at index k is already done.
+    /// itemDone tells whether the item at index k is already done.
     /// </summary>
-    public static Dictionary<string, object> BuildChecklistCard(ChecklistDefinition s, AircraftState a, FlightProgress t, Func<int, bool> u)
+    public static Dictionary<string, object> BuildChecklistCard(ChecklistDefinition checklist, AircraftState state, FlightProgress progress, Func<int, bool> itemDone)
     {
         // Only these two checklist ids carry a card; every other definition returns null.
-        if (s.Id != StringTable.LoadString375() && s.Id != StringTable.LoadString376()) return null;
+        if (checklist.Id != StringTable.LoadString375() && checklist.Id != StringTable.LoadString376()) return null;
         // n ends on the first of the trailing pending-prompt items. A definition without such
         // items gives no card.
-        var n = s.Items.Length;
-        while (n > 0 && ChecklistEngine.IsPendingPrompt(s.Items[n - 1])) n--;
-        if (n == s.Items.Length) return null;
-        // The card counts as done when any trailing item passes u, or when the first trailing
-        // item's When condition already holds for the current aircraft state.
-        var done = Enumerable.Range(n, s.Items.Length - n).Any(u)
-            || (a is not null && s.Items[n].When(a, t));
-        var word = s.Id == StringTable.LoadString375() ? StringTable.aII() : StringTable.aIh();
+        var n = checklist.Items.Length;
+        while (n > 0 && ChecklistEngine.IsPendingPrompt(checklist.Items[n - 1])) n--;
+        if (n == checklist.Items.Length) return null;
+        // The card counts as done when any trailing item passes itemDone, or when the first
+        // trailing item's When condition already holds for the current aircraft state.
+        var done = Enumerable.Range(n, checklist.Items.Length - n).Any(itemDone)
+            || (state is not null && checklist.Items[n].When(state, progress));
+        var word = checklist.Id == StringTable.LoadString375() ? StringTable.aII() : StringTable.aIh();
         return new Dictionary<string, object>
         {
             [StringTable.HR()] = n,
@@ -510,56 +510,56 @@ public static class StatusBuilder
     /// <summary>
     /// This uses the same mode value 2 as BuildCrewPrompts and EngineStartWarning.
     /// </summary>
-    public static bool NeedsFirstFlightCheck(CopilotSession s, AircraftState t, FlightPhase u) =>
-        !s.Checklists.Context.FirstFlightKnown && u == FlightPhase.AtGate && t.EnginesStopped &&
-        t.GetRoundedValue(StringTable.Od()) == 2;
+    public static bool NeedsFirstFlightCheck(CopilotSession session, AircraftState state, FlightPhase phase) =>
+        !session.Checklists.Context.FirstFlightKnown && phase == FlightPhase.AtGate && state.EnginesStopped &&
+        state.GetRoundedValue(StringTable.Od()) == 2;
 
-    public static List<(string, string, string)> BuildCrewPrompts(CopilotSession s, AircraftState t, FlightPhase u)
+    public static List<(string, string, string)> BuildCrewPrompts(CopilotSession session, AircraftState state, FlightPhase phase)
     {
         // The checks run in priority order, and null means no prompts.
-        if (s.Checklists.WaitingToRead is not null)
+        if (session.Checklists.WaitingToRead is not null)
             return new List<(string, string, string)> { (StringTable.aIJ(), StringTable.aIj(), null) };
-        if (s.TurnaroundAvailable && s.Checklists.View is null)
-            return s.TerminatingAvailable
+        if (session.TurnaroundAvailable && session.Checklists.View is null)
+            return session.TerminatingAvailable
                 ? new List<(string, string, string)> { (StringTable.mA(), StringTable.Mz(), null), (StringTable.oe(), StringTable.IM(), null) }
                 : new List<(string, string, string)> { (StringTable.oe(), StringTable.IM(), null) };
-        if (s.NextFlightAvailable) return null;
-        var apuNotReady = !ChecklistRules.IsApuReady(t);
-        var heldForApu = s.Checklists.HoldText is { } hold && hold.EndsWith(StringTable.ka());
+        if (session.NextFlightAvailable) return null;
+        var apuNotReady = !ChecklistRules.IsApuReady(state);
+        var heldForApu = session.Checklists.HoldText is { } hold && hold.EndsWith(StringTable.ka());
         // This uses the same mode value 2 as NeedsFirstFlightCheck, and excludes the first-flight
         // check and the first flight of the day.
-        var apuPending = s.Checklists.View is null && (u is FlightPhase.AtGate or FlightPhase.Parked) && t.EnginesStopped &&
-                         t.GetRoundedValue(StringTable.Od()) == 2 && apuNotReady && !NeedsFirstFlightCheck(s, t, u) &&
-                         !s.Checklists.Context.FirstFlightOfDay;
-        var fireTest = apuPending && t.HasValidValue(StringTable.Ix()) && !s.Checklists.Context.FireTestDone;
+        var apuPending = session.Checklists.View is null && (phase is FlightPhase.AtGate or FlightPhase.Parked) && state.EnginesStopped &&
+                         state.GetRoundedValue(StringTable.Od()) == 2 && apuNotReady && !NeedsFirstFlightCheck(session, state, phase) &&
+                         !session.Checklists.Context.FirstFlightOfDay;
+        var fireTest = apuPending && state.HasValidValue(StringTable.Ix()) && !session.Checklists.Context.FireTestDone;
         // When the fire-test condition holds, its prompt replaces the APU prompt in the first
         // officer's pair.
-        if (s.FirstOfficer.Enabled && (heldForApu || apuPending))
+        if (session.FirstOfficer.Enabled && (heldForApu || apuPending))
             return fireTest
                 ? new List<(string, string, string)> { (StringTable.aIl(), StringTable.aIM(), null), (StringTable.aIk(), StringTable.aIL(), null) }
                 : new List<(string, string, string)> { (StringTable.ago(), StringTable.aIK(), null), (StringTable.aIk(), StringTable.aIL(), null) };
         if (fireTest)
             return new List<(string, string, string)> { (StringTable.aIl(), StringTable.aIM(), null) };
-        if (s.Checklists.View is not null) return null;
-        if (s.ShouldFoStartEngines(t, u))
+        if (session.Checklists.View is not null) return null;
+        if (session.ShouldFoStartEngines(state, phase))
             return new List<(string, string, string)> { (StringTable.aIm(), StringTable.aIN(), null) };
         // A missing mode value adds no prompt.
-        if (u is FlightPhase.AtGate or FlightPhase.Parked && t.EnginesStopped && t.GetRoundedValue(StringTable.Od()) is { } mode && mode != 2)
+        if (phase is FlightPhase.AtGate or FlightPhase.Parked && state.EnginesStopped && state.GetRoundedValue(StringTable.Od()) is { } mode && mode != 2)
             return new List<(string, string, string)> { (StringTable.aIn(), StringTable.aIO(), null) };
         return null;
     }
 
-    public static string EngineStartWarning(AircraftState s, FlightPhase t)
+    public static string EngineStartWarning(AircraftState state, FlightPhase phase)
     {
         // Warnings apply only at the gate or parked with engines stopped.
-        if (t is not (FlightPhase.AtGate or FlightPhase.Parked) || !s.EnginesStopped) return null;
+        if (phase is not (FlightPhase.AtGate or FlightPhase.Parked) || !state.EnginesStopped) return null;
         // A mode value other than 2 warns before the spool check; a missing value skips this
         // warning.
-        if (s.GetRoundedValue(StringTable.Od()) is { } mode && mode != 2) return StringTable.aIo();
+        if (state.GetRoundedValue(StringTable.Od()) is { } mode && mode != 2) return StringTable.aIo();
         // A reading of 95 or more, or a started flag of 1, suppresses the ka warning.
-        var spooled = s[StringTable.Iw()] >= 95d;
-        var started = s.GetRoundedValue(StringTable.jw()) == 1;
-        if (s.HasValidValue(StringTable.Iw()) && !spooled && !started) return StringTable.ka();
+        var spooled = state[StringTable.Iw()] >= 95d;
+        var started = state.GetRoundedValue(StringTable.jw()) == 1;
+        if (state.HasValidValue(StringTable.Iw()) && !spooled && !started) return StringTable.ka();
         return null;
     }
 
@@ -577,10 +577,10 @@ public static class StatusBuilder
         [StringTable.xc()] = u,
     };
 
-    public static Dictionary<string, object> BuildAtisSummary(CopilotSession s)
+    public static Dictionary<string, object> BuildAtisSummary(CopilotSession session)
     {
         // A summary exists only in tutorial mode while a checklist is being read.
-        if (!(s.Checklists.Tutorial && s.Checklists.View is { Stage: ChecklistStage.Reading } view)) return null;
+        if (!(session.Checklists.Tutorial && session.Checklists.View is { Stage: ChecklistStage.Reading } view)) return null;
         var items = view.Items.ToList();
         // The focus item is the held one, else the current one, else the last done one. With none
         // of these there is no summary.
@@ -597,35 +597,35 @@ public static class StatusBuilder
         };
     }
 
-    public static (string IcaoTime, string Date) FormatClockPair(AircraftState s, bool t, DateTime? u = default)
+    public static (string IcaoTime, string Date) FormatClockPair(AircraftState state, bool realClock, DateTime? utcNow = default)
     {
-        var w = u ?? DateTime.UtcNow;
+        var now = utcNow ?? DateTime.UtcNow;
         // When the real clock is chosen or there is no aircraft state, both values come from host
         // time.
-        if (t || s is null)
-            return (w.ToString(StringTable.aIR(), CultureInfo.InvariantCulture), w.ToString(StringTable.aIr(), CultureInfo.InvariantCulture));
-        var game = FlightPauseMonitor.GetSimTimeOfDay(s).ToString(StringTable.TP(), CultureInfo.InvariantCulture);
+        if (realClock || state is null)
+            return (now.ToString(StringTable.aIR(), CultureInfo.InvariantCulture), now.ToString(StringTable.aIr(), CultureInfo.InvariantCulture));
+        var game = FlightPauseMonitor.GetSimTimeOfDay(state).ToString(StringTable.TP(), CultureInfo.InvariantCulture);
         // The sim date is used only when all three fields exist and fall in range.
-        if (s.HasValidValue(StringTable.zH()) && s.HasValidValue(StringTable.zG()) && s.HasValidValue(StringTable.zF()) &&
-            s[StringTable.zH()] >= 1900d && s[StringTable.zG()] is >= 1d and <= 12d && s[StringTable.zF()] is >= 1d and <= 31d)
+        if (state.HasValidValue(StringTable.zH()) && state.HasValidValue(StringTable.zG()) && state.HasValidValue(StringTable.zF()) &&
+            state[StringTable.zH()] >= 1900d && state[StringTable.zG()] is >= 1d and <= 12d && state[StringTable.zF()] is >= 1d and <= 31d)
         {
             // A date that passes the range checks can still be invalid, such as 31 April. The
             // constructor then throws and the host date is used.
-            try { return (game, new DateTime((int)s[StringTable.zH()], (int)s[StringTable.zG()], (int)s[StringTable.zF()]).ToString(StringTable.aIr(), CultureInfo.InvariantCulture)); }
+            try { return (game, new DateTime((int)state[StringTable.zH()], (int)state[StringTable.zG()], (int)state[StringTable.zF()]).ToString(StringTable.aIr(), CultureInfo.InvariantCulture)); }
             catch (ArgumentOutOfRangeException) { /* invalid date: fall through to the host clock */ }
         }
-        return (game, w.ToString(StringTable.aIr(), CultureInfo.InvariantCulture));
+        return (game, now.ToString(StringTable.aIr(), CultureInfo.InvariantCulture));
     }
 
     public static readonly TimeSpan RecentSpeechWindow = TimeSpan.FromSeconds(3);
 
-    public static List<object[]> BuildSpeechLog(IReadOnlyList<CalloutMessage> s, TimeSpan t)
+    public static List<object[]> BuildSpeechLog(IReadOnlyList<CalloutMessage> lines, TimeSpan drift)
     {
         var picked = new List<(CalloutMessage, string, string)>();
         string last = null;
         // Only the last 80 messages are read. Consecutive ones with the same non-null speaker
         // group merge into one row.
-        foreach (var l in s.Skip(Math.Max(0, s.Count - 80)))
+        foreach (var l in lines.Skip(Math.Max(0, lines.Count - 80)))
         {
             var who = l.Id.StartsWith(StringTable.aIS(), StringComparison.Ordinal) ? StringTable.LoadString81()
                 : l.Id.StartsWith(StringTable.aIs(), StringComparison.Ordinal) ? StringTable.LoadString199() : null;
@@ -644,7 +644,7 @@ public static class StatusBuilder
         // The newest six rows are returned, newest first.
         return picked.TakeLast(6).Reverse().Select(r =>
         {
-            var at = r.Item1.TimeUtc + t;
+            var at = r.Item1.TimeUtc + drift;
             // Seconds are appended to the wrapped hour and minute.
             return new object[] { FormatTimeOfDay(at) + StringTable.IS() + at.Seconds.ToString(StringTable.LoadString90()),
                 SpeakerNames.Name(r.Item1.Speaker), r.Item2, r.Item3 };
@@ -654,23 +654,23 @@ public static class StatusBuilder
     /// <summary>
     /// Math.Round rounds halves to even: 137.5 gives 138 and 136.5 gives 136.
     /// </summary>
-    private static object RoundedSpeed(double? s) => s is { } v ? (int)Math.Round(v) : StringTable.agQ();
+    private static object RoundedSpeed(double? speed) => speed is { } v ? (int)Math.Round(v) : StringTable.agQ();
 
     /// <summary>
     /// Hours are not wrapped at 24, unlike FormatTimeOfDay: 1565 minutes gives 26 and 5.
     /// </summary>
-    private static string FormatElapsed(TimeSpan s) =>
-        ((int)Math.Floor(s.TotalMinutes) / 60).ToString(StringTable.LoadString90()) + StringTable.IS() +
-        ((int)Math.Floor(s.TotalMinutes) % 60).ToString(StringTable.LoadString90());
+    private static string FormatElapsed(TimeSpan elapsed) =>
+        ((int)Math.Floor(elapsed.TotalMinutes) / 60).ToString(StringTable.LoadString90()) + StringTable.IS() +
+        ((int)Math.Floor(elapsed.TotalMinutes) % 60).ToString(StringTable.LoadString90());
 
-    internal static double? ParseNumericValue(JsonElement s)
+    internal static double? ParseNumericValue(JsonElement element)
     {
         double v;
         // A string keeps only its digits and dots before parsing, so signs, commas and units are
         // dropped. A string with no digits fails to parse and yields null.
-        if (s.ValueKind == JsonValueKind.Number) v = s.GetDouble();
-        else if (s.ValueKind == JsonValueKind.String &&
-                 double.TryParse(new string(s.GetString().Where(c => char.IsDigit(c) || c == '.').ToArray()), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) { }
+        if (element.ValueKind == JsonValueKind.Number) v = element.GetDouble();
+        else if (element.ValueKind == JsonValueKind.String &&
+                 double.TryParse(new string(element.GetString().Where(c => char.IsDigit(c) || c == '.').ToArray()), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) { }
         else return null;
         // Values between 0 and 1000 are read as hundreds of feet, so "FL350" filters to "350" and
         // becomes 35000. Anything outside 5000..60000 after scaling yields null.
@@ -693,65 +693,65 @@ public static class StatusBuilder
         return limits;
     }
 
-    private static void CollectAltitudeLimits(JsonElement s, ref (double? Optimum, double? Maximum) t)
+    private static void CollectAltitudeLimits(JsonElement element, ref (double? Optimum, double? Maximum) limits)
     {
-        if (s.ValueKind == JsonValueKind.Object)
+        if (element.ValueKind == JsonValueKind.Object)
         {
-            foreach (var p in s.EnumerateObject())
+            foreach (var p in element.EnumerateObject())
             {
                 var k = p.Name.ToLowerInvariant();
                 // ??= keeps the first match in depth-first document order. Keys match by lowercase
                 // substring. A matching key whose value is not numeric falls through to the next
                 // test and, failing that, is searched recursively.
-                if (k.Contains(StringTable.aIv()) && ParseNumericValue(p.Value) is { } o) t.Optimum ??= o;
-                else if (k.Contains(StringTable.aIW()) && ParseNumericValue(p.Value) is { } mx) t.Maximum ??= mx;
-                else CollectAltitudeLimits(p.Value, ref t);
+                if (k.Contains(StringTable.aIv()) && ParseNumericValue(p.Value) is { } o) limits.Optimum ??= o;
+                else if (k.Contains(StringTable.aIW()) && ParseNumericValue(p.Value) is { } mx) limits.Maximum ??= mx;
+                else CollectAltitudeLimits(p.Value, ref limits);
             }
         }
-        else if (s.ValueKind == JsonValueKind.Array)
-            foreach (var e in s.EnumerateArray()) CollectAltitudeLimits(e, ref t);
+        else if (element.ValueKind == JsonValueKind.Array)
+            foreach (var e in element.EnumerateArray()) CollectAltitudeLimits(e, ref limits);
     }
 
     /// <summary>
     /// 35000 gives 350. Halves round to even, so 35050 also gives 350.
     /// </summary>
-    internal static string FormatHundreds(double s) => StringTable.LoadString75() + Math.Round(s / 100).ToString(StringTable.LoadString76());
+    internal static string FormatHundreds(double feet) => StringTable.LoadString75() + Math.Round(feet / 100).ToString(StringTable.LoadString76());
 
-    public static TimeSpan ClockDriftFor(AircraftState s)
+    public static TimeSpan ClockDriftFor(AircraftState state)
     {
-        if (s is null || !s.HasValidValue(StringTable.fi())) return TimeSpan.Zero;
+        if (state is null || !state.HasValidValue(StringTable.fi())) return TimeSpan.Zero;
         // Adding a full day before the second modulo keeps the offset within 0..86399 s even when
         // sim time is behind UTC. For example, sim 01:00 against UTC 23:00 gives -79200 s, then
         // 7200 s, which is a two-hour drift.
-        var d = ((FlightPauseMonitor.GetSimTimeOfDay(s) - s.TimeUtc).TotalSeconds % 86400 + 86400) % 86400;
+        var d = ((FlightPauseMonitor.GetSimTimeOfDay(state) - state.TimeUtc).TotalSeconds % 86400 + 86400) % 86400;
         // Results under 1 s or over 86399 s lie within a second of zero on either side of
         // midnight, so they count as no drift rather than as an offset of nearly 24 hours.
         return TimeSpan.FromSeconds(d < 1 || d > 86399 ? 0 : d);
     }
 
-    public static string FormatTimeAt(TimeSpan s, AircraftState a) => FormatTimeOfDay(s + ClockDriftFor(a));
+    public static string FormatTimeAt(TimeSpan time, AircraftState state) => FormatTimeOfDay(time + ClockDriftFor(state));
 
-    private static string FormatTimeOfDay(TimeSpan s)
+    private static string FormatTimeOfDay(TimeSpan time)
     {
         // The time wraps at 1440 minutes and drops seconds: 25 h 30 min 40 s gives 01:30.
-        s = TimeSpan.FromMinutes(Math.Floor(s.TotalMinutes) % 1440);
-        return s.Hours.ToString(StringTable.LoadString90()) + StringTable.IS() + s.Minutes.ToString(StringTable.LoadString90());
+        time = TimeSpan.FromMinutes(Math.Floor(time.TotalMinutes) % 1440);
+        return time.Hours.ToString(StringTable.LoadString90()) + StringTable.IS() + time.Minutes.ToString(StringTable.LoadString90());
     }
 
     /// <summary>
     /// Fixes without a planned time or altitude are skipped. No plan or no start time gives an
     /// empty list.
     /// </summary>
-    private static List<object[]> FixRows(FlightPlan plan, TimeSpan? s) => plan is not null && s is { } start
+    private static List<object[]> FixRows(FlightPlan plan, TimeSpan? airborne) => plan is not null && airborne is { } start
         ? plan.Fixes.Where(f => f.TimeTotalS is not null && !double.IsNaN(f.AltitudeFt))
             .Select(f => new object[] { FormatElapsed(start + TimeSpan.FromSeconds(f.TimeTotalS.Value)), Math.Round(f.AltitudeFt) }).ToList()
         : new List<object[]>();
 
-    public static double RouteDistanceNm(FlightPlan s)
+    public static double RouteDistanceNm(FlightPlan plan)
     {
         var t = 0d;
         PlanFix u = null;
-        foreach (var w in s.Fixes.Where(f => !double.IsNaN(f.Lat) && !double.IsNaN(f.Lon)))
+        foreach (var w in plan.Fixes.Where(f => !double.IsNaN(f.Lat) && !double.IsNaN(f.Lon)))
         {
             if (u is not null) t += NavMath.DistanceNm(u.Lat, u.Lon, w.Lat, w.Lon);
             u = w;
@@ -762,15 +762,15 @@ public static class StatusBuilder
         return double.NaN;
     }
 
-    public static double VerticalSpeedFpm(AircraftState s) =>
-        s is null || !s.HasValidValue(StringTable.LoadString4()) ? 0 : Math.Round(s.VerticalSpeed);
+    public static double VerticalSpeedFpm(AircraftState state) =>
+        state is null || !state.HasValidValue(StringTable.LoadString4()) ? 0 : Math.Round(state.VerticalSpeed);
 
-    public static Dictionary<string, object> BuildProfileChart(AircraftState s, FlightPlan t, BriefingState w, bool u = true)
+    public static Dictionary<string, object> BuildProfileChart(AircraftState state, FlightPlan plan, BriefingState board, bool notDiverting = true)
     {
-        // There is no chart while diverting (u false), without a plan, or with fewer than two
-        // positioned route fixes.
-        if (t is null || !u) return null;
-        var xs = t.RouteFixes.Where(f => !double.IsNaN(f.Lat) && !double.IsNaN(f.Lon)).ToList();
+        // There is no chart while diverting (notDiverting false), without a plan, or with fewer
+        // than two positioned route fixes.
+        if (plan is null || !notDiverting) return null;
+        var xs = plan.RouteFixes.Where(f => !double.IsNaN(f.Lat) && !double.IsNaN(f.Lon)).ToList();
         if (xs.Count < 2) return null;
         var elev = new List<object[]>();
         var dist = 0d;
@@ -789,17 +789,17 @@ public static class StatusBuilder
         // A synthetic start point at distance 0 is added when the first plan altitude lies more
         // than 0.5 nm along the route or more than 1500 ft above origin elevation. A missing
         // origin elevation counts as 0 ft.
-        if ((double)elev[0][0] > 0.5 || (double)elev[0][1] > t.OriginElevationFt.GetValueOrDefault() + 1500)
-            elev.Insert(0, new object[] { 0d, Math.Round(t.OriginElevationFt.GetValueOrDefault()) });
+        if ((double)elev[0][0] > 0.5 || (double)elev[0][1] > plan.OriginElevationFt.GetValueOrDefault() + 1500)
+            elev.Insert(0, new object[] { 0d, Math.Round(plan.OriginElevationFt.GetValueOrDefault()) });
         // A trailing gap over 0.5 nm gets a new end point. Otherwise the last point moves onto the
         // exact route end and takes the destination elevation when it is known, keeping its own
         // altitude when it is not.
         if (end - (double)elev[^1][0] > 0.5)
-            elev.Add(new object[] { Math.Round(end, 1), Math.Round(t.DestinationElevationFt.GetValueOrDefault()) });
+            elev.Add(new object[] { Math.Round(end, 1), Math.Round(plan.DestinationElevationFt.GetValueOrDefault()) });
         else
-            elev[^1] = new object[] { Math.Round(end, 1), Math.Round(t.DestinationElevationFt ?? (double)elev[^1][1]) };
+            elev[^1] = new object[] { Math.Round(end, 1), Math.Round(plan.DestinationElevationFt ?? (double)elev[^1][1]) };
 
-        var pts = w.Profile.Where(p => !double.IsNaN(p.Item3)).ToList();
+        var pts = board.Profile.Where(p => !double.IsNaN(p.Item3)).ToList();
         // Downsampling keeps roughly 240 points: 1000 samples give step 4 and 250 points. Below
         // 480 samples the step is 1 and every point is kept.
         var step = Math.Max(1, pts.Count / 240);
@@ -809,18 +809,18 @@ public static class StatusBuilder
 
         object init = null;
         var yd = double.NaN;
-        if (s is not null && s.HasValidValue(StringTable.oH()) && s.HasValidValue(StringTable.oh()) &&
-            NavMath.GetLegProgress(s[StringTable.oH()], s[StringTable.oh()], t.RouteFixes) is { } yn)
+        if (state is not null && state.HasValidValue(StringTable.oH()) && state.HasValidValue(StringTable.oh()) &&
+            NavMath.GetLegProgress(state[StringTable.oH()], state[StringTable.oh()], plan.RouteFixes) is { } yn)
         {
             yd = yn.Item1;
-            init = new object[] { Math.Round(yd, 1), Math.Round(double.IsNaN(s.Altitude) ? 0 : s.Altitude) };
+            init = new object[] { Math.Round(yd, 1), Math.Round(double.IsNaN(state.Altitude) ? 0 : state.Altitude) };
         }
 
         // The top-of-descent marker is the live distance to TOD added to the along-route position
         // when both are known, and otherwise the plan position of the aIT fix. It is dropped when
         // NaN or when it lies past the route end.
-        var todX = s is not null && s.HasValidValue(StringTable.LoadString28()) && s.TodDistanceNm > 0 && !double.IsNaN(yd)
-            ? yd + s.TodDistanceNm : pks;
+        var todX = state is not null && state.HasValidValue(StringTable.LoadString28()) && state.TodDistanceNm > 0 && !double.IsNaN(yd)
+            ? yd + state.TodDistanceNm : pks;
         return new Dictionary<string, object>
         {
             [StringTable.aIt()] = Math.Round(end, 1),
@@ -828,17 +828,17 @@ public static class StatusBuilder
             [StringTable.aIu()] = actual,
             [StringTable.HR()] = init,
             [StringTable.aIV()] = double.IsNaN(todX) || todX > end ? null : (object)Math.Round(todX, 1),
-            [StringTable.aIv()] = w.OptAltFt,
-            [StringTable.aIW()] = w.MaxAltFt,
-            [StringTable.nE()] = t.Origin ?? StringTable.LoadString124(),
-            [StringTable.QR()] = t.Destination ?? StringTable.LoadString124(),
-            [StringTable.LoadString4()] = VerticalSpeedFpm(s),
+            [StringTable.aIv()] = board.OptAltFt,
+            [StringTable.aIW()] = board.MaxAltFt,
+            [StringTable.nE()] = plan.Origin ?? StringTable.LoadString124(),
+            [StringTable.QR()] = plan.Destination ?? StringTable.LoadString124(),
+            [StringTable.LoadString4()] = VerticalSpeedFpm(state),
         };
     }
 
-    private static Dictionary<string, object> BuildRouteProgress(AircraftState s, FlightPlan t, bool u = true)
+    private static Dictionary<string, object> BuildRouteProgress(AircraftState state, FlightPlan plan, bool notDiverting = true)
     {
-        var todX = s is not null && s.HasValidValue(StringTable.LoadString28()) && s.TodDistanceNm > 0 ? s.TodDistanceNm : double.NaN;
+        var todX = state is not null && state.HasValidValue(StringTable.LoadString28()) && state.TodDistanceNm > 0 ? state.TodDistanceNm : double.NaN;
         var pk = false;
         var legs = new List<object[]>();
         var pkFrac = 0d;
@@ -847,8 +847,8 @@ public static class StatusBuilder
         string tripClock = StringTable.agQ(), oiTrip = StringTable.agQ(), etaEnd = StringTable.agQ();
         // Progress figures need a plan, a position, no diversion, and a positive total from
         // GetLegProgress. Otherwise the placeholders set above stay.
-        if (u && t is not null && s is not null && s.HasValidValue(StringTable.oH()) && s.HasValidValue(StringTable.oh()) &&
-            NavMath.GetLegProgress(s[StringTable.oH()], s[StringTable.oh()], t.RouteFixes) is { } n && n.Item2 > 0)
+        if (notDiverting && plan is not null && state is not null && state.HasValidValue(StringTable.oH()) && state.HasValidValue(StringTable.oh()) &&
+            NavMath.GetLegProgress(state[StringTable.oH()], state[StringTable.oh()], plan.RouteFixes) is { } n && n.Item2 > 0)
         {
             // Item1 is used as distance flown and Item2 as total distance. The remainder is
             // floored at 0 for positions past the end.
@@ -858,9 +858,9 @@ public static class StatusBuilder
             tripClock = ((int)rem).ToString(StringTable.LoadString93(), CultureInfo.InvariantCulture);
             // At 50 kt ground speed or below no time is estimated, which avoids huge values while
             // taxiing. For example, 600 nm at 450 kt gives 1 h 20 min.
-            if (s.GroundSpeed > 50)
+            if (state.GroundSpeed > 50)
             {
-                var tt = TimeSpan.FromHours(rem / s.GroundSpeed);
+                var tt = TimeSpan.FromHours(rem / state.GroundSpeed);
                 oiTrip = $"{(int)tt.TotalHours}{StringTable.IS()}{tt.Minutes.ToString(StringTable.LoadString90())}";
             }
             // Without a live TOD distance, the planned distance to the aIT fix minus the distance
@@ -868,7 +868,7 @@ public static class StatusBuilder
             // todX NaN.
             if (double.IsNaN(todX))
             {
-                var planTod = RouteDistanceNm(t);
+                var planTod = RouteDistanceNm(plan);
                 if (!double.IsNaN(planTod) && planTod - n.Item1 > 0)
                 {
                     todX = planTod - n.Item1;
@@ -878,28 +878,28 @@ public static class StatusBuilder
         }
         // The ETA is the sim time of day plus distance over ground speed. For example, 120 nm at
         // 480 kt adds 15 min.
-        if (!double.IsNaN(todX) && s is not null && s.GroundSpeed > 50)
-            etaEnd = FormatTimeOfDay(FlightPauseMonitor.GetSimTimeOfDay(s) + TimeSpan.FromHours(todX / s.GroundSpeed)).Replace(StringTable.IS(), StringTable.LoadString124());
-        else if (pk && s is not null)
+        if (!double.IsNaN(todX) && state is not null && state.GroundSpeed > 50)
+            etaEnd = FormatTimeOfDay(FlightPauseMonitor.GetSimTimeOfDay(state) + TimeSpan.FromHours(todX / state.GroundSpeed)).Replace(StringTable.IS(), StringTable.LoadString124());
+        else if (pk && state is not null)
         {
             // This branch runs only for a plan-derived figure at or below 50 kt. It adds the fix's
             // planned elapsed time from departure to the current sim time.
-            var stop = t?.Fixes.FirstOrDefault(f => f.Ident == StringTable.aIT())?.TimeTotalS;
-            if (stop is { } sp) etaEnd = FormatTimeOfDay(FlightPauseMonitor.GetSimTimeOfDay(s) + TimeSpan.FromSeconds(sp)).Replace(StringTable.IS(), StringTable.LoadString124());
+            var stop = plan?.Fixes.FirstOrDefault(f => f.Ident == StringTable.aIT())?.TimeTotalS;
+            if (stop is { } sp) etaEnd = FormatTimeOfDay(FlightPauseMonitor.GetSimTimeOfDay(state) + TimeSpan.FromSeconds(sp)).Replace(StringTable.IS(), StringTable.LoadString124());
         }
         // Leg markers need fixes and a positive en-route time; otherwise the list stays empty.
-        if (t?.Fixes is { Count: > 0 } pf && t.EnrouteTimeS is { } r && r > 0)
+        if (plan?.Fixes is { Count: > 0 } pf && plan.EnrouteTimeS is { } r && r > 0)
         {
             // Markers run from 0 at the origin to 1 at the destination. Each step fix is placed at
             // its planned time over the en-route time, so 1800 s of 7200 s gives 0.25. Steps with
             // a negative FixIndex or an untimed fix are skipped.
-            legs.Add(new object[] { t.Origin ?? StringTable.LoadString124(), 0d });
-            foreach (var q in t.Steps.Where(q => q.FixIndex >= 0))
+            legs.Add(new object[] { plan.Origin ?? StringTable.LoadString124(), 0d });
+            foreach (var q in plan.Steps.Where(q => q.FixIndex >= 0))
                 if (pf[q.FixIndex].TimeTotalS is { } ts)
                     legs.Add(new object[] { q.Fix, Math.Round(ts / r, 3) });
             if (pf.FirstOrDefault(f => f.Ident == StringTable.aIT())?.TimeTotalS is { } pts)
                 asym = Math.Round(pts / r, 3);
-            legs.Add(new object[] { t.Destination ?? StringTable.LoadString124(), 1d });
+            legs.Add(new object[] { plan.Destination ?? StringTable.LoadString124(), 1d });
         }
         return new Dictionary<string, object>
         {
@@ -913,33 +913,33 @@ public static class StatusBuilder
         };
     }
 
-    private static Dictionary<string, object> BuildPlanSummary(FlightPlan s) => new()
+    private static Dictionary<string, object> BuildPlanSummary(FlightPlan plan) => new()
     {
-        [StringTable.GetString3587()] = s?.PlanText is not null,
-        [StringTable.GetString3588()] = s?.RouteDistanceNm is { } o ? o.ToString(StringTable.LoadString93()) + StringTable.aaX() : StringTable.agQ(),
-        [StringTable.GetString3589()] = s?.EnrouteText ?? StringTable.agQ(),
-        [StringTable.GetString3590()] = s?.Alternate ?? StringTable.agQ(),
-        [StringTable.GetString3591()] = s?.InitialLevelText ?? StringTable.agQ(),
-        [StringTable.ahg()] = s?.CruiseProfile ?? StringTable.agQ(),
-        [StringTable.GetString3592()] = s?.AvgWindDirection is { } t && s.AvgWindSpeedKt is { } u
+        [StringTable.GetString3587()] = plan?.PlanText is not null,
+        [StringTable.GetString3588()] = plan?.RouteDistanceNm is { } o ? o.ToString(StringTable.LoadString93()) + StringTable.aaX() : StringTable.agQ(),
+        [StringTable.GetString3589()] = plan?.EnrouteText ?? StringTable.agQ(),
+        [StringTable.GetString3590()] = plan?.Alternate ?? StringTable.agQ(),
+        [StringTable.GetString3591()] = plan?.InitialLevelText ?? StringTable.agQ(),
+        [StringTable.ahg()] = plan?.CruiseProfile ?? StringTable.agQ(),
+        [StringTable.GetString3592()] = plan?.AvgWindDirection is { } t && plan.AvgWindSpeedKt is { } u
             ? t.ToString(StringTable.LoadString76()) + StringTable.LoadString238() + u : StringTable.agQ(),
-        [StringTable.GetString3593()] = s?.WindComponentText ?? StringTable.LoadString124(),
-        [StringTable.GetString3594()] = FuelText(s?.BlockFuelLb),
-        [StringTable.GetString3595()] = FuelText(s?.TripBurnLb),
-        [StringTable.xI()] = FuelText(s?.ReserveLb),
-        [StringTable.GetString3596()] = FuelText(s?.TakeoffFuelLb),
-        [StringTable.GetString3597()] = FuelText(s?.MinTakeoffFuelLb),
-        [StringTable.GetString3598()] = FuelText(s?.LandingFuelLb),
-        [StringTable.GetString3599()] = FuelText(s?.ZeroFuelWeightLb),
-        [StringTable.GetString3600()] = FuelText(s?.TakeoffWeightLb),
-        [StringTable.GetString3601()] = FuelText(s?.LandingWeightLb),
+        [StringTable.GetString3593()] = plan?.WindComponentText ?? StringTable.LoadString124(),
+        [StringTable.GetString3594()] = FuelText(plan?.BlockFuelLb),
+        [StringTable.GetString3595()] = FuelText(plan?.TripBurnLb),
+        [StringTable.xI()] = FuelText(plan?.ReserveLb),
+        [StringTable.GetString3596()] = FuelText(plan?.TakeoffFuelLb),
+        [StringTable.GetString3597()] = FuelText(plan?.MinTakeoffFuelLb),
+        [StringTable.GetString3598()] = FuelText(plan?.LandingFuelLb),
+        [StringTable.GetString3599()] = FuelText(plan?.ZeroFuelWeightLb),
+        [StringTable.GetString3600()] = FuelText(plan?.TakeoffWeightLb),
+        [StringTable.GetString3601()] = FuelText(plan?.LandingWeightLb),
     };
 
-    private static string FuelText(double? s) => s is { } v ? v.ToString(StringTable.LoadString93(), CultureInfo.InvariantCulture) : StringTable.agQ();
+    private static string FuelText(double? fuel) => fuel is { } v ? v.ToString(StringTable.LoadString93(), CultureInfo.InvariantCulture) : StringTable.agQ();
 
-    private static Dictionary<string, object> BuildStepStatus(CopilotSession s, FlightPlan t, AircraftState u = null)
+    private static Dictionary<string, object> BuildStepStatus(CopilotSession session, FlightPlan plan, AircraftState state = null)
     {
-        var st = s.Steps;
+        var st = session.Steps;
         var who = st.StoppedWhy is { } why ? StringTable.GetString3602() + why
             : st.Stage switch
         {
@@ -967,7 +967,7 @@ public static class StatusBuilder
         // A step level up to 200 ft above the cruise level counts as cruise. With cruise 35000 and
         // level 35200, the source text shows instead of a level.
         var nearCruise = st.Stage == StepStage.Ahead && st.Level is { } l && st.CruiseLevel > 0 && l <= st.CruiseLevel + 200;
-        var hw = (t?.Steps ?? Array.Empty<PlanStep>()).Select(q => new object[] { q.Fix, StringTable.LoadString75() + q.FlightLevel.ToString(StringTable.LoadString76()), StringTable.agQ(), q.Note ?? StringTable.LoadString243() }).ToList<object>();
+        var hw = (plan?.Steps ?? Array.Empty<PlanStep>()).Select(q => new object[] { q.Fix, StringTable.LoadString75() + q.FlightLevel.ToString(StringTable.LoadString76()), StringTable.agQ(), q.Note ?? StringTable.LoadString243() }).ToList<object>();
         string detail;
         // A stop reason always wins. A level above the maximum shows the ceiling floored to
         // hundreds, so 41050 ft reads 410.
@@ -983,7 +983,7 @@ public static class StatusBuilder
             [StringTable.aIe()] = st.StoppedWhy ?? StringTable.LoadString124(),
             [StringTable.GetString3618()] = optimum ? StringTable.GetString3620() : StringTable.GetString3619(),
             [StringTable.GetString3621()] = st.Source.ToString(),
-            [StringTable.GetString3622()] = u is not null && st.IsStepOverdue(u),
+            [StringTable.GetString3622()] = state is not null && st.IsStepOverdue(state),
             [StringTable.agX()] = new Dictionary<string, object> {
                 [StringTable.vT()] = !nearCruise && st.Level is { } lv ? StringTable.LoadString75() + (lv / 100).ToString(StringTable.LoadString76()) : StringTable.vY(),
                 [StringTable.HR()] = StringTable.LoadString124(),
@@ -994,17 +994,17 @@ public static class StatusBuilder
         };
     }
 
-    private static Dictionary<string, object> BuildWeather(string s, string t, string u, string v, (string, string)? atis, bool w = false)
+    private static Dictionary<string, object> BuildWeather(string role, string icao, string metar, string remarks, (string, string)? atis, bool overridden = false)
     {
-        var fix = MetarReader.ParseReport(u);
+        var fix = MetarReader.ParseReport(metar);
         // An empty raw report shows the replacement text. Remarks split on '\n', and trimming also
         // removes any '\r'.
         return new Dictionary<string, object>
         {
-            [StringTable.vb()] = t,
-            [StringTable.ahQ()] = s,
+            [StringTable.vb()] = icao,
+            [StringTable.ahQ()] = role,
             [StringTable.aIb()] = fix.CategoryText ?? StringTable.LoadString124(),
-            [StringTable.GetString3627()] = w,
+            [StringTable.GetString3627()] = overridden,
             [StringTable.GetString3628()] = new object[]
             {
                 new[] { StringTable.GetString3629(), fix.WindText ?? StringTable.agQ() },
@@ -1013,25 +1013,25 @@ public static class StatusBuilder
                 new[] { StringTable.aGj(), fix.QnhText ?? StringTable.agQ() },
                 new[] { StringTable.GetString3632(), fix.TemperatureText ?? StringTable.agQ() },
             },
-            [StringTable.GetString3633()] = u is not [] ? u : StringTable.GetString3634(),
-            [StringTable.GetString3635()] = v is not (null or []) ? v.Split('\n').Select(l => l.Trim()).ToArray() : Array.Empty<string>(),
+            [StringTable.GetString3633()] = metar is not [] ? metar : StringTable.GetString3634(),
+            [StringTable.GetString3635()] = remarks is not (null or []) ? remarks.Split('\n').Select(l => l.Trim()).ToArray() : Array.Empty<string>(),
             [StringTable.agb()] = atis is { } ta ? new[] { ta.Item1, ta.Item2 } : new[] { StringTable.LoadString124(), StringTable.agQ() },
         };
     }
 
-    private static List<object[]> BuildEventRows(CopilotSession s, TimeSpan t) =>
-        CollectEventLog(s).Select(x => new object[] { FormatTimeOfDay(x.Item1 + t), x.Item2, x.Item3, x.Item4 }).ToList();
+    private static List<object[]> BuildEventRows(CopilotSession session, TimeSpan drift) =>
+        CollectEventLog(session).Select(x => new object[] { FormatTimeOfDay(x.Item1 + drift), x.Item2, x.Item3, x.Item4 }).ToList();
 
-    public static List<(TimeSpan, string, string, string)> CollectEventLog(CopilotSession s)
+    public static List<(TimeSpan, string, string, string)> CollectEventLog(CopilotSession session)
     {
         // The log is copied so that adding events leaves EarlierLog unchanged.
-        var raw = new List<(TimeSpan, string, string, string)>(s.EarlierLog);
-        foreach (var e in s.Checklists.Events
+        var raw = new List<(TimeSpan, string, string, string)>(session.EarlierLog);
+        foreach (var e in session.Checklists.Events
             .Where(e => e.What == StringTable.LoadString78() || e.What == StringTable.LoadString74() || e.What == StringTable.LoadString79() || e.What == StringTable.LoadString80()))
             raw.Add((e.TimeUtc, StringTable.EK(), e.What == StringTable.LoadString80()
                 ? (e.ChecklistId == StringTable.LoadString81() ? StringTable.LoadString83() : e.ChecklistId == StringTable.LoadString199() ? StringTable.LoadString82() : e.ChecklistId) + StringTable.GetString3636()
                 : (ChecklistRules.AllChecklistsWithExtras.FirstOrDefault(c => c.Id == e.ChecklistId)?.Name ?? e.ChecklistId) + StringTable.LoadString77() + e.What, e.Detail));
-        foreach (var e in s.Steps.Events)
+        foreach (var e in session.Steps.Events)
         {
             // Step events matching these texts go under the LoadString375 category; the rest go
             // under on.
@@ -1040,10 +1040,10 @@ public static class StatusBuilder
             raw.Add((e.TimeUtc, mi ? StringTable.LoadString375() : StringTable.on(),
                 StringTable.LoadString75() + (e.LevelFt / 100).ToString(StringTable.LoadString76()) + StringTable.LoadString77() + e.What, e.Detail));
         }
-        foreach (var j in s.Journal)
+        foreach (var j in session.Journal)
             raw.Add((j.TimeUtc, j.Kind, j.Text, j.Detail));
         // At most 60 speech lines are taken, excluding silent ones and those with the iv prefix.
-        foreach (var p in s.Log.Lines.Where(l => !l.Silent && !l.Id.StartsWith(StringTable.iv(), StringComparison.Ordinal)).TakeLast(60))
+        foreach (var p in session.Log.Lines.Where(l => !l.Silent && !l.Id.StartsWith(StringTable.iv(), StringComparison.Ordinal)).TakeLast(60))
             raw.Add((p.TimeUtc, StringTable.GetString3637(), SpeakerNames.Name(p.Speaker) + StringTable.LoadString98() + p.Text, StringTable.LoadString124()));
         // Rows come newest first, 80 at most across all sources. The stable sort keeps insertion
         // order for equal times.
