@@ -66,36 +66,36 @@ public sealed class MedicalCallScenario
     private TimeSpan _stepStart;
     private static string Pick(string[] xs, int i) => xs[i % xs.Length];
     public MedicalCallScenario(List<CabinCallService.WriteRecord> intents) { _log = intents; }
-    private void Say(AircraftState t, Speaker who, string what, string heard) { Lines.Add(new(t.TimeUtc, who, what, heard)); }
+    private void Say(AircraftState state, Speaker who, string what, string heard) { Lines.Add(new(state.TimeUtc, who, what, heard)); }
     /// <summary>
     /// The copilot holds the radios only while a call is running, the copilot took the radio at the
     /// start, the external radio is in use, and the advice has not yet been given.
     /// </summary>
     public bool HoldsRadios => Now == Stage.Calling && _radio && SayIntentions && !_field;
-    public void EndCall(AircraftState t, string reason)
+    public void EndCall(AircraftState state, string reason)
     {
         if (Now == Stage.None) return;
         // The radio is released before the fields are cleared, because HoldsRadios reads Now,
         // _radio and _field.
-        if (HoldsRadios) _log.Add(new(t.TimeUtc, StringTable.RadioVariable(), 0, StringTable.RadioReleasedNote()));
-        Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), reason, Case?.Name ?? StringTable.LoadString124()));
+        if (HoldsRadios) _log.Add(new(state.TimeUtc, StringTable.RadioVariable(), 0, StringTable.RadioReleasedNote()));
+        Journal.Add(new(state.TimeUtc, StringTable.MedicalSource(), reason, Case?.Name ?? StringTable.LoadString124()));
         Card = null; Now = Stage.None; Case = null; _asked = null; _at = null; _called = false; _triage = null; _field = _radio = _reply = false;
     }
-    public void UpdateForPhase(AircraftState t, FlightPhase phase)
+    public void UpdateForPhase(AircraftState state, FlightPhase phase)
     {
         // A running case ends only once the aircraft is on the ground and also in an end-of-flight
         // phase.
-        if (Now != Stage.None && t.OnGround) if (phase == FlightPhase.Unknown || phase == FlightPhase.TaxiIn || phase == FlightPhase.Parked) EndCall(t, StringTable.EndedOnGround());
-        if (Now != Stage.None && Events != StringTable.EventsOn() && Events != StringTable.EventsHigh()) EndCall(t, StringTable.EventsOffReason());
-        if (phase == FlightPhase.Landing && Now == Stage.Calling) { EndCall(t, StringTable.LandedReason()); return; }
+        if (Now != Stage.None && state.OnGround) if (phase == FlightPhase.Unknown || phase == FlightPhase.TaxiIn || phase == FlightPhase.Parked) EndCall(state, StringTable.EndedOnGround());
+        if (Now != Stage.None && Events != StringTable.EventsOn() && Events != StringTable.EventsHigh()) EndCall(state, StringTable.EventsOffReason());
+        if (phase == FlightPhase.Landing && Now == Stage.Calling) { EndCall(state, StringTable.LandedReason()); return; }
         // During approach and landing, nothing new starts and no stage moves forward, unless a
         // call is already running.
         if (phase == FlightPhase.Approach || phase == FlightPhase.Landing) if (Now != Stage.Calling) return;
         // A roll is allowed again only on the ground with no case open, so each flight rolls at
         // most once.
-        if (t.OnGround && Now == Stage.None) { _done = false; _called = false; _triage = null; }
+        if (state.OnGround && Now == Stage.None) { _done = false; _called = false; _triage = null; }
         if (Events != StringTable.EventsOn() && Events != StringTable.EventsHigh() && Now == Stage.None) { _called = false; _triage = null; }
-        if (!_done && !Away && phase == FlightPhase.Cruise && !t.OnGround && (Events == StringTable.EventsOn() || Events == StringTable.EventsHigh()))
+        if (!_done && !Away && phase == FlightPhase.Cruise && !state.OnGround && (Events == StringTable.EventsOn() || Events == StringTable.EventsHigh()))
         {
             _done = true;
             // The chance is per thousand: 6.7% on high, 2.5% on normal. _done is set before the
@@ -106,25 +106,25 @@ public sealed class MedicalCallScenario
                 Case = PickCase(Rand(1, 1000), SeriousEvents);
                 _called = true;
                 // A descent-only case has no timer. It fires in descent below 15000 ft instead.
-                _triage = Case.DescentOnly ? null : t.TimeUtc + TimeSpan.FromMinutes(Rand(10, 40));
+                _triage = Case.DescentOnly ? null : state.TimeUtc + TimeSpan.FromMinutes(Rand(10, 40));
             }
         }
         if (_called && Now == Stage.None) if (Case is { } pending)
         {
             // While Away, a pending trigger is pushed to at least 5 minutes ahead, so it cannot
             // fire the moment the player comes back.
-            if (Away && _triage is { } due) if (due < t.TimeUtc + TimeSpan.FromMinutes(5)) _triage = t.TimeUtc + TimeSpan.FromMinutes(5);
-            var onLater = !Away && (pending.DescentOnly ? phase == FlightPhase.Descent && t.Altitude < 15000 : phase == FlightPhase.Cruise && _triage is { } fire && t.TimeUtc >= fire);
+            if (Away && _triage is { } due) if (due < state.TimeUtc + TimeSpan.FromMinutes(5)) _triage = state.TimeUtc + TimeSpan.FromMinutes(5);
+            var onLater = !Away && (pending.DescentOnly ? phase == FlightPhase.Descent && state.Altitude < 15000 : phase == FlightPhase.Cruise && _triage is { } fire && state.TimeUtc >= fire);
             // A timed case is dropped once the flight leaves climb or cruise without it having
             // fired.
             if (!pending.DescentOnly && phase is not (FlightPhase.Climb or FlightPhase.Cruise)) _called = false;
             if (onLater)
             {
-                _called = false; Now = Stage.Unwell; _asked = t.TimeUtc; Recommended = null; _field = _reply = false;
+                _called = false; Now = Stage.Unwell; _asked = state.TimeUtc; Recommended = null; _field = _reply = false;
                 // Tier 3 always asks the captain. Tier 2 asks half the time. Tier 1 never asks.
                 _arrest = pending.Tier == 3 || (pending.Tier == 2 && Rand(1, 2) == 1);
-                Say(t, Speaker.FlightAttendant, StringTable.AttendantReportText(), Pick(ScriptLines.FlightAttendantAlert, Rand(0, 1)));
-                Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.PassengerTreatedEntry(), pending.Passenger));
+                Say(state, Speaker.FlightAttendant, StringTable.AttendantReportText(), Pick(ScriptLines.FlightAttendantAlert, Rand(0, 1)));
+                Journal.Add(new(state.TimeUtc, StringTable.MedicalSource(), StringTable.PassengerTreatedEntry(), pending.Passenger));
                 Card = (StringTable.CabinCardTitle(), StringTable.TreatedPrefix() + pending.Passenger);
             }
         }
@@ -137,34 +137,34 @@ public sealed class MedicalCallScenario
                 // Examples: an always-divert case waits 20 s, tier 3 waits 90 s, tier 2 waits 5
                 // min and tier 1 waits 7 min before anything happens.
                 var city = ongo.AlwaysDivert ? TimeSpan.FromSeconds(20) : ongo.Tier == 3 ? TimeSpan.FromSeconds(90) : TimeSpan.FromMinutes(ongo.Tier == 1 ? 7 : 5);
-                if (t.TimeUtc - mark < city) break;
+                if (state.TimeUtc - mark < city) break;
                 if (_arrest)
                 {
-                    Now = Stage.Asked; _asked = t.TimeUtc;
-                    Say(t, Speaker.FlightAttendant, StringTable.AskCaptainText(), Pick(ScriptLines.FlightAttendantRequest, Rand(0, 1)));
+                    Now = Stage.Asked; _asked = state.TimeUtc;
+                    Say(state, Speaker.FlightAttendant, StringTable.AskCaptainText(), Pick(ScriptLines.FlightAttendantRequest, Rand(0, 1)));
                     Card = (StringTable.CabinCardTitle(), StringTable.CrewAskedCard());
                 }
-                else Call(t);
+                else Call(state);
                 break;
             // An unanswered request closes quietly after 15 min for tier 1 and 2. For tier 3 the
             // case ends as unanswered after 30 min.
-            case Stage.Asked: if (ongo.Tier < 3 && t.TimeUtc - mark >= TimeSpan.FromMinutes(15)) Call(t); else if (ongo.Tier == 3 && t.TimeUtc - mark >= ExtendedWait) EndCall(t, StringTable.NoAnswerReason()); break;
-            case Stage.Calling: Start(t, ongo); break;
+            case Stage.Asked: if (ongo.Tier < 3 && state.TimeUtc - mark >= TimeSpan.FromMinutes(15)) Call(state); else if (ongo.Tier == 3 && state.TimeUtc - mark >= ExtendedWait) EndCall(state, StringTable.NoAnswerReason()); break;
+            case Stage.Calling: Start(state, ongo); break;
             case Stage.CallBackDue:
                 // The call-back card appears once, 15 min after the first call. Once the card is
                 // shown, StartCall is allowed again.
-                if (Card is null && t.TimeUtc - mark >= CallBackDelay) Card = (StringTable.CabinCardTitle(), StringTable.CallBackCard());
+                if (Card is null && state.TimeUtc - mark >= CallBackDelay) Card = (StringTable.CabinCardTitle(), StringTable.CallBackCard());
                 // The else belongs to the inner if. After 45 min in total, tier 1 and 2 close, and
                 // tier 3 ends as never called back.
-                if (t.TimeUtc - mark >= CallBackDelay + ExtendedWait) if (ongo.Tier < 3) Call(t); else EndCall(t, StringTable.NoCallBackReason());
+                if (state.TimeUtc - mark >= CallBackDelay + ExtendedWait) if (ongo.Tier < 3) Call(state); else EndCall(state, StringTable.NoCallBackReason());
                 break;
             case Stage.Advice:
-                if (_at is { } done && t.TimeUtc >= done) Call(t);
-                else if (_at is null && t.TimeUtc - mark >= TimeSpan.FromMinutes(10)) { Card = null; Now = Stage.None; Case = null; _asked = null; }
+                if (_at is { } done && state.TimeUtc >= done) Call(state);
+                else if (_at is null && state.TimeUtc - mark >= TimeSpan.FromMinutes(10)) { Card = null; Now = Stage.None; Case = null; _asked = null; }
                 break;
         }
     }
-    private void Call(AircraftState t) { Say(t, Speaker.FlightAttendant, StringTable.CaseClosedText(), Pick(ScriptLines.FlightAttendantClosing, Rand(0, 1))); Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CaseClosedEntry(), StringTable.LoadString124())); Card = null; Now = Stage.None; Case = null; _asked = null; _at = null; }
+    private void Call(AircraftState state) { Say(state, Speaker.FlightAttendant, StringTable.CaseClosedText(), Pick(ScriptLines.FlightAttendantClosing, Rand(0, 1))); Journal.Add(new(state.TimeUtc, StringTable.MedicalSource(), StringTable.CaseClosedEntry(), StringTable.LoadString124())); Card = null; Now = Stage.None; Case = null; _asked = null; _at = null; }
     public static Scenario PickCase(int roll, bool serious = true)
     {
         var all = serious ? CaseCatalog : CaseCatalog.Where(x => x.Tier < 3).ToArray();
@@ -187,27 +187,27 @@ public sealed class MedicalCallScenario
         return roll <= 17 ? Advice.MedicalToMeet : Advice.Continue;
     }
     public static string AdviceText(Advice a) => a == Advice.MedicalToMeet ? StringTable.MeetWord() : a == Advice.Divert ? StringTable.DivertWord() : StringTable.ContinueWord();
-    public void StartCall(AircraftState t)
+    public void StartCall(AircraftState state)
     {
         if (Case is null) return;
         // A call starts only when the crew has asked, or when a call-back is due and its card is
         // shown. Any other stage is ignored.
         if (Now == Stage.CallBackDue && Card is not null) _reply = true;
         else if (Now != Stage.Asked) return;
-        Now = Stage.Calling; _callStart = t.TimeUtc; _step = 0; _stepStart = t.TimeUtc; _field = false;
+        Now = Stage.Calling; _callStart = state.TimeUtc; _step = 0; _stepStart = state.TimeUtc; _field = false;
         Voice = Rand(0, 1);
         // The key is checked for presence before it is read. When the copilot is active, the
         // copilot keeps the radios and _radio stays false.
-        var heard = SayIntentions && t.Contains(StringTable.CopilotActiveKey()) && t[StringTable.CopilotActiveKey()] > 0.5;
+        var heard = SayIntentions && state.Contains(StringTable.CopilotActiveKey()) && state[StringTable.CopilotActiveKey()] > 0.5;
         _radio = !heard;
         if (_radio)
         {
-            if (SayIntentions) _log.Add(new(t.TimeUtc, StringTable.RadioVariable(), 1, StringTable.RadioTakenNote()));
-            Say(t, Speaker.FirstOfficer, StringTable.CopilotTakesRadioText(), Pick(ScriptLines.FirstOfficerOpening, Rand(0, 1)));
+            if (SayIntentions) _log.Add(new(state.TimeUtc, StringTable.RadioVariable(), 1, StringTable.RadioTakenNote()));
+            Say(state, Speaker.FirstOfficer, StringTable.CopilotTakesRadioText(), Pick(ScriptLines.FirstOfficerOpening, Rand(0, 1)));
         }
-        Say(t, Speaker.Captain, StringTable.CaptainCallText(), ScriptLines.FormatCallSign(TailNumber));
-        Say(t, Speaker.MedLink, StringTable.MedLinkAnswerText(), ScriptLines.FormatReply(TailNumber));
-        Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CallStartedEntry(), Case.Name));
+        Say(state, Speaker.Captain, StringTable.CaptainCallText(), ScriptLines.FormatCallSign(TailNumber));
+        Say(state, Speaker.MedLink, StringTable.MedLinkAnswerText(), ScriptLines.FormatReply(TailNumber));
+        Journal.Add(new(state.TimeUtc, StringTable.MedicalSource(), StringTable.CallStartedEntry(), Case.Name));
         Card = (StringTable.OnCallTitle(), StringTable.ConnectingLine());
     }
     public static (string Line, int After)[] BuildScript(Scenario c, string tail) => new[]
@@ -216,12 +216,12 @@ public sealed class MedicalCallScenario
         (StringTable.PassengerPrefix() + c.Passenger, 50), (StringTable.VitalsPrefix() + c.Vitals, 50),
         (StringTable.InstructionPrefix() + char.ToLowerInvariant(c.Instruction[0]) + c.Instruction[1..], 60), (StringTable.StandByLine(), 75),
     };
-    private void Start(AircraftState t, Scenario c)
+    private void Start(AircraftState state, Scenario c)
     {
         var staff = _reply ? CallbackScript : BuildScript(c, TailNumber);
         // Several steps can be passed in one tick when ticks are sparse. The step start moves
         // forward by each step's own length, not to now, so the timing does not drift.
-        while (_step < staff.Length && t.TimeUtc - _stepStart >= TimeSpan.FromSeconds(staff[_step].After)) { _stepStart += TimeSpan.FromSeconds(staff[_step].After); _step++; }
+        while (_step < staff.Length && state.TimeUtc - _stepStart >= TimeSpan.FromSeconds(staff[_step].After)) { _stepStart += TimeSpan.FromSeconds(staff[_step].After); _step++; }
         if (_step < staff.Length) { Card = (StringTable.OnCallTitle(), staff[_step].Line); return; }
         // _field makes sure the advice is delivered only once per call.
         if (_field) return;
@@ -230,15 +230,15 @@ public sealed class MedicalCallScenario
         // always give advice at once.
         var later = !_reply && !c.AlwaysDivert && Rand(1, 100) <= 30;
         if (!later) Recommended = RecommendFor(c, Rand(1, 100));
-        Say(t, Speaker.Captain, StringTable.CaptainThanksText(), StringTable.CaptainThanksSpoken());
-        Say(t, Speaker.MedLink, StringTable.MedLinkAdviceText(), StringTable.MedLinkAdviceSpoken());
+        Say(state, Speaker.Captain, StringTable.CaptainThanksText(), StringTable.CaptainThanksSpoken());
+        Say(state, Speaker.MedLink, StringTable.MedLinkAdviceText(), StringTable.MedLinkAdviceSpoken());
         if (_radio)
         {
-            if (SayIntentions) _log.Add(new(t.TimeUtc, StringTable.RadioVariable(), 0, StringTable.RadioReleasedNote()));
-            Say(t, Speaker.FirstOfficer, StringTable.CopilotReturnsRadioText(), Pick(ScriptLines.FirstOfficerClosing, Rand(0, 1)));
+            if (SayIntentions) _log.Add(new(state.TimeUtc, StringTable.RadioVariable(), 0, StringTable.RadioReleasedNote()));
+            Say(state, Speaker.FirstOfficer, StringTable.CopilotReturnsRadioText(), Pick(ScriptLines.FirstOfficerClosing, Rand(0, 1)));
         }
-        if (later) { Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), StringTable.CallBackPendingEntry(), c.Name)); Card = null; Now = Stage.CallBackDue; _asked = t.TimeUtc; }
-        else { Journal.Add(new(t.TimeUtc, StringTable.MedicalSource(), AdviceText(Recommended!.Value), c.Name)); Card = (StringTable.RecommendationTitle(), AdviceText(Recommended.Value)); Now = Stage.Advice; _asked = t.TimeUtc; _at = c.Tier == 2 && Recommended == Advice.Continue ? t.TimeUtc + TimeSpan.FromMinutes(Rand(10, 20)) : null; }
+        if (later) { Journal.Add(new(state.TimeUtc, StringTable.MedicalSource(), StringTable.CallBackPendingEntry(), c.Name)); Card = null; Now = Stage.CallBackDue; _asked = state.TimeUtc; }
+        else { Journal.Add(new(state.TimeUtc, StringTable.MedicalSource(), AdviceText(Recommended!.Value), c.Name)); Card = (StringTable.RecommendationTitle(), AdviceText(Recommended.Value)); Now = Stage.Advice; _asked = state.TimeUtc; _at = c.Tier == 2 && Recommended == Advice.Continue ? state.TimeUtc + TimeSpan.FromMinutes(Rand(10, 20)) : null; }
     }
     public void ClearExpiredAdvice()
     {
