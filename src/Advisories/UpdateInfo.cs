@@ -24,7 +24,7 @@ public sealed record UpdateInfo(
     public const string NewVersionPrefix = "New version: ";
 
     // The installer's byte count; null whenever the manifest omits it.
-    public System.Nullable<long> Size { get; init; }
+    public long? Size { get; init; }
 
     /// <summary>
     /// File existence plus the exact published size. Without a published size there is
@@ -74,7 +74,7 @@ public sealed record UpdateInfo(
                 return null;
             }
 
-            System.Nullable<long> size;
+            long? size;
             // Size counts only when it is a positive integer that fits in a long. Zero, a
             // negative, a fraction or a quoted number all leave Size null, and MatchesFileSize
             // then passes any file.

@@ -60,8 +60,7 @@ public static class UpdatePolicy
     {
         // trustInstaller overrides every setting, including the one that would otherwise quit.
         // Even so, there is never an install without a version.
-        Step step = (trustInstaller && !string.IsNullOrWhiteSpace(version)) ? Step.Install : ChooseStep(setting, version);
-        return step;
+        return trustInstaller && !string.IsNullOrWhiteSpace(version) ? Step.Install : ChooseStep(setting, version);
     }
 
     public static string FormatStatus(string? text)
@@ -81,15 +80,14 @@ public static class UpdatePolicy
 
     public static bool IsKnownAnswer(string? value)
     {
-        bool flag = value == StringTable.aeY() || value == StringTable.aey();
-        return flag;
+        return value == StringTable.aeY() || value == StringTable.aey();
     }
 
     /// <summary>
     /// One progress line for a download. An unknown length (size null or zero) reads as
     /// started but never finished.
     /// </summary>
-    public static string FormatProgress(string text, long soFar, System.Nullable<long> size)
+    public static string FormatProgress(string text, long soFar, long? size)
     {
         if (!(size is long length && length > 0L))
         {

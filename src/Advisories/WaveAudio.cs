@@ -201,8 +201,7 @@ public static class WaveAudio
         // the channel-dependent factor then sets the output level. RootMeanSquare adds 1e-12, so
         // silence does not divide by zero.
         double gain = RootMeanSquare(input) / RootMeanSquare(filtered) * (channels == 1 ? .32 : .10);
-        var output = filtered.Select(r => (short)Math.Clamp(Math.Round(r * gain * 32767.0), short.MinValue, short.MaxValue)).ToArray();
-        return output;
+        return filtered.Select(r => (short)Math.Clamp(Math.Round(r * gain * 32767.0), short.MinValue, short.MaxValue)).ToArray();
     }
 
     private static double[] ApplyFilters(double[] samples, params BiquadFilter[]? filters)

@@ -131,20 +131,20 @@ namespace App
 							long total = 0L;
 							long? expected = httpResponseMessage.Content.Headers.ContentLength;
 							progress?.Invoke(0L, expected);
-							int num;
-							while ((num = await stream.ReadAsync(buffer)) > 0)
+							int read;
+							while ((read = await stream.ReadAsync(buffer)) > 0)
 							{
 								// The cap is checked on bytes actually received, so a missing or
 								// understated Content-Length cannot push the file past
 								// MaxInstallerBytes; the partial file is closed before it is
 								// deleted.
-								if ((total += num) > MaxInstallerBytes)
+								if ((total += read) > MaxInstallerBytes)
 								{
 									fs.Close();
 									File.Delete(partPath);
 									return (null, StringTable.Nz());
 								}
-								await fs.WriteAsync(buffer.AsMemory(0, num));
+								await fs.WriteAsync(buffer.AsMemory(0, read));
 								progress?.Invoke(total, expected);
 							}
 						}

@@ -99,8 +99,7 @@ public sealed class CalloutMonitor
             // axes have returned to neutral.
             if (_ControlsClear.Count >= ControlNames.Length)
             {
-                IEnumerable<string> result = new[] { StringTable.LoadString1768() };
-                return result;
+                return new[] { StringTable.LoadString1768() };
             }
 
             return ControlNames.Where(N => !_ControlsClear.Contains(N));
