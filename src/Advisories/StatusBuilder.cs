@@ -734,7 +734,7 @@ public static class StatusBuilder
     private static string FormatTimeOfDay(TimeSpan time)
     {
         // The time wraps at 1440 minutes and drops seconds: 25 h 30 min 40 s gives 01:30.
-        time = TimeSpan.FromMinutes(Math.Floor(time.TotalMinutes) % 1440);
+        time = TimeSpan.FromMinutes(Math.Floor(time.TotalMinutes) % FlightBriefing.MinutesPerDay);
         return time.Hours.ToString(StringTable.LoadString90()) + StringTable.IS() + time.Minutes.ToString(StringTable.LoadString90());
     }
 

@@ -296,7 +296,7 @@ public sealed class FlightPauseMonitor
             // A time already passed today counts as tomorrow. At 23:58 with a target of 0001,
             // -1437 plus 1440 gives 3 minutes.
             if (minutes < 0)
-                minutes += 1440;
+                minutes += FlightBriefing.MinutesPerDay;
             return minutes <= withinMinutes;
         }
 
