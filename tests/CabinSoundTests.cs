@@ -209,6 +209,8 @@ public class CrewToolTests
         Assert.Equal(12, message.DistanceNm);
         Assert.Empty(UplinkParser.ParseUplinkMessages(json, TimeSpan.Zero, "ABC123", seen));
         Assert.Empty(UplinkParser.ParseUplinkMessages("{}", TimeSpan.Zero, null, seen));
+        // A source kind that is not a string keeps the entry.
+        Assert.Single(UplinkParser.ParseUplinkMessages($"[{{\"{StringTable.SourceKindKey()}\": 1, \"{StringTable.TextKey()}\": \"descend fl200\"}}]", TimeSpan.Zero, null, seen));
     }
 
     [Fact]
