@@ -1,4 +1,8 @@
 using Advisories;
+using Aircraft.CabinSound;
+using App.Efb;
+using App.Text;
+using ZalmeVex.Core;
 using Xunit;
 
 public class PairingTests
@@ -233,5 +237,28 @@ public class CacheTests
         Assert.Equal(3, handed);
         Assert.Single(log);
         Assert.Equal(0, store.Waiting);
+    }
+}
+
+public class LandingBriefingTests
+{
+    [Fact]
+    public void EachHeardCalloutIsSaidOnceUntilReset()
+    {
+        var wind = new MetarReport { Valid = true, WindDirection = 270, WindSpeedKt = 20 };
+        var progress = new FlightProgress { DepartureMetar = wind, DestinationMetar = wind };
+        progress.Briefing.TakeoffRunway = "24";
+        progress.Briefing.Approach = "ILS RWY 24";
+        var heard = new[] { StringTable.LoadString1424(), StringTable.LoadString723(), StringTable.LoadString1584() }
+            .Select(id => new CalloutMessage(TimeSpan.Zero, Speaker.FirstOfficer, id, "")).ToList();
+        var briefing = new LandingBriefing();
+        void Airborne(int second) => briefing.CheckBriefing(new AircraftState(TimeSpan.FromSeconds(second),
+            new Dictionary<string, double> { [StringTable.LoadString5()] = 0 }), FlightPhase.Cruise, progress, null, null, heard);
+        for (int second = 0; second < 5; second++) Airborne(second);
+        string[] ids = [StringTable.GetString2728(), StringTable.GetString2731(), StringTable.GetString2732(), StringTable.GetString2733()];
+        Assert.Equal(ids, briefing.Lines.Select(l => l.Id));
+        briefing.Reset();
+        Airborne(5);
+        Assert.Equal(ids.Concat(ids), briefing.Lines.Select(l => l.Id));
     }
 }

@@ -108,14 +108,16 @@ namespace Advisories
         {
             var briefing = progress.BuildBriefing();
 
-            // Each callout below is gated on a specific earlier message id having been spoken.
+            // Each callout below is gated on a specific earlier message id having been spoken, and
+            // is said once until Reset.
             var heard = spoken.Select(m => m.Id).ToHashSet();
 
             if (heard.Contains(StringTable.LoadString1424()))
             {
                 // The runway actually lined up on takes precedence over the briefed takeoff
                 // runway.
-                if (BuildCrosswindCallout(briefing.DepartureWeather, linedUpOn ?? briefing.TakeoffRunway, briefing.MagVarEast) is { } departureWinds)
+                if (BuildCrosswindCallout(briefing.DepartureWeather, linedUpOn ?? briefing.TakeoffRunway, briefing.MagVarEast) is { } departureWinds
+                    && _raised.Add(StringTable.GetString2728()))
                 {
                     Add(state, StringTable.GetString2728(), departureWinds);
                 }
@@ -136,7 +138,8 @@ namespace Advisories
 
             if (heard.Contains(StringTable.LoadString723()))
             {
-                if (BuildCrosswindCallout(briefing.DestinationWeather, BriefingText.ExtractRunway(briefing.Approach), briefing.MagVarEast) is { } arrivalWinds)
+                if (BuildCrosswindCallout(briefing.DestinationWeather, BriefingText.ExtractRunway(briefing.Approach), briefing.MagVarEast) is { } arrivalWinds
+                    && _raised.Add(StringTable.GetString2731()))
                 {
                     Add(state, StringTable.GetString2731(), arrivalWinds);
                 }
@@ -144,12 +147,12 @@ namespace Advisories
 
             if (heard.Contains(StringTable.LoadString1584()))
             {
-                if (progress.Perf.Vref == null)
+                if (progress.Perf.Vref == null && _raised.Add(StringTable.GetString2732()))
                 {
                     Add(state, StringTable.GetString2732(), StringTable.LoadString2154());
                 }
 
-                if (!progress.Briefed.Contains(StringTable.LoadString199()))
+                if (!progress.Briefed.Contains(StringTable.LoadString199()) && _raised.Add(StringTable.GetString2733()))
                 {
                     Add(state, StringTable.GetString2733(), StringTable.LoadString2155());
                 }
