@@ -1,4 +1,5 @@
 using System.Text;
+using Advisories;
 using Aircraft.CabinSound;
 using App.Efb;
 using App.Text;
@@ -44,6 +45,29 @@ public class ChecklistRuleTests
         Assert.Null(ChecklistRules.ExpectedSwitchText(State(0), "switch", 1, "text"));
         Assert.Equal("text", ChecklistRules.ExpectedSwitchText(State(0, ("switch", 2)), "switch", 1, "text"));
     }
+
+    [Fact]
+    public void SelectorAndSimPressureAnswersReadTheirSwitches()
+    {
+        var selector = ChecklistRules.ParkedChecklist.Items.Single(i => i.Challenge == StringTable.LoadString1232());
+        Assert.Equal(StringTable.LoadString983(), selector.ResponseFor(State(0, (StringTable.LoadString979(), 2))));
+        Assert.Equal(StringTable.LoadString982(), selector.ResponseFor(State(0, (StringTable.LoadString978(), 1))));
+        // The setting is in inHg: 29.92 is 1013 hPa, and 29.92 again with the unit switch at 1.
+        Assert.Equal(StringTable.LoadString985() + LevelPhrases.SpellDigitString("1013"), ChecklistRules.SimPressureText(State(0, (StringTable.LoadString790(), 29.92))));
+        Assert.Equal(StringTable.LoadString985() + LevelPhrases.FormatPressure(1013.2, true),
+            ChecklistRules.SimPressureText(State(0, (StringTable.LoadString790(), 29.92), (StringTable.LoadString986(), 1))));
+    }
+
+    [Fact]
+    public void FireTestIsDoneOnlyOnceTheSelectorHasLeftItsEndValue()
+    {
+        var engine = new ChecklistEngine(new ChecklistRunner());
+        engine.Update(State(0, (StringTable.LoadString886(), 1)), FlightPhase.Preflight);
+        Assert.False(engine.Context.FireTestDone);
+        engine.Update(State(1, (StringTable.LoadString886(), 2)), FlightPhase.Preflight);
+        engine.Update(State(2, (StringTable.LoadString886(), 1)), FlightPhase.Preflight);
+        Assert.True(engine.Context.FireTestDone);
+    }
 }
 
 public class BriefingTests
@@ -67,6 +91,15 @@ public class BriefingTests
         Assert.DoesNotContain(BriefingText.ApproachBriefing(new Briefing(), perf, 18000, 7), line => line.StartsWith("Autobrake"));
         Assert.Equal("Any questions?", BriefingText.TakeoffBriefing(new Briefing { TakeoffRunway = "27" }, perf, 0).Last());
     }
+
+    [Fact]
+    public void ApproachBriefingSpeaksTheRunwayOnceAndSpeedsUnder110InFull()
+    {
+        var lines = BriefingText.ApproachBriefing(new Briefing { Approach = "ILS RWY 27" }, new PerformanceSettings(Vref: 104), 18000);
+        Assert.Equal("Approach is an ILS to runway " + LevelPhrases.ToOrdinalWords("27") + ".", lines[0]);
+        Assert.StartsWith("V ref one hundred and " + LevelPhrases.IntegerToWords(4) + ",", lines.Single(l => l.StartsWith("V ref")));
+        Assert.Equal("Approach to runway " + LevelPhrases.ToOrdinalWords("27"), BriefingText.ApproachRunwayText("RWY 27"));
+    }
 }
 
 public class LineUpTests
@@ -89,7 +122,11 @@ public class LineUpTests
     [Fact]
     public void LiningUpOnAnotherRunwayThanTheBriefedOneIsNoted()
     {
-        Assert.Null(LinedUpOn("9L", "09L").LinedUpNotPlanned);
+        var onDue = LinedUpOn("9L", "09L");
+        Assert.Equal("9L", onDue.LinedUpOn);
+        Assert.False(onDue.Backtracking);
+        Assert.Null(onDue.LinedUpNotPlanned);
+        Assert.Single(onDue.Log.Lines, line => line.Id == StringTable.LoadString1424());
         Assert.Equal("27R", LinedUpOn("27L", "27r").LinedUpNotPlanned);
         Assert.True(LinedUpOn("09R", "27L").Backtracking);
         Assert.False(LinedUpOn("09L", "27L").Backtracking);

@@ -82,18 +82,14 @@ public static class BriefingText
     public static readonly string[] ApproachKeywords =
         ["ILS", "Localizer", "RNAV", "GPS", "LPV", "Approach is a", "RNAV", "LOC", "Approach is an RNAV to runway", "Approach is a visual"];
 
-    private static readonly string[] SmallNumberWords =
-        ["one hundred", "twenty", "thirty", "forty", "fifty", "sixty", "seventy", "eighty", "ninety", "hundred"];
-
     /// <summary>Whole numbers used in briefings (100–199, then 21–60 without round tens).</summary>
     public static IEnumerable<string> WholeNumbers =>
         Enumerable.Range(100, 100).Select(SpokenNumber)
             .Concat(Enumerable.Range(21, 40).Where(n => n % 10 != 0).Select(LevelPhrases.IntegerToWords));
 
     /// <summary>
-    /// Only valid for 100 to 199: SmallNumberWords holds ten entries, so a remainder of 1 to 9
-    /// indexes it directly and anything from 110 up goes through LevelPhrases.IntegerToWords. For
-    /// example, 104 reads "one hundred and " plus SmallNumberWords[4].
+    /// Only valid for 100 to 199: the remainder goes through LevelPhrases.IntegerToWords, after
+    /// "and" for 1 to 9. For example, 104 reads "one hundred and four".
     /// </summary>
     public static string SpokenNumber(int n)
     {
@@ -102,7 +98,7 @@ public static class BriefingText
             ? "one hundred"
             : remainder >= 10
                 ? "one hundred " + LevelPhrases.IntegerToWords(remainder)
-                : "one hundred and " + SmallNumberWords[remainder];
+                : "one hundred and " + LevelPhrases.IntegerToWords(remainder);
     }
 
     /// <summary>
@@ -240,7 +236,7 @@ public static class BriefingText
         // Tokens after the type word, such as a suffix letter, are spoken between the type and the
         // runway.
         var detail = source.Length > 1 ? ExpandWords(string.Join(' ', source.Skip(1))) + " " : string.Empty;
-        return kind + " " + detail + runwayText;
+        return kind + " " + detail + (runway is null ? runwayText : LevelPhrases.ToOrdinalWords(runway));
     }
 
     public static List<string> ApproachBriefing(

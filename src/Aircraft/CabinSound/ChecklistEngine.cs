@@ -41,7 +41,7 @@ public sealed partial class ChecklistEngine
     private double runwayHeading = double.NaN;
     private TimeSpan? offRunwaySince;
     private int lastTestSelector;
-    private bool selectorUntouched;
+    private bool selectorUntouched = true;
     private TimeSpan? lastHoldAt;
     private double? lastStabTrim;
     private TimeSpan? briefingStartedAt;

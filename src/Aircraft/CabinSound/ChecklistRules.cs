@@ -961,7 +961,8 @@ public static partial class ChecklistRules
     {
         // Any selector at 2 gives the on answer. Otherwise the first selector alone decides
         // between the two remaining answers.
-        if (state.ReadSwitch(LoadString978()).GetValueOrDefault() != 2 && state.ReadSwitch(LoadString980()).GetValueOrDefault() != 2)
+        if (state.ReadSwitch(LoadString978()).GetValueOrDefault() != 2 && state.ReadSwitch(LoadString979()).GetValueOrDefault() != 2
+            && state.ReadSwitch(LoadString980()).GetValueOrDefault() != 2)
         {
             return state.ReadSwitch(LoadString978()).GetValueOrDefault() != 1 ? LoadString107() : LoadString982();
         }
@@ -977,9 +978,9 @@ public static partial class ChecklistRules
         }
 
         bool inHg = state.ReadSwitch(LoadString986()).GetValueOrDefault() == 1;
-        // The sim reading is converted to hPa before formatting whenever the unit switch reads 1
-        // (inHg); the formatter then receives the inHg flag so it can show the right unit.
-        return LoadString985() + LevelPhrases.FormatPressure(inHg ? state[LoadString790()] * 33.8638866667 : state[LoadString790()], inHg);
+        // The sim reading (inHg) is converted to hPa before formatting; the formatter then
+        // receives the inHg flag so it can show the right unit.
+        return LoadString985() + LevelPhrases.FormatPressure(state[LoadString790()] * 33.8638866667, inHg);
     }
 
     /// <summary>Compares the set altimeter with the reported QNH; null when it matches or nothing is known to check against.</summary>

@@ -110,9 +110,9 @@ namespace Aircraft.CabinSound
             Backtracking = false;
 
             // The `[_, ..]` pattern matches only a non-empty string, so a null or empty due runway
-            // never counts as backtracking. When the detected runway is on the same strip as the
-            // due one and ground speed is under BacktrackSpeedKt (40 kt), the aircraft is treated
-            // as backtracking and not as lined up.
+            // never counts as backtracking. When the detected runway is the other end of the due
+            // one's strip and ground speed is under BacktrackSpeedKt (40 kt), the aircraft is
+            // treated as backtracking and not as lined up.
             if (runway != null
                 && (Checklists.Context.Briefing.TakeoffRunway
                     ?? Checklists.Context.Plan?.OriginRunway) is [_, ..] runwayDue
@@ -1821,6 +1821,7 @@ namespace Aircraft.CabinSound
                 int seen = Ground.Lines.Count;
                 Ground.ScanSpeech(at, json, _last?.OnGround ?? false);
                 Log.Lines.AddRange(Ground.Lines.Skip(seen));
+                _copied[Ground.Lines] = Ground.Lines.Count;
                 return;
             }
 

@@ -16,10 +16,9 @@ public static class RunwayMatcher
 
     public static bool IsSameRunway(string a, string b) => Describe(a) == Describe(b);
 
-    /// <summary>The same runway, or its other end: 18 apart, left and right swapped.</summary>
+    /// <summary>The other end of the runway's strip: 18 apart, left and right swapped.</summary>
     public static bool IsSameStrip(string a, string b)
     {
-        if (IsSameRunway(a, b)) return true;
         if (Parse(a) is not { } x || Parse(b) is not { } y) return false;
         var side = x.Side switch { "L" => "R", "R" => "L", _ => x.Side };
         return (x.Number + 18 - 1) % 36 + 1 == y.Number && side == y.Side;
