@@ -262,6 +262,32 @@ public class CrewPauseTests
 public class CrewLoopPartsTests
 {
     [Fact]
+    public void EachAirportIsGivenTheAtisForItsEndOfTheFlight()
+    {
+        var loop = new CrewLoop(new Settings { VatsimAtis = true });
+        // The ATIS index's address is a hidden string, which cannot be fetched here: the index is put
+        // in the crew's client's cache, where a fetch leaves it.
+        string Key(string code, string end) => code + StringTable.LoadString275() + end + StringTable.agd();
+        var index = new Dictionary<string, (string?, string?)>
+        {
+            [Key("LFPG", StringTable.Ya())] = ("LFPG departure", null), [Key("LFPG", StringTable.agD())] = ("LFPG arrival", null),
+            [Key("EGLL", StringTable.Ya())] = ("EGLL departure", null), [Key("EGLL", StringTable.agD())] = ("EGLL arrival", null),
+        };
+        object Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+        object client = Field(loop.Crew, "client");
+        typeof(RoutingClient).GetField("indexCache", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, index);
+        typeof(RoutingClient).GetField("indexCachedAt", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, DateTime.UtcNow);
+        loop.Reply();
+        loop.Values(CrewLoop.AtGate);
+        // Empty reports keep the weather's status line off the clock's time format, a hidden string.
+        loop.State.Checklists.Context.Plan = new FlightPlan { Origin = "LFPG", Destination = "EGLL", OriginMetar = "", DestinationMetar = "" };
+        var atis = ((BriefingState)Field(loop.Crew, "board")).Atis;
+        for (int i = 0; i < 100 && atis.Count < 2; i++) { loop.Step(); Thread.Sleep(20); }
+        Assert.Equal("LFPG departure", atis["LFPG"].MetarHuman);
+        Assert.Equal("EGLL arrival", atis["EGLL"].MetarHuman);
+    }
+
+    [Fact]
     public void ASquawkOrderSendsItsCodeToTheSimulator()
     {
         var bridge = new RecordingBridge();

@@ -1930,7 +1930,7 @@ public sealed partial class CrewController
                             : StringTable.GetText33();
                     }
                     (string, string)? atis = null;
-                    if (atisIndex != null && FeedParser.LookupAtis(atisIndex, station, role != StringTable.GetText385()) is { } indexed)
+                    if (atisIndex != null && FeedParser.LookupAtis(atisIndex, station, role == StringTable.GetText385()) is { } indexed)
                     {
                         atis = (indexed.Item1, indexed.Item2 != null ? StringTable.GetText1426() + indexed.Item2 : StringTable.GetText1425());
                     }
@@ -1938,7 +1938,7 @@ public sealed partial class CrewController
                     {
                         atis = (fromText, StringTable.GetText500());
                     }
-                    else if (await Owner.client.FetchPlace(station, role != StringTable.GetText385()) is { } fetched)
+                    else if (await Owner.client.FetchPlace(station, role == StringTable.GetText385()) is { } fetched)
                     {
                         atis = (fetched.Item1, fetched.Item2 != null ? StringTable.GetText1428() + fetched.Item2 : StringTable.GetText1427());
                     }
