@@ -25,6 +25,33 @@ public class EfbDataTests
         new(TimeSpan.Zero, values.ToDictionary(v => v.Key, v => v.Value));
 
     [Fact]
+    public void TheSimSettlesOnlyWhenItsGroundSpeedIsLowOrUnread()
+    {
+        bool Settles(params (string Key, double Value)[] values)
+        {
+            var settler = new StateSettler();
+            for (int second = 0; second < 5; second++)
+                settler.Update(new AircraftState(TimeSpan.FromSeconds(second), values.ToDictionary(v => v.Key, v => v.Value)));
+            return settler.Settled;
+        }
+        Assert.True(Settles((StringTable.LoadString5(), 1), ("SIM ON GROUND", 1)));
+        Assert.False(Settles((StringTable.LoadString5(), 1), (StringTable.LoadString1(), 900)));
+    }
+
+    [Fact]
+    public void CrewNoticesAreClearedUnderTheirOwnTextAndADestinationChangeIsToldAsSuch()
+    {
+        var tracker = new CrewNoticeTracker();
+        AircraftState Airborne(int second) => new(TimeSpan.FromSeconds(second), new Dictionary<string, double> { [StringTable.LoadString5()] = 0 });
+        tracker.ObserveCas("[EmergencyPowerOnly] ELEC", true);
+        tracker.Evaluate(Airborne(0), FlightPhase.Cruise, "KJFK", null);
+        tracker.ObserveCas("[EmergencyPowerOnly] ELEC", false);
+        tracker.Evaluate(Airborne(1), FlightPhase.Cruise, "KLAX", null);
+        Assert.Equal([CrewNoticeTracker.EmergencyPowerNotice, "The FMS destination is KLAX, was KJFK. Company loadsheet has been updated."], tracker.Notices);
+        Assert.Contains(CrewNoticeTracker.EmergencyPowerNotice, tracker.Cleared);
+    }
+
+    [Fact]
     public void FuelAndPassengersAreCheckedAgainstThePlan()
     {
         var plan = new FlightPlan { BlockFuelLb = 5000, Passengers = 12 };

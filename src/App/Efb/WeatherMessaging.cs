@@ -25,7 +25,7 @@ public sealed class StateSettler
     {
         if (Settled) return true;
         // Where a reading is not valid, its half of this check counts as met.
-        bool staticOnGround = (!now.HasValidValue("SIM ON GROUND") || now.GroundSpeed < MinGroundSpeed)
+        bool staticOnGround = (!now.HasValidValue(StringTable.LoadString1()) || now.GroundSpeed < MinGroundSpeed)
                            && (!now.HasValidValue("INDICATED AIRSPEED") || now.IndicatedAirspeed < MinIas);
         bool movingSmoothly = true;
         if (previous is { } prior)
@@ -122,7 +122,7 @@ public sealed class CrewNoticeTracker
                 if (FlightDestination == null) FlightDestination = arrival;
                 else if (FlightDestination != arrival)
                 {
-                    Say($"{DestinationMismatchNotice} {arrival}, was {FlightDestination}. Company loadsheet has been updated.",
+                    Say($"{FmsDestinationPrefix}{arrival}, was {FlightDestination}. Company loadsheet has been updated.",
                         StringTable.FmsDestinationUpdated() + arrival);
                     FlightDestination = arrival;
                 }
@@ -153,7 +153,7 @@ public sealed class CrewNoticeTracker
                 Notices.Add("Emergency power only.");
             }
         }
-        else if (_emergencyPowerAnnounced) { _emergencyPowerAnnounced = false; Cleared.Add("ELEC EMER GEN LINE operation."); }
+        else if (_emergencyPowerAnnounced) { _emergencyPowerAnnounced = false; Cleared.Add(EmergencyPowerNotice); }
 
         return msgs;
 
