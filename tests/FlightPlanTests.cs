@@ -36,6 +36,14 @@ public class FlightPlanTests
     }
 
     [Fact]
+    public void TooLittleFuelForTakeOffIsToldAsFuelShort()
+    {
+        var plan = new FlightPlan { MinTakeoffFuelLb = 10000 };
+        Assert.Equal("1,000 lb short of fuel \u2014 planned 10,000 lb", FlightPlanParser.DescribeMinTakeoffFuel(9000, plan));
+        Assert.Null(FlightPlanParser.DescribeMinTakeoffFuel(10000, plan));
+    }
+
+    [Fact]
     public void UnreadablePlanGivesTheServiceStatus()
     {
         Assert.Null(FlightPlanParser.ParseFlightPlan("""{ "params": { "status": "No flight plan" } }""", out string? error));

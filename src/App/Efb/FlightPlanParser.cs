@@ -358,7 +358,7 @@ public static class FlightPlanParser
         var req = required.Value;
         var min = plan.MinTakeoffFuelLb.Value;
         if (req >= min) return null;
-        return $"{min - req:#,0} lb short of payload \u2014 planned {min:#,0} lb";
+        return $"{min - req:#,0} lb short of fuel \u2014 planned {min:#,0} lb";
     }
 
     private static JsonElement? Get(JsonElement? e, string name)
