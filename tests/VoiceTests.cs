@@ -55,6 +55,16 @@ public class VoiceTests
     }
 
     [Fact]
+    public void MicrophonesSharingANameStayAtTheirDeviceIds()
+    {
+        Environment.SetEnvironmentVariable("WINMM_MICROPHONES", "Headset microphone;Headset microphone;USB microphone");
+        var names = SpeechRecognizer.GetInputDeviceNames();
+        Environment.SetEnvironmentVariable("WINMM_MICROPHONES", null);
+        Assert.Equal(["Headset microphone", "Headset microphone", "USB microphone"], names);
+        Assert.Equal(2, SpeechRecognizer.IndexOfMatch("USB microphone", names));
+    }
+
+    [Fact]
     public void CabinSoundsThatCannotBeReadAreLoggedAndTheLanesStop()
     {
         string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

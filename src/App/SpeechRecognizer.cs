@@ -159,9 +159,7 @@ namespace App
                     if (WaveInGetDevCaps((IntPtr)i, ref caps, Marshal.SizeOf<WaveInDeviceCaps>()) == 0)
                     {
                         string name = caps.ProductName;
-                        // Names are deduplicated, which means list positions can differ from winmm
-                        // device IDs when two devices share a name.
-                        if (name != null && name.Length > 0 && !devices.Contains(name))
+                        if (name != null && name.Length > 0)
                         {
                             devices.Add(name);
                         }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the audio device: the waveIn/waveOut calls of Windows' winmm.dll that the program
- * makes, built as libwinmm.so for Mono to load in winmm's place (see the README). One microphone
- * and one speaker. Recording hands buffers back at real-time pace from its own thread, filled from
+ * makes, built as libwinmm.so for Mono to load in winmm's place (see the README). The microphones
+ * named in WINMM_MICROPHONES (separated by ';'), or one, and one speaker. Recording hands buffers back at real-time pace from its own thread, filled from
  * the raw 16-bit PCM file named by WINMM_INPUT, or with silence. Playback takes buffers at
  * real-time pace from its own thread and appends their PCM to the file named by WINMM_OUTPUT.
  */
@@ -51,6 +51,24 @@ static void put_name(uint16_t *field, const char *name)
     field[i] = 0;
 }
 
+/* Whether microphone id exists; its name (up to 31 characters) goes to name when that is given. */
+static int microphone(intptr_t id, char *name)
+{
+    const char *list = getenv("WINMM_MICROPHONES");
+    if (!list || !*list) list = "Stand-in microphone";
+    for (intptr_t i = 0; id >= 0; i++) {
+        const char *end = strchr(list, ';');
+        size_t length = end ? (size_t)(end - list) : strlen(list);
+        if (i == id) {
+            if (name) { length = length < 31 ? length : 31; memcpy(name, list, length); name[length] = 0; }
+            return 1;
+        }
+        if (!end) break;
+        list = end + 1;
+    }
+    return 0;
+}
+
 static void pace(uint32_t bytes, uint32_t bytes_per_sec)
 {
     double seconds = bytes_per_sec ? (double)bytes / bytes_per_sec : 0;
@@ -91,7 +109,7 @@ static void *run(void *arg)
 
 static int open_device(device_t **handle, intptr_t id, format_t *format, int input)
 {
-    if (id != -1 && id != 0) return BADDEVICEID;
+    if (id != -1 && (input ? !microphone(id, NULL) : id != 0)) return BADDEVICEID;
     device_t *d = calloc(1, sizeof *d);
     const char *path = getenv(input ? "WINMM_INPUT" : "WINMM_OUTPUT");
     d->input = input;
@@ -142,13 +160,19 @@ static int close_device(device_t *d)
 static int prepare(header_t *h) { h->flags |= WHDR_PREPARED; return 0; }
 static int unprepare(header_t *h) { h->flags &= ~WHDR_PREPARED; return 0; }
 
-int waveInGetNumDevs(void) { return 1; }
+int waveInGetNumDevs(void)
+{
+    int count = 0;
+    while (microphone(count, NULL)) count++;
+    return count;
+}
 
 int waveInGetDevCapsW(intptr_t id, uint8_t *caps, int size)
 {
-    if (id != 0) return BADDEVICEID;
+    char name[32];
+    if (!microphone(id, name)) return BADDEVICEID;
     memset(caps, 0, size);
-    put_name((uint16_t *)(caps + 8), "Stand-in microphone");
+    put_name((uint16_t *)(caps + 8), name);
     return 0;
 }
 
