@@ -1,9 +1,10 @@
 /*
  * Stand-in for the audio device: the waveIn/waveOut calls of Windows' winmm.dll that the program
  * makes, built as libwinmm.so for Mono to load in winmm's place (see the README). The microphones
- * named in WINMM_MICROPHONES (separated by ';'), or one, and one speaker. Recording hands buffers back at real-time pace from its own thread, filled from
- * the raw 16-bit PCM file named by WINMM_INPUT, or with silence. Playback takes buffers at
- * real-time pace from its own thread and appends their PCM to the file named by WINMM_OUTPUT.
+ * named in WINMM_MICROPHONES (separated by ';'), or one, and one speaker. Recording hands buffers
+ * back at real-time pace from its own thread, filled from the raw 16-bit PCM file named by
+ * WINMM_INPUT, or with silence. Playback takes buffers at real-time pace from its own thread and
+ * appends their PCM to the file named by WINMM_OUTPUT.
  */
 #include <pthread.h>
 #include <stdint.h>
