@@ -55,6 +55,34 @@ public class VoiceTests
     }
 
     [Fact]
+    public void ListeningTurnedBackOnWhenNothingWasHeardListensAgain()
+    {
+        string root = SpeechFolders();
+        int nothing = 0;
+        var second = new ManualResetEventSlim();
+        var third = new ManualResetEventSlim();
+        using (var recognizer = new SpeechRecognizer("stand-in", () => ["gear up"]))
+        {
+            recognizer.AddCompletedHandler(() =>
+            {
+                // The first report comes from the session itself: a quick press and release then
+                // ends the worker with a second report, whose handler turns listening back on.
+                if (++nothing == 1) { recognizer.SetListening(true); recognizer.SetListening(false); }
+                else if (nothing == 2) { recognizer.SetListening(true); second.Set(); }
+                else third.Set();
+            });
+            recognizer.SetListening(true);
+            Thread.Sleep(100);
+            recognizer.SetListening(false);
+            Assert.True(second.Wait(TimeSpan.FromSeconds(10)));
+            Thread.Sleep(100);
+            recognizer.SetListening(false);
+            Assert.True(third.Wait(TimeSpan.FromSeconds(10)));
+        }
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
     public void MicrophonesSharingANameStayAtTheirDeviceIds()
     {
         Environment.SetEnvironmentVariable("WINMM_MICROPHONES", "Headset microphone;Headset microphone;USB microphone");

@@ -296,13 +296,6 @@ namespace App
                         }
                     }
                 }
-                // NothingHeard is raised outside the lock, so handlers may call back into
-                // SetListening without deadlocking.
-                if (nothingHeard && !Disposed)
-                {
-                    Action handler = NothingHeard;
-                    handler?.Invoke();
-                }
             }
             finally
             {
@@ -318,6 +311,14 @@ namespace App
                         ReleaseModelWhenIdle();
                     }
                 }
+            }
+            // NothingHeard is raised outside the lock and once this worker is done, so handlers
+            // may call back into SetListening without deadlocking, and turning listening on starts
+            // a new worker.
+            if (nothingHeard && !Disposed)
+            {
+                Action handler = NothingHeard;
+                handler?.Invoke();
             }
         }
 
