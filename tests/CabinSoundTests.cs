@@ -99,6 +99,7 @@ public class BriefingTests
         Assert.Equal("Approach is an ILS to runway " + LevelPhrases.ToOrdinalWords("27") + ".", lines[0]);
         Assert.StartsWith("V ref one hundred and " + LevelPhrases.IntegerToWords(4) + ",", lines.Single(l => l.StartsWith("V ref")));
         Assert.Equal("Approach to runway " + LevelPhrases.ToOrdinalWords("27"), BriefingText.ApproachRunwayText("RWY 27"));
+        Assert.Equal("Approach is a localizer to runway " + LevelPhrases.ToOrdinalWords("27"), BriefingText.ApproachRunwayText("LOC RWY 27"));
     }
 }
 

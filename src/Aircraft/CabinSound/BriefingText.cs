@@ -226,7 +226,7 @@ public static class BriefingText
         var kind = source[0].ToUpperInvariant() switch
         {
             "ILS" => "Approach is an ILS to runway",
-            "LOC" => "Approach is a localizer back course to runway",
+            "LOC" => "Approach is a localizer to runway",
             "RNAV" => "Approach is an RNAV to runway",
             _ => null,
         };
